@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+using Nordenex;
+using Nordenex.DataLayer;
+
+using Nordenex.DataTypes;
+
+using Nordenex.DataLayer.SqlGeneration;
+using Nordenex.DataLayer.Models;
+
+namespace Nordenex
+{
+    /// <summary>
+    /// Concrete collection type the site entity plugs into its generic base.
+    /// </summary>
+    public class BXSiteCollection : Nordenex.DataLayer.BXEntityCollection<BXSite, BXSiteCollection, BXSite.Scheme>
+    {
+        public BXSiteCollection (): base() {}
+        public BXSiteCollection(List<BXSite> list)
+            : base(list)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Nordenex.UI
+{
+	internal sealed class BXComponentDummyTemplate : BXComponentTemplate
+	{
+		public BXComponentDummyTemplate(string virtualPath)
+		{
+			this.AppRelativeVirtualPath = virtualPath;
+		}
+	}
+}
