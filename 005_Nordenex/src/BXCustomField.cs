@@ -216,7 +216,7 @@ namespace Nordenex
 					return result;
 
 				var adapter = Fields.CreateJoinStateAdapter(propName);
-				adapter.Parent = (IBXEntity)this;
+				adapter.Parent = this;
 				if (adapter.Execute())
 				{
 					result = new BXCustomFieldLocalizationCollection();

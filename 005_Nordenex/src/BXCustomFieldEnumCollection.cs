@@ -2,7 +2,6 @@ using Nordenex.Security;
 using Nordenex.DataLayer;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
-using Nordenex.DataLayer.FieldConverters;
 using System.Data.SqlClient;
 using Nordenex.DataTypes;
 

@@ -5,7 +5,6 @@ namespace Nordenex
 	using System.Data.SqlClient;
 	using Nordenex.DataLayer;
 	using Nordenex.Services;
-	using Nordenex.DataLayer.Services;
 
 	/// <summary>
 	/// One localized set of labels and messages for a custom field, stored per language in

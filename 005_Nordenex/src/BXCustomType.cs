@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using Nordenex.UI;
 using Nordenex.DataTypes;
-using Nordenex.DataTypes.Collections;
 using Nordenex.Services;
 using Nordenex.Services.Text;
-using Nordenex.UI.Editor.Properties;
 using System.Xml.Serialization;
 using System.Web;
 

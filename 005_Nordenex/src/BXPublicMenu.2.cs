@@ -9,13 +9,10 @@ using System.Xml.Serialization;
 using Nordenex.Configuration;
 using Nordenex.Services.Text;
 using System.Collections;
-using Nordenex.Handlers;
 using Nordenex.Services;
 using Nordenex.UI;
 using Nordenex.IO;
-using Nordenex.UI.Controls;
 using Nordenex.DataLayer;
-using Nordenex.UI.Controls.Primitive;
 using System.Resources;
 using System.Web;
 

@@ -5,9 +5,6 @@ using Nordenex.DataLayer;
 
 using Nordenex.DataTypes;
 
-using Nordenex.DataLayer.SqlGeneration;
-using Nordenex.DataLayer.Models;
-
 namespace Nordenex
 {
     /// <summary>

@@ -8,7 +8,6 @@ namespace Nordenex
 	using System.Collections.Generic;
 	using System.Security.Permissions;
 	using Nordenex.Services;
-	using Nordenex.Services.Security;
 	using Nordenex.Configuration;
 	using Nordenex.Security;
 	using Nordenex.Services.Text;
@@ -196,7 +195,7 @@ namespace Nordenex
 			}
 
 			rawUrl = BXUri.ToRelativeUri(rawUrl);
-			string query = BXUri.GetQueryString(rawUrl);
+			string query = BXUri.GetQuery(rawUrl);
 			string path = BXUri.GetPath(rawUrl);
 
 			// URLs are compared with BXUri.Equals on each key, not with a dictionary lookup.

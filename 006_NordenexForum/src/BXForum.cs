@@ -158,10 +158,10 @@ namespace Nordenex.Forum
 				AddField("IndexContent", new BXTableField("IndexContent", SqlDbType.Bit, false, true));
 
 				// additional fields
-				AddField("Category", new BXSchemeField("Category", typeof(BXForumCategory), new BXAssignField(SelectField("CategoryId"), "ID", "FC", false, BXSchemeJoinType.LeftOuter)));
-				AddField("Sites", new BXLinkedField<BXForumSite, BXForumSiteCollection, BXForumSite.Scheme>("Sites", BXForumSite.Fields.ForumId, "ID", new BXAssignField(SelectField("ID"), "ForumId", "FS", false)));
+				AddField("Category", new BXSchemeField("Category", typeof(BXForumCategory), new BXSchemeFieldBase.BXAssignField(SelectField("CategoryId"), "ID", "FC", false, BXSchemeJoinType.LeftOuter)));
+				AddField("Sites", new BXLinkedField<BXForumSite, BXForumSiteCollection, BXForumSite.Scheme>("Sites", BXForumSite.Fields.ForumId, "ID", new BXSchemeFieldBase.BXAssignField(SelectField("ID"), "ForumId", "FS", false)));
 				AddField("CheckPermissions", new BXCalculatedField("CheckPermissions", null, null, null, null));
-				AddField("LastPost", new BXSchemeField("LastPost", typeof(BXForumPost), new BXAssignField(SelectField("LastPostId"), "ID", "FLP", false, BXSchemeJoinType.LeftOuter)));
+				AddField("LastPost", new BXSchemeField("LastPost", typeof(BXForumPost), new BXSchemeFieldBase.BXAssignField(SelectField("LastPostId"), "ID", "FLP", false, BXSchemeJoinType.LeftOuter)));
 			}
 
 			#endregion

@@ -140,7 +140,7 @@ namespace Nordenex.Forum
 				BXForumUser author = null;
 
 				// We should NOT check joined values for empty entity or for dirty entity...
-				if (this.IsNew || this.IsDirty || !this.TryResolveSingleJoin<BXForumUser, BXForumUserCollection, BXForumUser.Scheme>("Author", ref author))
+				if (this.IsNew || this.IsDirty || !this.TryResolveSingleJoin<BXForumUser, BXForumUserCollection, BXForumUser.Scheme>("Author", out author))
 				{
 					// Author will be empty when AuthorId <= 0...
 					if (this.AuthorId > 0)

@@ -181,7 +181,7 @@ namespace Nordenex.Forum
 				BXForumUser user = null;
 				// A new or changed entity may not match the joined row, so the user is loaded by
 				// id instead of from the join.
-				if (IsNew || IsDirty || !TryResolveSingleJoin<BXForumUser, BXForumUserCollection, BXForumUser.Scheme>("Author", ref user))
+				if (IsNew || IsDirty || !TryResolveSingleJoin<BXForumUser, BXForumUserCollection, BXForumUser.Scheme>("Author", out user))
 					if (AuthorId > 0)
 						user = BXForumUser.GetById(AuthorId, TextEncoder);
 				// A missing author is cached as a plain object so later reads skip the lookup; "as

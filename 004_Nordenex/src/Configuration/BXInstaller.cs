@@ -360,7 +360,7 @@ namespace Nordenex.Installer
 		/// Relative to the site root. InstallGlobalAsax adds it to the folder that holds
 		/// global.asax.
 		/// </summary>
-		internal const string TrialFilePath = @"nordenex\modules\main\systemuser.dat";
+		internal const string TrialFilePath = "nordenex/modules/main/systemuser.dat";
 
 		private static string locale;
 		/// <summary>
@@ -454,10 +454,10 @@ namespace Nordenex.Installer
 
 		public static void InstallGlobalAsax(string globalAsaxPath)
 		{
-			// The substring keeps the trailing backslash. For example, "C:\site\global.bitasax"
-			// gives "C:\site\" plus TrialFilePath. A path with no backslash gives index 0, so
-			// TrialFilePath alone is used.
-			Init(Path.Combine(globalAsaxPath.Substring(0, globalAsaxPath.LastIndexOf(@"\") + 1), TrialFilePath));
+			// The substring keeps the trailing separator. For example, "C:\site\global.bitasax"
+			// gives "C:\site\" plus TrialFilePath, and "/site/global.bitasax" gives "/site/". A
+			// path with no separator gives index 0, so TrialFilePath alone is used.
+			Init(Path.Combine(globalAsaxPath.Substring(0, globalAsaxPath.LastIndexOfAny(new char[] { '\\', '/' }) + 1), TrialFilePath));
 
 			// "~default.aspx" and "~default.aspx.cs" replace the live files only if they exist.
 			// Otherwise the current files stay as they are.

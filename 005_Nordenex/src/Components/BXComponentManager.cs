@@ -9,8 +9,6 @@ using Nordenex.Services.Text;
 using Nordenex.DataTypes;
 using Nordenex.IO;
 using Nordenex.Security;
-using Nordenex.Security.Principal;
-using Nordenex.Services.Serialization;
 using Nordenex.Main;
 using Nordenex.UI;
 

@@ -4,7 +4,6 @@ using Nordenex.Diagnostics;
 using Nordenex.Configuration;
 using Nordenex.IO;
 using System.Security;
-using Nordenex.Components.Serialization;
 using Nordenex.Components.Editor;
 
 namespace Nordenex.Components {

@@ -45,7 +45,7 @@ namespace Nordenex.Components
             }
 
             // Every page can resolve the IncludeComponent tag without a Register directive.
-            BXPageDependency dep = new BXPageDependency("IncludeComponent", String.Empty, String.Empty, "Main", "Nordenex.UI");
+            BXPageDependency dep = new BXPageDependency("IncludeComponent", String.Empty, String.Empty, typeof(IncludeComponent).Assembly.FullName, "Nordenex.UI");
             this.Dependencies.Add(dep);
         }
 

@@ -66,7 +66,7 @@ namespace Nordenex.Components
 		/// longer overloads set them.
 		/// </summary>
 		public BXParamDoubleListWithCustomAdd(string title, string value, BXCategory category)
-			: base(title, BXParamType.DoubleList, value, category)
+			: base(title, BXParamType.DoubleList, value, category, null)
 		{
 		}
 

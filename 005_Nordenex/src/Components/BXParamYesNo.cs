@@ -9,7 +9,6 @@ namespace Nordenex.Components
 	using Nordenex.DataTypes;
 	using Nordenex.DataLayer;
 	using Nordenex.UI;
-	using Nordenex.UI.Editor;
 	using Nordenex.Configuration;
 	using Nordenex.Security;
 

@@ -272,14 +272,14 @@ namespace Nordenex.Components
 				adder("PagingRecordsPerPage", new BXParamText(
 					BXLoc.GetModuleMessage("main", "ParameterDefinition.RecordsPerPage.Title"), "10", BXCategory.Paging));
 				adder("PagingTitle", new BXParamText(
-					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerHeader.Title\u007F"), 
+					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerHeader.Title"), 
 					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerHeader.Value"), BXCategory.Paging));
 				adder("PagingPosition", new BXParamSingleSelection(
-					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerPosition.Title\u007F"), "both", BXCategory.Paging));
+					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerPosition.Title"), "both", BXCategory.Paging));
 				adder("PagingMaxPages", new BXParamText(
-					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerMaxPageCount.Title\u007F"), "10", BXCategory.Paging));
+					BXLoc.GetModuleMessage("main", "ParameterDefinition.PagerMaxPageCount.Title"), "10", BXCategory.Paging));
 				adder("PagingMinRecordsInverse", new BXParamText(
-					BXLoc.GetModuleMessage("main", "ParameterDefinition.MinQuantityOfElementsAreAllowedOnPageForInversedMode.Title\u007F"), "1", BXCategory.Paging));
+					BXLoc.GetModuleMessage("main", "ParameterDefinition.MinQuantityOfElementsAreAllowedOnPageForInversedMode.Title"), "1", BXCategory.Paging));
 			}
 			if ((options & PagingParamsOptions.DisableLoad) == 0)
 			{

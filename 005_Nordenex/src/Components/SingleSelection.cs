@@ -10,7 +10,7 @@ namespace Nordenex.Components
 public class BXParamSingleSelection : BXParam
 {
 	public BXParamSingleSelection(string title, string value, BXCategory category)
-		: base(title, BXParamType.SingleSelection, value, category)
+		: base(title, BXParamType.SingleSelection, value, category, null)
 	{
 	}
 
@@ -31,7 +31,7 @@ public class BXParamSingleSelection : BXParam
 public class BXParamSingleSelectionWithText : BXParam
 {
 	public BXParamSingleSelectionWithText(string title, string value, BXCategory category)
-		: base(title, BXParamType.SingleSelectionWithText, value, category)
+		: base(title, BXParamType.SingleSelectionWithText, value, category, null)
 	{
 	}
 

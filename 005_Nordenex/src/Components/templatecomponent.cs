@@ -10,7 +10,6 @@ using Nordenex.Services;
 using Nordenex.Services.Text;
 using Nordenex.DataTypes;
 using Nordenex.IO;
-using Nordenex.CommercialSite.Properties;
 using Nordenex.Services.Js;
 using Nordenex.UI;
 

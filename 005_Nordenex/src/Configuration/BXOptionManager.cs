@@ -16,7 +16,6 @@ using System.Data;
 using System.Collections.Generic;
 using Nordenex.Security;
 using Nordenex.Services.Js;
-using Nordenex.Services.Xml;
 using System.Data.SqlClient;
 
 namespace Nordenex.Configuration

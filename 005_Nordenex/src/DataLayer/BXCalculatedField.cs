@@ -101,6 +101,15 @@ namespace Nordenex.DataLayer
                 | (this.customSelectMethod != null ? BXSchemeFieldUsing.UsableInSelect : BXSchemeFieldUsing.None);
         }
 
+        /// <summary>
+        /// Any of the three delegates may be given by name; each usage flag follows whether its
+        /// delegate is set.
+        /// </summary>
+        public BXCalculatedField(string fieldName, GetCustomFilterMethod filter = null, GetCustomOrderByMethod orderBy = null, GetCustomSelectMethod select = null)
+            : this(fieldName, null, filter, orderBy, select)
+        {
+        }
+
         #region ICloneObject Members
 
         /// <summary>

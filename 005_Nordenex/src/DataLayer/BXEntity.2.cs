@@ -1001,6 +1001,22 @@ namespace Nordenex.DataLayer
 			return collection;
 		}
 
+        /// <summary>Returns all rows, unsorted.</summary>
+        public static EntityCollectionType GetList()
+		{
+			EntityType tempObject = EntitySingleton;
+
+			return tempObject.GetListInternal(null, null, null, null, null);
+		}
+
+        /// <summary>Specifies a filter that will effect the number of returned rows. </summary>
+        public static EntityCollectionType GetList(BXFilter filter)
+		{
+			EntityType tempObject = EntitySingleton;
+
+			return tempObject.GetListInternal(filter, null, null, null, null);
+		}
+
         /// <summary>Specifies a filter that will effect the number of returned rows. </summary>
         public static EntityCollectionType GetList(BXFilter filter, BXOrderBy orderBy)
 		{

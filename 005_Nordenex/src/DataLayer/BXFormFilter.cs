@@ -108,6 +108,14 @@ namespace Nordenex.DataLayer
 			this.filterOperator = filterOperator;
 		}
 
+		/// <summary>
+		/// Condition "filterName = filterValue".
+		/// </summary>
+		public BXFormFilterItem(string filterName, object filterValue)
+			: this(filterName, filterValue, BXSqlFilterOperators.Equal)
+		{
+		}
+
 		public static string Serialize(BXFormFilterItem item)
 		{
 			return string.Format("{0}|{1}|{2}",

@@ -171,6 +171,75 @@ namespace Nordenex.DataLayer
 			}
 		}
 
+		/// <summary>
+		/// Builds the joined entities from the XML loaded with the parent: one entity for each
+		/// element named after the path, with its child elements kept for deeper joins. A NULL
+		/// column (no joined rows) gives no entity.
+		/// </summary>
+		public override BXEntity[] Map<E, C, S>()
+		{
+			if (this.Parent == null)
+				throw new InvalidOperationException("Parent entity is not found!");
+
+			IDictionary<string, object> values = this.Parent.GetValues();
+			List<BXEntity> result = null;
+			foreach (KeyValuePair<string, string> mapping in this.Mappings)
+			{
+				object source;
+				if (!values.TryGetValue(mapping.Value, out source))
+					continue;
+				if (result == null)
+					result = new List<BXEntity>();
+
+				// The column comes as a string, or as a StringBuilder when it was buffered by
+				// ReadEntityChildrenFromXml.
+				string xml = source != null ? source.ToString() : null;
+				if (string.IsNullOrEmpty(xml))
+					continue;
+
+				XmlReaderSettings settings = new XmlReaderSettings();
+				settings.ConformanceLevel = ConformanceLevel.Fragment;
+				using (XmlReader xr = XmlReader.Create(new StringReader(xml), settings))
+				{
+					xr.MoveToContent();
+					while (!xr.EOF)
+					{
+						if (xr.NodeType != XmlNodeType.Element)
+						{
+							xr.Read();
+							continue;
+						}
+
+						E entity = new E();
+						if (!TryReadEntityFromXml(xr, entity, BXEntity<E, C, S>.Fields))
+						{
+							xr.Skip();
+							continue;
+						}
+
+						if (!xr.IsEmptyElement)
+						{
+							int depth = xr.Depth;
+							xr.Read();
+							while (!xr.EOF && xr.Depth > depth)
+							{
+								if (xr.NodeType == XmlNodeType.Element)
+									ReadEntityChildrenFromXml(xr, entity);
+								xr.Read();
+							}
+						}
+
+						entity.IsNew = false;
+						entity.TextEncoder = this.Parent.TextEncoder;
+						result.Add(entity);
+						xr.Read();
+					}
+				}
+			}
+
+			return result == null ? null : result.ToArray();
+		}
+
 		public string GetQueryAlias()
 		{
 			return _path + _aliasSuffix;

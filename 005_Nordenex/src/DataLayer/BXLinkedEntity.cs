@@ -5,7 +5,6 @@ using Nordenex.DataLayer;
 using Nordenex.Security;
 using System.Data.SqlClient;
 using Nordenex.Services.Text;
-using Nordenex.DataTypes.Collections;
 using Nordenex.Services;
 using Nordenex.DataTypes;
 

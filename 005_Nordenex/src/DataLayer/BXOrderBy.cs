@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Data.SqlClient;
 
 namespace Nordenex.DataLayer
 {
@@ -27,6 +28,162 @@ namespace Nordenex.DataLayer
 		public BXOrderByDirection Direction
 		{
 			get { return direction; }
+		}
+	}
+
+	/// <summary>
+	/// Sort order of a list query: fields with their directions, in the order given.
+	/// </summary>
+	public class BXOrderBy : List<KeyValuePair<BXSchemeFieldBase, BXOrderByDirection>>
+	{
+		private string orderByString;
+		private SqlParameter[] orderByParameter;
+		/// <summary>
+		/// Item count when the string and parameters were built; they are built again when it
+		/// changes. Both come from one call of each custom order-by method, because such a method
+		/// may name its parameters anew on every call.
+		/// </summary>
+		private int builtCount = -1;
+
+		public BXOrderBy(params BXOrderByPair[] items)
+		{
+			foreach (BXOrderByPair item in items)
+				Add(item.Field, item.Direction);
+		}
+
+		/// <summary>
+		/// Parses "Key DIR, Key2 DIR" (DIR is ASC or DESC, ASC when missing; a later direction
+		/// token wins). Keys are resolved in the scheme, dotted paths included; unknown keys are
+		/// skipped.
+		/// </summary>
+		public BXOrderBy(BXSchemeBase scheme, string orderBy)
+		{
+			if (string.IsNullOrEmpty(orderBy))
+				return;
+
+			foreach (string part in orderBy.Split(','))
+			{
+				string[] tokens = part.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+				if (tokens.Length == 0)
+					continue;
+
+				BXOrderByDirection direction = BXOrderByDirection.Asc;
+				for (int i = 1; i < tokens.Length; i++)
+				{
+					if (string.Equals(tokens[i], "DESC", StringComparison.OrdinalIgnoreCase))
+						direction = BXOrderByDirection.Desc;
+					else if (string.Equals(tokens[i], "ASC", StringComparison.OrdinalIgnoreCase))
+						direction = BXOrderByDirection.Asc;
+				}
+
+				BXSchemeFieldBase field = scheme.SearchField(tokens[0]);
+				if (field != null)
+					Add(field, direction);
+			}
+		}
+
+		public void Add(BXSchemeFieldBase field, BXOrderByDirection direction)
+		{
+			Add(new KeyValuePair<BXSchemeFieldBase, BXOrderByDirection>(field, direction));
+		}
+
+		private void Build()
+		{
+			if (builtCount == Count)
+				return;
+
+			StringBuilder sb = new StringBuilder();
+			List<SqlParameter> parameters = new List<SqlParameter>();
+			foreach (KeyValuePair<BXSchemeFieldBase, BXOrderByDirection> item in this)
+			{
+				BXSchemeFieldBase field = item.Key;
+				if (!field.IsUsableInOrderBy)
+					continue;
+
+				if (sb.Length > 0)
+					sb.Append(", ");
+
+				BXCalculatedField calculatedField = field as BXCalculatedField;
+				if (calculatedField != null && calculatedField.CustomOrderByMethod != null)
+				{
+					// The custom expression already holds the direction.
+					KeyValuePair<string, SqlParameter[]> result = calculatedField.CustomOrderByMethod(item.Value);
+					sb.Append(result.Key);
+					if (result.Value != null)
+						parameters.AddRange(result.Value);
+				}
+				else
+					sb.Append(field.QueryName).Append(item.Value == BXOrderByDirection.Desc ? " DESC" : " ASC");
+			}
+
+			orderByString = sb.ToString();
+			orderByParameter = parameters.ToArray();
+			builtCount = Count;
+		}
+
+		/// <summary>
+		/// The ORDER BY list, without the keywords, e.g. "st.Sort ASC, st.ID DESC".
+		/// </summary>
+		public string OrderByString
+		{
+			get
+			{
+				Build();
+				return orderByString;
+			}
+		}
+
+		/// <summary>
+		/// Parameters of the custom order-by expressions in OrderByString.
+		/// </summary>
+		public SqlParameter[] OrderByParameter
+		{
+			get
+			{
+				Build();
+				return orderByParameter;
+			}
+		}
+
+		/// <summary>
+		/// Joins that the sorted fields of other tables need.
+		/// </summary>
+		public List<BXFrom> OrderByTables
+		{
+			get
+			{
+				List<BXFrom> tables = new List<BXFrom>();
+				foreach (KeyValuePair<BXSchemeFieldBase, BXOrderByDirection> item in this)
+				{
+					if (!item.Key.IsUsableInOrderBy || item.Key.AssignTo.Count == 0)
+						continue;
+
+					foreach (BXFrom from in BXFrom.GetFrom(item.Key))
+					{
+						if (!tables.Contains(from))
+							tables.Add(from);
+					}
+				}
+				return tables;
+			}
+		}
+
+		/// <summary>
+		/// Key of the sort order for caches, e.g. "Sort ASC|ID DESC".
+		/// </summary>
+		public string OrderByKey
+		{
+			get
+			{
+				StringBuilder sb = new StringBuilder();
+				foreach (KeyValuePair<BXSchemeFieldBase, BXOrderByDirection> item in this)
+				{
+					if (sb.Length > 0)
+						sb.Append("|");
+					sb.Append(item.Key.GetQueryAlias(false)).Append(item.Value == BXOrderByDirection.Desc ? " DESC" : " ASC");
+				}
+				return sb.ToString();
+			}
 		}
 	}
 

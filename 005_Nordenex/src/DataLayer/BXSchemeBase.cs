@@ -165,6 +165,12 @@ namespace Nordenex.DataLayer
 			return DateTime.Now;
 		}
 
+		/// <summary>
+		/// Tells schemes to give their table an alias, so that every selected field is written
+		/// with one (common table expressions and FOR XML subqueries need it).
+		/// </summary>
+		protected static readonly bool UseAliasForAllSelectedFields = true;
+
 		private static Dictionary<String, BXSchemeFieldBase> fields = new Dictionary<String, BXSchemeFieldBase>(StringComparer.InvariantCultureIgnoreCase);
 
 		#region Таблица, к которой привязана схема
@@ -416,6 +422,14 @@ namespace Nordenex.DataLayer
 		#endregion
 
 		#region Select
+
+		/// <summary>
+		/// GetField cast to the field type the caller expects.
+		/// </summary>
+		protected TField GetField<TField>(string key) where TField : BXSchemeFieldBase
+		{
+			return (TField)GetField(key);
+		}
 
 		protected override BXSchemeFieldBase GetField(string key)
 		{

@@ -166,6 +166,14 @@ namespace Nordenex.DataLayer
             set { key = value; }
         }
 
+        /// <summary>
+        /// Name of the entity value the field is kept under; the same as Key.
+        /// </summary>
+        public string PropertyName
+        {
+            get { return Key; }
+        }
+
         public string Name
         {
             get { return name; }

@@ -284,11 +284,15 @@ namespace Nordenex.DataLayer
 				if ((field != null) && (field.IsUsableInSelect))
 				{
 					BXCalculatedField cf = field as BXCalculatedField;
-					// A calculated field with its own select method appends raw SQL without a
-					// comma separator or alias, before the regular list.
+					// A calculated field with its own select method appends its raw SQL, which
+					// names its own alias, before the regular list.
 					if ((cf != null) && (cf.CustomSelectMethod != null))
 					{
 						KeyValuePair<string, SqlParameter[]> r = cf.CustomSelectMethod();
+						if (resultStr.Length > 0)
+						{
+							resultStr.Append(", ");
+						}
 						resultStr.Append(r.Key);
 						SqlParameter[] parameters = r.Value;
 						if (parameters != null && parameters.Length > 0)

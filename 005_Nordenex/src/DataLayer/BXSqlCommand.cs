@@ -212,6 +212,8 @@ namespace Nordenex.DataLayer
 			_sqlCommand.Connection = Connection.Connection;
 			if (Transaction != null)
 				_sqlCommand.Transaction = Transaction.Transaction;
+			else if (Connection.OpenTransaction != null)
+				_sqlCommand.Transaction = Connection.OpenTransaction.Transaction;
 		}
 
 		protected virtual bool CheckConnectionReady(bool stateCheck)

@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.SessionState;
 using System.Web.UI;
 
-using Nordenex.Data;
 using Nordenex.IO;
 using Nordenex.Services;
 using Nordenex.Services.Js;

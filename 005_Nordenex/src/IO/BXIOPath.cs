@@ -67,12 +67,9 @@ namespace Nordenex.IO
 		static BXPath()
 		{
 			// Collapses any run of either separator into one, so "a//b\\c" becomes "a\b\c" after
-			// PreparePath; the backslash is escaped because it is special inside a character
-			// class.
-			directorySeparatorRegex = new Regex(string.Format("[{0}{1}]+", 
-				System.IO.Path.AltDirectorySeparatorChar == '\\' ? @"\\" : string.Format("{0}",System.IO.Path.AltDirectorySeparatorChar),
-				System.IO.Path.DirectorySeparatorChar == '\\' ? @"\\" : string.Format("{0}",System.IO.Path.DirectorySeparatorChar)),
-				RegexOptions.IgnoreCase | RegexOptions.Compiled);
+			// PreparePath; both separators are listed whatever the platform, since on Linux the
+			// system's two separators are both '/'.
+			directorySeparatorRegex = new Regex(@"[\\/]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 			// Matches only a drive letter followed by a separator, so "C:\x" is physical while
 			// "C:x" is not and then fails the colon check in PreparePath.
 			driveLetterRegex = new Regex(string.Format(@"^[a-z]:{0}", '\\' == directorySeparatorChar ? @"\\" : directorySeparatorString), RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -197,7 +194,7 @@ namespace Nordenex.IO
 					// start with "~".
 					if (PathType != BXPathType.Physical)
 						virtualRelativePath = sourcePath;
-					else if (sourcePath.StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
+					else if (ToInternalSeparators(sourcePath).StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
 						virtualRelativePath = string.Format("~{0}", sourcePath.Substring(applicationPhysicalPath.Length));
 					else
 						throw new NotSupportedException(BXLoc.GetModuleMessage("main", "Path.Exception.SpecifiedPhysicalPathDoesNotBelongToApplication"));
@@ -259,6 +256,8 @@ namespace Nordenex.IO
 				return BXPathType.VirtualRelative;
 			if (sourcePath.Equals("~", StringComparison.InvariantCultureIgnoreCase))
 				return BXPathType.VirtualRelative;
+			if (IsUnixPhysicalPath(sourcePath))
+				return BXPathType.Physical;
 			// A leading separator without "~" is an absolute site path such as "\dir\page.aspx".
 			if (sourcePath.StartsWith(string.Format("{0}", directorySeparatorChar), StringComparison.InvariantCultureIgnoreCase))
 				return BXPathType.VirtualAbsolute;
@@ -282,9 +281,7 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 
-			return path.Trim().TrimEnd(
-				System.IO.Path.DirectorySeparatorChar,
-				System.IO.Path.AltDirectorySeparatorChar);
+			return path.Trim().TrimEnd(directorySeparatorChar, altDirectorySeparatorChar);
 		}
 
 		public static string TrimStart(string path)
@@ -292,9 +289,7 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 
-			return path.Trim().TrimStart(
-				System.IO.Path.DirectorySeparatorChar,
-				System.IO.Path.AltDirectorySeparatorChar);
+			return path.Trim().TrimStart(directorySeparatorChar, altDirectorySeparatorChar);
 		}
 
 		public static string Trim(string path)
@@ -302,9 +297,7 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 
-			return path.Trim().Trim(
-				System.IO.Path.DirectorySeparatorChar,
-				System.IO.Path.AltDirectorySeparatorChar);
+			return path.Trim().Trim(directorySeparatorChar, altDirectorySeparatorChar);
 		}
 
 		private static string PreparePath(string path)
@@ -354,11 +347,11 @@ namespace Nordenex.IO
 			switch(pathType)
 			{
 				case BXPathType.Physical:
-					sourcePath = System.IO.Path.GetFullPath(sourcePath);
+					sourcePath = System.IO.Path.GetFullPath(sourcePath.Replace(directorySeparatorChar, System.IO.Path.DirectorySeparatorChar));
 					break;
 
 				case BXPathType.VirtualAbsolute:
-					string physicalPath = MapPath(sourcePath);
+					string physicalPath = ToInternalSeparators(MapPath(sourcePath));
 					// An absolute path that maps outside the application root is returned
 					// unchanged, in its prepared form.
 					if (physicalPath.StartsWith(applicationPhysicalPath))
@@ -378,7 +371,7 @@ namespace Nordenex.IO
 
 					// Mapping through the host resolves ".." segments; a result outside the
 					// application root is rejected, so "~/../x" throws.
-					string normSourcePath = TrimEnd(MapPath(sourcePath));
+					string normSourcePath = ToInternalSeparators(TrimEnd(MapPath(sourcePath)));
 					if (!normSourcePath.StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
 						throw new NotSupportedException();
 
@@ -408,8 +401,42 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 
-			// Requires a hosted environment; the result depends on the host's mapping.
-			return HostingEnvironment.MapPath(path);
+			// Requires a hosted environment; the result depends on the host's mapping. Mono maps
+			// only "/" separators, and only within a request: outside one an application-relative
+			// path is taken from the application's folder.
+			string virtualPath = path.Replace(directorySeparatorChar, altDirectorySeparatorChar);
+			string physicalPath = HostingEnvironment.MapPath(virtualPath);
+			if (physicalPath == null && HostingEnvironment.IsHosted)
+			{
+				string appRelativePath = VirtualPathUtility.ToAppRelative(virtualPath);
+				if (appRelativePath == "~" || appRelativePath.StartsWith("~/", StringComparison.Ordinal))
+					physicalPath = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath,
+						appRelativePath.TrimStart('~', altDirectorySeparatorChar).Replace(altDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar));
+			}
+			return physicalPath;
+		}
+
+		/// <summary>
+		/// A physical path with the separators of the prepared form ("\"), to be compared with the
+		/// application's folder; unchanged on Windows.
+		/// </summary>
+		private static string ToInternalSeparators(string physicalPath)
+		{
+			return physicalPath.Replace(System.IO.Path.DirectorySeparatorChar, directorySeparatorChar);
+		}
+
+		/// <summary>
+		/// On Linux a physical path has no drive letter and starts with a separator like a site
+		/// path; it is told by lying in the application's folder.
+		/// </summary>
+		private static bool IsUnixPhysicalPath(string path)
+		{
+			if (System.IO.Path.DirectorySeparatorChar != altDirectorySeparatorChar || applicationPhysicalPath == null)
+				return false;
+
+			string preparedPath = path.Replace(altDirectorySeparatorChar, directorySeparatorChar);
+			return preparedPath.Equals(applicationPhysicalPath, StringComparison.Ordinal)
+				|| preparedPath.StartsWith(applicationPhysicalPath + directorySeparatorString, StringComparison.Ordinal);
 		}
         #endregion
         #endregion
@@ -606,7 +633,7 @@ namespace Nordenex.IO
 			}
 			else if (pathType == BXPathType.Physical)
 			{
-				if (normalizedPath.StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
+				if (ToInternalSeparators(normalizedPath).StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
 				{
 					virtualPath = string.Format(@"~{0}", normalizedPath.Substring(applicationPhysicalPath.Length));
 				}

@@ -11,7 +11,6 @@ using Nordenex.DataTypes;
 using Nordenex.Components;
 using System.Text;
 using Nordenex.Components.Editor;
-using Nordenex.Components.Terminal;
 
 namespace Nordenex.IO
 {

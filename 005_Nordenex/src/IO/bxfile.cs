@@ -100,7 +100,7 @@ namespace Nordenex.IO
 			}
 		}
 
-		private static readonly string[] imageExtensions = new string[] { ".jpg", ".jpeg", ".gif", ".png", ".bmp" };
+		internal static readonly string[] imageExtensions = new string[] { ".jpg", ".jpeg", ".gif", ".png", ".bmp" };
 		#endregion
 
 		public const string UploadFolder = "~/upload";

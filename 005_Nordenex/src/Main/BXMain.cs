@@ -162,7 +162,7 @@ namespace Nordenex.Main
 			}
 			if (string.Equals(command.Action, "Nordenex.Main.OnGlobalOptionsEdit", StringComparison.InvariantCultureIgnoreCase))
 			{
-				command.AddCommandResult(this.GetType().FullName, new BXCommandResult(BXCommandResultType.Ok, @"~\bitrix\modules\main\Options.ascx"));
+				command.AddCommandResult(this.GetType().FullName, new BXCommandResult(BXCommandResultType.Ok, "~/nordenex/modules/main/Options.ascx"));
 			}
 			// CreateMenu, PopulateMenu and the remaining handlers are mutually exclusive, unlike
 			// the independent ifs above, which may each add a result for the same command.

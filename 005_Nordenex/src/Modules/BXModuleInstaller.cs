@@ -162,8 +162,8 @@ namespace Nordenex.Modules
         {
             // System files go under ~/nordenex/ and public files go under the site root.
             // UninstallFiles only removes the system set.
-            CopyModuleFiles(@"install\system", BXPath.MapPath("~/nordenex/"));
-            CopyModuleFiles(@"install\public", BXPath.MapPath("~"));
+            CopyModuleFiles("install/system", BXPath.MapPath("~/nordenex/"));
+            CopyModuleFiles("install/public", BXPath.MapPath("~"));
         }
 
         /// <summary>
@@ -227,20 +227,20 @@ namespace Nordenex.Modules
         {
             this.InstallerInfo.AddStart("Start files");
 
-            // Patterns are anchored at the system root and use backslash separators, matching the
-            // paths Path.Combine builds on Windows. The module id goes in unescaped, so regex
-            // characters in it change the pattern.
+            // Patterns are anchored at the system root and take either separator, matching the
+            // paths Path.Combine builds on Windows and on Linux. The module id goes in unescaped,
+            // so regex characters in it change the pattern.
             string[] atomicDirs = new string[]
                 {
-                    String.Format(@"^admin\\controls\\{0}\\?", this.ModuleId),
-                    String.Format(@"^controls\\{0}\\?", this.ModuleId),
-                    String.Format(@"^handlers\\{0}\\?", this.ModuleId),
-                    String.Format(@"^js\\{0}\\?", this.ModuleId),
-                    @"^components\\nordenex\\[^\\]+\\?",
-                    @"^customtypes\\[^\\]+\\?",
+                    String.Format(@"^admin[\\/]controls[\\/]{0}[\\/]?", this.ModuleId),
+                    String.Format(@"^controls[\\/]{0}[\\/]?", this.ModuleId),
+                    String.Format(@"^handlers[\\/]{0}[\\/]?", this.ModuleId),
+                    String.Format(@"^js[\\/]{0}[\\/]?", this.ModuleId),
+                    @"^components[\\/]nordenex[\\/][^\\/]+[\\/]?",
+                    @"^customtypes[\\/][^\\/]+[\\/]?",
                 };
 
-            DeleteModuleFiles(Path.Combine(ModulePath, @"install\system"), BXPath.MapPath(@"~/nordenex/"), string.Empty, atomicDirs);
+            DeleteModuleFiles(Path.Combine(ModulePath, "install/system"), BXPath.MapPath(@"~/nordenex/"), string.Empty, atomicDirs);
             this.InstallerInfo.AddEnd("Finish files");
         }
 
@@ -252,7 +252,7 @@ namespace Nordenex.Modules
             // Only files matching install*.sql run, in ordinal name order. For example,
             // install1.sql runs before install2.sql, but install10.sql also runs before
             // install2.sql.
-            ExecuteModuleSql(@"install\db", "install*.sql");
+            ExecuteModuleSql("install/db", "install*.sql");
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace Nordenex.Modules
         /// </summary>
         public virtual void UninstallDB()
         {
-            ExecuteModuleSql(@"install\db", "uninstall*.sql");
+            ExecuteModuleSql("install/db", "uninstall*.sql");
             // After the uninstall scripts, file records owned by this module are deleted. Quotes
             // in the id are doubled because the value is built into the SQL text.
             using (BXSqlCommand cmd = new BXSqlCommand(String.Format("DELETE FROM [{0}] WHERE [{1}] = N'{2}'",

@@ -105,9 +105,9 @@ namespace Nordenex.Modules
 				throw new InvalidOperationException(sb.ToString());
 			}
 
-			// The assembly must sit at install\bin\<moduleId>.dll inside the module folder; any
+			// The assembly must sit at install/bin/<moduleId>.dll inside the module folder; any
 			// other name is not found.
-			string assemblyFile = Path.Combine(moduleDirectory.FullName, String.Format(@"install\bin\{0}.dll", moduleId));
+			string assemblyFile = Path.Combine(moduleDirectory.FullName, String.Format("install/bin/{0}.dll", moduleId));
 			
 			FileInfo assemblyInfo = new FileInfo(assemblyFile);
 			if ( !assemblyInfo.Exists )

@@ -13,12 +13,29 @@ namespace Nordenex.Modules
     /// </summary>
     public enum BXCommandResultType
     {
-        Undefined,
+        Undefined = 0,
         /// <summary>
-        /// The spelling "Succes" is what callers must use.
+        /// The command succeeded; Success, Succes and AdministrativeMenuItems are other names of it.
         /// </summary>
-        Succes,
-        Failure
+        Ok = 1,
+        Success = Ok,
+        Succes = Ok,
+        AdministrativeMenuItems = Ok,
+        /// <summary>
+        /// The command failed; the names below are other names of it.
+        /// </summary>
+        Error = 2,
+        Failure = Error,
+        Fail = Error,
+        Failed = Error,
+        Fatal = Error,
+        UnknownError = Error,
+        ExecutionAborted = Error,
+        Cancel = 3,
+        Warning = 4,
+        Skipped = 5,
+        NoActionRequired = 6,
+        CommandCreated = 7
     }
 
     /// <summary>

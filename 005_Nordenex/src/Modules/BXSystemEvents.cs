@@ -5,6 +5,15 @@ namespace Nordenex.Modules
 	/// </summary>
 	static class BXSystemEvents
 	{
+		/// <summary>
+		/// Action of the application start event, as listeners receive it.
+		/// </summary>
+		internal const string ApplicationStart = "Nordenex.Modules.BXSystemEvents.ApplicationStart";
+		/// <summary>
+		/// Action of the application end event, as listeners receive it.
+		/// </summary>
+		internal const string ApplicationEnd = "Nordenex.Modules.BXSystemEvents.ApplicationEnd";
+
 		// Methods
 		#region Methods
 

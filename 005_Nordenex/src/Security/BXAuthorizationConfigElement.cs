@@ -472,5 +472,51 @@ namespace Nordenex.Security
                 return _verbs;
             }
         }
+
+        /// <summary>
+        /// Roles as the comma-separated "roles" attribute of an authorization.config rule.
+        /// </summary>
+        public string RolesString
+        {
+            get { return Roles.ToString(); }
+            set { _roles = ParseList(value); }
+        }
+
+        /// <summary>
+        /// Users as the comma-separated "users" attribute ("*" everyone, "?" anonymous).
+        /// </summary>
+        public string UsersString
+        {
+            get { return Users.ToString(); }
+            set { _users = ParseList(value); }
+        }
+
+        /// <summary>
+        /// HTTP verbs as the comma-separated "verbs" attribute; none means every verb.
+        /// </summary>
+        public string VerbsString
+        {
+            get { return Verbs.ToString(); }
+            set { _verbs = ParseList(value); }
+        }
+
+        /// <summary>
+        /// Splits a comma-separated attribute value into trimmed, non-empty names.
+        /// </summary>
+        private static CommaDelimitedStringCollection ParseList(string value)
+        {
+            CommaDelimitedStringCollection list = new CommaDelimitedStringCollection();
+            if (value != null)
+            {
+                foreach (string item in value.Split(','))
+                {
+                    if (item.Trim().Length > 0)
+                    {
+                        list.Add(item.Trim());
+                    }
+                }
+            }
+            return list;
+        }
     }
 }

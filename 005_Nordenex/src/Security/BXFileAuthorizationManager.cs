@@ -156,7 +156,7 @@ namespace Nordenex.Security
 		/// Keyed by virtual folder path; the inner map goes from location sub-path ("" for the
 		/// folder itself) to its rules, ordered by BXRulePathComparer.
 		/// </summary>
-		private static Dictionary<string, SortedDictionary<string, List<BXFileAuthorizationElement>>> rules = new Dictionary<string,SortedDictionary<string, List<BXFileAuthorizationElement>>>();
+		private static Dictionary<string, SortedDictionary<string, List<BXAuthorizationConfigElement>>> rules = new Dictionary<string,SortedDictionary<string, List<BXAuthorizationConfigElement>>>();
 		private static BXRulePathComparer comparer = new BXRulePathComparer();
 		private static object lockObject = new object();
 		private static object FakePrincipalCacheKey = new object();
@@ -183,11 +183,11 @@ namespace Nordenex.Security
 			sb.AppendLine(promt);
 			sb.AppendLine("");
 
-			foreach (KeyValuePair<string, SortedDictionary<string, List<BXFileAuthorizationElement>>> loc in rules) {
+			foreach (KeyValuePair<string, SortedDictionary<string, List<BXAuthorizationConfigElement>>> loc in rules) {
 				sb.AppendLine(loc.Key + " = ");
-				foreach (KeyValuePair<string, List<BXFileAuthorizationElement>> path in loc.Value) {
+				foreach (KeyValuePair<string, List<BXAuthorizationConfigElement>> path in loc.Value) {
 					sb.AppendLine("\t" + path.Key + " = ");
-					foreach (BXFileAuthorizationElement rule in path.Value) {
+					foreach (BXAuthorizationConfigElement rule in path.Value) {
 						sb.AppendLine("\t\tAction=" + rule.Action + "; Type=" + rule.Type + "; RolesString=" + rule.RolesString + "; UsersString=" + rule.UsersString + "; ");
 					}
 				}
@@ -273,10 +273,10 @@ namespace Nordenex.Security
 				// правила могут быть уже загруженными, если мы вычисляли для папки до этого.
 				LoadFile(tmpFilePath);
 
-				SortedDictionary<string, List<BXFileAuthorizationElement>> locations = rules[tmpFilePath];
+				SortedDictionary<string, List<BXAuthorizationConfigElement>> locations = rules[tmpFilePath];
 
 				// возьмем все директивы, подходящие для location (если location - та же директория, то все директивы).
-				foreach(KeyValuePair<string, List<BXFileAuthorizationElement>> kvp in locations)
+				foreach(KeyValuePair<string, List<BXAuthorizationConfigElement>> kvp in locations)
 				{
 					// A location applies if it names fileName exactly or one of its ancestors; the
 					// appended separator keeps "a/bc" from matching a location "a/b".
@@ -334,10 +334,10 @@ namespace Nordenex.Security
 				// правила могут быть уже загруженными, если мы вычисляли для папки до этого.
 				LoadFile(tmpFilePath);
 
-				SortedDictionary<string, List<BXFileAuthorizationElement>> locations = rules[tmpFilePath];
+				SortedDictionary<string, List<BXAuthorizationConfigElement>> locations = rules[tmpFilePath];
 
 				// возьмем все директивы, подходящие для location (если location - та же директория, то все директивы).
-				foreach(KeyValuePair<string, List<BXFileAuthorizationElement>> kvp in locations)
+				foreach(KeyValuePair<string, List<BXAuthorizationConfigElement>> kvp in locations)
 				{
 					if (!string.IsNullOrEmpty(kvp.Key))
 					{
@@ -348,11 +348,11 @@ namespace Nordenex.Security
 						}
 					}
 
-					foreach (BXFileAuthorizationElement rule in kvp.Value)
+					foreach (BXAuthorizationConfigElement rule in kvp.Value)
 					{
 						if (string.Equals(rule.Type, operation, StringComparison.InvariantCultureIgnoreCase))
 						{
-							if (rule.Action == BXFileAuthorizationElementAction.Allow)
+							if (rule.Action == BXAuthorizationConfigAction.Allow)
 							{
 								foreach (string role in rule.Roles)
 								{
@@ -387,11 +387,11 @@ namespace Nordenex.Security
 		/// <param name="user"></param>
 		/// <param name="verb"></param>
 		/// <param name="dict"></param>
-		private static void GetUserAccessType(List<BXFileAuthorizationElement> elemList, IPrincipal user, string verb, Dictionary<string, string> dict)
+		private static void GetUserAccessType(List<BXAuthorizationConfigElement> elemList, IPrincipal user, string verb, Dictionary<string, string> dict)
 		{
 			if(user != null)
 			{
-				foreach (BXFileAuthorizationElement rule in elemList)
+				foreach (BXAuthorizationConfigElement rule in elemList)
 				{
 					// узнаем, может ли текущий пользователь выполнять данный запрос согласно этим значениям
 					string[] res = rule.GetUserAccessType(user, verb);
@@ -478,8 +478,8 @@ namespace Nordenex.Security
 					return;
 			}
 
-			SortedDictionary<string, List<BXFileAuthorizationElement>> results = 
-				new SortedDictionary<string, List<BXFileAuthorizationElement>>(comparer);
+			SortedDictionary<string, List<BXAuthorizationConfigElement>> results = 
+				new SortedDictionary<string, List<BXAuthorizationConfigElement>>(comparer);
 
 			// With no config file the folder still gets an empty rule map, so rules[path] lookups
 			// by callers never miss.
@@ -497,16 +497,16 @@ namespace Nordenex.Security
 					{
 						foreach (XmlNode rule in node.ChildNodes)
 						{
-							BXFileAuthorizationElementAction action;
+							BXAuthorizationConfigAction action;
 
 							if (string.Compare(rule.Name, "allow") == 0)
-								action = BXFileAuthorizationElementAction.Allow;
+								action = BXAuthorizationConfigAction.Allow;
 							else if (string.Compare(rule.Name, "deny") == 0)
-								action = BXFileAuthorizationElementAction.Deny;
+								action = BXAuthorizationConfigAction.Deny;
 							else
 								continue;
 
-							BXFileAuthorizationElement element = new BXFileAuthorizationElement(action);
+							BXAuthorizationConfigElement element = new BXAuthorizationConfigElement(action);
 							XmlAttributeCollection attributes = rule.Attributes;
 
 							XmlAttribute type = (XmlAttribute)attributes.GetNamedItem("type");
@@ -527,7 +527,7 @@ namespace Nordenex.Security
 
 							// Добавляем правило к исходной директории.
 							if (!results.ContainsKey(string.Empty))
-								results.Add(string.Empty, new List<BXFileAuthorizationElement>());
+								results.Add(string.Empty, new List<BXAuthorizationConfigElement>());
 							results[string.Empty].Add(element);
 						}
 					}
@@ -548,16 +548,16 @@ namespace Nordenex.Security
 
 							foreach (XmlNode rule in authorization.ChildNodes)
 							{
-								BXFileAuthorizationElementAction action;
+								BXAuthorizationConfigAction action;
 
 								// Inside a location, any element other than "allow" is read as a
 								// deny, unlike the top-level block, which skips unknown elements.
 								if (string.Compare(rule.Name, "allow") == 0)
-									action = BXFileAuthorizationElementAction.Allow;
+									action = BXAuthorizationConfigAction.Allow;
 								else
-									action = BXFileAuthorizationElementAction.Deny;
+									action = BXAuthorizationConfigAction.Deny;
 
-								BXFileAuthorizationElement element = new BXFileAuthorizationElement(action);
+								BXAuthorizationConfigElement element = new BXAuthorizationConfigElement(action);
 								XmlAttributeCollection attributesRule = rule.Attributes;
 
 								XmlAttribute type = (XmlAttribute)attributesRule.GetNamedItem("type");
@@ -578,7 +578,7 @@ namespace Nordenex.Security
 
 
 								if (!results.ContainsKey(locationPath))
-									results.Add(locationPath, new List<BXFileAuthorizationElement>());
+									results.Add(locationPath, new List<BXAuthorizationConfigElement>());
 
 								// Добавляем правило к заданному locationPath.
 								results[locationPath].Add(element);

@@ -5,7 +5,6 @@ using Nordenex.DataLayer;
 using System.Web;
 using Nordenex.Configuration;
 using Nordenex.Services;
-using Nordenex.Services.Serialization;
 using Nordenex.UI;
 using System.Runtime.Serialization;
 using System.Reflection;

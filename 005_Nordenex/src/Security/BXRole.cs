@@ -225,7 +225,7 @@ namespace Nordenex.Security
 		{
 			// The names are checked before the store is touched, with 128 passed as the per-name
 			// limit.
-			BXParamUtility.CheckArrayParameter<string>(ref subRoles, true, true, true, 128, "subRoles");
+			BXParamUtility.CheckArrayParameter(ref subRoles, true, true, true, 128, "subRoles");
 
 			BXRoleManager.AddRolesToRole(this.RoleName, subRoles);
 
@@ -236,14 +236,14 @@ namespace Nordenex.Security
 
 		public void AddToTasks(string[] taskNames)
 		{
-			BXParamUtility.CheckArrayParameter<string>(ref taskNames, true, true, true, 128, "taskNames");
+			BXParamUtility.CheckArrayParameter(ref taskNames, true, true, true, 128, "taskNames");
 
 			BXRoleManager.AddRolesToTasks(new string[] { this.RoleName }, taskNames);
 		}
 
 		public void AddToOperations(string[] operationNames)
 		{
-			BXParamUtility.CheckArrayParameter<string>(ref operationNames, true, true, true, 128, "operationNames");
+			BXParamUtility.CheckArrayParameter(ref operationNames, true, true, true, 128, "operationNames");
 
 			BXRoleManager.AddRolesToOperations(new string[] { this.RoleName }, operationNames);
 		}

@@ -526,6 +526,19 @@ namespace Nordenex.Security
 			return Create(roleName, roleTitle, active, comment, null);
 		}
 
+		/// <summary>
+		/// Creates an active role; a system role is one that Roles_DeleteRole refuses to delete.
+		/// </summary>
+		public static BXRole Create(string roleName, string roleTitle, bool isSystem)
+		{
+			return Create(roleName, roleTitle, true, null, null, isSystem);
+		}
+
+		public static BXRole Create(string roleName, string roleTitle, bool active, string comment, string policy)
+		{
+			return Create(roleName, roleTitle, active, comment, policy, false);
+		}
+
 		#region GetExceptionText by Status
 		private static string GetExceptionText(int status)
 		{
@@ -671,7 +684,7 @@ namespace Nordenex.Security
 
 		/// <exception cref="ArgumentNullException"/>
 		/// <exception cref="NotSupportedException"/>
-		public static BXRole Create(string roleName, string roleTitle, bool active, string comment, string policy)
+		public static BXRole Create(string roleName, string roleTitle, bool active, string comment, string policy, bool isSystem)
 		{
 			int RoleId = 0;
 
@@ -709,6 +722,7 @@ namespace Nordenex.Security
 				cmd.AddParameter("@Active", SqlDbType.Bit, active);
 				cmd.AddParameter("@Comment", SqlDbType.NText, comment);
 				cmd.AddParameter("@Policy", SqlDbType.NVarChar, policy);
+				cmd.AddParameter("@IsSystem", SqlDbType.Bit, isSystem);
 
 				SqlParameter returnParamRoleId = new SqlParameter("@RoleId", SqlDbType.Int);
 				returnParamRoleId.Direction = ParameterDirection.Output;

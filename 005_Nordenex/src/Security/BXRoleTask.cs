@@ -8,7 +8,6 @@ using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.Services.Text;
 using Nordenex.Services.Js;
-using Nordenex.DataTypes.Collections;
 
 namespace Nordenex.Security
 {

@@ -8,7 +8,6 @@ using System.Web.Security;
 using Nordenex.DataLayer;
 using Nordenex.IO;
 using Nordenex.Modules;
-using Nordenex.Security.UI;
 using Nordenex.Services;
 using Nordenex.Services.Text;
 using Nordenex.Services.User;
@@ -401,6 +400,15 @@ namespace Nordenex.Security
 		public void RemoveFromRole(string roleName)
 		{
 			BXRoleManager.RemoveUserFromRole(UserName, ProviderName, roleName);
+		}
+
+		/// <summary>
+		/// Adds user to a role with no limit on the dates of role activity
+		/// </summary>
+		/// <param name="roleName">Role to add user to</param>
+		public void AddToRole(string roleName)
+		{
+			AddToRole(roleName, null, null);
 		}
 
 		/// <summary>

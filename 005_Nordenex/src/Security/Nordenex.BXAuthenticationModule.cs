@@ -120,9 +120,9 @@ namespace Nordenex.Security
 						{
 							if ( ((System.Collections.Generic.Dictionary<string, object>)liveSessionInfo)["SESSION_IP"] != null && !string.IsNullOrEmpty(policy.SessionIPMask) )
 							{
-								uint intIP = Nordenex.BXParamUtility.IPAddressToLong(policy.SessionIPMask);
-								if ((intIP & Nordenex.BXParamUtility.IPAddressToLong(((System.Collections.Generic.Dictionary<string, object>)liveSessionInfo)["SESSION_IP"].ToString())) != 
-									(intIP & Nordenex.BXParamUtility.IPAddressToLong(context.Request.UserHostAddress)))
+								uint intIP = BXParamUtility.IPAddressToLong(policy.SessionIPMask);
+								if ((intIP & BXParamUtility.IPAddressToLong(((System.Collections.Generic.Dictionary<string, object>)liveSessionInfo)["SESSION_IP"].ToString())) != 
+									(intIP & BXParamUtility.IPAddressToLong(context.Request.UserHostAddress)))
 								{
 									drop = true;
 								}

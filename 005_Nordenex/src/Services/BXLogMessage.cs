@@ -131,5 +131,13 @@ namespace Nordenex.Services
 			this.MessageType = messageType;
 			this.Source = source;
 		}
+
+		/// <summary>
+		/// As above, with the flags as the code.
+		/// </summary>
+		public BXLogMessage( Exception ex, BXLogFlags flags, BXLogMessageType messageType, string source )
+			: this( ex, (int)flags, messageType, source )
+		{
+		}
 	}
 }

@@ -14,7 +14,7 @@ namespace Nordenex.Services
 	/// </summary>
 	public class BXLogProviderCollection : ProviderCollection
 	{
-		private static BXDummyLogProvider dummy = new BXDummyLogProvider();
+		private static BXLogProvider dummy = new BXDebugLogProvider();
 
 		public new BXLogProvider this[string name]
 		{

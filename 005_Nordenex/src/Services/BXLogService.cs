@@ -145,6 +145,11 @@ namespace Nordenex.Services
 			LogAll( new BXLogMessage( ex, code, messageType, source ) );
 		}
 
+		static public void LogAll( Exception ex, BXLogFlags flags, BXLogMessageType messageType, string source )
+		{
+			LogAll( new BXLogMessage( ex, flags, messageType, source ) );
+		}
+
 		static public void LogAll( Exception ex, BXLogMessageType messageType, string source )
 		{
 			LogAll( new BXLogMessage( ex, 0, messageType, source ) );

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using Nordenex.DataLayer;
 using System.Data;
-using Nordenex.Services.Serialization;
 using Nordenex.Services.Text;
 
 namespace Nordenex.Services

@@ -4,13 +4,10 @@ namespace Nordenex.Services
 	using System.Collections;
 	using System.Collections.Concurrent;
 	using System.Collections.Generic;
-	using System.Collections.Generic.Bitrix;
 	using System.Web;
 	using System.Web.Caching;
 	using Nordenex;
 	using Nordenex.Configuration;
-	using Nordenex.Services.Html;
-	using Nordenex.UI.Sitemap;
 
 	public sealed class BXMemoryCache : IBXCache, IEnumerable
 	{
@@ -74,13 +71,12 @@ namespace Nordenex.Services
 		{
 			get
 			{
-				// Application and SessionContext each pick a cache. When no branch matches, null
-				// is returned.
+				// Each context picks its cache. When no branch matches, null is returned.
 				if (DefaultContext == ContextExpiration.Application)
 					return Application;
 				if (DefaultContext == ContextExpiration.SessionContext)
 					return Session;
-				if(DefaultContext == ContextExpiration.SessionContext)
+				if(DefaultContext == ContextExpiration.RequestContext)
 					return Request;
 
 				return null;

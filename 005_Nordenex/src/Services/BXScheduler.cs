@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Nordenex.Services;
-using Nordenex.Services.Messaging;
 using Nordenex.Modules;
 using Nordenex.DataTypes;
 using Nordenex.DataLayer;
 using Nordenex.Security;
-using Nordenex.Services.Serialization;
 using Nordenex.Services.Text;
-using Nordenex.Mail;
 using System.Security.Principal;
 
 

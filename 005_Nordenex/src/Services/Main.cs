@@ -383,7 +383,7 @@ namespace Nordenex.Services
 			}
 		}
 
-		[BXEventListener("Nordenex.Modules.BXSystemEvents.ApplicationStop")]
+		[BXEventListener("Nordenex.Modules.BXSystemEvents.ApplicationEnd")]
 		public static void ApplicationStop(BXCommand command)
 		{
 			Stop();

@@ -161,7 +161,8 @@ namespace Nordenex.UI{
         {
             StartHidden,
             StartVisible,
-            AlwaysVisible
+            AlwaysVisible,
+            Hidden = StartHidden
         }
 
         #endregion

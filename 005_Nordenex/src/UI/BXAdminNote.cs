@@ -9,7 +9,7 @@ using Nordenex.DataTypes;
 
 namespace Nordenex.UI
 {
-	[Designer(typeof(Nordenex.UI.Design.ControlDesigner), typeof(IRootDesigner))]
+	[Designer(typeof(System.Web.UI.Design.ControlDesigner))]
 	public class BXAdminNote : Control
 	{
 		#region render

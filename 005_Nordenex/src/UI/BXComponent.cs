@@ -14,7 +14,6 @@ using Nordenex.Services;
 using Nordenex.IO;
 using Nordenex.Security;
 using Nordenex.Components;
-using Nordenex.Data;
 using Nordenex.DataTypes;
 using Nordenex.Modules;
 using Nordenex.Configuration;

@@ -5,7 +5,6 @@ namespace Nordenex.UI
 	using System.Web.UI.WebControls;
 	using System.Web.UI.WebControls.WebParts;
 	using Nordenex;
-	using Nordenex.Xml;
 	using Nordenex.Components;
 	using Nordenex.Services;
     using Nordenex.Services.Js;

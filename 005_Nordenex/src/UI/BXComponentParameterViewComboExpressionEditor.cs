@@ -271,7 +271,7 @@ namespace Nordenex.UI
 			// Expression it shows the Standard caption. This matches what Render does on the
 			// server. Argument {4} belongs to Standard and {3} to Expression.
 			_switchButton.Attributes.Add("onclick", String.Format(
-				"var view = Bitrix.ComponentParametersEditor.getInstance().getView('{0}'); " +
+				"var view = Nordenex.ComponentParametersEditor.getInstance().getView('{0}'); " +
 				"view.switchModificationMode(); " +
 				"if(view.getModificationMode().getCurrentID() == {1}){{ this.value = '{4}'; }}" +
 				"else if(view.getModificationMode().getCurrentID() == {2}){{ this.value = '{3}'; }}" +
@@ -317,7 +317,7 @@ namespace Nordenex.UI
 
 			// Register client view.
 			ClientScript.RegisterClientScriptBlock(this.GetType(), ClientID + ClientIDSeparator + "RegisterView", String.Format(
-				@"Bitrix.ComponentParametersEditor.getInstance().setView('{0}', Bitrix.ComponentParameterViewComboExpressionEditor.create('{0}', '{1}', '{2}', '{3}', '{4}'));",
+				@"Nordenex.ComponentParametersEditor.getInstance().setView('{0}', Nordenex.ComponentParameterViewComboExpressionEditor.create('{0}', '{1}', '{2}', '{3}', '{4}'));",
 				ClientID, ParameterKey, _componentParameterView.ClientID, _expressionEditor.ClientID, _selectedModeHidden.ClientID),
 				true);
 

@@ -77,7 +77,7 @@ namespace Nordenex.UI
 
             // Standard items appear only in Configurator mode. Custom items below are still
             // offered in every mode.
-            if (ShowMode == BXShowMode.Configurator && mPopupMenuInfo.SupportedOperations != BXComponentPopupMenuSupportedOperations.None)
+            if (ShowMode == BXShowMode.Configurator && mPopupMenuInfo.SupportedOperations != BXComponentPopupMenuStandardOperation.None)
             {
                 if (mPopupMenuInfo.IsOperationSupported(BXComponentPopupMenuStandardOperation.EditParameters))
                 {

@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Nordenex.Services.Js;
-using Nordenex.GlobalResourceHost;
 using Nordenex.Security;
 
 namespace Nordenex.UI

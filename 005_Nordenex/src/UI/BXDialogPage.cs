@@ -265,7 +265,7 @@ namespace Nordenex.UI
                 // If the user is anonymous or fails the extra check, the page saves its parameters
                 // in the session and switches the dialog to the login page, which returns to this
                 // URL.
-                if (!BXUser.Identity.IsAuthenticated || !CheckUserAuthorization())
+                if (!BXIdentity.Current.IsAuthenticated || !CheckUserAuthorization())
                 {
                     HttpSessionState session = Session;
                     if (session != null)

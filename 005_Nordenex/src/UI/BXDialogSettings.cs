@@ -158,8 +158,7 @@ namespace Nordenex.UI
 			case BXDialogSettingsParameter.Resizeable:
 				if (!this._resizeable.HasValue)
 					break;
-				// bool.ToString yields "True" or "False" with a capital letter.
-				return string.Format(_parameterFormat, "resize", this._resizeable.Value.ToString());
+				return string.Format(_parameterFormat, "resize", this._resizeable.Value.ToString().ToLowerInvariant());
 
 			default:
 				throw new NotSupportedException(string.Format("'{0}' is not supported in this context!", Enum.GetName(typeof(BXDialogSettingsParameter), parameter)));

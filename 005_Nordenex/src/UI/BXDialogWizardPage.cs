@@ -8,8 +8,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Nordenex.DataTypes;
-using Nordenex.UI.Adapters;
-using Nordenex.UI.Forms;
 
 namespace Nordenex.UI
 {
@@ -108,7 +106,7 @@ namespace Nordenex.UI
 				// When the user is not logged in or not allowed, the page state is stored in the
 				// session under the bag name, and the dialog switches to the login page with this
 				// URL as the return target.
-				if (!BXUser.Identity.IsAuthenticated || !CheckUserAuthorization())
+				if (!Nordenex.Security.BXIdentity.Current.IsAuthenticated || !CheckUserAuthorization())
 				{
 					HttpSessionState session = Session;
 					if (session != null)

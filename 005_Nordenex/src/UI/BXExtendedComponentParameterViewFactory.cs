@@ -12,7 +12,6 @@ using Nordenex.DataTypes;
 using Nordenex.UI;
 using Nordenex.Services.Text;
 using Nordenex.Services;
-using Nordenex.Components.Model;
 using Nordenex.Modules;
 
 namespace Nordenex.UI

@@ -15,7 +15,6 @@ namespace Nordenex.UI
 	using System.Web;
 	using Nordenex.IO;
 	using Nordenex.UI;
-	using Nordenex.Localization;
 	using Nordenex.Services;
 	using Nordenex.Services.Js;
 	
@@ -2732,7 +2731,7 @@ namespace Nordenex.UI
 					if (string.IsNullOrEmpty(stringCommand))
 						continue;
 					foreach (CommandItem fullItem in r.PopupMenu.Commands) {
-						if (fullItem.ItemCommandType == CommandItemType.UserCommand
+						if (fullItem.ItemCommandType == CommandItem.CommandType.User
 							&& stringCommand.Equals(fullItem.UserCommandId, StringComparison.InvariantCultureIgnoreCase)) {
 							yield return fullItem;
 							break;
@@ -2742,7 +2741,7 @@ namespace Nordenex.UI
 			}
 			else {
 				foreach (CommandItem fullItem in r.PopupMenu.Commands)
-					if (fullItem.ItemCommandType == CommandItemType.UserCommand)
+					if (fullItem.ItemCommandType == CommandItem.CommandType.User)
 						yield return fullItem;
 			}
 		}

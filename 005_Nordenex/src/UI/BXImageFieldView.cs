@@ -4,7 +4,6 @@ using Nordenex.DataLayer;
 using Nordenex.DataTypes;
 using Nordenex.IO;
 
-using Nordenex.UserFieldTypes;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;

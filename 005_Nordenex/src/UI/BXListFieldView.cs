@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Nordenex.DataTypes;
 using Nordenex.Services;
 using System.Web;
-using Nordenex.UserFieldTypes;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 

@@ -11,7 +11,6 @@ using Nordenex.Security;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
 using Nordenex.Services;
-using Settings = Nordenex.UI.BXTabControlSettings;
 
 namespace Nordenex.UI
 {

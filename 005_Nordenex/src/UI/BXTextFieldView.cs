@@ -3,7 +3,6 @@ using System;
 using Nordenex.DataTypes;
 using Nordenex.Services;
 using System.Web;
-using Nordenex.UserFieldTypes;
 using System.Web.UI;
 
 namespace Nordenex.UI

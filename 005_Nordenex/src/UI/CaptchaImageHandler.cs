@@ -24,10 +24,10 @@ namespace Nordenex.UI
 
 			if (!string.IsNullOrEmpty(guid))
 			{
-				if (string.IsNullOrEmpty(context.Request.QueryString["s"]))
+				if (context.Request.QueryString["s"] == null)
 				{
 					// Without "s" the image comes from the shared runtime cache; the session is
-					// used only when "s" is non-empty.
+					// used when "s" is present, even empty as BXCaptchaEngine writes it.
 					ci = (BXCaptchaImage)HttpRuntime.Cache[guid];
 				}
 				else

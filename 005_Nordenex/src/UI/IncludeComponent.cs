@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.UI;
-using Nordenex.Controls;
 using Nordenex.Services;
 using Nordenex.Configuration;
 using Nordenex.Security;

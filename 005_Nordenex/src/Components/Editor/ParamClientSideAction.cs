@@ -500,7 +500,7 @@ namespace Nordenex.Components.Editor
 
 		#region Constructor
 
-		public ParamClientSideActionGroupViewMember(string viewId, string parameterId, string[] groupNames)
+		public ParamClientSideActionGroupViewMember(string viewId, string parameterId, params string[] groupNames)
 			: base(ParamClientSideActionType.GroupViewMember, viewId)
 		{
 			if (string.IsNullOrEmpty(parameterId))

@@ -62,14 +62,14 @@ namespace Nordenex.Services.Text
 			);
 		}
 
-		public static string BoolToChar(bool f)
+		public static string BoolToChar(this bool f)
 		{
 			return f ? "Y" : "N";
 		}
 
 		public delegate BXSegment SegmentProvider<T>(T item);
 
-		public static string ReplaceIgnoreCase(string original, string pattern, string replacement)
+		public static string ReplaceIgnoreCase(this string original, string pattern, string replacement)
 		{
 			if (String.IsNullOrEmpty(original))
 				return "";

@@ -2,7 +2,6 @@ using System.Web.UI;
 using Nordenex.DataTypes;
 using Nordenex.Security;
 using Nordenex.UI;
-using Nordenex.UI.EditorControls;
 
 
 namespace Nordenex.Services.User

@@ -4,7 +4,6 @@ using Nordenex.DataTypes;
 using Nordenex.Configuration;
 using Nordenex.Security;
 using Nordenex.UI;
-using Nordenex.UI.EditorControls;
 
 namespace Nordenex.Services.User
 {

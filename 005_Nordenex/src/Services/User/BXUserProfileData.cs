@@ -4,7 +4,6 @@ using System.IO;
 
 using Nordenex.DataTypes;
 using Nordenex.Security;
-using Nordenex.Data;
 using Nordenex.UI;
 using Nordenex.Services.Js;
 using Nordenex.DataLayer;

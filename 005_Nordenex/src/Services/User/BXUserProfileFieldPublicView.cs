@@ -2,7 +2,6 @@ using System.Web.UI;
 using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.DataTypes.Collections;
 using Nordenex.IO;
 using Nordenex.Security;
 using Nordenex.Services;

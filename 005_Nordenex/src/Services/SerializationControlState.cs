@@ -1,0 +1,12 @@
+namespace Nordenex.Services
+{
+	/// <summary>
+	/// Stage of serialization reported to an <see cref="IBXSerializationControl"/>.
+	/// </summary>
+	public enum SerializationControlState
+	{
+		BeforeSerialization,
+		Serialized,
+		Deserialized
+	}
+}
