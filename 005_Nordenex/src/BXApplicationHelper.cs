@@ -42,7 +42,7 @@ namespace Nordenex
             c.CheckUpdateComplete();
 
             // Load assemblies from the "Bin" folder:
-            string settingsFolder = BXPath.MapPath("~/Bin");
+            string settingsFolder = BXPath.MapPath("~/bin");
             // Includes subfolders of Bin.
             string[] installedBins = Directory.GetFiles(settingsFolder, "*.dll", SearchOption.AllDirectories);
 

@@ -11,7 +11,7 @@ namespace SiteUpdater
 {
     public class BXSiteUpdater
     {
-        private const string updateSystemPath = @"~\bitrix\updates";
+        private const string updateSystemPath = @"~/nordenex/updates";
         private const string manifestFile = "_updater_manifest.config";
         private static BXSiteUpdater siteUpdater;
         internal static DateTime startDateTime = DateTime.Now;
@@ -769,7 +769,7 @@ namespace SiteUpdater
                 // Updater assemblies are named "updater.<module>.<version>.dll", searched under
                 // ~/Bin and its subfolders. For "updater.main.1.2.3.dll" the module is "main" and
                 // the version is "1.2.3", split at the first dot after the prefix.
-                foreach (string file in Directory.GetFiles(HostingEnvironment.MapPath("~/Bin"), "updater.*.dll", SearchOption.AllDirectories))
+                foreach (string file in Directory.GetFiles(HostingEnvironment.MapPath("~/bin"), "updater.*.dll", SearchOption.AllDirectories))
                 {
                     string fileName = Path.GetFileName(file);
                     string fileInfo = fileName.Substring("updater.".Length, fileName.Length - "updater.".Length - ".dll".Length);

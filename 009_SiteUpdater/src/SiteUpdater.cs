@@ -165,7 +165,7 @@ namespace SiteUpdater
 			try
 			{
                 // The log is _test.tmp in the application's physical root.
-                string LogFilePath = HostingEnvironment.MapPath("~\\_test.tmp");
+                string LogFilePath = HostingEnvironment.MapPath("~/_test.tmp");
 				FileStream fs = null;
 
                 FileInfo fi = new FileInfo(LogFilePath);
@@ -440,10 +440,10 @@ namespace SiteUpdater
     public class BXUpdaterModuleManager
     {
         private const string rootPath = "~";
-        private const string nordenexPath = "~\\nordenex";
-        private const string modulesPath = "~\\nordenex\\modules";
+        private const string nordenexPath = "~/nordenex";
+        private const string modulesPath = "~/nordenex/modules";
         private const string moduleConfigFile = "module.config";
-        private const string langsPath = "~\\nordenex\\lang";
+        private const string langsPath = "~/nordenex/lang";
         private const string langConfigFile = "language.config";
 
         public static string ModulesPath

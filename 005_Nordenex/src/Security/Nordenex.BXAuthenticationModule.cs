@@ -33,9 +33,8 @@ namespace Nordenex.Security
 				throw new ArgumentNullException("context");
 			}
 
-			// Only AuthenticateRequest is hooked, so OnPostAcquireRequestState never runs as
-			// written.
 			context.AuthenticateRequest += OnEnter;
+			context.PostAcquireRequestState += OnPostAcquireRequestState;
 		}
 		#endregion
 

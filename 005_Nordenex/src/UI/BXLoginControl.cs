@@ -211,10 +211,9 @@ namespace Nordenex.UI {
 		/// <param name="postCollection">Коллекция с пары имени и значения , записанные в области Set.</param>
 		/// <returns></returns>
 		public bool LoadPostData(string postDataKey, System.Collections.Specialized.NameValueCollection postCollection) {
-		    // Post data is matched against ID, not UniqueID, so only a control whose ID and
-		    // UniqueID are equal (not inside a naming container) gets here; otherwise this returns
-		    // false and no change events fire.
-		    if (String.CompareOrdinal(postDataKey, ID) != 0)
+		    // Post data is matched against UniqueID, which is the key the page registered this
+		    // control under, also inside a naming container such as a master page's content.
+		    if (String.CompareOrdinal(postDataKey, UniqueID) != 0)
 				// post is not for us
 			    return false;
 			EnsureChildControls();

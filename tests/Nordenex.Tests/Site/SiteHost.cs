@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Web.Hosting;
+using Xunit;
+
+namespace Nordenex.Tests.Site
+{
+	/// <summary>
+	/// Hosts a copy of web/ in-process with System.Web.Hosting, on a database of its own on the SQL
+	/// Server stand-in that .ci/run starts: the first request starts the site as the web server
+	/// would, so Global.asax installs the database and stamps the trial.
+	/// </summary>
+	public sealed class SiteHost : IDisposable
+	{
+		public readonly string PhysicalPath;
+		public readonly string ConnectionString;
+		private readonly SiteHostDomain domain;
+
+		public SiteHost()
+		{
+			string repository = FindRepository();
+			PhysicalPath = Path.Combine(Path.GetTempPath(), "nordenex-site-" + Guid.NewGuid().ToString("N"));
+			CopyFolder(Path.Combine(repository, "web"), PhysicalPath);
+			// The test assembly and what it references go beside the site's own, where the site's
+			// domain finds them (the site looks at the attributes of every assembly it loads).
+			string tests = Path.GetDirectoryName(new Uri(typeof(SiteHost).Assembly.CodeBase).LocalPath);
+			foreach (string assembly in Directory.GetFiles(tests, "*.dll"))
+			{
+				string target = Path.Combine(PhysicalPath, "bin", Path.GetFileName(assembly));
+				if (!File.Exists(target))
+					File.Copy(assembly, target);
+			}
+
+			string webConfig = Path.Combine(PhysicalPath, "web.config");
+			string database = "nordenex_test_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			string text = Regex.Replace(File.ReadAllText(webConfig), "Initial Catalog=[^;\"]*", "Initial Catalog=" + database);
+			File.WriteAllText(webConfig, text);
+			ConnectionString = Regex.Match(text, "connectionString=\"([^\"]*)\"").Groups[1].Value;
+
+			// The site updater asks no server off this machine.
+			Directory.CreateDirectory(Path.Combine(PhysicalPath, "nordenex/updates"));
+			File.WriteAllText(Path.Combine(PhysicalPath, "nordenex/updates/updater.config"), "<BXUpdaterConfig><updateUrl>http://127.0.0.1:1</updateUrl></BXUpdaterConfig>");
+
+			domain = (SiteHostDomain)ApplicationHost.CreateApplicationHost(typeof(SiteHostDomain), "/", PhysicalPath);
+		}
+
+		/// <summary>
+		/// Sends one request through the site's pipeline.
+		/// </summary>
+		public SiteResponse Request(string method, string path, string form = null, string cookies = null)
+		{
+			return domain.Process(method, path, form, cookies);
+		}
+
+		/// <summary>
+		/// Runs code inside the site's application domain; the delegate must capture nothing.
+		/// </summary>
+		public string Run(Func<string, string> code, string argument = null)
+		{
+			return domain.Run(code, argument);
+		}
+
+		public object Scalar(string sql)
+		{
+			using (SqlConnection connection = new SqlConnection(ConnectionString))
+			using (SqlCommand command = new SqlCommand(sql, connection))
+			{
+				connection.Open();
+				return command.ExecuteScalar();
+			}
+		}
+
+		public void Dispose()
+		{
+			try
+			{
+				domain.Stop();
+			}
+			catch (Exception)
+			{
+			}
+			try
+			{
+				Directory.Delete(PhysicalPath, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+
+		private static string FindRepository()
+		{
+			string folder = AppDomain.CurrentDomain.BaseDirectory;
+			while (folder != null && !File.Exists(Path.Combine(folder, "Nordenex.sln")))
+				folder = Path.GetDirectoryName(folder);
+			if (folder == null)
+				throw new InvalidOperationException("Nordenex.sln not found above the test assembly.");
+			return folder;
+		}
+
+		private static void CopyFolder(string source, string target)
+		{
+			Directory.CreateDirectory(target);
+			foreach (string file in Directory.GetFiles(source))
+				File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+			foreach (string folder in Directory.GetDirectories(source))
+			{
+				string name = Path.GetFileName(folder);
+				if (name == "cache" || name == "updates")
+					continue;
+				CopyFolder(folder, Path.Combine(target, name));
+			}
+			string stamp = Path.Combine(target, "systemuser.dat");
+			if (File.Exists(stamp))
+				File.Delete(stamp);
+		}
+	}
+
+	[CollectionDefinition("Site")]
+	public sealed class SiteCollection : ICollectionFixture<SiteHost>
+	{
+	}
+
+	/// <summary>
+	/// What a request through the hosted site answered.
+	/// </summary>
+	[Serializable]
+	public sealed class SiteResponse
+	{
+		public int Status;
+		public string Body;
+		public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		public List<string> Cookies = new List<string>();
+
+		/// <summary>
+		/// The cookies set by this response, as a Cookie header sends them back.
+		/// </summary>
+		public string CookieHeader
+		{
+			get
+			{
+				List<string> pairs = new List<string>();
+				foreach (string cookie in Cookies)
+					pairs.Add(cookie.Split(';')[0]);
+				return string.Join("; ", pairs);
+			}
+		}
+
+		/// <summary>
+		/// The value of a hidden field of the page's form.
+		/// </summary>
+		public string Hidden(string name)
+		{
+			Match match = Regex.Match(Body, "name=\"" + Regex.Escape(name) + "\" id=\"[^\"]*\" value=\"([^\"]*)\"");
+			return match.Success ? System.Web.HttpUtility.HtmlDecode(match.Groups[1].Value) : string.Empty;
+		}
+	}
+}
