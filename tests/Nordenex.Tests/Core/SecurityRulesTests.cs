@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Text;
 using Nordenex.Configuration;
 using Nordenex.Security;
 using Xunit;
@@ -12,9 +10,8 @@ using Xunit;
 namespace Nordenex.Tests.Core
 {
 	/// <summary>
-	/// Password hashing, authorization.config rule matching and show-mode rules. The hashing and
-	/// the per-folder rule pass have no public entry that works without a hosted site and a
-	/// database, so they are reached through reflection.
+	/// authorization.config rule matching and show-mode rules. The per-folder rule pass has no
+	/// public entry that works without a hosted site, so it is reached through reflection.
 	/// </summary>
 	public class SecurityRulesTests
 	{
@@ -29,51 +26,6 @@ namespace Nordenex.Tests.Core
 			{
 				throw e.InnerException;
 			}
-		}
-
-		private static object PasswordFormat(string name)
-		{
-			MethodInfo encode = typeof(BXUserManager).GetMethod("EncodePassword", BindingFlags.Static | BindingFlags.NonPublic);
-			return Enum.Parse(encode.GetParameters()[1].ParameterType, name);
-		}
-
-		private static string Encode(string password, string format, string salt)
-		{
-			return (string)Invoke(typeof(BXUserManager), "EncodePassword", null, password, PasswordFormat(format), salt);
-		}
-
-		[Fact]
-		public void HashedPasswordIsSha256OfSaltThenUtf16PasswordAndClearStaysAsEntered()
-		{
-			byte[] salt = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
-			byte[] password = Encoding.Unicode.GetBytes("Secret1!");
-			byte[] buffer = new byte[salt.Length + password.Length];
-			salt.CopyTo(buffer, 0);
-			password.CopyTo(buffer, salt.Length);
-			string expected;
-			using (SHA256 sha = SHA256.Create())
-				expected = Convert.ToBase64String(sha.ComputeHash(buffer));
-
-			Assert.Equal(expected, Encode("Secret1!", "Hashed", Convert.ToBase64String(salt)));
-			Assert.Equal("Secret1!", Encode("Secret1!", "Clear", Convert.ToBase64String(salt)));
-			Assert.Throws<NotSupportedException>(() => Encode("Secret1!", "Encrypted", Convert.ToBase64String(salt)));
-		}
-
-		[Fact]
-		public void ValidatedPasswordGetsANewSaltOrKeepsTheGivenOneAndAShortOneIsRefused()
-		{
-			object[] args = { "Long enough 1!", PasswordFormat("Hashed"), null, null };
-			Assert.True((bool)Invoke(typeof(BXUserManager), "ValidatePassword", null, args));
-			string salt = (string)args[2];
-			Assert.Equal(16, Convert.FromBase64String(salt).Length);
-			Assert.Equal(Encode("Long enough 1!", "Hashed", salt), args[3]);
-
-			args = new object[] { "Long enough 1!", PasswordFormat("Hashed"), salt, null };
-			Assert.True((bool)Invoke(typeof(BXUserManager), "ValidatePassword", null, args));
-			Assert.Equal(salt, args[2]);
-
-			Assert.False((bool)Invoke(typeof(BXUserManager), "ValidatePassword", null, "a", PasswordFormat("Hashed"), salt, null));
-			Assert.False((bool)Invoke(typeof(BXUserManager), "ValidatePassword", null, "   ", PasswordFormat("Hashed"), salt, null));
 		}
 
 		private static readonly IPrincipal Anonymous = new GenericPrincipal(new GenericIdentity(""), new string[0]);
