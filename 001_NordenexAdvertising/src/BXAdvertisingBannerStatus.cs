@@ -18,6 +18,11 @@ namespace Nordenex.Advertising
 		/// <summary>
 		/// The banner is rejected.
 		/// </summary>
-		Rejected
+		Rejected,
+
+		/// <summary>
+		/// Another name of Ready.
+		/// </summary>
+		Read = Ready
 	}
 }

@@ -13,6 +13,11 @@ namespace Nordenex.Advertising
 		/// <summary>
 		/// Banner contains plain text.
 		/// </summary>
-		Plain
+		Plain,
+
+		/// <summary>
+		/// Another name of Plain.
+		/// </summary>
+		Text = Plain
 	}
 }

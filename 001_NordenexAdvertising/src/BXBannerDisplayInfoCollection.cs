@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Nordenex.DataLayer;
-using Nordenex.DataAccess;
 
 namespace Nordenex.Advertising
 {

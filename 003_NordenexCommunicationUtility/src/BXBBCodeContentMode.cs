@@ -8,6 +8,14 @@ namespace Nordenex.CommunicationUtility
 		Single,
 		PassthroughBlock,
 		PassthroughInline,
-		Special
+		Special,
+		/// <summary>
+		/// The tag is written on its own and is not processed further (no closing tag).
+		/// </summary>
+		DontProcess = Single,
+		/// <summary>
+		/// The inner content is processed as child tags, as the default processor does.
+		/// </summary>
+		ProcessAsChildTags = PassthroughBlock
 	}
 }

@@ -1,7 +1,6 @@
 using Nordenex.Modules;
 using Nordenex.DataLayer;
 using Nordenex.Configuration;
-using Nordenex.Services.Pages;
 using System.Data;
 using Nordenex.Security;
 using Nordenex.Services.Text;

@@ -303,11 +303,11 @@ namespace Nordenex.Forum
 			// Synchronizing...
 			if (this.Approved)
 			{
-				BXForum.SynchronizeTopic(this.TopicId);
-				BXForum.SynchronizeForum(this.ForumId);
+				BXForum.SynchronizeTopic(this.TopicId, null);
+				BXForum.SynchronizeForum(this.ForumId, null);
 
 				if (this.AuthorId > 0)
-					BXForum.SynchronizeUsers(new string[] { this.AuthorId.ToString() });
+					BXForum.SynchronizeUsers(new string[] { this.AuthorId.ToString() }, null);
 
 				// A null cache makes IndexContent build its own. It also skips forums that have
 				// indexing turned off or are inactive.
