@@ -25,14 +25,15 @@ namespace Nordenex.Tests.Site
 			PhysicalPath = Path.Combine(Path.GetTempPath(), "nordenex-site-" + Guid.NewGuid().ToString("N"));
 			CopyFolder(Path.Combine(repository, "web"), PhysicalPath);
 			// The test assembly and what it references go beside the site's own, where the site's
-			// domain finds them (the site looks at the attributes of every assembly it loads).
+			// domain finds them (the site looks at the attributes of every assembly it loads); the
+			// modules' assemblies stay where the site keeps them until a module is installed.
+			HashSet<string> siteAssemblies = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			foreach (string assembly in Directory.GetFiles(PhysicalPath, "*.dll", SearchOption.AllDirectories))
+				siteAssemblies.Add(Path.GetFileName(assembly));
 			string tests = Path.GetDirectoryName(new Uri(typeof(SiteHost).Assembly.CodeBase).LocalPath);
 			foreach (string assembly in Directory.GetFiles(tests, "*.dll"))
-			{
-				string target = Path.Combine(PhysicalPath, "bin", Path.GetFileName(assembly));
-				if (!File.Exists(target))
-					File.Copy(assembly, target);
-			}
+				if (!siteAssemblies.Contains(Path.GetFileName(assembly)))
+					File.Copy(assembly, Path.Combine(PhysicalPath, "bin", Path.GetFileName(assembly)));
 
 			string webConfig = Path.Combine(PhysicalPath, "web.config");
 			string database = "nordenex_test_" + Guid.NewGuid().ToString("N").Substring(0, 8);
