@@ -56,9 +56,10 @@ namespace Nordenex
 		}
 
 		/// <summary>
-		/// Makes the entity's value tables when they do not exist and adds the field's column.
+		/// Makes the entity's value tables when they do not exist and adds the field's column, in the
+		/// transaction that saves the field.
 		/// </summary>
-		public static void AddField(BXCustomField field)
+		public static void AddField(BXCustomField field, BXSqlTransaction transaction)
 		{
 			if (field == null)
 				throw new ArgumentNullException("field");
@@ -80,7 +81,7 @@ namespace Nordenex
 				"IF OBJECT_ID(@ctsTable, N'U') IS NULL CREATE TABLE [{0}] ([ValueId] int NOT NULL PRIMARY KEY); "
 				+ "IF OBJECT_ID(@ctmTable, N'U') IS NULL CREATE TABLE [{1}] ([ValueId] int NOT NULL, [FieldId] int NOT NULL, [Value] nvarchar(max) NULL, [ValueInt] int NULL, [ValueDouble] float NULL, [ValueDate] datetime NULL); "
 				+ "IF COL_LENGTH(@ctsTable, @column) IS NULL ALTER TABLE [{0}] ADD [{2}] {3} NULL",
-				ctsTable, ctmTable, name, columnType)))
+				ctsTable, ctmTable, name, columnType)).InTransaction(transaction))
 			{
 				cmd.PushParam("@ctsTable", SqlDbType.NVarChar, ctsTable);
 				cmd.PushParam("@ctmTable", SqlDbType.NVarChar, ctmTable);

@@ -367,7 +367,7 @@ namespace Nordenex
         protected override void CreateAdditionalEntities(BXSqlConnection conn, BXSqlTransaction trans)
         {
             base.CreateAdditionalEntities(conn, trans);
-            BXCustomEntityManager.AddField(this);
+            BXCustomEntityManager.AddField(this, trans);
         }
 
         /// <summary>

@@ -158,7 +158,7 @@ namespace Nordenex
 			{
 				Scheme.SetTable("b_Site_Domain", "std");
 
-				Scheme.AddField("ID", new BXTableField("ID", SqlDbType.VarChar, 50, false, true));
+				Scheme.AddField("ID", new BXTableField("ID", SqlDbType.VarChar, 50, false, true, false));
 				Scheme.AddField("Domain", new BXTableField("Domain", SqlDbType.VarChar, 255, false));
 				// Computed field used only for ordering by domain length, e.g. to compare longer
 				// domains first.

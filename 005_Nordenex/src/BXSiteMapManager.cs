@@ -358,12 +358,13 @@ namespace Nordenex
 			// if it does not contains key for parent node, create 
 			if (parentNode != null)
 			{
-				// The first child list for a parent is seeded with parentNode.ChildNodes, and the
-				// new node is appended to it.
+				// The first child list for a parent is seeded with the parent's current children,
+				// and the new node is appended to it. They are asked of the provider, because Mono's
+				// SiteMapNode.ChildNodes keeps the first answer and would stay empty.
 				if (!childForNode[site.Id].ContainsKey(parentNode))
 				{
 					// Consturctor will fill collection
-					childForNode[site.Id].Add(parentNode, new SiteMapNodeCollection(parentNode.ChildNodes));
+					childForNode[site.Id].Add(parentNode, new SiteMapNodeCollection(GetChildNodes(parentNode)));
 				}
 
 				childForNode[site.Id][parentNode].Add(node);

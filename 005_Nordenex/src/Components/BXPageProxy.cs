@@ -414,11 +414,11 @@ namespace Nordenex.Components
             // InnerHtml written directly.
             if (System.IO.Path.GetExtension(this.path).Equals(".aspx", StringComparison.InvariantCultureIgnoreCase))
             {
-                BXSecureIO.SaveAspx(BXUrlPath.ToVirtual(this.path), this, null);
+                BXSecureIO.SaveAspx(BXPath.ToVirtualRelativePath(this.path), this, null);
             }
             else
             {
-                BXSecureIO.FileWriteAllText(BXUrlPath.ToVirtual(this.path), this.InnerHtml);
+                BXSecureIO.FileWriteAllText(BXPath.ToVirtualRelativePath(this.path), this.InnerHtml);
             }
         }
 

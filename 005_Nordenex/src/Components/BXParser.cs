@@ -1204,13 +1204,13 @@ namespace Nordenex.Components
 					if (parentGroup!=null && entry != null)
 						BXParser.TryLoadComponentType(entry, loaded);
 
-					if (Directory.Exists(start + @"\templates"))
+					if (Directory.Exists(Path.Combine(start, "templates")))
 					{
 						// parentGroup is reassigned to the new "templates" group, so each template
 						// subfolder added below becomes a child of it.
-						if(parentGroup!=null && parentGroup.FindByPhysicalPath(start + @"\templates") == null)
-							parentGroup = AddGroupCacheEntry(parentGroup, start + @"\templates");
-						subdirs = Directory.GetDirectories(start + @"\templates");
+						if(parentGroup!=null && parentGroup.FindByPhysicalPath(Path.Combine(start, "templates")) == null)
+							parentGroup = AddGroupCacheEntry(parentGroup, Path.Combine(start, "templates"));
+						subdirs = Directory.GetDirectories(Path.Combine(start, "templates"));
 						foreach (string subdir in subdirs)
 						{
 							try
@@ -1330,9 +1330,9 @@ namespace Nordenex.Components
 			entry.GroupPhysicalPath = dir;
 			entry.Parent = parent;
 
-			// Takes the last path segment, allowing a trailing backslash. Example:
+			// Takes the last path segment, allowing a trailing separator. Example:
 			// "C:\site\nordenex\components\main\" gives "main".
-			Match m = Regex.Match(dir, @"\\([^\\]+)\\?$");
+			Match m = Regex.Match(dir, @"[\\/]([^\\/]+)[\\/]?$");
 			if (m.Success && m.Groups[1].Success)
 				entry.GroupFSName = m.Groups[1].Captures[0].Value;
 			if (!String.IsNullOrEmpty(entry.GroupFSName))
@@ -1364,7 +1364,7 @@ namespace Nordenex.Components
 			// Splits a file path into its folder and the folder's own name. Example:
 			// "...\main\news\component.ascx" gives folder "...\main\news" and component name
 			// "news".
-			Match m = Regex.Match(ascxFileFullPath, @"(.+\\([^\\]+))\\([^\\]+)$");
+			Match m = Regex.Match(ascxFileFullPath, @"(.+[\\/]([^\\/]+))[\\/]([^\\/]+)$");
 			if (m.Success && m.Groups[1].Success && m.Groups[2].Success && m.Groups[3].Success)
 			{
 				directoryName = m.Groups[1].Value;

@@ -192,7 +192,7 @@ namespace Nordenex.Components
 				BXComponentTemplate template = null;
 				// A subfolder without template.ascx still counts as a template, through a dummy;
 				// one whose control fails to build is left out silently.
-				if (File.Exists(subDir.FullName + "\\template.ascx"))
+				if (File.Exists(Path.Combine(subDir.FullName, "template.ascx")))
 				{
 					try
 					{

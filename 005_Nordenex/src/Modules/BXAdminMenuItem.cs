@@ -67,7 +67,7 @@ public class BXAdminMenuItem
 	/// <param name="parentItem">Родительский пункт меню.</param>
 	/// <param name="additionalUrls">Список дополнительных URL-ов, для которых пункт меню должен
 	/// "запоминаться навигационной цепочкой".</param>
-	public BXAdminMenuItem(string itemID, string title, string url, string parentItem, string[] additionalUrls)
+	public BXAdminMenuItem(string itemID, string title, string url, string parentItem, params string[] additionalUrls)
 		: this(itemID, title, url, parentItem)
 	{
 		// A null array leaves the list of extra URLs empty.

@@ -87,8 +87,17 @@ namespace Nordenex.Modules
 					}
 
 					foreach (Type type in types)
-						if (type != null && type.IsClass && !type.IsAbstract && moduleType.IsAssignableFrom(type))
-							result.Add(type);
+					{
+						try
+						{
+							if (type != null && type.IsClass && !type.IsAbstract && moduleType.IsAssignableFrom(type))
+								result.Add(type);
+						}
+						catch (TypeLoadException)
+						{
+							// A type whose fields name an assembly the site lacks is no module.
+						}
+					}
 				}
 				return result;
 			}

@@ -249,19 +249,20 @@ namespace Nordenex.Modules
 
             try
             {
-                // Order: installer work, then copying the dll into bin, then the database row; a
-                // failure at any step triggers the rollback below.
+                // Order: installer work, then the database row, then copying the dll into bin,
+                // last because a changed bin may end the application at once (Mono does not wait
+                // for the running request); a failure at any step triggers the rollback below.
                 installer.InstallerInfo.AddStart("Start installation");
                 installer.ForceInstall(options);
                 installer.InstallerInfo.AddEnd("Finish installation");
 
-                installer.InstallerInfo.AddStart("Start copy dll");
-                InstallModuleDll(installer.ModuleId);
-                installer.InstallerInfo.AddEnd("Finish copy dll");
-
                 installer.InstallerInfo.AddStart("Start module registration");
                 RegisterModule(installer.ModuleId);
                 installer.InstallerInfo.AddEnd("Finish module registration");
+
+                installer.InstallerInfo.AddStart("Start copy dll");
+                InstallModuleDll(installer.ModuleId);
+                installer.InstallerInfo.AddEnd("Finish copy dll");
             }
             catch (Exception ex)
             {
@@ -304,13 +305,14 @@ namespace Nordenex.Modules
                 installer.InstallerInfo.AddEnd("Finish module unregistration");
                 BXModuleFactory.GetFactory().Init(); // reload modules.
 
-                installer.InstallerInfo.AddStart("Start delete dll");
-                UninstallModuleDll(installer.ModuleId);
-                installer.InstallerInfo.AddEnd("Finish delete dll");
-
                 installer.InstallerInfo.AddStart("Start uninstallation");
                 installer.ForceUninstall(options);
                 installer.InstallerInfo.AddEnd("Finish uninstallation");
+
+                // Last, because a changed bin may end the application at once.
+                installer.InstallerInfo.AddStart("Start delete dll");
+                UninstallModuleDll(installer.ModuleId);
+                installer.InstallerInfo.AddEnd("Finish delete dll");
             }
             catch (Exception ex)
             {

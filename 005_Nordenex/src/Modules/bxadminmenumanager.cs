@@ -603,9 +603,7 @@ namespace Nordenex.Modules
 
 			if (menuItem.Url != null)
 			{
-				// The prefix is used only when ApplicationPath equals "/", which is the reverse of
-				// the test in ShowIcons and ShowList.
-				writer.Append("<td class=\"menutext\"><a href=\"" + ((HttpContext.Current.Request.ApplicationPath.Length > 0 && HttpContext.Current.Request.ApplicationPath.Equals("/", System.StringComparison.InvariantCultureIgnoreCase) ? HttpContext.Current.Request.ApplicationPath : "") + menuItem.Url) + "\" title=\"" + menuItem.Hint + "\"" + (menuItem.ItemId == activeMenuKey ? " class=\"active\"" : "") + ">" + menuItem.Title + "</a></td></tr></table>");
+				writer.Append("<td class=\"menutext\"><a href=\"" + ((HttpContext.Current.Request.ApplicationPath.Length > 0 && !HttpContext.Current.Request.ApplicationPath.Equals("/", System.StringComparison.InvariantCultureIgnoreCase) ? HttpContext.Current.Request.ApplicationPath : "") + menuItem.Url) + "\" title=\"" + menuItem.Hint + "\"" + (menuItem.ItemId == activeMenuKey ? " class=\"active\"" : "") + ">" + menuItem.Title + "</a></td></tr></table>");
 			}
 			else
 			{

@@ -56,9 +56,9 @@ namespace Nordenex.Security
 				// empty both become null.
 				Name = string.IsNullOrEmpty(name) ? null : name.ToLowerInvariant();
 
-				// The alias "self" is resolved to the current provider's name, so both forms
-				// select the same user.
-				if (BXUserManager.Provider != null && string.Equals(provider, "self", StringComparison.InvariantCultureIgnoreCase))
+				// A missing provider and the alias "self" are resolved to the current provider's
+				// name, as BXUserManager.GetProviderName does, so every form selects the same user.
+				if (BXUserManager.Provider != null && (string.IsNullOrEmpty(provider) || string.Equals(provider, "self", StringComparison.InvariantCultureIgnoreCase)))
 					provider = BXUserManager.Provider.Name;
 
 				Provider = string.IsNullOrEmpty(provider) ? null : provider.ToLowerInvariant();

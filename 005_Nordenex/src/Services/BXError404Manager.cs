@@ -280,6 +280,10 @@ namespace Nordenex.Services
 						// error response goes ahead.
 						context.Server.ClearError();
 						Fire404(context, path);
+						// The error has ended the request's pipeline, so a handler put in place
+						// before any handler ran is run here.
+						if (!IsHandlerExecuting)
+							context.Handler.ProcessRequest(context);
 					}
 				}
 			}

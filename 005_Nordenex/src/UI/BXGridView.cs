@@ -1782,6 +1782,10 @@ namespace Nordenex.UI
 		{
 			this.PrepareControlForRender();
 			base.Render(writer);
+			// Mono's GridView renders its table only, so the settings dialog beside it is
+			// rendered here.
+			for (int i = 1; i < this.Controls.Count; i++)
+				this.Controls[i].RenderControl(writer);
 			if (this._selField != null)
 				ScriptManager.RegisterStartupScript(this, this.GetType(), "resetCBXs",
 					BXSelectorField.GetJSCBCheckOutScript(this.ClientID), true);

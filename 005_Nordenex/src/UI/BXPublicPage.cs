@@ -73,6 +73,10 @@ namespace Nordenex.UI
 			if (!visible)
 				return;
 
+			// Mono's ScriptManager registers no script on a page without a script manager, and
+			// the panel's menus register theirs through it.
+			if (ScriptManager.GetCurrent(this) == null)
+				panel.Controls.Add(CreateScriptManager());
 			SendPublicPanelCommand("Nordenex.Modules.BXPublicPanel.PopulateMenu", showMode, sectionList);
 			sectionList.SortByOrder();
 			foreach (BXPublicPanelMenuSection section in sectionList)

@@ -66,6 +66,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			c.CreateFunction("tsql_isnumeric", (object x) => !IsNull(x) && double.TryParse(Values.ToText(x), NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? 1L : 0L, true);
 			c.CreateFunction("tsql_split", (string list, string separator) => System.Text.Json.JsonSerializer.Serialize(list == null ? new string[0] : list.Split(separator ?? ",")), true);
 			c.CreateFunction("tsql_objname", (string name) => ObjectName(name), true);
+			c.CreateFunction("tsql_collength", (string declared) => ColumnLength(SqlType.Parse(declared)), true);
 			c.CreateFunction("tsql_xml_row", (object[] args) => XmlFunctions.Row(args));
 			c.CreateFunction("tsql_xml_wrap", (string tag, string inner) => XmlFunctions.Wrap(tag, inner), true);
 			c.CreateFunction("tsql_xml_nodes", (string xml, string path, long node) => XmlFunctions.Nodes(xml, path, node != 0), true);
@@ -236,6 +237,24 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				return null;
 			string last = name.Split('.')[name.Split('.').Length - 1];
 			return last.Trim().Trim('[', ']', '"');
+		}
+
+		/// <summary>COL_LENGTH of a column of the declared type: its size in bytes, -1 for max.</summary>
+		private static long ColumnLength(SqlType type)
+		{
+			switch (type.Kind)
+			{
+				case SqlKind.Bit: case SqlKind.TinyInt: return 1;
+				case SqlKind.SmallInt: return 2;
+				case SqlKind.Int: case SqlKind.Real: return 4;
+				case SqlKind.BigInt: case SqlKind.Float: case SqlKind.Money: case SqlKind.DateTime: return 8;
+				case SqlKind.Date: return 3;
+				case SqlKind.Decimal: return type.Precision <= 9 ? 5 : type.Precision <= 19 ? 9 : type.Precision <= 28 ? 13 : 17;
+				case SqlKind.UniqueIdentifier: case SqlKind.Text: case SqlKind.NText: case SqlKind.Image: return 16;
+				case SqlKind.NChar: case SqlKind.NVarChar: return type.Length < 0 ? -1 : type.Length * 2;
+				case SqlKind.Xml: return -1;
+				default: return type.Length;
+			}
 		}
 
 		/// <summary>The canonical name of a date part and its abbreviations.</summary>

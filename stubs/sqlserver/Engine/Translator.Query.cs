@@ -404,6 +404,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				case "scope_identity": case "ident_current": return new Tx(Bind("@@identity"), SqlType.Identity);
 				case "isnumeric": return new Tx("tsql_isnumeric(" + list + ")", SqlType.Int);
 				case "object_id": return new Tx(ObjectId(args[0].Sql), SqlType.Int);
+				case "col_length": return new Tx("(SELECT tsql_collength(p.type) FROM pragma_table_info(tsql_objname(" + args[0].Sql + ")) p WHERE p.name = " + args[1].Sql + " COLLATE NOCASE)", SqlType.SmallInt);
 				case "objectproperty": return new Tx("1", SqlType.Int);
 				case "db_name": return new Tx(Bind("@@dbname"), new SqlType(SqlKind.NVarChar, 128));
 				case "error_message": case "error_procedure": return new Tx(Bind("@@" + name), SqlType.NVarCharMax);

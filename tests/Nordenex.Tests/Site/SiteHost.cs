@@ -17,7 +17,7 @@ namespace Nordenex.Tests.Site
 	{
 		public readonly string PhysicalPath;
 		public readonly string ConnectionString;
-		private readonly SiteHostDomain domain;
+		private SiteHostDomain domain;
 
 		public SiteHost()
 		{
@@ -54,6 +54,30 @@ namespace Nordenex.Tests.Site
 		public SiteResponse Request(string method, string path, string form = null, string cookies = null)
 		{
 			return domain.Process(method, path, form, cookies);
+		}
+
+		/// <summary>
+		/// Posts one file as a browser's upload form does (multipart/form-data).
+		/// </summary>
+		public SiteResponse Upload(string path, string field, string fileName, string contentType, byte[] content, string cookies = null)
+		{
+			string boundary = "----nordenex" + Guid.NewGuid().ToString("N");
+			MemoryStream body = new MemoryStream();
+			byte[] head = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field + "\"; filename=\"" + fileName + "\"\r\nContent-Type: " + contentType + "\r\n\r\n");
+			byte[] tail = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+			body.Write(head, 0, head.Length);
+			body.Write(content, 0, content.Length);
+			body.Write(tail, 0, tail.Length);
+			return domain.Process("POST", path, body.ToArray(), "multipart/form-data; boundary=" + boundary, cookies);
+		}
+
+		/// <summary>
+		/// Starts the site's application again on the same copy and database, as the web server
+		/// does after the application has unloaded itself (e.g. when its bin folder changed).
+		/// </summary>
+		public void Restart()
+		{
+			domain = (SiteHostDomain)ApplicationHost.CreateApplicationHost(typeof(SiteHostDomain), "/", PhysicalPath);
 		}
 
 		/// <summary>

@@ -15,10 +15,15 @@ namespace Nordenex.Tests.Site
 	{
 		public SiteResponse Process(string method, string path, string form, string cookies)
 		{
+			return Process(method, path, form == null ? null : Encoding.UTF8.GetBytes(form), form == null ? null : "application/x-www-form-urlencoded", cookies);
+		}
+
+		public SiteResponse Process(string method, string path, byte[] body, string contentType, string cookies)
+		{
 			int query = path.IndexOf('?');
 			string page = (query < 0 ? path : path.Substring(0, query)).TrimStart('/');
 			StringWriter output = new StringWriter();
-			SiteWorkerRequest request = new SiteWorkerRequest(page, query < 0 ? string.Empty : path.Substring(query + 1), output, method, form, cookies);
+			SiteWorkerRequest request = new SiteWorkerRequest(page, query < 0 ? string.Empty : path.Substring(query + 1), output, method, body, contentType, cookies);
 			HttpRuntime.ProcessRequest(request);
 			request.Done.WaitOne(TimeSpan.FromMinutes(2));
 			request.Response.Body = output.ToString();
@@ -48,15 +53,17 @@ namespace Nordenex.Tests.Site
 			private readonly string query;
 			private readonly string method;
 			private readonly byte[] body;
+			private readonly string contentType;
 			private readonly string cookies;
 
-			public SiteWorkerRequest(string page, string query, TextWriter output, string method, string form, string cookies)
+			public SiteWorkerRequest(string page, string query, TextWriter output, string method, byte[] body, string contentType, string cookies)
 				: base(page, query, output)
 			{
 				this.path = "/" + page;
 				this.query = query;
 				this.method = method;
-				this.body = form == null ? null : Encoding.UTF8.GetBytes(form);
+				this.body = body;
+				this.contentType = contentType;
 				this.cookies = cookies;
 				Response.Status = 200;
 			}
@@ -86,7 +93,7 @@ namespace Nordenex.Tests.Site
 				if (index == HeaderCookie)
 					return cookies;
 				if (body != null && index == HeaderContentType)
-					return "application/x-www-form-urlencoded";
+					return contentType;
 				if (body != null && index == HeaderContentLength)
 					return body.Length.ToString();
 				return base.GetKnownRequestHeader(index);

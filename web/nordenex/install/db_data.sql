@@ -19,6 +19,13 @@ VALUES (N'main', N'MenuTypes', NULL,
 	N'<?xml version="1.0" encoding="utf-16"?><string>d:2:{s:"top";s:"Top menu";s:"left";s:"Left menu";};</string>', NULL)
 GO
 
+-- The mailer sends through the SMTP server of this machine that the start command runs.
+INSERT INTO [dbo].[b_Options] ([EntityId], [Name], [SiteId], [Value], [Description])
+VALUES (N'main', N'MailerSmtpHost', NULL, N'<?xml version="1.0" encoding="utf-16"?><string>127.0.0.1</string>', NULL)
+INSERT INTO [dbo].[b_Options] ([EntityId], [Name], [SiteId], [Value], [Description])
+VALUES (N'main', N'MailerSmtpPort', NULL, N'<?xml version="1.0" encoding="utf-16"?><int>2525</int>', NULL)
+GO
+
 -- Built-in roles. Every user holds roles 2 and 3 (BXRoleManager.GetAllRolesForUser); anonymous
 -- visitors are guests. System roles cannot be deleted.
 SET IDENTITY_INSERT [dbo].[b_Roles] ON

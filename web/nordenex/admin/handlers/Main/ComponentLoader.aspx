@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="Nordenex.UI.BXComponentLoaderHandler" %>
+<form id="form" runat="server"></form>

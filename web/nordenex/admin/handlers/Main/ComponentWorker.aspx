@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="Nordenex.UI.BXComponentWorkerHandler" %>
+<form id="form" runat="server"></form>
