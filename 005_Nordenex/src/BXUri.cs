@@ -239,9 +239,9 @@ namespace Nordenex
 			if (u.Equals("~", StringComparison.InvariantCultureIgnoreCase))
 				return BXUriType.AppRelative;
 
-			// if the url is completed URI then return absolute type
+			// if the url is completed URI then return absolute type (Mono takes "/x" for a file URI)
 			Uri uriTemp;
-			if (Uri.TryCreate(u, UriKind.RelativeOrAbsolute, out uriTemp) && uriTemp.IsAbsoluteUri)
+			if (Uri.TryCreate(u, UriKind.RelativeOrAbsolute, out uriTemp) && uriTemp.IsAbsoluteUri && !(uriTemp.IsFile && !uriTemp.IsUnc && u[0] == directorySeparatorChar))
 				return BXUriType.Absolute;
 
 			// if the url starts with a slash, i.e. under the domain root - return relative type

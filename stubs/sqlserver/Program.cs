@@ -2,7 +2,9 @@
 // CoreFX managed client: PRELOGIN without encryption, LOGIN7, SQL batches, RPC for sp_executesql and stored
 // procedures, transaction-manager requests, attention, MARS over SMP) that runs the T-SQL it receives on SQLite,
 // one database file per database in the data folder. Identifiers and text compare case-insensitively, result
-// columns carry the types the schema declares, and every answer comes from the data it holds.
+// columns carry the types the schema declares, and every answer comes from the data it holds. It runs the T-SQL
+// that this project sends, logins, users, grants and database options included, and refuses any other
+// statement, function or system procedure with an error, as SQL Server refuses what it does not know.
 //
 // Start: dotnet run --project stubs/sqlserver -- --port 14330 --data <folder>
 // (listens on 127.0.0.1 only).

@@ -110,7 +110,7 @@ namespace Nordenex.Security
             // a different strCookiePath.
             cookie1.Path = FormsAuthentication.FormsCookiePath;
             cookie1.Secure = FormsAuthentication.RequireSSL;
-            if (FormsAuthentication.CookieDomain != null)
+            if (!string.IsNullOrEmpty(FormsAuthentication.CookieDomain))
             {
                 cookie1.Domain = FormsAuthentication.CookieDomain;
             }

@@ -4,25 +4,21 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
-using System.Xml.XPath;
 using Nordenex.Security;
 
 namespace Nordenex.Services
 {
 	/// <summary>
-	/// The trial guard. While the main module's module.config marks the distribution a trial
-	/// (/module/trial is "Y", the mark the site updater reads too), the work runs for 30 days from
-	/// the start that the installer stamps in the trial file
-	/// (nordenex/modules/main/systemuser.dat under the site root). The stamp carries a keyed hash
-	/// over it: a stamp that is missing, edited or not of this code stops the work as an expired
-	/// trial does. The files are found from the application's root folder, so the guard works
-	/// outside a request too.
+	/// The trial guard. The work runs for 30 days from the start that the installer stamps in the
+	/// trial file (nordenex/modules/main/systemuser.dat under the site root), whatever the main
+	/// module's module.config says. The stamp carries a keyed hash over it: a stamp that is
+	/// missing, edited or not of this code stops the work as an expired trial does. The file is
+	/// found from the application's root folder, so the guard works outside a request too.
 	/// </summary>
 	public static class BXHashAdminManager
 	{
 		private const int TrialDays = 30;
 		private const string TrialFilePath = "nordenex/modules/main/systemuser.dat";
-		private const string MainModuleConfigPath = "nordenex/modules/main/module.config";
 		private const string HashKey = "656cf6806f8449634162f1d3671d05a7d808dfd439b3ab8f";
 		private const char StampSeparator = ':';
 
@@ -30,14 +26,12 @@ namespace Nordenex.Services
 		private static TrialState state;
 
 		/// <summary>
-		/// What the guard read, with the times of the two files it was read from; it is read again
-		/// when either file changes.
+		/// What the guard read, with the time of the file it was read from; it is read again
+		/// when the file changes.
 		/// </summary>
 		private sealed class TrialState
 		{
-			public DateTime ConfigWriteTime;
 			public DateTime FileWriteTime;
-			public bool IsTrial;
 			public bool IsStampValid;
 			public DateTime StartUtc;
 		}
@@ -65,8 +59,6 @@ namespace Nordenex.Services
 		public static void Check()
 		{
 			TrialState current = GetState();
-			if (!current.IsTrial)
-				return;
 			if (!current.IsStampValid)
 				throw new BXSecurityException("The trial stamp of this installation is missing or has been altered.");
 			if (GetDaysLeft(current) <= 0)
@@ -74,22 +66,20 @@ namespace Nordenex.Services
 		}
 
 		/// <summary>
-		/// Tells whether a time limit applies, and the days left of it (0 when it has run out or the
-		/// stamp is not valid).
+		/// Tells that a time limit applies (always), and the days left of it (0 when it has run out
+		/// or the stamp is not valid).
 		/// </summary>
 		public static bool CalcLeft(out int daysLeft)
 		{
 			TrialState current = GetState();
 			daysLeft = 0;
-			if (!current.IsTrial)
-				return false;
 			if (current.IsStampValid)
 				daysLeft = Math.Max(0, GetDaysLeft(current));
 			return true;
 		}
 
 		/// <summary>
-		/// For a trial, checks it and shows the days left on the page: the response's HTML gets a
+		/// Checks the trial and shows the days left on the page: the response's HTML gets a
 		/// notice before its closing body tag. Done once per request, however many components ask.
 		/// </summary>
 		public static void SetResponseFilter(HttpResponse response)
@@ -118,19 +108,15 @@ namespace Nordenex.Services
 
 		private static TrialState GetState()
 		{
-			string config = GetPhysicalPath(MainModuleConfigPath);
 			string file = GetPhysicalPath(TrialFilePath);
-			DateTime configWriteTime = File.GetLastWriteTimeUtc(config);
 			DateTime fileWriteTime = File.GetLastWriteTimeUtc(file);
 
 			TrialState current = state;
-			if (current != null && current.ConfigWriteTime == configWriteTime && current.FileWriteTime == fileWriteTime)
+			if (current != null && current.FileWriteTime == fileWriteTime)
 				return current;
 
 			current = new TrialState();
-			current.ConfigWriteTime = configWriteTime;
 			current.FileWriteTime = fileWriteTime;
-			current.IsTrial = IsTrialDistribution(config);
 			current.IsStampValid = TryReadStart(file, out current.StartUtc);
 			state = current;
 			return current;
@@ -143,14 +129,6 @@ namespace Nordenex.Services
 		{
 			path = path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
 			return Path.IsPathRooted(path) ? path : Path.Combine(HttpRuntime.AppDomainAppPath, path);
-		}
-
-		private static bool IsTrialDistribution(string config)
-		{
-			if (!File.Exists(config))
-				return false;
-			XPathNavigator node = new XPathDocument(config).CreateNavigator().SelectSingleNode("/module/trial");
-			return node != null && "Y".Equals(node.Value.Trim(), StringComparison.OrdinalIgnoreCase);
 		}
 
 		private static bool TryReadStart(string file, out DateTime startUtc)

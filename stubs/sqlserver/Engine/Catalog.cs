@@ -15,12 +15,11 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		public bool Computed;
 	}
 
-	/// <summary>A table (or view) with its declared columns, identity and the defaults added by ALTER TABLE.</summary>
+	/// <summary>A table with its declared columns, identity and the defaults added by ALTER TABLE.</summary>
 	public sealed class TableInfo
 	{
 		public string Name;
 		public bool IsTemp;
-		public bool IsView;
 		public List<ColumnInfo> Columns = new List<ColumnInfo>();
 		public ColumnInfo Identity;
 		/// <summary>Column name to SQLite default expression, for defaults SQLite could not attach to the column.</summary>
@@ -48,7 +47,10 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			"CREATE TABLE IF NOT EXISTS __tsql_meta (key TEXT PRIMARY KEY, value TEXT);" +
 			"CREATE TABLE IF NOT EXISTS __tsql_identity (tbl TEXT COLLATE NOCASE PRIMARY KEY, col TEXT, type TEXT);" +
 			"CREATE TABLE IF NOT EXISTS __tsql_defaults (tbl TEXT COLLATE NOCASE, col TEXT COLLATE NOCASE, expr TEXT, cname TEXT COLLATE NOCASE, PRIMARY KEY (tbl, col));" +
-			"CREATE TABLE IF NOT EXISTS __tsql_procs (name TEXT COLLATE NOCASE PRIMARY KEY, body TEXT);";
+			"CREATE TABLE IF NOT EXISTS __tsql_procs (name TEXT COLLATE NOCASE PRIMARY KEY, body TEXT);" +
+			"CREATE TABLE IF NOT EXISTS __tsql_logins (name TEXT COLLATE NOCASE PRIMARY KEY);" +
+			"CREATE TABLE IF NOT EXISTS __tsql_users (name TEXT COLLATE NOCASE PRIMARY KEY, login TEXT);" +
+			"CREATE TABLE IF NOT EXISTS __tsql_grants (principal TEXT COLLATE NOCASE, permission TEXT, target TEXT COLLATE NOCASE, PRIMARY KEY (principal, permission, target));";
 
 		private readonly Session session;
 		private readonly Dictionary<string, TableInfo> cache = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
@@ -97,15 +99,14 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			TableInfo table = new TableInfo();
 			using (SqliteCommand cmd = c.CreateCommand())
 			{
-				cmd.CommandText = "SELECT name, type, 'temp' FROM temp.sqlite_master WHERE type IN ('table', 'view') AND name = @n COLLATE NOCASE "
-					+ "UNION ALL SELECT name, type, 'main' FROM main.sqlite_master WHERE type IN ('table', 'view') AND name = @n COLLATE NOCASE";
+				cmd.CommandText = "SELECT name, type, 'temp' FROM temp.sqlite_master WHERE type = 'table' AND name = @n COLLATE NOCASE "
+					+ "UNION ALL SELECT name, type, 'main' FROM main.sqlite_master WHERE type = 'table' AND name = @n COLLATE NOCASE";
 				cmd.Parameters.AddWithValue("@n", name);
 				using (SqliteDataReader r = cmd.ExecuteReader())
 				{
 					if (!r.Read())
 						return null;
 					table.Name = r.GetString(0);
-					table.IsView = r.GetString(1) == "view";
 					schema = r.GetString(2);
 					table.IsTemp = schema == "temp";
 				}

@@ -31,7 +31,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 	}
 
 	/// <summary>
-	/// The scope of one batch or procedure call: variables, table variables, cursors, @@ROWCOUNT/@@ERROR, the
+	/// The scope of one batch or procedure call: variables, table variables, cursors, @@ROWCOUNT, the
 	/// return value, and where its results go (the response, or a capture for INSERT ... EXEC).
 	/// </summary>
 	public sealed class Frame
@@ -45,10 +45,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		public readonly Dictionary<string, Cursor> Cursors = new Dictionary<string, Cursor>(StringComparer.OrdinalIgnoreCase);
 		public List<ResultSet> Capture;
 		public int RowCount;
-		public int Error;
 		public int ReturnValue;
-		public int TryDepth;
-		public SqlError Caught;
 
 		public Frame(Session session, TokenWriter output, bool inProc, string procName)
 		{
@@ -99,24 +96,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			{
 				case "@@identity": return Session.Identity;
 				case "@@rowcount": return RowCount;
-				case "@@error": return Error;
-				case "@@trancount": return Session.TranCount;
 				case "@@fetch_status": return Session.FetchStatus;
-				case "@@spid": return 51;
-				case "@@datefirst": return 7;
-				case "@@nestlevel": return InProc ? 1 : 0;
-				case "@@max_precision": return 38;
-				case "@@procid": return 0;
-				case "@@version": return "Microsoft SQL Server 2016 (SP2) - 13.0.5026.0 (X64) (Nordenex stand-in on SQLite)";
-				case "@@servername": case "@@servicename": return "NORDENEX";
-				case "@@language": return "us_english";
-				case "@@dbname": return Session.Database;
-				case "@@error_message": return Caught?.Message;
-				case "@@error_procedure": return Caught?.Procedure;
-				case "@@error_number": return Caught?.Number;
-				case "@@error_severity": return (int?)Caught?.Class;
-				case "@@error_state": return (int?)Caught?.State;
-				case "@@error_line": return Caught?.Line;
 				default: return null;
 			}
 		}

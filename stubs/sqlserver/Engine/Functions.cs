@@ -9,7 +9,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 {
 	/// <summary>
 	/// The T-SQL built-ins SQLite lacks or does differently, registered on every connection: the case-insensitive
-	/// collation CI, LIKE with T-SQL patterns, Unicode lower/upper, dates, string functions and xml.
+	/// collation CI, LIKE with T-SQL patterns, Unicode lower/upper, conversions, dates, string functions and xml.
 	/// </summary>
 	public static class Functions
 	{
@@ -38,33 +38,11 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			c.CreateFunction("tsql_bit", (object x) => IsNull(x) ? null : (object)(Values.ToBool(x) ? 1L : 0L), true);
 			c.CreateFunction("tsql_int", (object x) => IsNull(x) ? null : (object)ToInteger(x), true);
 			c.CreateFunction("tsql_str", (object x) => IsNull(x) ? null : Values.ToText(x), true);
-			c.CreateFunction("tsql_strn", (object x) => Str(x, 10, 0), true);
-			c.CreateFunction("tsql_strn", (object x, long length) => Str(x, length, 0), true);
-			c.CreateFunction("tsql_strn", (object x, long length, long decimals) => Str(x, length, decimals), true);
-			c.CreateFunction("tsql_right", (string s, long n) => s == null ? null : n >= s.Length ? s : s.Substring(s.Length - (int)Math.Max(0, n)), true);
 			c.CreateFunction("tsql_charindex", (string needle, string hay) => CharIndex(needle, hay, 1), true);
 			c.CreateFunction("tsql_charindex", (string needle, string hay, long start) => CharIndex(needle, hay, start), true);
-			c.CreateFunction("tsql_patindex", (string pattern, string value) => PatIndex(pattern, value), true);
 			c.CreateFunction("tsql_replace", (string s, string a, string b) => s == null || a == null || b == null ? null : a == "" ? s : Regex.Replace(s, Regex.Escape(a), b.Replace("$", "$$"), RegexOptions.IgnoreCase), true);
-			c.CreateFunction("tsql_replicate", (string s, long n) => s == null ? null : new StringBuilder().Insert(0, s, (int)Math.Max(0, n)).ToString(), true);
-			c.CreateFunction("tsql_reverse", (string s) => s == null ? null : Reverse(s), true);
-			c.CreateFunction("tsql_stuff", (string s, long start, long length, string insert) => Stuff(s, start, length, insert), true);
 			c.CreateFunction("tsql_dateadd", (string part, object n, object d) => IsNull(n) || IsNull(d) ? null : Values.ToText(DateAdd(part, Values.ToDouble(n), Values.ToDateTime(d))));
-			c.CreateFunction("tsql_datediff", (string part, object a, object b) => IsNull(a) || IsNull(b) ? null : (object)DateDiff(part, Values.ToDateTime(a), Values.ToDateTime(b)));
 			c.CreateFunction("tsql_datepart", (string part, object d) => IsNull(d) ? null : (object)DatePart(part, Values.ToDateTime(d)));
-			c.CreateFunction("tsql_round", (object x, long n) => Round(x, n, 0), true);
-			c.CreateFunction("tsql_round", (object x, long n, long truncate) => Round(x, n, truncate), true);
-			c.CreateFunction("tsql_floor", (object x) => IsNull(x) ? null : x is long ? x : Math.Floor(Values.ToDouble(x)), true);
-			c.CreateFunction("tsql_ceiling", (object x) => IsNull(x) ? null : x is long ? x : Math.Ceiling(Values.ToDouble(x)), true);
-			c.CreateFunction("tsql_power", (double x, double y) => Math.Pow(x, y), true);
-			c.CreateFunction("tsql_sqrt", (double x) => Math.Sqrt(x), true);
-			c.CreateFunction("tsql_log", (double x) => Math.Log(x), true);
-			c.CreateFunction("tsql_exp", (double x) => Math.Exp(x), true);
-			c.CreateFunction("tsql_rand", () => Random.Shared.NextDouble());
-			c.CreateFunction("tsql_rand", (long seed) => new Random((int)seed).NextDouble());
-			c.CreateFunction("tsql_newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant());
-			c.CreateFunction("tsql_isnumeric", (object x) => !IsNull(x) && double.TryParse(Values.ToText(x), NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? 1L : 0L, true);
-			c.CreateFunction("tsql_split", (string list, string separator) => System.Text.Json.JsonSerializer.Serialize(list == null ? new string[0] : list.Split(separator ?? ",")), true);
 			c.CreateFunction("tsql_objname", (string name) => ObjectName(name), true);
 			c.CreateFunction("tsql_collength", (string declared) => ColumnLength(SqlType.Parse(declared)), true);
 			c.CreateFunction("tsql_xml_row", (object[] args) => XmlFunctions.Row(args));
@@ -73,13 +51,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			c.CreateFunction("tsql_xml_value", (string xml, string path, string type, long node) => XmlFunctions.Value(xml, path, type, node != 0), true);
 			c.CreateFunction("tsql_xml_exist", (string xml, string path, long node) => XmlFunctions.Exist(xml, path, node != 0), true);
 			c.CreateFunction("tsql_xml_query", (string xml, string path, long node) => XmlFunctions.Query(xml, path, node != 0), true);
-		}
-
-		private static string Reverse(string s)
-		{
-			char[] chars = s.ToCharArray();
-			Array.Reverse(chars);
-			return new string(chars);
 		}
 
 		private static bool IsNull(object x)
@@ -138,15 +109,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			return sb.ToString();
 		}
 
-		private static object PatIndex(string pattern, string value)
-		{
-			if (pattern == null || value == null)
-				return null;
-			string core = PatternToRegex(pattern.Trim('%'), null);
-			Match m = Regex.Match(value, core, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-			return m.Success ? m.Index + 1L : 0L;
-		}
-
 		private static object Add(object a, object b)
 		{
 			if (IsNull(a) || IsNull(b))
@@ -187,14 +149,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			}
 		}
 
-		private static object Str(object x, long length, long decimals)
-		{
-			if (IsNull(x))
-				return null;
-			string text = Math.Round(Values.ToDouble(x), (int)decimals, MidpointRounding.AwayFromZero).ToString("F" + decimals, CultureInfo.InvariantCulture);
-			return text.Length > length ? new string('*', (int)length) : text.PadLeft((int)length);
-		}
-
 		private static object CharIndex(string needle, string hay, long start)
 		{
 			if (needle == null || hay == null)
@@ -203,32 +157,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			if (from > hay.Length)
 				return 0L;
 			return compare.IndexOf(hay, needle, from, ignoreCase) + 1L;
-		}
-
-		private static string Stuff(string s, long start, long length, string insert)
-		{
-			if (s == null || start < 1 || start > s.Length || length < 0)
-				return null;
-			int from = (int)start - 1;
-			return s.Substring(0, from) + (insert ?? "") + s.Substring((int)Math.Min(s.Length, from + length));
-		}
-
-		private static object Round(object x, long n, long truncate)
-		{
-			if (IsNull(x))
-				return null;
-			if (x is long l)
-			{
-				if (n >= 0)
-					return l;
-				double factor = Math.Pow(10, -n);
-				return (long)((truncate != 0 ? Math.Truncate(l / factor) : Math.Round(l / factor, MidpointRounding.AwayFromZero)) * factor);
-			}
-			double d = Values.ToDouble(x);
-			if (n >= 0)
-				return truncate != 0 ? Math.Truncate(d * Math.Pow(10, n)) / Math.Pow(10, n) : Math.Round(d, (int)Math.Min(15, n), MidpointRounding.AwayFromZero);
-			double f = Math.Pow(10, -n);
-			return (truncate != 0 ? Math.Truncate(d / f) : Math.Round(d / f, MidpointRounding.AwayFromZero)) * f;
 		}
 
 		private static string ObjectName(string name)
@@ -292,27 +220,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				case "millisecond": return d.AddMilliseconds(i);
 				default: return d.AddDays(i);
 			}
-		}
-
-		public static long DateDiff(string part, DateTime a, DateTime b)
-		{
-			switch (Part(part))
-			{
-				case "year": return b.Year - a.Year;
-				case "quarter": return (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3;
-				case "month": return (b.Year - a.Year) * 12 + b.Month - a.Month;
-				case "week": return (long)((b.Date.AddDays(-(int)b.DayOfWeek) - a.Date.AddDays(-(int)a.DayOfWeek)).TotalDays / 7);
-				case "hour": return (long)(Truncate(b, TimeSpan.TicksPerHour) - Truncate(a, TimeSpan.TicksPerHour)) / TimeSpan.TicksPerHour;
-				case "minute": return (long)(Truncate(b, TimeSpan.TicksPerMinute) - Truncate(a, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute;
-				case "second": return (long)(Truncate(b, TimeSpan.TicksPerSecond) - Truncate(a, TimeSpan.TicksPerSecond)) / TimeSpan.TicksPerSecond;
-				case "millisecond": return (long)(b - a).TotalMilliseconds;
-				default: return (long)(b.Date - a.Date).TotalDays;
-			}
-		}
-
-		private static long Truncate(DateTime d, long unit)
-		{
-			return d.Ticks - d.Ticks % unit;
 		}
 
 		public static long DatePart(string part, DateTime d)

@@ -8,7 +8,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 {
 	public sealed partial class Interpreter
 	{
-		/// <summary>DDL and server-level statements; what has no meaning here (logins, users, grants) is accepted as is.</summary>
+		/// <summary>DDL and server-level statements: those the project sends; any other is refused.</summary>
 		private Flow Ddl(TSqlStatement statement, Frame f)
 		{
 			switch (statement)
@@ -24,9 +24,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					break;
 				case AlterTableDropTableElementStatement d:
 					AlterTableDrop(session.Catalog.Require(d.SchemaObjectName.BaseIdentifier.Value), d.AlterTableDropTableElements);
-					break;
-				case AlterTableAlterColumnStatement a:
-					Console.Error.WriteLine("sqlserver: ALTER TABLE ... ALTER COLUMN " + a.ColumnIdentifier.Value + " is accepted without effect.");
 					break;
 				case DropTableStatement d:
 					foreach (SchemaObjectName o in d.Objects)
@@ -44,14 +41,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 						Changed(table.IsTemp);
 					}
 					break;
-				case TruncateTableStatement t:
-				{
-					TableInfo table = session.Catalog.Require(t.TableName.BaseIdentifier.Value);
-					Execute("DELETE FROM " + Translator.Quote(table.Name));
-					if (table.Identity != null)
-						Execute("DELETE FROM " + (table.IsTemp ? "temp." : "") + "sqlite_sequence WHERE name = " + Translator.Literal(table.Name));
-					break;
-				}
 				case CreateIndexStatement c:
 				{
 					TableInfo table = session.Catalog.Require(c.OnName.BaseIdentifier.Value);
@@ -60,43 +49,8 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					Changed(table.IsTemp);
 					break;
 				}
-				case DropIndexStatement d:
-					foreach (DropIndexClauseBase clause in d.DropIndexClauses)
-					{
-						if (clause is DropIndexClause di)
-							Execute("DROP INDEX IF EXISTS " + Translator.Quote(di.Object.BaseIdentifier.Value + "." + di.Index.Value));
-						else if (clause is BackwardsCompatibleDropIndexClause old)
-							Execute("DROP INDEX IF EXISTS " + Translator.Quote(old.Index.BaseIdentifier.Value + "." + old.Index.ChildIdentifier.Value));
-					}
-					Changed(false);
-					break;
-				case ViewStatementBody v:
-				{
-					string name = v.SchemaObjectName.BaseIdentifier.Value;
-					Translator t = new Translator(f);
-					Query q = t.Query(v.SelectStatement.QueryExpression, new Scope(null), null);
-					if (t.Bindings.Count > 0)
-						throw new SqlError(1049, "A view cannot use variables.");
-					if (!(v is CreateViewStatement))
-						Execute("DROP VIEW IF EXISTS " + Translator.Quote(name));
-					string columns = v.Columns.Count > 0 ? " (" + string.Join(", ", v.Columns.Select(c => Translator.Quote(c.Value))) + ")" : "";
-					Execute("CREATE VIEW " + Translator.Quote(name) + columns + " AS " + q.Sql);
-					Changed(false);
-					break;
-				}
-				case DropViewStatement d:
-					foreach (SchemaObjectName o in d.Objects)
-						Execute("DROP VIEW " + (d.IsIfExists ? "IF EXISTS " : "") + Translator.Quote(o.BaseIdentifier.Value));
-					Changed(false);
-					break;
 				case CreateProcedureStatement c:
-					StoreProcedure(c, true, false);
-					break;
-				case CreateOrAlterProcedureStatement c:
-					StoreProcedure(c, true, true);
-					break;
-				case AlterProcedureStatement a:
-					StoreProcedure(a, false, false);
+					StoreProcedure(c);
 					break;
 				case DropProcedureStatement d:
 					foreach (SchemaObjectName o in d.Objects)
@@ -114,10 +68,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				case CreateDatabaseStatement c:
 					Server.CreateDatabase(c.DatabaseName.Value);
 					break;
-				case DropDatabaseStatement d:
-					foreach (Identifier name in d.Databases)
-						Server.DropDatabase(name.Value);
-					break;
 				case AlterDatabaseCollateStatement a:
 					using (SqliteConnection c = Server.Open(a.DatabaseName?.Value ?? session.Database))
 					using (SqliteCommand cmd = c.CreateCommand())
@@ -127,29 +77,14 @@ namespace Nordenex.Stubs.SqlServer.Engine
 						cmd.ExecuteNonQuery();
 					}
 					break;
-				case AlterDatabaseStatement _:
-				case CreateLoginStatement _:
-				case AlterLoginStatement _:
-				case DropLoginStatement _:
-				case CreateUserStatement _:
-				case AlterUserStatement _:
-				case DropUserStatement _:
-				case CreateRoleStatement _:
-				case AlterRoleStatement _:
-				case DropRoleStatement _:
-				case CreateSchemaStatement _:
-				case AlterAuthorizationStatement _:
-				case UpdateStatisticsStatement _:
-				case CreateStatisticsStatement _:
-				case AlterTableConstraintModificationStatement _:
-				case AlterTableSetStatement _:
+				case AlterDatabaseSetStatement a when a.Options.Count == 1 && (a.Options[0].OptionKind == DatabaseOptionKind.SingleUser || a.Options[0].OptionKind == DatabaseOptionKind.MultiUser):
+					Server.SetUserAccess(session, a.DatabaseName?.Value ?? session.Database, a.Options[0].OptionKind == DatabaseOptionKind.SingleUser, a.Termination != null && a.Termination.ImmediateRollback);
 					break;
-				case CreateFunctionStatement _:
-				case CreateTriggerStatement _:
-				case CreateTypeStatement _:
-				case DropFunctionStatement _:
-				case DropTriggerStatement _:
-					Console.Error.WriteLine("sqlserver: " + statement.GetType().Name + " is accepted without effect.");
+				case CreateLoginStatement c when c.Source is PasswordCreateLoginSource:
+					Server.CreateLogin(c.Name.Value);
+					break;
+				case CreateUserStatement c:
+					CreateUser(c);
 					break;
 				default:
 					throw Translator.Unsupported(statement);

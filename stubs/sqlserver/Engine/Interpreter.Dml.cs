@@ -99,6 +99,8 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			List<string> columns = spec.Columns.Count > 0
 				? spec.Columns.Select(c => c.MultiPartIdentifier.Identifiers.Last().Value).ToList()
 				: table.Columns.Where(c => !c.Identity && !c.Computed).Select(c => c.Name).ToList();
+			if (table.Identity != null && columns.Contains(table.Identity.Name, StringComparer.OrdinalIgnoreCase) && !string.Equals(session.IdentityInsert, table.Name, StringComparison.OrdinalIgnoreCase))
+				throw new SqlError(544, "Cannot insert explicit value for identity column in table '" + table.Name + "' when IDENTITY_INSERT is set to OFF.");
 			List<string> extra = table.Defaults.Keys.Where(k => !columns.Contains(k, StringComparer.OrdinalIgnoreCase)).ToList();
 			string source;
 			switch (spec.InsertSource)

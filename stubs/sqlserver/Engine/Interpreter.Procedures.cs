@@ -56,7 +56,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					StringBuilder text = new StringBuilder();
 					foreach (ValueExpression part in list.Strings)
 						text.Append(Values.ToText(Eval(part, f).Value));
-					Frame dynamic = new Frame(session, f.Out, f.InProc, f.ProcName) { Capture = f.Capture, TryDepth = f.TryDepth };
+					Frame dynamic = new Frame(session, f.Out, f.InProc, f.ProcName) { Capture = f.Capture };
 					bool noCount = session.NoCount;
 					try
 					{
@@ -76,7 +76,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			}
 		}
 
-		/// <summary>Calls a procedure: a built-in (sp_executesql and the installer's system procedures) or a stored one. Returns its status.</summary>
+		/// <summary>Calls a procedure: a built-in (sp_executesql, the installer's sp_addrolemember) or a stored one. Returns its status.</summary>
 		public int Call(string name, List<Argument> args, Frame caller)
 		{
 			string bare = name.Split('.').Last().Trim('[', ']');
@@ -84,38 +84,12 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			{
 				case "sp_executesql":
 					return ExecuteSql(args, caller);
-				case "sp_prepare": case "sp_prepexec":
-				{
-					int handle = session.Prepared.Count + 1;
-					session.Prepared[handle] = new[] { Values.ToText(args[1].Value), Values.ToText(args[2].Value) };
-					args[0].Value = handle;
-					args[0].Type = SqlType.Int;
-					if (bare.Equals("sp_prepare", StringComparison.OrdinalIgnoreCase))
-						return 0;
-					return ExecuteSql(new[] { new Argument { Value = args[2].Value }, new Argument { Value = args[1].Value } }.Concat(args.Skip(3)).ToList(), caller);
-				}
-				case "sp_execute":
-				{
-					string[] prepared;
-					if (!session.Prepared.TryGetValue((int)Values.ToLong(args[0].Value), out prepared))
-						throw new SqlError(8179, "Could not find prepared statement with handle " + args[0].Value + ".");
-					return ExecuteSql(new[] { new Argument { Value = prepared[1] }, new Argument { Value = prepared[0] } }.Concat(args.Skip(1)).ToList(), caller);
-				}
-				case "sp_unprepare":
-					session.Prepared.Remove((int)Values.ToLong(args[0].Value));
-					return 0;
-				case "sp_rename":
-					Rename(args);
-					return 0;
-				case "sp_addrolemember": case "sp_droprolemember": case "sp_addlogin": case "sp_droplogin": case "sp_grantdbaccess":
-				case "sp_revokedbaccess": case "sp_changedbowner": case "sp_defaultdb": case "sp_configure": case "sp_reset_connection":
-				case "sp_addsrvrolemember": case "sp_adduser": case "sp_dropuser": case "sp_recompile": case "sp_refreshview": case "sp_updatestats":
-				case "sp_grantlogin": case "sp_addextendedproperty": case "sp_dropextendedproperty": case "sp_updateextendedproperty":
-				case "sp_bindefault": case "sp_unbindefault": case "sp_bindrule": case "sp_dboption": case "sp_settriggerorder": case "sp_fulltext_database":
+				case "sp_addrolemember":
+					AddRoleMember(Values.ToText(args[0].Value), Values.ToText(args[1].Value));
 					return 0;
 			}
 			ProcedureStatementBody body = LoadProcedure(bare);
-			Frame frame = new Frame(session, caller.Out, true, bare) { Capture = caller.Capture, TryDepth = caller.TryDepth };
+			Frame frame = new Frame(session, caller.Out, true, bare) { Capture = caller.Capture };
 			List<Argument> positional = args.Where(a => a.Name == null).ToList();
 			HashSet<Argument> used = new HashSet<Argument>();
 			for (int i = 0; i < body.Parameters.Count; i++)
@@ -178,7 +152,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 						foreach (DeclareVariableElement v in d.Declarations)
 							declared[v.VariableName.Value] = Translator.TypeOf(v.DataType);
 			}
-			Frame frame = new Frame(session, caller.Out, true, null) { Capture = caller.Capture, TryDepth = caller.TryDepth };
+			Frame frame = new Frame(session, caller.Out, true, null) { Capture = caller.Capture };
 			for (int i = 2; i < args.Count; i++)
 			{
 				Argument a = args[i];
@@ -211,19 +185,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			return frame.ReturnValue;
 		}
 
-		/// <summary>sp_rename 'table', 'new' / sp_rename 'table.column', 'new', 'COLUMN'.</summary>
-		private void Rename(List<Argument> args)
-		{
-			string old = Values.ToText(args[0].Value);
-			string name = Values.ToText(args[1].Value);
-			string[] parts = old.Split('.').Select(p => p.Trim('[', ']')).ToArray();
-			if (args.Count > 2 && string.Equals(Values.ToText(args[2].Value), "COLUMN", StringComparison.OrdinalIgnoreCase))
-				Execute("ALTER TABLE " + Translator.Quote(parts[parts.Length - 2]) + " RENAME COLUMN " + Translator.Quote(parts[parts.Length - 1]) + " TO " + Translator.Quote(name));
-			else
-				Execute("ALTER TABLE " + Translator.Quote(parts[parts.Length - 1]) + " RENAME TO " + Translator.Quote(name));
-			Changed(false);
-		}
-
 		/// <summary>The stored text of a procedure, parsed; 2812 when there is none.</summary>
 		private ProcedureStatementBody LoadProcedure(string name)
 		{
@@ -239,8 +200,8 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			return Server.Parse(text).Batches[0].Statements.OfType<ProcedureStatementBody>().First();
 		}
 
-		/// <summary>CREATE/ALTER PROCEDURE: keeps the statement's own text under the procedure's name.</summary>
-		private void StoreProcedure(ProcedureStatementBody body, bool create, bool replace)
+		/// <summary>CREATE PROCEDURE: keeps the statement's own text under the procedure's name.</summary>
+		private void StoreProcedure(ProcedureStatementBody body)
 		{
 			string name = body.ProcedureReference.Name.BaseIdentifier.Value;
 			string text = OriginalText(body);
@@ -251,13 +212,11 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				cmd.Parameters.AddWithValue("@n", name);
 				exists = (long)cmd.ExecuteScalar() > 0;
 			}
-			if (create && exists && !replace)
+			if (exists)
 				throw new SqlError(2714, "There is already an object named '" + name + "' in the database.");
-			if (!create && !exists && !replace)
-				throw new SqlError(208, "Invalid object name '" + name + "'.");
 			using (SqliteCommand cmd = session.Connection.CreateCommand())
 			{
-				cmd.CommandText = "INSERT OR REPLACE INTO __tsql_procs (name, body) VALUES (@n, @b)";
+				cmd.CommandText = "INSERT INTO __tsql_procs (name, body) VALUES (@n, @b)";
 				cmd.Parameters.AddWithValue("@n", name);
 				cmd.Parameters.AddWithValue("@b", text);
 				cmd.ExecuteNonQuery();

@@ -21,7 +21,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 	public sealed partial class Interpreter
 	{
 		private readonly Session session;
-		private readonly HashSet<string> savepoints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		public Interpreter(Session session)
 		{
@@ -84,15 +83,12 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				try
 				{
 					flow = Exec(statement, frame);
-					if (!(statement is IfStatement || statement is WhileStatement || statement is BeginEndBlockStatement || statement is TryCatchStatement))
-						frame.Error = 0;
 				}
-				catch (SqlError e) when (frame.TryDepth == 0 && e.EndsStatementOnly)
+				catch (SqlError e) when (e.EndsStatementOnly)
 				{
 					if (e.Line == 0)
 						e.Line = statement.StartLine;
 					Report(e, frame);
-					frame.Error = e.Number;
 					continue;
 				}
 				catch (SqlError e)
@@ -190,48 +186,16 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				case ReturnStatement r:
 					f.ReturnValue = r.Expression == null ? 0 : (int)Values.ToLong(Eval(r.Expression, f).Value ?? 0);
 					return Flow.Return;
-				case TryCatchStatement tc:
-					return TryCatch(tc, f);
 				case ExecuteStatement e:
 					Execute(e, f);
 					return Flow.Next;
-				case BeginTransactionStatement _:
-					session.Begin(f.Out);
-					return Flow.Next;
-				case CommitTransactionStatement _:
-					session.Commit(f.Out);
-					return Flow.Next;
-				case RollbackTransactionStatement r:
-					if (r.Name?.Identifier != null && session.TranCount > 0 && savepoints.Contains(r.Name.Identifier.Value))
-						Execute("ROLLBACK TO " + Translator.Quote(r.Name.Identifier.Value));
-					else
-						session.Rollback(f.Out);
-					return Flow.Next;
-				case SaveTransactionStatement s:
-					if (s.Name?.Identifier != null && session.TranCount > 0)
-					{
-						Execute("SAVEPOINT " + Translator.Quote(s.Name.Identifier.Value));
-						savepoints.Add(s.Name.Identifier.Value);
-					}
-					return Flow.Next;
-				case PredicateSetStatement p:
-					if ((p.Options & SetOptions.NoCount) != 0)
-						session.NoCount = p.IsOn;
+				case PredicateSetStatement p when p.Options == SetOptions.NoCount:
+					session.NoCount = p.IsOn;
 					return Flow.Next;
 				case UseStatement u:
 					session.Use(u.DatabaseName.Value);
 					f.Out.WriteEnvChange(1, session.Database, "");
 					return Flow.Next;
-				case PrintStatement p:
-					f.Out.WriteError(new SqlError(0, Values.ToText(Eval(p.Expression, f).Value) ?? "", 0), true);
-					return Flow.Next;
-				case RaiseErrorStatement r:
-					RaiseError(r, f);
-					return Flow.Next;
-				case ThrowStatement t:
-					if (t.ErrorNumber == null)
-						throw f.Caught ?? new SqlError(10704, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
-					throw new SqlError((int)Values.ToLong(Eval(t.ErrorNumber, f).Value), Values.ToText(Eval(t.Message, f).Value), 16, (byte)Values.ToLong(Eval(t.State, f).Value));
 				case DeclareCursorStatement d:
 					f.Cursors[d.Name.Value] = new Cursor { Select = d.CursorDefinition.Select };
 					return Flow.Next;
@@ -256,23 +220,23 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					session.FetchStatus = 0;
 					return Flow.Next;
 				}
-				case CloseCursorStatement _:
-				case DeallocateCursorStatement _:
+				case DeallocateCursorStatement d:
+					FindCursor(d.Cursor, f);
+					f.Cursors.Remove(d.Cursor.Name.Value);
 					return Flow.Next;
-				case WaitForStatement _:
-				case GrantStatement _:
-				case DenyStatement _:
-				case RevokeStatement _:
-				case CheckpointStatement _:
-				case DbccStatement _:
-				case SetIdentityInsertStatement _:
-				case SetCommandStatement _:
-				case SetTransactionIsolationLevelStatement _:
-				case SetRowCountStatement _:
-				case SetOnOffStatement _:
-				case SetErrorLevelStatement _:
-				case SetTextSizeStatement _:
-				case LabelStatement _:
+				case GrantStatement g:
+					Grant(g);
+					return Flow.Next;
+				case SetIdentityInsertStatement si:
+				{
+					TableInfo table = session.Catalog.Require(si.Table.BaseIdentifier.Value);
+					if (table.Identity == null)
+						throw new SqlError(8106, "Table '" + table.Name + "' does not have the identity property. Cannot perform SET operation.");
+					session.IdentityInsert = si.IsOn ? table.Name : null;
+					return Flow.Next;
+				}
+				case SetCommandStatement sc when sc.Commands.Count == 1 && sc.Commands[0] is GeneralSetCommand g && g.CommandType == GeneralSetCommandType.LockTimeout:
+					session.SetLockTimeout((int)Values.ToLong(Eval(g.Parameter, f).Value));
 					return Flow.Next;
 				default:
 					return Ddl(statement, f);
@@ -290,52 +254,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			if (!f.Cursors.TryGetValue(id.Name.Value, out cursor))
 				throw new SqlError(16916, "A cursor with the name '" + id.Name.Value + "' does not exist.");
 			return cursor;
-		}
-
-		private Flow TryCatch(TryCatchStatement tc, Frame f)
-		{
-			f.TryDepth++;
-			try
-			{
-				return RunList(tc.TryStatements.Statements, f);
-			}
-			catch (SqlError e)
-			{
-				f.TryDepth--;
-				SqlError previous = f.Caught;
-				f.Caught = e;
-				try
-				{
-					return RunList(tc.CatchStatements.Statements, f);
-				}
-				finally
-				{
-					f.Caught = previous;
-					f.TryDepth++;
-				}
-			}
-			finally
-			{
-				f.TryDepth--;
-			}
-		}
-
-		private void RaiseError(RaiseErrorStatement r, Frame f)
-		{
-			object first = Eval(r.FirstParameter, f).Value;
-			string message = first is string s ? s : "Error " + first;
-			object[] args = r.OptionalParameters.Select(p => Eval(p, f).Value).ToArray();
-			int index = 0;
-			message = System.Text.RegularExpressions.Regex.Replace(message, @"%[-+ 0#]*\d*(?:\.\d+)?[dDiIsSuUxXoO]", m => index < args.Length ? Values.ToText(args[index++]) : m.Value);
-			int severity = (int)Values.ToLong(Eval(r.SecondParameter, f).Value);
-			byte state = (byte)Values.ToLong(Eval(r.ThirdParameter, f).Value);
-			int number = first is string ? 50000 : (int)Values.ToLong(first);
-			if (severity <= 10)
-			{
-				f.Out.WriteError(new SqlError(number, message, 0, state), true);
-				return;
-			}
-			throw new SqlError(number, message, (byte)Math.Min(severity, 25), state);
 		}
 
 		#region evaluation

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -9,8 +10,9 @@ using Microsoft.SqlServer.TransactSql.ScriptDom;
 namespace Nordenex.Stubs.SqlServer.Engine
 {
 	/// <summary>
-	/// What all connections share: the data folder (one SQLite file per database, "name.db"), a schema version per
-	/// database so cached catalogs notice DDL from other connections, and the parsed-script cache.
+	/// What all connections share: the data folder (one SQLite file per database, "name.db"; logins in master's),
+	/// a schema version per database so cached catalogs notice DDL from other connections, the open sessions and
+	/// the parsed-script cache.
 	/// </summary>
 	public sealed class Server
 	{
@@ -18,6 +20,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		private readonly ConcurrentDictionary<string, int> versions = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 		private readonly ConcurrentDictionary<string, TSqlScript> scripts = new ConcurrentDictionary<string, TSqlScript>();
 		private readonly object createLock = new object();
+		private readonly ConcurrentDictionary<Session, bool> sessions = new ConcurrentDictionary<Session, bool>();
 
 		public Server(string folder)
 		{
@@ -55,16 +58,73 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			}
 		}
 
-		public void DropDatabase(string database)
+		/// <summary>CREATE LOGIN: a login of the server, kept in master; 15025 when it exists.</summary>
+		public void CreateLogin(string name)
+		{
+			if (LoginExists(name))
+				throw new SqlError(15025, "The server principal '" + name + "' already exists.");
+			using (SqliteConnection c = Open("master"))
+			using (SqliteCommand cmd = c.CreateCommand())
+			{
+				cmd.CommandText = "INSERT INTO __tsql_logins (name) VALUES (@n)";
+				cmd.Parameters.AddWithValue("@n", name);
+				cmd.ExecuteNonQuery();
+			}
+		}
+
+		public bool LoginExists(string name)
+		{
+			using (SqliteConnection c = Open("master"))
+			using (SqliteCommand cmd = c.CreateCommand())
+			{
+				cmd.CommandText = "SELECT count(*) FROM __tsql_logins WHERE name = @n";
+				cmd.Parameters.AddWithValue("@n", name);
+				return (long)cmd.ExecuteScalar() > 0;
+			}
+		}
+
+		public void Register(Session session, bool open)
+		{
+			if (open)
+				sessions[session] = true;
+			else
+				sessions.TryRemove(session, out _);
+		}
+
+		/// <summary>Whether a session other than this one, and not killed, uses the database.</summary>
+		public bool InUseByOthers(Session session, string database)
+		{
+			return OthersIn(session, database).Length > 0;
+		}
+
+		private Session[] OthersIn(Session session, string database)
+		{
+			return sessions.Keys.Where(s => s != session && !s.Killed && string.Equals(s.Database, database, StringComparison.OrdinalIgnoreCase)).ToArray();
+		}
+
+		/// <summary>
+		/// ALTER DATABASE SET SINGLE_USER [WITH ROLLBACK IMMEDIATE] / MULTI_USER: kept in the database's meta and
+		/// checked when a session enters it. Other sessions in it are killed with ROLLBACK IMMEDIATE, else 5061.
+		/// </summary>
+		public void SetUserAccess(Session session, string database, bool single, bool rollbackImmediate)
 		{
 			if (!Exists(database))
-				throw new SqlError(3701, "Cannot drop the database '" + database + "', because it does not exist or you do not have permission.");
-			SqliteConnection.ClearAllPools();
-			string path = PathOf(database);
-			foreach (string file in new[] { path, path + "-wal", path + "-shm" })
-				if (File.Exists(file))
-					File.Delete(file);
-			Changed(database);
+				throw new SqlError(5011, "User does not have permission to alter database '" + database + "', the database does not exist, or the database is not in a state that allows access checks.");
+			if (single)
+			{
+				Session[] others = OthersIn(session, database);
+				if (others.Length > 0 && !rollbackImmediate)
+					throw new SqlError(5061, "ALTER DATABASE failed because a lock could not be placed on database '" + database + "'. Try again later.");
+				foreach (Session other in others)
+					other.Killed = true;
+			}
+			using (SqliteConnection c = Open(database))
+			using (SqliteCommand cmd = c.CreateCommand())
+			{
+				cmd.CommandText = "INSERT OR REPLACE INTO __tsql_meta (key, value) VALUES ('user_access', @v)";
+				cmd.Parameters.AddWithValue("@v", single ? "SINGLE_USER" : "MULTI_USER");
+				cmd.ExecuteNonQuery();
+			}
 		}
 
 		/// <summary>Opens a SQLite connection to a database with the T-SQL functions and collation registered.</summary>

@@ -8,11 +8,14 @@ namespace Nordenex.Stubs.SqlServer.Engine
 {
 	/// <summary>
 	/// The server side of one client connection (all its MARS sessions share it, as in SQL Server): the current
-	/// database and its SQLite connection, the transaction, @@IDENTITY, SET NOCOUNT and the catalog cache.
+	/// database and its SQLite connection, the transaction, @@IDENTITY, SET NOCOUNT, IDENTITY_INSERT and LOCK_TIMEOUT
+	/// and the catalog cache.
 	/// </summary>
 	public sealed class Session : IDisposable
 	{
 		private static long lastTransaction;
+		/// <summary>How long a statement waits for a lock with LOCK_TIMEOUT -1 (SQL Server waits without end).</summary>
+		private const int DefaultLockTimeout = 10000;
 
 		public readonly Server Server;
 		public readonly Catalog Catalog;
@@ -26,8 +29,11 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		public bool NoCount;
 		public int FetchStatus = -1;
 		public int Counter;
-		/// <summary>Statements prepared by SqlCommand.Prepare (sp_prepare/sp_prepexec): handle to parameter declaration and text.</summary>
-		public readonly Dictionary<int, string[]> Prepared = new Dictionary<int, string[]>();
+		/// <summary>The table of SET IDENTITY_INSERT ... ON, or null.</summary>
+		public string IdentityInsert;
+		private int lockTimeout = DefaultLockTimeout;
+		/// <summary>Set by ALTER DATABASE ... SET SINGLE_USER WITH ROLLBACK IMMEDIATE of another session.</summary>
+		public volatile bool Killed;
 		public byte[] CollationBytes = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
 		public Session(Server server)
@@ -43,6 +49,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				throw new SqlError(4060, "Cannot open database \"" + database + "\" requested by the login. The login failed.", 11);
 			loginDatabase = database;
 			Use(database);
+			Server.Register(this, true);
 		}
 
 		/// <summary>USE: switches the SQLite connection to another database file.</summary>
@@ -50,13 +57,27 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		{
 			if (!Server.Exists(database))
 				throw new SqlError(911, "Database '" + database + "' does not exist. Make sure that the name is entered correctly.");
+			SqliteConnection opened = Server.Open(database);
+			if (Meta(opened, "user_access") == "SINGLE_USER" && Server.InUseByOthers(this, database))
+			{
+				opened.Dispose();
+				throw new SqlError(924, "Database '" + database + "' is already open and can only have one user at a time.");
+			}
 			if (TranCount > 0)
 				Rollback(null);
 			Connection?.Dispose();
-			Connection = Server.Open(database);
+			Connection = opened;
 			Database = database;
 			Catalog.Invalidate();
-			CollationBytes = CollationOf(Meta("collation"));
+			CollationBytes = CollationOf(Meta(Connection, "collation"));
+			SetLockTimeout(lockTimeout);
+		}
+
+		/// <summary>SET LOCK_TIMEOUT: milliseconds to wait for a lock before 1222; -1 waits as long as the stand-in waits.</summary>
+		public void SetLockTimeout(int milliseconds)
+		{
+			lockTimeout = milliseconds < 0 ? DefaultLockTimeout : milliseconds;
+			Run("PRAGMA busy_timeout = " + lockTimeout);
 		}
 
 		/// <summary>A pooled connection taken again: undo what the last user left (transaction, database, SET NOCOUNT).</summary>
@@ -68,11 +89,13 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				Use(loginDatabase);
 			NoCount = false;
 			Identity = null;
+			IdentityInsert = null;
+			SetLockTimeout(DefaultLockTimeout);
 		}
 
-		public string Meta(string key)
+		private static string Meta(SqliteConnection connection, string key)
 		{
-			using (SqliteCommand cmd = Connection.CreateCommand())
+			using (SqliteCommand cmd = connection.CreateCommand())
 			{
 				cmd.CommandText = "SELECT value FROM __tsql_meta WHERE key = @k";
 				cmd.Parameters.AddWithValue("@k", key);
@@ -137,15 +160,11 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			switch (id)
 			{
 				case 10: return "sp_executesql";
-				case 11: return "sp_prepare";
-				case 12: return "sp_execute";
-				case 13: return "sp_prepexec";
-				case 15: return "sp_unprepare";
 				default: throw new SqlError(2812, "Could not find stored procedure number " + id + ".");
 			}
 		}
 
-		/// <summary>Transaction-manager requests: 5 begin, 7 commit, 8 rollback, 9 save (ignored).</summary>
+		/// <summary>Transaction-manager requests: 5 begin, 7 commit, 8 rollback.</summary>
 		public void TransactionRequest(int type, TokenWriter w)
 		{
 			switch (type)
@@ -153,7 +172,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				case 5: Begin(w); break;
 				case 7: Commit(w); break;
 				case 8: Rollback(w); break;
-				case 9: break;
 				default: throw new SqlError(3971, "The server failed to resume the transaction.");
 			}
 			w.WriteDone(TokenWriter.Done, 0, 0, 0, false);
@@ -208,6 +226,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 
 		public void Dispose()
 		{
+			Server.Register(this, false);
 			try
 			{
 				if (TranCount > 0)

@@ -276,12 +276,6 @@ namespace Nordenex.Stubs.SqlServer.Engine
 				}
 				case JoinParenthesisTableReference p:
 					return "(" + Table(p.Join, scope) + ")";
-				case GlobalFunctionTableReference fn when fn.Name.Value.Equals("string_split", StringComparison.OrdinalIgnoreCase):
-				{
-					string alias = fn.Alias?.Value ?? "string_split";
-					scope.Sources.Add(new Source { Alias = alias, Table = alias, Columns = new List<ResultColumn> { new ResultColumn("value", SqlType.NVarCharMax) } });
-					return "(SELECT value AS \"value\" FROM json_each(tsql_split(" + Expr(fn.Parameters[0], scope).Sql + ", " + Expr(fn.Parameters[1], scope).Sql + "))) AS " + Quote(alias);
-				}
 				case VariableMethodCallTableReference nodes:
 					return XmlNodes(new Tx(Bind(nodes.Variable.Name), SqlType.Xml), false, nodes.MethodName.Value, nodes.Parameters, nodes.Alias?.Value, nodes.Columns, scope);
 				case SchemaObjectFunctionTableReference fn:
@@ -368,52 +362,27 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			switch (name)
 			{
 				case "count": return new Tx("count(" + list + ")" + over, SqlType.Int);
-				case "count_big": return new Tx("count(" + list + ")" + over, SqlType.BigInt);
 				case "sum":
 					return new Tx("sum(" + list + ")" + over, first.IsInteger ? (first.Kind == SqlKind.BigInt ? SqlType.BigInt : SqlType.Int) : first.Kind == SqlKind.Decimal ? new SqlType(SqlKind.Decimal, 0, 38, first.Scale) : first);
-				case "avg":
-					return first.IsInteger ? new Tx("tsql_int(avg(" + list + ")" + over + ")", first.Kind == SqlKind.BigInt ? SqlType.BigInt : SqlType.Int) : new Tx("avg(" + list + ")" + over, first);
 				case "min": case "max": return new Tx(name + "(" + list + ")" + over, first);
-				case "row_number": case "rank": case "dense_rank": return new Tx(name + "()" + over, SqlType.BigInt);
-				case "ntile": return new Tx("ntile(" + list + ")" + over, SqlType.BigInt);
-				case "string_agg": return new Tx("group_concat(" + list + ")", SqlType.NVarCharMax);
+				case "dense_rank": return new Tx(name + "()" + over, SqlType.BigInt);
 				case "isnull": return new Tx("ifnull(" + list + ")", first.Kind == SqlKind.Unknown ? args[1].Type : first);
 				case "len": return new Tx("length(rtrim(" + list + "))", SqlType.Int);
-				case "datalength": return new Tx("(length(CAST(" + list + " AS BLOB))" + (first.Kind == SqlKind.NVarChar || first.Kind == SqlKind.NChar || first.Kind == SqlKind.NText ? " * 2" : "") + ")", SqlType.Int);
-				case "ltrim": case "rtrim": case "trim": case "lower": case "upper": case "abs": case "sign":
+				case "ltrim": case "rtrim": case "lower":
 					return new Tx(name + "(" + list + ")", first);
 				case "substring": return new Tx("substr(" + list + ")", first);
 				case "left": return new Tx("substr(" + args[0].Sql + ", 1, " + args[1].Sql + ")", first);
-				case "right": case "charindex": case "replace": case "replicate": case "reverse": case "stuff": case "patindex":
-					return new Tx("tsql_" + name + "(" + list + ")", name == "charindex" || name == "patindex" ? SqlType.Int : name == "replicate" || name == "stuff" ? new SqlType(SqlKind.NVarChar, -1) : first);
-				case "space": return new Tx("tsql_replicate(' ', " + list + ")", SqlType.VarCharMax);
-				case "str": return new Tx("tsql_strn(" + list + ")", new SqlType(SqlKind.VarChar, 10));
-				case "concat": return new Tx("(" + string.Join(" || ", args.Select(a => "coalesce(" + a.Sql + ", '')")) + ")", SqlType.NVarCharMax);
-				case "char": case "nchar": return new Tx("char(" + list + ")", new SqlType(name == "char" ? SqlKind.Char : SqlKind.NChar, 1));
-				case "ascii": case "unicode": return new Tx("unicode(" + list + ")", SqlType.Int);
-				case "getdate": case "sysdatetime": case "current_timestamp": return Now(true);
-				case "getutcdate": case "sysutcdatetime": return Now(false);
+				case "charindex": return new Tx("tsql_charindex(" + list + ")", SqlType.Int);
+				case "replace": return new Tx("tsql_replace(" + list + ")", first);
+				case "getdate": return Now(true);
+				case "getutcdate": return Now(false);
 				case "dateadd": return new Tx("tsql_dateadd(" + DatePart(f.Parameters[0]) + ", " + args[1].Sql + ", " + args[2].Sql + ")", SqlType.DateTime);
-				case "datediff": return new Tx("tsql_datediff(" + DatePart(f.Parameters[0]) + ", " + args[1].Sql + ", " + args[2].Sql + ")", SqlType.Int);
-				case "datepart": return new Tx("tsql_datepart(" + DatePart(f.Parameters[0]) + ", " + args[1].Sql + ")", SqlType.Int);
-				case "year": case "month": case "day": return new Tx("tsql_datepart('" + name + "', " + list + ")", SqlType.Int);
-				case "round": return new Tx("tsql_round(" + list + ")", first);
-				case "floor": case "ceiling": return new Tx("tsql_" + name + "(" + list + ")", first);
-				case "power": case "sqrt": case "rand": case "log": case "exp": return new Tx("tsql_" + name + "(" + list + ")", SqlType.Float);
-				case "newid": return new Tx("tsql_newid()", SqlType.Guid);
-				case "scope_identity": case "ident_current": return new Tx(Bind("@@identity"), SqlType.Identity);
-				case "isnumeric": return new Tx("tsql_isnumeric(" + list + ")", SqlType.Int);
+				case "month": case "day": return new Tx("tsql_datepart('" + name + "', " + list + ")", SqlType.Int);
 				case "object_id": return new Tx(ObjectId(args[0].Sql), SqlType.Int);
 				case "col_length": return new Tx("(SELECT tsql_collength(p.type) FROM pragma_table_info(tsql_objname(" + args[0].Sql + ")) p WHERE p.name = " + args[1].Sql + " COLLATE NOCASE)", SqlType.SmallInt);
-				case "objectproperty": return new Tx("1", SqlType.Int);
-				case "db_name": return new Tx(Bind("@@dbname"), new SqlType(SqlKind.NVarChar, 128));
-				case "error_message": case "error_procedure": return new Tx(Bind("@@" + name), SqlType.NVarCharMax);
-				case "error_number": case "error_severity": case "error_state": case "error_line": return new Tx(Bind("@@" + name), SqlType.Int);
-				case "suser_sname": case "user_name": case "suser_name": case "system_user": case "host_name": case "app_name": case "schema_name":
-					return new Tx("'dbo'", new SqlType(SqlKind.NVarChar, 128));
-				case "xact_state": return new Tx("(CASE WHEN " + Bind("@@trancount") + " > 0 THEN 1 ELSE 0 END)", SqlType.SmallInt);
+				case "objectproperty": return new Tx(ObjectProperty(args[0].Sql, args[1].Sql), SqlType.Int);
 				default:
-					return new Tx(name + "(" + list + ")" + over, first);
+					throw new SqlError(195, "'" + f.FunctionName.Value + "' is not a recognized built-in function name.", 15);
 			}
 		}
 
@@ -431,6 +400,17 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			if (over.OrderByClause != null)
 				parts.Add(OrderBy(over.OrderByClause, scope).Trim());
 			return " OVER (" + string.Join(" ", parts) + ")";
+		}
+
+		/// <summary>
+		/// OBJECTPROPERTY(id, property) from what the object is (a procedure, a user table); the stand-in holds no
+		/// extended, replication or shipped procedures and no functions. NULL for an unknown id or property.
+		/// </summary>
+		private static string ObjectProperty(string id, string property)
+		{
+			return "(SELECT CASE lower(" + property + ") WHEN 'isprocedure' THEN xtype = 'P' WHEN 'isusertable' THEN xtype = 'U'"
+				+ " WHEN 'isextendedproc' THEN 0 WHEN 'isreplproc' THEN 0 WHEN 'ismsshipped' THEN 0 WHEN 'isscalarfunction' THEN 0 WHEN 'istablefunction' THEN 0 END"
+				+ " FROM (" + SystemViews.Objects + ") WHERE id = " + id + ")";
 		}
 
 		/// <summary>OBJECT_ID('[dbo].[name]'): a number for a table, view or procedure that exists, else NULL.</summary>

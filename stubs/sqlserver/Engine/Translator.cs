@@ -207,44 +207,14 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					}
 					return new Tx(sb.Append(" END").ToString(), type);
 				}
-				case IIfCall iif:
-				{
-					Tx a = Expr(iif.ThenExpression, scope);
-					Tx b = Expr(iif.ElseExpression, scope);
-					return new Tx("(CASE WHEN " + Bool(iif.Predicate, scope) + " THEN " + a.Sql + " ELSE " + b.Sql + " END)", SqlType.Higher(a.Type, b.Type));
-				}
-				case CoalesceExpression co:
-				{
-					List<Tx> items = co.Expressions.Select(x => Expr(x, scope)).ToList();
-					SqlType type = items.Aggregate(SqlType.Unknown, (t, x) => SqlType.Higher(t, x.Type));
-					return new Tx("coalesce(" + string.Join(", ", items.Select(x => x.Sql)) + (items.Count == 1 ? ", NULL" : "") + ")", type);
-				}
-				case NullIfExpression ni:
-				{
-					Tx a = Expr(ni.FirstExpression, scope);
-					return new Tx("nullif(" + a.Sql + ", " + Expr(ni.SecondExpression, scope).Sql + ")", a.Type);
-				}
 				case CastCall cast:
-					return Convert(Expr(cast.Parameter, scope), TypeOf(cast.DataType), null);
-				case TryCastCall cast:
 					return Convert(Expr(cast.Parameter, scope), TypeOf(cast.DataType), null);
 				case ConvertCall convert:
 					return Convert(Expr(convert.Parameter, scope), TypeOf(convert.DataType), convert.Style == null ? null : Expr(convert.Style, scope).Sql);
-				case TryConvertCall convert:
-					return Convert(Expr(convert.Parameter, scope), TypeOf(convert.DataType), convert.Style == null ? null : Expr(convert.Style, scope).Sql);
-				case ParameterlessCall pc:
-					if (pc.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp)
-						return Now(true);
-					return new Tx("'dbo'", new SqlType(SqlKind.NVarChar, 128));
 				case LeftFunctionCall left:
 				{
 					Tx a = Expr(left.Parameters[0], scope);
 					return new Tx("substr(" + a.Sql + ", 1, " + Expr(left.Parameters[1], scope).Sql + ")", a.Type);
-				}
-				case RightFunctionCall right:
-				{
-					Tx a = Expr(right.Parameters[0], scope);
-					return new Tx("tsql_right(" + a.Sql + ", " + Expr(right.Parameters[1], scope).Sql + ")", a.Type);
 				}
 				case FunctionCall f:
 					return Function(f, scope);
@@ -269,11 +239,8 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			switch (key)
 			{
 				case "@@identity": return new Tx(Bind("@@identity"), SqlType.Identity);
-				case "@@rowcount": case "@@error": case "@@trancount": case "@@fetch_status": case "@@spid":
-				case "@@datefirst": case "@@nestlevel": case "@@max_precision": case "@@procid":
+				case "@@rowcount": case "@@fetch_status":
 					return new Tx(Bind(key), SqlType.Int);
-				case "@@version": case "@@servername": case "@@language": case "@@servicename":
-					return new Tx(Bind(key), new SqlType(SqlKind.NVarChar, 256));
 				default:
 					throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15);
 			}

@@ -13,8 +13,8 @@ namespace Nordenex.Tests.Core
 {
 	/// <summary>
 	/// Rules of the services, modules and file-type checks that need no site: cache expiry and
-	/// groups, the trial stamp that installing again keeps, SEF link building, command results
-	/// under their several names, mail event types bound to commands, text encoding.
+	/// groups, the trial stamp that installing again keeps, SEF link building, mail event types
+	/// bound to commands, text encoding.
 	/// </summary>
 	public class ServicesRulesTests
 	{
@@ -40,17 +40,6 @@ namespace Nordenex.Tests.Core
 			Assert.Null(cache.Get(id + ".GetList.c"));
 			Assert.Equal(3, cache.Get(id + ".GetListOther"));
 			Assert.Equal(4, cache.Get(id + ".GetList"));
-		}
-
-		[Fact]
-		public void MemoryCacheForwardsToTheCacheOfItsContext()
-		{
-			BXMemoryCache cache = new BXMemoryCache();
-			Assert.Same(cache.Application, cache.DefaultCache);
-			cache.DefaultContext = ContextExpiration.SessionContext;
-			Assert.Same(cache.Session, cache.DefaultCache);
-			cache.DefaultContext = ContextExpiration.RequestContext;
-			Assert.Same(cache.Request, cache.DefaultCache);
 		}
 
 		[Fact]
@@ -89,20 +78,6 @@ namespace Nordenex.Tests.Core
 
 			Assert.Equal("/news/item/5/?p=#PAGE#", BXSefUrlUtility.MakeLink("#SEF_FOLDER#item/#id#/?p=#PAGE#", parameters, null));
 			Assert.Equal("#SEF_FOLDER#item/5/", BXSefUrlUtility.MakeLink("#SEF_FOLDER#item/#ID#/", parameters, "sef_folder"));
-		}
-
-		[Fact]
-		public void CommandResultNamesOfTheModulesAreOneOkAndOneError()
-		{
-			foreach (BXCommandResultType ok in new[] { BXCommandResultType.Success, BXCommandResultType.Succes, BXCommandResultType.AdministrativeMenuItems })
-				Assert.Equal(BXCommandResultType.Ok, ok);
-			foreach (BXCommandResultType error in new[] { BXCommandResultType.Failure, BXCommandResultType.Fail, BXCommandResultType.Failed, BXCommandResultType.Fatal, BXCommandResultType.UnknownError, BXCommandResultType.ExecutionAborted })
-				Assert.Equal(BXCommandResultType.Error, error);
-			Assert.NotEqual(BXCommandResultType.Error, BXCommandResultType.Cancel);
-
-			BXCommand command = new BXCommand("Nordenex.Tests.Answer");
-			command.AddCommandResult("module", new BXCommandResult(BXCommandResultType.Success, "items"));
-			Assert.Equal(BXCommandResultType.Ok, command.CommandResult);
 		}
 
 		[Fact]

@@ -33,6 +33,15 @@ namespace Nordenex.Tests.Site
 			SqlConnection.ClearAllPools();
 			Assert.True(BXInstaller.CheckConnection(connectionString));
 
+			string master = builder.ToString();
+			string login = "nx" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			BXInstaller.CreateDbUser(master, login, "Login!123");
+			Assert.Throws<SqlException>(() => BXInstaller.CreateDbUser(master, login, "Login!123"));
+			BXInstaller.SetDbUser(master, login, new SqlConnectionStringBuilder(connectionString).InitialCatalog);
+			BXInstaller.AlterCollationDb(master, new SqlConnectionStringBuilder(connectionString).InitialCatalog);
+			// Single-user mode has ended the pooled sessions in the database.
+			SqlConnection.ClearAllPools();
+
 			BXInstaller.RestoreDb(connectionString, site.PhysicalPath);
 			BXInstaller.RestoreDb(connectionString, site.PhysicalPath);
 			site.Run(cs => { BXInstaller.RegisterAgent(cs); return null; }, connectionString);
@@ -83,10 +92,12 @@ namespace Nordenex.Tests.Site
 		}
 
 		[Fact]
-		public void TrialStampMovedBackStopsTheWorkUntilItIsRestored()
+		public void AlteredTrialStampStopsTheWorkWhateverTheTrialFlagSaysUntilItIsRestored()
 		{
 			string stampFile = Path.Combine(site.PhysicalPath, "nordenex/modules/main/systemuser.dat");
+			string configFile = Path.Combine(site.PhysicalPath, "nordenex/modules/main/module.config");
 			string stamp = File.ReadAllText(stampFile);
+			string config = File.ReadAllText(configFile);
 			Assert.Equal("True 30", site.Run(_ =>
 			{
 				int days;
@@ -99,23 +110,30 @@ namespace Nordenex.Tests.Site
 			File.WriteAllText(stampFile, (start - TimeSpan.FromDays(31).Ticks) + stamp.Substring(stamp.IndexOf(':')));
 			try
 			{
-				Assert.Equal("stopped", site.Run(_ =>
+				foreach (string flag in new[] { "<trial>Y</trial>", "<trial>N</trial>", "" })
 				{
-					try
+					File.WriteAllText(configFile, config.Replace("<trial>Y</trial>", flag));
+					Assert.Equal("True 0 stopped", site.Run(_ =>
 					{
-						BXHashAdminManager.Check();
-						return "passed";
-					}
-					catch (Nordenex.Security.BXSecurityException)
-					{
-						return "stopped";
-					}
-				}));
+						int days;
+						bool limited = BXHashAdminManager.CalcLeft(out days);
+						try
+						{
+							BXHashAdminManager.Check();
+							return limited + " " + days + " passed";
+						}
+						catch (Nordenex.Security.BXSecurityException)
+						{
+							return limited + " " + days + " stopped";
+						}
+					}));
+				}
 				Assert.Equal(500, site.Request("GET", "/Default.aspx").Status);
 			}
 			finally
 			{
 				File.WriteAllText(stampFile, stamp);
+				File.WriteAllText(configFile, config);
 			}
 			Assert.Equal(200, site.Request("GET", "/Default.aspx").Status);
 		}

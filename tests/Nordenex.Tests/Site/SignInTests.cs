@@ -39,6 +39,7 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(AdminPage, signIn.Headers["Location"]);
 			string cookie = signIn.CookieHeader;
 			Assert.Contains(".NXAUTH=", cookie);
+			Assert.DoesNotMatch("(?i)domain=\\s*(;|$)", signIn.Cookies.Find(c => c.StartsWith(".NXAUTH=")));
 
 			SiteResponse admin = site.Request("GET", AdminPage, null, cookie);
 			Assert.Equal(200, admin.Status);

@@ -33,6 +33,9 @@ namespace Nordenex.Tests.Site
 			SiteResponse rewritten = site.Request("GET", "/Default.aspx?ACTUAL_PAGE_URL=%2Flogin.aspx");
 			Assert.Equal(200, rewritten.Status);
 			Assert.Contains("tbxLogin", rewritten.Body);
+			SiteResponse withQuery = site.Request("GET", "/Default.aspx?ACTUAL_PAGE_URL=%2Flogin.aspx%3FReturnUrl%3D%252F");
+			Assert.Equal(200, withQuery.Status);
+			Assert.Contains("tbxLogin", withQuery.Body);
 
 			File.WriteAllText(Path.Combine(site.PhysicalPath, "failing.aspx"),
 				"<%@ Page Language=\"C#\" %><% throw new InvalidOperationException(\"failing page of the test\"); %>");
