@@ -274,10 +274,8 @@ namespace Nordenex.Blog
 			var site = (BXSite)entityValue;
 			try
 			{
-				// Links are loaded before the transaction opens. Each one is then deleted inside
-				// the transaction.
-				var categories = BXBlogCategory2Site.GetList(
-					new BXFilter(new BXFilterItem(BXBlogCategory2Site.Fields.SiteId, BXSqlFilterOperators.Equal, site.Id)));
+				// The site's links are deleted by one filter inside the transaction.
+				var filter = new BXFilter(new BXFilterItem(BXBlogCategory2Site.Fields.SiteId, BXSqlFilterOperators.Equal, site.Id));
 				var connection = new BXSqlConnection();
 				BXSqlTransaction transaction = null;
 				try
@@ -285,8 +283,7 @@ namespace Nordenex.Blog
 					connection.Open();
 					transaction = connection.BeginTransaction();
 
-					foreach (var item in categories)
-						item.Delete(connection, transaction);
+					BXBlogCategory2Site.Delete(filter, connection, transaction);
 
 					// All deletions commit together. On any failure everything is rolled back and
 					// rethrown, and the outer catch records an error result instead of letting the
@@ -630,7 +627,7 @@ namespace Nordenex.Blog
 				var roleTask = BXRoleTaskManager.GetByName(pair.Key);
 				if (roleTask == null)
 				{
-					roleTask = BXRoleTaskManager.Create(pair.Key, BXBlogModule.GetMessage("Task." + pair.Key + ".Title"));
+					roleTask = BXRoleTaskManager.Create(pair.Key, BXBlogModule.GetMessage("Task." + pair.Key + ".Title"), null);
 				}
 
 				// Operations are bound only to a task that has none. A task that already has

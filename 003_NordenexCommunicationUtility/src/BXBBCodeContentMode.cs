@@ -14,8 +14,9 @@ namespace Nordenex.CommunicationUtility
 		/// </summary>
 		DontProcess = Single,
 		/// <summary>
-		/// The inner content is processed as child tags, as the default processor does.
+		/// The inner content, up to the closing tag, goes raw to the processor's Close, which
+		/// processes it as child tags itself.
 		/// </summary>
-		ProcessAsChildTags = PassthroughBlock
+		ProcessAsChildTags = Special
 	}
 }

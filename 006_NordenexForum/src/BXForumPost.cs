@@ -393,7 +393,7 @@ namespace Nordenex.Forum
 
 		protected override void UpdateAfterSuccess()
 		{
-			bool indexContent = false;
+			bool indexContent = true;
 
 			BXForumIndexingCache cache = new BXForumIndexingCache();
 
@@ -413,9 +413,8 @@ namespace Nordenex.Forum
 				// Update forums...
 				if (this.ForumId != this._oldPost.ForumId)
 				{
-					// indexContent becomes true only when the forum changed and the new forum
-					// exists with indexing on. In every other case the post is removed from the
-					// index below, even if it is approved.
+					// After a move the new forum decides: one with indexing off takes the post
+					// out of the index below. Otherwise IndexContent checks the forum itself.
 					BXForumCollection forums = BXForum.GetList(new BXFilter(new BXFilterItem(BXForum.Fields.Id, BXSqlFilterOperators.Equal, this.ForumId)), null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXForum.Fields.IndexContent), new BXQueryParams(new BXPagingOptions(0, 1)));
 					BXForum forum = forums.Count > 0 ? forums[0] : null;
 					if (forum != null)

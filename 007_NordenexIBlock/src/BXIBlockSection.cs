@@ -199,9 +199,72 @@ namespace Nordenex.IBlock
 
 			return GetList(filter, new BXOrderBy(new BXOrderByPair(Fields.LeftMargin, BXOrderByDirection.Asc)));
 		}
+
+		/// <summary>
+		/// Places every section of the block in its tree by the parent section: the nested-set
+		/// margins and the depth, siblings in the order of Sort and Name, and ActiveGlobal from the
+		/// section and its parents.
+		/// </summary>
+		private static void RebuildTree(int iblockId, BXSqlTransaction trans)
+		{
+			BXQueryParams queryParams = new BXQueryParams();
+			queryParams.Transaction = trans;
+			BXIBlockSectionCollection sections = GetList(
+				new BXFilter(new BXFilterItem(Fields.IBlockId, BXSqlFilterOperators.Equal, iblockId)),
+				new BXOrderBy(new BXOrderByPair(Fields.Sort, BXOrderByDirection.Asc), new BXOrderByPair(Fields.Name, BXOrderByDirection.Asc), new BXOrderByPair(Fields.ID, BXOrderByDirection.Asc)),
+				null,
+				queryParams);
+
+			int margin = 0;
+			PlaceChildren(sections, 0, 1, true, ref margin, trans);
+		}
+
+		/// <summary>
+		/// Numbers the children of the parent (0 for the top) and their subtrees from margin on.
+		/// </summary>
+		private static void PlaceChildren(BXIBlockSectionCollection sections, int parentId, int depthLevel, bool parentActive, ref int margin, BXSqlTransaction trans)
+		{
+			foreach (BXIBlockSection section in sections)
+			{
+				if (section.SectionId != parentId)
+					continue;
+
+				bool activeGlobal = parentActive && section.Active;
+				int leftMargin = ++margin;
+				PlaceChildren(sections, section.Id, depthLevel + 1, activeGlobal, ref margin, trans);
+				int rightMargin = ++margin;
+
+				using (BXSqlCommand cmd = new BXSqlCommand("UPDATE b_IBlockSection SET LeftMargin = @LeftMargin, RightMargin = @RightMargin, DepthLevel = @DepthLevel, ActiveGlobal = @ActiveGlobal WHERE ID = @ID").InTransaction(trans))
+				{
+					cmd.Parameters.Add(BXDatabaseHelper.CreateInputParam("@LeftMargin", SqlDbType.Int, leftMargin));
+					cmd.Parameters.Add(BXDatabaseHelper.CreateInputParam("@RightMargin", SqlDbType.Int, rightMargin));
+					cmd.Parameters.Add(BXDatabaseHelper.CreateInputParam("@DepthLevel", SqlDbType.Int, depthLevel));
+					cmd.Parameters.Add(BXDatabaseHelper.CreateInputParam("@ActiveGlobal", SqlDbType.Char, activeGlobal ? "Y" : "N"));
+					cmd.Parameters.Add(BXDatabaseHelper.CreateInputParam("@ID", SqlDbType.Int, section.Id));
+					cmd.ExecuteNonQuery();
+				}
+			}
+		}
 		#endregion
 
 		#region event handlers
+		/// <summary>
+		/// Places the new section in the tree of its block, in the same transaction.
+		/// </summary>
+		protected override void CreateAdditionalEntities(BXSqlConnection conn, BXSqlTransaction trans)
+		{
+			RebuildTree(IBlockId, trans);
+		}
+
+		/// <summary>
+		/// Places the changed section (e.g. under another parent) in the tree of its block, in the
+		/// same transaction.
+		/// </summary>
+		protected override void UpdateAdditionalEntities(BXSqlConnection conn, BXSqlTransaction trans)
+		{
+			RebuildTree(IBlockId, trans);
+		}
+
 		/// <summary>
 		/// Deletes the nested sections (each with its own nested sections) and the links of the
 		/// elements to this section, in the same transaction.

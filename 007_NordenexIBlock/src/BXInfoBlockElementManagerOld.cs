@@ -671,9 +671,8 @@ namespace Nordenex.IBlock
 				command.Parameters.Add("itemGroup", element.IBlockId);
 				command.Parameters.Add("itemId", element.ElementId);
 				command.Parameters.Add("sites", iblock.Sites);
-				command.Parameters.Add("fromDate", element.ActiveFromDate);
-				command.Parameters.Add("toDate", element.ActiveToDate);
-				command.Parameters.Add("toDate", element.ActiveToDate);
+				command.Parameters.Add("dateFrom", element.ActiveFromDate);
+				command.Parameters.Add("dateTo", element.ActiveToDate);
 
 				BXParamsBag<object> operationPermission = new BXParamsBag<object>();
 				operationPermission.Add("operationName", "IBlockRead");

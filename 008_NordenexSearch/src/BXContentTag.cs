@@ -219,6 +219,33 @@ namespace Nordenex.Search
 			}
 		}
 
+		/// <summary>Теги со статусом не ниже <paramref name="minimalStatus"/>, каждый с числом проиндексированных фраз с ним (<see cref="TagCount"/>) и самой поздней датой их контента (<see cref="LastUpdate"/>).</summary>
+		/// <param name="orderBy">Порядок тегов; <see langword="null"/> - без сортировки.</param>
+		public static BXContentTagCollection GetListWithCount(BXContentTagStatus minimalStatus, BXContentTagOrderBy orderBy, IBXTextEncoder textEncoder)
+		{
+			using(BXSqlCommand comm = new BXSqlCommand())
+			{
+				StringBuilder sql = new StringBuilder("SELECT tt.id AS Id, tt.nameLower AS Name, tt.status AS Status, COUNT(content.id) AS tagCount, MAX(content.contentDate) AS lastUpdate");
+				sql.AppendLine(" FROM b_Search_Tags tt LEFT JOIN b_Search_ContentTags ct ON ct.tagId = tt.id LEFT JOIN b_Search_Content content ON content.id = ct.contentId");
+				sql.AppendLine(" WHERE tt.status >= @minStatus GROUP BY tt.id, tt.nameLower, tt.status");
+				if(orderBy != null)
+					orderBy.BuildSql(sql);
+				comm.CommandText = sql.ToString();
+				comm.PushParam("@minStatus", SqlDbType.Int, minimalStatus);
+
+				BXContentTagCollection tags = new BXContentTagCollection();
+				using(BXSqlDataReader reader = comm.ExecuteReader())
+					while(reader.Read())
+					{
+						BXContentTag tag = LoadFromReader(reader, textEncoder);
+						tag.count = Convert.ToInt32(reader["tagCount"]);
+						tag.lastUpdate = reader.IsDBNull(reader.GetOrdinal("lastUpdate")) ? DateTime.MinValue : Convert.ToDateTime(reader["lastUpdate"]);
+						tags.Add(tag);
+					}
+				return tags;
+			}
+		}
+
 		#endregion
 
 		#region Scheme

@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Text;
 using Nordenex.DataLayer;
+using Nordenex.DataTypes;
+using Nordenex.Modules;
 
 namespace Nordenex.Search
 {
@@ -29,6 +32,32 @@ namespace Nordenex.Search
 				foreach (BXFormFilterItem item in filter)
 					group.Add(new BXSearchContentFilterItem(item.filterName, item.filterOperator, item.filterValue));
 			return group;
+		}
+
+		/// <summary>
+		/// The search scopes the modules offer through Nordenex.Search.ProvideFilter: each answer
+		/// {name, systemName, moduleId, itemGroup, param1} gives a form filter on the columns it names.
+		/// </summary>
+		public static List<BXSearchContentFilterInfo> GetFilters()
+		{
+			BXCommand command = new BXCommand("Nordenex.Search.ProvideFilter");
+			command.Send();
+			List<BXSearchContentFilterInfo> filters = new List<BXSearchContentFilterInfo>();
+			foreach (BXCommandResult result in command.CommandResultDictionary.Values)
+			{
+				BXParamsBag<string> answer = result.Result as BXParamsBag<string>;
+				if (result.CommandResult != BXCommandResultType.Ok || answer == null)
+					continue;
+				BXSearchContentFilterInfo info = new BXSearchContentFilterInfo();
+				info.name = answer.GetString("name");
+				info.systemName = answer.GetString("systemName");
+				info.formFilter = new BXFormFilter();
+				foreach (string column in new string[] { "moduleId", "itemGroup", "param1" })
+					if (answer.ContainsKey(column))
+						info.formFilter.Add(new BXFormFilterItem(column, answer[column], BXSqlFilterOperators.Equal));
+				filters.Add(info);
+			}
+			return filters;
 		}
 	}
 }

@@ -350,7 +350,7 @@ namespace SiteUpdater
 
 					BXUpdaterHelper.CopyDirectory(
 						Path.Combine(this.updater.UpdateDirectory, "__update_backup"),
-						HostingEnvironment.MapPath("~"),
+						BXUpdaterHelper.MapPath("~"),
 						BXUpdaterHelper.BXCopyType.Recursive,
 						BXUpdaterHelper.BXCopyMode.MoveWithOverwrite, null, false, true
 					);
@@ -533,7 +533,7 @@ namespace SiteUpdater
 
 			if (updateInstallation)
 			{
-				string instPath = Path.Combine(modulePath, "install\\system");
+				string instPath = Path.Combine(modulePath, "install/system");
 				if (Directory.Exists(instPath))
 				{
 					this.updater.Log.AddMessage(string.Format(
@@ -546,7 +546,7 @@ namespace SiteUpdater
 					);
 				}
 
-				instPath = Path.Combine(modulePath, "install\\bin");
+				instPath = Path.Combine(modulePath, "install/bin");
 				if (Directory.Exists(instPath))
 				{
 					this.updater.Log.AddMessage(string.Format(

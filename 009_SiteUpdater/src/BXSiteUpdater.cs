@@ -93,7 +93,7 @@ namespace SiteUpdater
         {
             get
             {
-                string path = HostingEnvironment.MapPath(updateSystemPath);
+                string path = BXUpdaterHelper.MapPath(updateSystemPath);
                 try
                 {
                     if (!Directory.Exists(path))
@@ -285,7 +285,7 @@ namespace SiteUpdater
         {
             this.Log.AddMessage("BXSiteUpdater.Initialize, Thread.Name=" + Thread.CurrentThread.Name + ", Thread.ThreadState=" + Thread.CurrentThread.ThreadState.ToString());
             //LoadManifest
-            string filePath = String.Format("{0}\\{1}", this.UpdateDirectory, manifestFile);
+            string filePath = Path.Combine(this.UpdateDirectory, manifestFile);
             this.manifest = BXUpdaterManifest.Load(filePath);
             //Start the Updater
             if (this.Config.AutoStart)
@@ -769,7 +769,7 @@ namespace SiteUpdater
                 // Updater assemblies are named "updater.<module>.<version>.dll", searched under
                 // ~/Bin and its subfolders. For "updater.main.1.2.3.dll" the module is "main" and
                 // the version is "1.2.3", split at the first dot after the prefix.
-                foreach (string file in Directory.GetFiles(HostingEnvironment.MapPath("~/bin"), "updater.*.dll", SearchOption.AllDirectories))
+                foreach (string file in Directory.GetFiles(BXUpdaterHelper.MapPath("~/bin"), "updater.*.dll", SearchOption.AllDirectories))
                 {
                     string fileName = Path.GetFileName(file);
                     string fileInfo = fileName.Substring("updater.".Length, fileName.Length - "updater.".Length - ".dll".Length);

@@ -453,7 +453,7 @@ namespace SiteUpdater
                         try
                         {
                             // file path
-                            string filePath = String.Format("{0}\\{1}", updater.UpdateDirectory, fileName);
+                            string filePath = Path.Combine(updater.UpdateDirectory, fileName);
 
                             // create config
                             BXUpdaterConfig.config = new BXUpdaterConfig(updater, filePath);
@@ -529,7 +529,7 @@ namespace SiteUpdater
 		private void ReadXml()
 		{
 			// config path
-			string filePath = String.Format("{0}\\{1}", updater.UpdateDirectory, fileName);
+			string filePath = Path.Combine(updater.UpdateDirectory, fileName);
 
 			// exists file
 			if (File.Exists(filePath))
@@ -879,7 +879,7 @@ namespace SiteUpdater
 			sb.AppendLine("</BXUpdaterConfig>");
 
 			// save document
-			string docLocation = String.Format("{0}\\{1}", updater.UpdateDirectory, fileName);
+			string docLocation = Path.Combine(updater.UpdateDirectory, fileName);
 			// File.CreateText creates or truncates the file and writes UTF-8 without a byte order
 			// mark. This matches the declaration above, which names no encoding and so defaults to
 			// UTF-8.

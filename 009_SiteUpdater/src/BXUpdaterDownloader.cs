@@ -560,9 +560,10 @@ namespace SiteUpdater
 			updater.Log.AddMessage("BXDownloader.LoadUpdates, Thread.Name="+Thread.CurrentThread.Name+", Thread.ThreadState="+Thread.CurrentThread.ThreadState+", downloadSource=" + downloadSource + ", downloadDestination=" + downloadDestination);
 
 			FileStream localDownloadStream = null;
+			HttpWebResponse httpResponse = null;
 			try
 			{
-				HttpWebResponse httpResponse = updater.Requester.Request(
+				httpResponse = updater.Requester.Request(
 					downloadSource, 
 					updater.Config.Language,
 					updater.GetRequestParametersData(updater.Config.Language, updater.GetDownloadedModulesVersions(), updater.GetDownloadedLanguagesVersions(), updater.GetDownloadedUpdaterVersion(), null, null)
@@ -584,6 +585,7 @@ namespace SiteUpdater
 			finally
 			{
 				if (localDownloadStream != null) localDownloadStream.Close();
+				if (httpResponse != null) httpResponse.Close();
 			}
 			return 1;
 		}

@@ -83,7 +83,7 @@ namespace SiteUpdater
 			// switched off for it and for everything below it.
 			if (makeBackUp)
 			{
-				string rootPath = HostingEnvironment.MapPath("~").TrimEnd(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+				string rootPath = MapPath("~").TrimEnd(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 				string sRootPath = string.Concat(rootPath, Path.DirectorySeparatorChar);
 
 				if (destDir.StartsWith(sRootPath, StringComparison.InvariantCultureIgnoreCase))
@@ -197,6 +197,18 @@ namespace SiteUpdater
 
 			dirs = null;
 			srcDirInfo = null;
+		}
+
+		/// <summary>
+		/// HostingEnvironment.MapPath; outside a request (the updater's own threads), where Mono maps
+		/// nothing, an application-relative path is taken from the application's folder.
+		/// </summary>
+		internal static string MapPath(string virtualPath)
+		{
+			string path = HostingEnvironment.MapPath(virtualPath);
+			if (path == null && HostingEnvironment.IsHosted)
+				path = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, virtualPath.TrimStart('~', '/'));
+			return path;
 		}
 
 		public static void CreateFile(string fileName, byte[] content)

@@ -31,7 +31,7 @@ namespace SiteUpdater
 		public BXUpdaterLog(BXSiteUpdater updater)
 		{
 			this.updater = updater;
-            logFilePath = String.Format("{0}\\{1}", this.updater.UpdateDirectory, logFileName);
+            logFilePath = Path.Combine(this.updater.UpdateDirectory, logFileName);
 		}
 
 		public void AddSuccess(

@@ -158,6 +158,8 @@ namespace SiteUpdater
 				// entities.
 				readerSettings.DtdProcessing = DtdProcessing.Prohibit;
 				readerSettings.XmlResolver = null;
+				// Closing the reader closes the response, which gives its connection back.
+				readerSettings.CloseInput = true;
 				using (XmlReader reader = XmlReader.Create(responce.GetResponseStream(), readerSettings))
 				{
 					manifest = new XPathDocument(reader);

@@ -63,7 +63,7 @@ namespace SiteUpdater
 					{
 						try
 						{
-							string filePath = String.Format("{0}\\{1}", updater.UpdateDirectory, fileName);
+							string filePath = Path.Combine(updater.UpdateDirectory, fileName);
 							storage = new BXUpdaterStorage(updater, filePath);
 							storage.ReadXml();
 						}
@@ -265,7 +265,7 @@ namespace SiteUpdater
 		{
 			files.Clear();
 
-			string path = String.Format("{0}\\{1}", updater.UpdateDirectory, fileName);
+			string path = Path.Combine(updater.UpdateDirectory, fileName);
 
 			if (File.Exists(path))
 			{
@@ -697,7 +697,7 @@ namespace SiteUpdater
 			}
 			sb.AppendLine("</BXUpdaterStorage>");
 
-			string path = String.Format("{0}\\{1}", updater.UpdateDirectory, fileName);
+			string path = Path.Combine(updater.UpdateDirectory, fileName);
 			StreamWriter tw = File.CreateText(path);
 			tw.Write(sb.ToString());
 			tw.Close();

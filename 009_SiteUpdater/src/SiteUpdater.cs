@@ -450,14 +450,14 @@ namespace SiteUpdater
         {
             get
             {
-                return HostingEnvironment.MapPath(modulesPath);
+                return BXUpdaterHelper.MapPath(modulesPath);
             }
         }
         public static string RootPath
         {
             get 
             {
-                return HostingEnvironment.MapPath(rootPath);
+                return BXUpdaterHelper.MapPath(rootPath);
             }
 
         }
@@ -465,7 +465,7 @@ namespace SiteUpdater
         {
             get
             {
-                return HostingEnvironment.MapPath(nordenexPath);
+                return BXUpdaterHelper.MapPath(nordenexPath);
             }
 
         }
@@ -478,7 +478,7 @@ namespace SiteUpdater
         {
             // Trial status is read only from modules\main\module.config. A missing file or a
             // missing /module/trial node counts as not trial.
-            string mainConfig = Path.Combine(Path.Combine(HostingEnvironment.MapPath(modulesPath), "main"), moduleConfigFile);
+            string mainConfig = Path.Combine(Path.Combine(BXUpdaterHelper.MapPath(modulesPath), "main"), moduleConfigFile);
             if (File.Exists(mainConfig))
             {
                 // Самый главный модуль
@@ -506,7 +506,7 @@ namespace SiteUpdater
             Dictionary<string, BXUpdaterVersion> currentModuleVersions = new Dictionary<string, BXUpdaterVersion>();
 
             // Check modules version in folder "nordenex\modules"
-            string path = HostingEnvironment.MapPath(modulesPath);
+            string path = BXUpdaterHelper.MapPath(modulesPath);
             // Directory.GetDirectories throws if the modules folder does not exist. A malformed
             // module.config is also not caught and ends the whole scan.
             string[] dirs = Directory.GetDirectories(path);
@@ -561,7 +561,7 @@ namespace SiteUpdater
             Dictionary<string, BXUpdaterVersion> currentLangVersions = new Dictionary<string, BXUpdaterVersion>();
 
             // Check languages version in folder "nordenex\lang"
-            string path = HostingEnvironment.MapPath(langsPath);
+            string path = BXUpdaterHelper.MapPath(langsPath);
             // As with modules, a missing lang folder or a malformed language.config makes this
             // method throw.
             string[] dirs = Directory.GetDirectories(path);

@@ -262,7 +262,7 @@ namespace Nordenex.Tests.Site
 				Assert.Equal("CommunicationUtility:False,main:True|Main|", own.Run(_ => ListModules()));
 				Assert.False(File.Exists(dll));
 
-				RunUntilUnloaded(own, _ =>
+				own.RunUntilUnloaded(_ =>
 				{
 					BXModuleManager.Install(BXModuleManager.LoadModule("CommunicationUtility").GetInstaller(), BXModuleInstallOptions.Database | BXModuleInstallOptions.Files | BXModuleInstallOptions.Data | BXModuleInstallOptions.Events);
 					return null;
@@ -278,7 +278,7 @@ namespace Nordenex.Tests.Site
 				Assert.Equal("Communication utilities", own.Run(_ => BXModuleManager.GetModule("CommunicationUtility").Name));
 
 				own.Scalar("INSERT INTO b_File (ModuleId, FileName, FileNameOriginal) VALUES ('CommunicationUtility', 'a.txt', 'a.txt')");
-				RunUntilUnloaded(own, _ =>
+				own.RunUntilUnloaded(_ =>
 				{
 					BXModuleManager.Uninstall(BXModuleManager.GetModule("CommunicationUtility").GetInstaller(), BXModuleInstallOptions.Database | BXModuleInstallOptions.Files | BXModuleInstallOptions.Data | BXModuleInstallOptions.Events);
 					return null;
@@ -292,20 +292,6 @@ namespace Nordenex.Tests.Site
 				own.Restart();
 				Assert.Equal(200, own.Request("GET", "/Default.aspx").Status);
 				Assert.Equal("CommunicationUtility:False,main:True|Main|", own.Run(_ => ListModules()));
-			}
-		}
-
-		/// <summary>
-		/// Runs code that changes the site's bin; the application may end before the call returns.
-		/// </summary>
-		private static void RunUntilUnloaded(SiteHost host, Func<string, string> code)
-		{
-			try
-			{
-				host.Run(code);
-			}
-			catch (AppDomainUnloadedException)
-			{
 			}
 		}
 

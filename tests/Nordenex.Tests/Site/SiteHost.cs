@@ -19,7 +19,22 @@ namespace Nordenex.Tests.Site
 		public readonly string ConnectionString;
 		private SiteHostDomain domain;
 
+		/// <summary>
+		/// The User-Agent header of the requests (none when null), e.g. a browser's, which the
+		/// site's browser capabilities read (Mono's browscap gives a browser without one no cookies).
+		/// </summary>
+		public string UserAgent;
+
 		public SiteHost()
+			: this("<BXUpdaterConfig><updateUrl>http://127.0.0.1:1</updateUrl></BXUpdaterConfig>")
+		{
+		}
+
+		/// <summary>
+		/// A site whose updater reads the given updater.config (the updater tests point it at an
+		/// update server of their own).
+		/// </summary>
+		internal SiteHost(string updaterConfig)
 		{
 			string repository = FindRepository();
 			PhysicalPath = Path.Combine(Path.GetTempPath(), "nordenex-site-" + Guid.NewGuid().ToString("N"));
@@ -43,7 +58,7 @@ namespace Nordenex.Tests.Site
 
 			// The site updater asks no server off this machine.
 			Directory.CreateDirectory(Path.Combine(PhysicalPath, "nordenex/updates"));
-			File.WriteAllText(Path.Combine(PhysicalPath, "nordenex/updates/updater.config"), "<BXUpdaterConfig><updateUrl>http://127.0.0.1:1</updateUrl></BXUpdaterConfig>");
+			File.WriteAllText(Path.Combine(PhysicalPath, "nordenex/updates/updater.config"), updaterConfig);
 
 			domain = (SiteHostDomain)ApplicationHost.CreateApplicationHost(typeof(SiteHostDomain), "/", PhysicalPath);
 		}
@@ -53,7 +68,7 @@ namespace Nordenex.Tests.Site
 		/// </summary>
 		public SiteResponse Request(string method, string path, string form = null, string cookies = null)
 		{
-			return domain.Process(method, path, form, cookies);
+			return domain.Process(method, path, form, cookies, UserAgent);
 		}
 
 		/// <summary>
@@ -68,7 +83,7 @@ namespace Nordenex.Tests.Site
 			body.Write(head, 0, head.Length);
 			body.Write(content, 0, content.Length);
 			body.Write(tail, 0, tail.Length);
-			return domain.Process("POST", path, body.ToArray(), "multipart/form-data; boundary=" + boundary, cookies);
+			return domain.Process("POST", path, body.ToArray(), "multipart/form-data; boundary=" + boundary, cookies, UserAgent);
 		}
 
 		/// <summary>
@@ -86,6 +101,57 @@ namespace Nordenex.Tests.Site
 		public string Run(Func<string, string> code, string argument = null)
 		{
 			return domain.Run(code, argument);
+		}
+
+		/// <summary>
+		/// Runs code that changes the site's bin, then ends and unloads the application as the
+		/// change would (Restart starts it again). The domain is unloaded from here once the code
+		/// has returned: Mono can hang or crash when a domain unloads under a call still inside it
+		/// or while another domain is being created.
+		/// </summary>
+		public void RunUntilUnloaded(Func<string, string> code)
+		{
+			domain.RunWithoutRestart(code, null);
+			AppDomain.Unload(domain.End());
+		}
+
+		/// <summary>
+		/// Signs in through the login page; the cookies to send as the signed-in user.
+		/// </summary>
+		public string SignIn(string name, string password)
+		{
+			SiteResponse page = Request("GET", "/login.aspx");
+			string form = "__VIEWSTATE=" + System.Web.HttpUtility.UrlEncode(page.Hidden("__VIEWSTATE"))
+				+ "&__EVENTVALIDATION=" + System.Web.HttpUtility.UrlEncode(page.Hidden("__EVENTVALIDATION"))
+				+ "&ctl00%24Content%24tbxLogin=" + System.Web.HttpUtility.UrlEncode(name)
+				+ "&ctl00%24Content%24tbxPassword=" + System.Web.HttpUtility.UrlEncode(password)
+				+ "&ctl00%24Content%24SignIn=Sign+in";
+			SiteResponse signIn = Request("POST", "/login.aspx", form, page.CookieHeader);
+			Assert.Equal(302, signIn.Status);
+			return signIn.CookieHeader;
+		}
+
+		/// <summary>
+		/// Installs a module (or uninstalls it) from a page of the site as its administrator; the
+		/// change of the site's bin ends the application, which then starts again.
+		/// </summary>
+		public void InstallModule(string id, bool uninstall = false)
+		{
+			string page = Path.Combine(PhysicalPath, "module-install.aspx");
+			if (!File.Exists(page))
+				File.WriteAllText(page, "<%@ Page Language=\"C#\" %>\n<%@ Import Namespace=\"Nordenex.Modules\" %>\n<script runat=\"server\">\n"
+					+ "protected override void Render(HtmlTextWriter writer)\n{\n"
+					+ "\tBXModuleInstallOptions all = BXModuleInstallOptions.Database | BXModuleInstallOptions.Files | BXModuleInstallOptions.Data | BXModuleInstallOptions.Events;\n"
+					+ "\tif (Request[\"uninstall\"] != null)\n\t\tBXModuleManager.Uninstall(BXModuleManager.GetModule(Request[\"id\"]).GetInstaller(), all);\n"
+					+ "\telse\n\t\tBXModuleManager.Install(BXModuleManager.LoadModule(Request[\"id\"]).GetInstaller(), all);\n"
+					+ "\twriter.Write(\"[done]\");\n}\n</script>\n");
+			string cookie = SignIn("admin", "Nordenex!1");
+			domain.RunWithoutRestart(_ => null, null);
+			SiteResponse response = Request("GET", "/module-install.aspx?id=" + id + (uninstall ? "&uninstall=1" : ""), null, cookie);
+			AppDomain.Unload(domain.End());
+			Restart();
+			Assert.True(response.Body.Contains("[done]"), response.Body);
+			Assert.Equal(200, Request("GET", "/Default.aspx").Status);
 		}
 
 		public object Scalar(string sql)
@@ -116,7 +182,7 @@ namespace Nordenex.Tests.Site
 			}
 		}
 
-		private static string FindRepository()
+		internal static string FindRepository()
 		{
 			string folder = AppDomain.CurrentDomain.BaseDirectory;
 			while (folder != null && !File.Exists(Path.Combine(folder, "Nordenex.sln")))

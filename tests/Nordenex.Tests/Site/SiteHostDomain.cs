@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -13,17 +14,17 @@ namespace Nordenex.Tests.Site
 	/// </summary>
 	public sealed class SiteHostDomain : MarshalByRefObject
 	{
-		public SiteResponse Process(string method, string path, string form, string cookies)
+		public SiteResponse Process(string method, string path, string form, string cookies, string userAgent)
 		{
-			return Process(method, path, form == null ? null : Encoding.UTF8.GetBytes(form), form == null ? null : "application/x-www-form-urlencoded", cookies);
+			return Process(method, path, form == null ? null : Encoding.UTF8.GetBytes(form), form == null ? null : "application/x-www-form-urlencoded", cookies, userAgent);
 		}
 
-		public SiteResponse Process(string method, string path, byte[] body, string contentType, string cookies)
+		public SiteResponse Process(string method, string path, byte[] body, string contentType, string cookies, string userAgent)
 		{
 			int query = path.IndexOf('?');
 			string page = (query < 0 ? path : path.Substring(0, query)).TrimStart('/');
 			StringWriter output = new StringWriter();
-			SiteWorkerRequest request = new SiteWorkerRequest(page, query < 0 ? string.Empty : path.Substring(query + 1), output, method, body, contentType, cookies);
+			SiteWorkerRequest request = new SiteWorkerRequest(page, query < 0 ? string.Empty : path.Substring(query + 1), output, method, body, contentType, cookies, userAgent);
 			HttpRuntime.ProcessRequest(request);
 			request.Done.WaitOne(TimeSpan.FromMinutes(2));
 			request.Response.Body = output.ToString();
@@ -33,6 +34,30 @@ namespace Nordenex.Tests.Site
 		public string Run(Func<string, string> code, string argument)
 		{
 			return code(argument);
+		}
+
+		/// <summary>
+		/// Runs code that changes the application's files without the application unloading under
+		/// it: Mono's HttpApplicationFactory ignores file changes once it is shutting down.
+		/// </summary>
+		public string RunWithoutRestart(Func<string, string> code, string argument)
+		{
+			Factory.GetField("app_shutdown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
+			return code(argument);
+		}
+
+		/// <summary>
+		/// Ends the application as a restart does before its domain unloads (Application_End).
+		/// </summary>
+		public AppDomain End()
+		{
+			Factory.GetMethod("Dispose", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
+			return AppDomain.CurrentDomain;
+		}
+
+		private static Type Factory
+		{
+			get { return typeof(HttpRuntime).Assembly.GetType("System.Web.HttpApplicationFactory"); }
 		}
 
 		public void Stop()
@@ -55,8 +80,9 @@ namespace Nordenex.Tests.Site
 			private readonly byte[] body;
 			private readonly string contentType;
 			private readonly string cookies;
+			private readonly string userAgent;
 
-			public SiteWorkerRequest(string page, string query, TextWriter output, string method, byte[] body, string contentType, string cookies)
+			public SiteWorkerRequest(string page, string query, TextWriter output, string method, byte[] body, string contentType, string cookies, string userAgent)
 				: base(page, query, output)
 			{
 				this.path = "/" + page;
@@ -65,6 +91,7 @@ namespace Nordenex.Tests.Site
 				this.body = body;
 				this.contentType = contentType;
 				this.cookies = cookies;
+				this.userAgent = userAgent;
 				Response.Status = 200;
 			}
 
@@ -92,6 +119,8 @@ namespace Nordenex.Tests.Site
 			{
 				if (index == HeaderCookie)
 					return cookies;
+				if (index == HeaderUserAgent)
+					return userAgent;
 				if (body != null && index == HeaderContentType)
 					return contentType;
 				if (body != null && index == HeaderContentLength)
