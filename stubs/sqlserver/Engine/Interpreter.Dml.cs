@@ -67,6 +67,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		/// <summary>SELECT ... INTO #t: a new table with the query's column types, then its rows.</summary>
 		private void SelectInto(SchemaObjectName into, string sql, Query q, Translator t, Frame f)
 		{
+			FreshSnapshot();
 			string name = into.BaseIdentifier.Value;
 			bool temp = name.StartsWith("#");
 			string columns = string.Join(", ", q.Columns.Select((c, i) => Translator.Quote(c.Name == "" ? "Column" + i : c.Name) + " " + Declared(c.Type)));

@@ -129,12 +129,15 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					Select(s, f);
 					return Flow.Next;
 				case InsertStatement s:
+					FreshSnapshot();
 					Insert(s, f);
 					return Flow.Next;
 				case UpdateStatement s:
+					FreshSnapshot();
 					Update(s, f);
 					return Flow.Next;
 				case DeleteStatement s:
+					FreshSnapshot();
 					Delete(s, f);
 					return Flow.Next;
 				case DeclareVariableStatement d:
@@ -146,6 +149,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					return Flow.Next;
 				case DeclareTableVariableStatement d:
 				{
+					FreshSnapshot();
 					string name = "tv_" + (++session.Counter) + "_" + d.Body.VariableName.Value.TrimStart('@');
 					CreateTable(name, d.Body.Definition, true, f);
 					f.Tables[d.Body.VariableName.Value] = name;
@@ -239,8 +243,23 @@ namespace Nordenex.Stubs.SqlServer.Engine
 					session.SetLockTimeout((int)Values.ToLong(Eval(g.Parameter, f).Value));
 					return Flow.Next;
 				default:
+					FreshSnapshot();
 					return Ddl(statement, f);
 			}
+		}
+
+		/// <summary>
+		/// Before the first write of a transaction (to the database or to its temporary tables), SQLite's
+		/// transaction starts again: SQL Server's read committed transaction sees what others have
+		/// committed since its reads, where SQLite's snapshot of the first read would refuse the write
+		/// for good once another connection has written (SQLITE_BUSY_SNAPSHOT).
+		/// </summary>
+		private void FreshSnapshot()
+		{
+			if (session.TranCount == 0 || session.Wrote)
+				return;
+			Execute("ROLLBACK; BEGIN");
+			session.Wrote = true;
 		}
 
 		private Flow RunOne(TSqlStatement statement, Frame f)

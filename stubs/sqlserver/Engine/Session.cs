@@ -34,6 +34,8 @@ namespace Nordenex.Stubs.SqlServer.Engine
 		private int lockTimeout = DefaultLockTimeout;
 		/// <summary>Set by ALTER DATABASE ... SET SINGLE_USER WITH ROLLBACK IMMEDIATE of another session.</summary>
 		public volatile bool Killed;
+		/// <summary>Whether the open transaction has written (see Interpreter.FreshSnapshot).</summary>
+		public bool Wrote;
 		public byte[] CollationBytes = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
 		public Session(Server server)
@@ -191,6 +193,7 @@ namespace Nordenex.Stubs.SqlServer.Engine
 			if (TranCount == 0)
 			{
 				Run("BEGIN");
+				Wrote = false;
 				transaction = System.Threading.Interlocked.Increment(ref lastTransaction);
 				w?.WriteEnvChange(8, BitConverter.GetBytes(transaction), new byte[0]);
 			}
