@@ -250,15 +250,16 @@ namespace Nordenex.Stubs.SqlServer.Engine
 
 		/// <summary>
 		/// Before the first write of a transaction (to the database or to its temporary tables), SQLite's
-		/// transaction starts again: SQL Server's read committed transaction sees what others have
-		/// committed since its reads, where SQLite's snapshot of the first read would refuse the write
-		/// for good once another connection has written (SQLITE_BUSY_SNAPSHOT).
+		/// transaction starts again and takes the write lock at once: SQL Server's read committed transaction
+		/// sees what others have committed since its reads, where SQLite's snapshot of a read would refuse the
+		/// write for good once another connection has written (SQLITE_BUSY_SNAPSHOT), and the reads that
+		/// prepare the write would take such a snapshot again.
 		/// </summary>
 		private void FreshSnapshot()
 		{
 			if (session.TranCount == 0 || session.Wrote)
 				return;
-			Execute("ROLLBACK; BEGIN");
+			Execute("ROLLBACK; BEGIN IMMEDIATE");
 			session.Wrote = true;
 		}
 
