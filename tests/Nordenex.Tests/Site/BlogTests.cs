@@ -42,18 +42,7 @@ namespace Nordenex.Tests.Site
 			public BlogSite()
 			{
 				Assert.Equal(200, Site.Request("GET", "/Default.aspx").Status);
-				BeforeCommunicationUtility = Site.Run(_ =>
-				{
-					try
-					{
-						BXModuleManager.LoadModule("Blog");
-						return "loaded";
-					}
-					catch (InvalidOperationException)
-					{
-						return "refused";
-					}
-				});
+				BeforeCommunicationUtility = Site.LoadModule("Blog");
 				Site.InstallModule("CommunicationUtility");
 				Site.InstallModule("Blog");
 				// What the visitor of the request may do in a blog, for a post and a comment of it.

@@ -51,18 +51,7 @@ namespace Nordenex.Tests.Site
 			public ForumSite()
 			{
 				Assert.Equal(200, Site.Request("GET", "/Default.aspx").Status);
-				BeforeCommunicationUtility = Site.Run(_ =>
-				{
-					try
-					{
-						BXModuleManager.LoadModule("forum");
-						return "loaded";
-					}
-					catch (InvalidOperationException)
-					{
-						return "refused";
-					}
-				});
+				BeforeCommunicationUtility = Site.LoadModule("forum");
 				Site.InstallModule("CommunicationUtility");
 				Site.InstallModule("forum");
 				Site.InstallModule("search");

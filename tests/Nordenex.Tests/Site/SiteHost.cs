@@ -132,6 +132,26 @@ namespace Nordenex.Tests.Site
 		}
 
 		/// <summary>
+		/// Whether the site loads a module: "loaded", or "refused" while a module it depends on is
+		/// missing.
+		/// </summary>
+		public string LoadModule(string id)
+		{
+			return Run(name =>
+			{
+				try
+				{
+					Nordenex.Modules.BXModuleManager.LoadModule(name);
+					return "loaded";
+				}
+				catch (InvalidOperationException)
+				{
+					return "refused";
+				}
+			}, id);
+		}
+
+		/// <summary>
 		/// Installs a module (or uninstalls it) from a page of the site as its administrator; the
 		/// change of the site's bin ends the application, which then starts again.
 		/// </summary>
