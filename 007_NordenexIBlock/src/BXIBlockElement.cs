@@ -422,6 +422,33 @@ namespace Nordenex.IBlock
 				conn,
 				trans);
 		}
+
+		/// <summary>
+		/// Hands the created element to the search.
+		/// </summary>
+		protected override void CreateAfterSuccess()
+		{
+			IndexContent(this, null);
+		}
+
+		/// <summary>
+		/// Hands the updated element to the search again.
+		/// </summary>
+		protected override void UpdateAfterSuccess()
+		{
+			IndexContent(this, null);
+		}
+
+		/// <summary>
+		/// Removes the deleted element from the search index.
+		/// </summary>
+		protected override void DeleteAfterSuccess()
+		{
+			BXCommand command = new BXCommand("Nordenex.Search.DeleteContent");
+			command.AddP("moduleId", BXIBlockModuleConfiguration.ModuleId);
+			command.AddP("itemId", Id);
+			command.Send();
+		}
 		#endregion
 
 		#region search

@@ -106,10 +106,9 @@ namespace Nordenex.IBlock
 
 					int listCount;
 					// Elements are read in pages of 100 ordered by ascending ID, with the filter
-					// "ID > startId". The loop stops after the first page that returns fewer than
+					// "ID >= startId". The loop stops after the first page that returns fewer than
 					// 100 rows, so an exact multiple of 100 costs one extra empty query. When
-					// resuming, the boundary element whose ID equals startId is skipped, so only
-					// elements with IDs of startId+1 and up are indexed.
+					// resuming, indexing starts with the element whose ID equals startId.
 					do
 					{
 						//<process state recovery>
@@ -119,7 +118,7 @@ namespace Nordenex.IBlock
 
 						BXIBlockElementCollection elements = BXIBlockElement.GetList(
 							new BXFilter(
-								new BXFilterItem(BXIBlockElement.Fields.ID, BXSqlFilterOperators.GreaterThan, startId),
+								new BXFilterItem(BXIBlockElement.Fields.ID, BXSqlFilterOperators.GreaterOrEqual, startId),
 								new BXFilterItem(BXIBlockElement.Fields.IBlock.IndexContent, BXSqlFilterOperators.EqualThan, "Y")),
 							new BXOrderBy(new BXOrderByPair(BXIBlockElement.Fields.ID, BXOrderByDirection.Asc)),
 							null,

@@ -464,7 +464,7 @@ namespace Nordenex.IBlock
 					commandText += "AND ";
 				else commandText += "WHERE ";
 
-				commandText += commandTextWhereProperties;
+				commandText += commandTextWhereProperties + " ";
 
 				foreach (SqlParameter param in commandTextWherePropertiesParam)
 					qcmd.Parameters.Add(param);

@@ -173,7 +173,7 @@ namespace Nordenex.Tests.Site
 					agent.Save();
 					return null;
 				});
-				WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Log WHERE id < " + (last - 3))) == 0);
+				SiteHost.WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Log WHERE id < " + (last - 3))) == 0);
 				Assert.Equal(1, site.Scalar("SELECT COUNT(*) FROM b_Log WHERE id = " + last));
 				Assert.Equal(4, site.Scalar("SELECT COUNT(*) FROM b_Log WHERE title = N'" + title + "'"));
 			}
@@ -214,7 +214,7 @@ namespace Nordenex.Tests.Site
 			try
 			{
 				Assert.Equal("Nordenex.Services.BXDisposeMailerEventsAgent|Nordenex", site.Scalar("SELECT classname + N'|' + assembly FROM b_Scheduler WHERE id = " + id));
-				WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Log WHERE message LIKE N'Agent " + name + " (%) executed'")) == 1);
+				SiteHost.WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Log WHERE message LIKE N'Agent " + name + " (%) executed'")) == 1);
 				DateTime next = (DateTime)site.Scalar("SELECT starttime FROM b_Scheduler WHERE id = " + id);
 				Assert.InRange(next, saved.AddHours(1), DateTime.Now.AddHours(1));
 			}
@@ -242,7 +242,7 @@ namespace Nordenex.Tests.Site
 			}, name + "|" + start.Ticks);
 			try
 			{
-				WaitFor(() => (DateTime)site.Scalar("SELECT starttime FROM b_Scheduler WHERE id = " + id) > DateTime.Now);
+				SiteHost.WaitFor(() => (DateTime)site.Scalar("SELECT starttime FROM b_Scheduler WHERE id = " + id) > DateTime.Now);
 				Assert.Equal(4, site.Scalar("SELECT COUNT(*) FROM b_Log WHERE message LIKE N'Agent " + name + " (%) executed'"));
 				Assert.Equal(start.AddMinutes(40), (DateTime)site.Scalar("SELECT starttime FROM b_Scheduler WHERE id = " + id), TimeSpan.FromSeconds(1));
 			}
@@ -273,9 +273,9 @@ namespace Nordenex.Tests.Site
 			}, name);
 			try
 			{
-				WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Log WHERE source LIKE N'Nordenex.Services.BXScheduler (Agent: " + name + "_%)%'")) == 2);
+				SiteHost.WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Log WHERE source LIKE N'Nordenex.Services.BXScheduler (Agent: " + name + "_%)%'")) == 2);
 				Assert.Equal(1, site.Scalar("SELECT COUNT(*) FROM b_Log WHERE type = 2 AND source LIKE N'Nordenex.Services.BXScheduler (Agent: " + name + "_0)%' AND message LIKE N'%NoSuchAgent%'"));
-				WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Scheduler WHERE name = N'" + name + "_0' AND active = 0")) == 1);
+				SiteHost.WaitFor(() => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Scheduler WHERE name = N'" + name + "_0' AND active = 0")) == 1);
 				Assert.Equal(1, site.Scalar("SELECT COUNT(*) FROM b_Scheduler WHERE name = N'" + name + "_1' AND active = 1 AND starttime > DATEADD(minute, 50, GETDATE())"));
 			}
 			finally
@@ -326,7 +326,7 @@ namespace Nordenex.Tests.Site
 				{
 					Assert.Equal("True", site.Request("GET", "/" + page + "?login=" + login + "&email=" + login + "%40example.org").Body);
 					Assert.Equal("passwordrecovery|en", site.Scalar("SELECT template + N'|' + site FROM b_MailerEvents WHERE parameters LIKE N'%" + login + "%'"));
-					WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE parameters LIKE N'%" + login + "%'") == "Y");
+					SiteHost.WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE parameters LIKE N'%" + login + "%'") == "Y");
 
 					string mail = smtp.Single();
 					Assert.Contains("From: site@example.org", mail);
@@ -378,8 +378,8 @@ namespace Nordenex.Tests.Site
 				}, name);
 				try
 				{
-					WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE template = N'" + name + "missing'") == "O");
-					WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE template = N'' AND template_id = " + template) == "Y");
+					SiteHost.WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE template = N'" + name + "missing'") == "O");
+					SiteHost.WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE template = N'' AND template_id = " + template) == "Y");
 					string mail = smtp.Single();
 					Assert.Contains("Content-Type: text/html", mail);
 					Assert.Contains("<b>" + name + "</b>", mail);
@@ -419,7 +419,7 @@ namespace Nordenex.Tests.Site
 					mail.Send();
 					return item.Id.ToString();
 				}, name);
-				WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE template = N'" + name + "'") == "F");
+				SiteHost.WaitFor(() => (string)site.Scalar("SELECT status FROM b_MailerEvents WHERE template = N'" + name + "'") == "F");
 			}
 			finally
 			{
@@ -430,18 +430,5 @@ namespace Nordenex.Tests.Site
 		}
 
 		#endregion
-
-		/// <summary>
-		/// Waits up to 20 seconds for what the site's background threads do.
-		/// </summary>
-		private static void WaitFor(Func<bool> condition)
-		{
-			DateTime end = DateTime.Now.AddSeconds(20);
-			while (!condition())
-			{
-				Assert.True(DateTime.Now < end, "Timed out waiting for the site.");
-				Thread.Sleep(100);
-			}
-		}
 	}
 }

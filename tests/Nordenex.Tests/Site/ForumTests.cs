@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using System.Web;
 using System.Web.Security;
 using Nordenex.DataLayer;
@@ -115,16 +114,6 @@ namespace Nordenex.Tests.Site
 		private static string Unique(string prefix)
 		{
 			return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-		}
-
-		private static void WaitFor(Func<bool> condition)
-		{
-			DateTime end = DateTime.Now.AddSeconds(30);
-			while (!condition())
-			{
-				Assert.True(DateTime.Now < end, "Timed out waiting for the site.");
-				Thread.Sleep(100);
-			}
 		}
 
 		#region Helpers run in the site
@@ -518,7 +507,7 @@ namespace Nordenex.Tests.Site
 			string[] ids = boards.Split('|');
 			Func<string, int> count = group => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Search_Content WHERE moduleId = 'forum' AND itemGroup = '" + group + "'"));
 			Assert.Equal(2, count(ids[0]));
-			WaitFor(() => count(ids[1]) == 0);
+			SiteHost.WaitFor(() => count(ids[1]) == 0);
 
 			site.Run(a =>
 			{
@@ -527,7 +516,7 @@ namespace Nordenex.Tests.Site
 				indexed.Update();
 				return null;
 			}, n);
-			WaitFor(() => count(ids[0]) == 0);
+			SiteHost.WaitFor(() => count(ids[0]) == 0);
 
 			// Back in use, its posts come back with a full reindex; those of an inactive forum do not.
 			site.Run(a =>
@@ -540,7 +529,7 @@ namespace Nordenex.Tests.Site
 				reindex.Send();
 				return null;
 			}, n);
-			WaitFor(() => count(ids[0]) == 2);
+			SiteHost.WaitFor(() => count(ids[0]) == 2);
 			Assert.Equal(0, count(ids[1]));
 		}
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Nordenex.DataLayer;
 using Nordenex.IBlock;
+using Nordenex.Modules;
 using Nordenex.Services.Text;
 using Xunit;
 
@@ -127,7 +128,7 @@ namespace Nordenex.Tests.Site
 		public void BlocksSectionsAndElementsOfBothApisAreReadBackBySectionDateAndCustomProperty()
 		{
 			string[] ids = MakeBlock("i1" + Guid.NewGuid().ToString("N").Substring(0, 6));
-			Assert.Equal("Top:1-4/1,Inner:2-3/2|Old cats|Old cats,Running dogs|Fresh fish,Running dogs|Fresh fish:Red|The type cannot be deleted while information blocks of it exist.", site.Run(text =>
+			Assert.Equal("Top:1-4/1,Inner:2-3/2|Old cats|Old cats,Running dogs|Fresh fish,Running dogs|Fresh fish:Red|Fresh fish|The type cannot be deleted while information blocks of it exist.", site.Run(text =>
 			{
 				string[] p = text.Split('|');
 				int block = int.Parse(p[0]);
@@ -162,6 +163,12 @@ namespace Nordenex.Tests.Site
 						coloured.Add(e.NameRaw + ":" + e.Properties["COLOUR"].Value);
 				result.Add(string.Join(",", coloured.ToArray()));
 
+				// A condition on a custom property, with an order after it.
+				List<string> red = new List<string>();
+				foreach (BXInfoBlockElementOld e in BXInfoBlockElementManagerOld.GetList(new BXFormFilter(new BXFormFilterItem("iblockid", block, BXSqlFilterOperators.Equal), new BXFormFilterItem("Properties.COLOUR", "Red", BXSqlFilterOperators.Equal)), new BXOrderBy_old("Name", "Asc")))
+					red.Add(e.NameRaw);
+				result.Add(string.Join(",", red.ToArray()));
+
 				try
 				{
 					BXInfoBlockTypeManagerOld.Delete(int.Parse(p[2]));
@@ -189,6 +196,59 @@ namespace Nordenex.Tests.Site
 				return null;
 			}, ids[1]);
 			Assert.Equal("[Fresh fish,Old cats|]", Probe(ids[0], "dog", admin));
+
+			// An element of the new API is handed to the search when it is saved, and taken out
+			// when it is deleted.
+			Assert.Equal("[Fresh fish,Old cats|" + ids[3] + "]", Probe(ids[0], "fish", admin));
+			site.Run(id =>
+			{
+				BXIBlockElement fish = BXIBlockElement.GetById(int.Parse(id));
+				fish.Name = "Salted herring";
+				fish.Save();
+				return null;
+			}, ids[3]);
+			Assert.Equal("[Old cats,Salted herring|]", Probe(ids[0], "fish", admin));
+			Assert.Equal("[Old cats,Salted herring|" + ids[3] + "]", Probe(ids[0], "herring", admin));
+			site.Run(id =>
+			{
+				BXIBlockElement.GetById(int.Parse(id)).Delete();
+				return null;
+			}, ids[3]);
+			Assert.Equal("[Old cats|]", Probe(ids[0], "herring", admin));
+		}
+
+		[Fact]
+		public void AFullReindexIndexesEveryElementOfTheIndexedBlocks()
+		{
+			// More elements than a page of the module's indexer (100), taken out of the index that
+			// their saves handed them to, then back through a full reindex.
+			string block = site.Run(n =>
+			{
+				BXInfoBlockTypeOld type = BXInfoBlockTypeManagerOld.Create(n, true, 10, new[] { new BXInfoBlockTypeOld.BXIBlockTypeLang("en", "Items " + n, "Section", "Item") });
+				BXIBlock items = new BXIBlock(type.TypeId, "Block " + n);
+				items.IndexContent = true;
+				items.SetSiteIds(new[] { "en" });
+				items.Save();
+				for (int i = 0; i < 101; i++)
+				{
+					BXIBlockElement element = new BXIBlockElement();
+					element.IBlockId = items.Id;
+					element.Name = "Item " + i;
+					element.Active = true;
+					element.Save();
+				}
+				new BXCommand("Nordenex.Search.DeleteContent").AddP("moduleId", "iblock").AddP("itemGroup", items.Id.ToString()).Send();
+				return items.Id.ToString();
+			}, "x1" + Guid.NewGuid().ToString("N").Substring(0, 6));
+			Func<int> count = () => Convert.ToInt32(site.Scalar("SELECT COUNT(*) FROM b_Search_Content WHERE moduleId = 'iblock' AND itemGroup = '" + block + "'"));
+			Assert.Equal(0, count());
+
+			site.Run(_ =>
+			{
+				new BXCommand("Nordenex.Search.FullReindex").Send();
+				return null;
+			});
+			SiteHost.WaitFor(() => count() == 101);
 		}
 	}
 }

@@ -174,6 +174,19 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(200, Request("GET", "/Default.aspx").Status);
 		}
 
+		/// <summary>
+		/// Waits up to 30 seconds for what the site's background threads do.
+		/// </summary>
+		public static void WaitFor(Func<bool> condition)
+		{
+			DateTime end = DateTime.Now.AddSeconds(30);
+			while (!condition())
+			{
+				Assert.True(DateTime.Now < end, "Timed out waiting for the site.");
+				System.Threading.Thread.Sleep(100);
+			}
+		}
+
 		public object Scalar(string sql)
 		{
 			using (SqlConnection connection = new SqlConnection(ConnectionString))
