@@ -27,9 +27,10 @@ namespace Nordenex.Tests.Site
 		private const string DisplayHandler = "/nordenex/handlers/Advertising/Display.ashx";
 		private const string RedirectHandler = "/nordenex/handlers/Advertising/Redirect.ashx";
 		/// <summary>
-		/// The visitors' browser: one that takes cookies, where the module keeps a visitor's shows.
+		/// The visitors' browser, a current one: the site's browser definition says that it takes
+		/// cookies, where the module keeps a visitor's shows.
 		/// </summary>
-		private const string Browser = "Mozilla/5.0 (X11; U; Linux x86_64; en-US; rv:1.9.0.19) Gecko/2010040116 Firefox/3.0.19";
+		private const string Browser = "Mozilla/5.0 (X11; Linux x86_64; rv:115.0) Gecko/20100101 Firefox/115.0";
 		private readonly AdvertisingSite advertising;
 		private readonly SiteHost site;
 
@@ -233,7 +234,8 @@ namespace Nordenex.Tests.Site
 			string code = Unique("dup");
 			Assert.Equal("An advertising space with the code \"" + code + "\" already exists.|True|renamed"
 				+ "|The name of a banner may not be longer than 256 characters.|0"
-				+ "|The maximum number of shows must be zero or more.", site.Run(spaceCode =>
+				+ "|The maximum number of shows must be zero or more.|The advertising space of the banner is required."
+				+ "|An hour of the week must be from 0 to 168.", site.Run(spaceCode =>
 			{
 				int spaceId = CreateSpace(spaceCode);
 				string duplicate;
@@ -274,9 +276,35 @@ namespace Nordenex.Tests.Site
 				{
 					negative = e.Message.Split('\n')[0].Trim();
 				}
+				string spaceless;
+				try
+				{
+					BXAdvertisingBanner banner = new BXAdvertisingBanner();
+					banner.Name = "No space";
+					banner.Weight = 1;
+					banner.ContentType = BXAdvertisingBannerContentType.TextOnly;
+					banner.AuthorId = 1;
+					banner.LastModificationAuthorId = 1;
+					banner.Create();
+					spaceless = "created";
+				}
+				catch (Exception e)
+				{
+					spaceless = e.Message.Split('\n')[0].Trim();
+				}
+				string hours;
+				try
+				{
+					new BXWeekScheduleHourSpan(0, 200);
+					hours = "made";
+				}
+				catch (ArgumentOutOfRangeException e)
+				{
+					hours = e.Message.Split('\n')[0].Trim();
+				}
 				return duplicate + "|" + (saved.DateLastModified > created) + "|" + saved.Name + "|" + name
 					+ "|" + BXAdvertisingBanner.GetList(new BXFilter(new BXFilterItem(BXAdvertisingBanner.Fields.Space.Id, BXSqlFilterOperators.Equal, spaceId)), null).Count
-					+ "|" + negative;
+					+ "|" + negative + "|" + spaceless + "|" + hours;
 			}, code));
 		}
 

@@ -199,8 +199,8 @@ namespace Nordenex.Tests.Site
 			}, name + "|" + owner));
 
 			// A slug of other than letters, digits and hyphens is refused, and so is a blog without
-			// an owner.
-			Assert.Equal("ArgumentException|The blog has no owner.|False", site.Run(n =>
+			// an owner or a name.
+			Assert.Equal("ArgumentException|The blog has no owner.|The blog name is required.|False", site.Run(n =>
 			{
 				BXBlog refused = new BXBlog();
 				refused.Name = "Refused";
@@ -224,6 +224,16 @@ namespace Nordenex.Tests.Site
 				catch (Exception e)
 				{
 					saved = e.Message;
+				}
+				refused.OwnerId = 1;
+				refused.Name = null;
+				try
+				{
+					refused.Save();
+				}
+				catch (Exception e)
+				{
+					saved += "|" + e.Message.Split('\n')[0].Trim();
 				}
 				return slug + "|" + saved + "|" + (BXBlog.GetBySlug(n + "-2") != null);
 			}, name));

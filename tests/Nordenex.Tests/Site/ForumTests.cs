@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
+using System.Text.RegularExpressions;
 using System.Web.Security;
+using Nordenex.CommunicationUtility;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
 using Nordenex.Forum;
@@ -286,6 +288,16 @@ namespace Nordenex.Tests.Site
 				BXForumPost first = NewPost(topic, author, "first", true);
 				BXForumPost reply = NewPost(topic, author, "reply", true);
 				List<string> states = new List<string> { reply.Id + "," + author };
+				// A topic needs a title.
+				string untitled = "created";
+				try
+				{
+					NewTopic(board.Id, null, author);
+				}
+				catch (Exception e)
+				{
+					untitled = e.Message.Split('\n')[0].Trim();
+				}
 
 				// Without its first post a topic has none, and every approved post is a reply.
 				first.Delete();
@@ -314,6 +326,7 @@ namespace Nordenex.Tests.Site
 				{
 					states.Add(e.Message);
 				}
+				states.Add(untitled);
 				return string.Join("|", states);
 			}, Unique("fd")).Split('|');
 
@@ -323,6 +336,7 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(r[4].Split(';')[0] + ";0;True;0", r[4]);
 			Assert.Equal(0, site.Scalar("SELECT COUNT(*) FROM b_ForumInSite WHERE ForumId = " + r[4].Split(';')[0]));
 			Assert.Equal("The forum is not found.", r[5]);
+			Assert.Equal("The topic title is required.", r[6]);
 		}
 
 		#endregion
@@ -531,6 +545,38 @@ namespace Nordenex.Tests.Site
 			}, n);
 			SiteHost.WaitFor(() => count(ids[0]) == 2);
 			Assert.Equal(0, count(ids[1]));
+		}
+
+		#endregion
+
+		#region Media of the message chains (M1)
+
+		[Fact]
+		public void VideoAndAudioTagsPlayTheirUrlsInTheMediaPageOfTheModule()
+		{
+			// A page's chain that registers the [video] and [audio] tags.
+			string html = site.Run(text =>
+			{
+				BXStandardBBCodeSet tags = new BXStandardBBCodeSet();
+				tags.AddProcessor("video", new BXBBCodeVideoTagProcessor("video", null));
+				tags.AddProcessor("audio", new BXBBCodeAudioTagProcessor("audio", null));
+				StringWriter writer = new StringWriter();
+				new BXBBCodeProcessor(tags).Process(text, writer);
+				return writer.ToString();
+			}, "[video=320x240]http://127.0.0.1/a.mp4?x=1&y=\"2\"[/video][audio]http://127.0.0.1/b.mp3[/audio]");
+
+			List<string> players = new List<string>();
+			foreach (Match frame in Regex.Matches(html, "<iframe src=\"([^\"]*)\""))
+			{
+				SiteResponse player = site.Request("GET", HttpUtility.HtmlDecode(frame.Groups[1].Value));
+				Assert.True(player.Status == 200, player.Body);
+				players.Add(Regex.Match(player.Body, "<video[^>]*>").Value);
+			}
+			Assert.Equal(new[]
+			{
+				"<video controls src=\"http://127.0.0.1/a.mp4?x=1&amp;y=&quot;2&quot;\" width=\"320\" height=\"240\">",
+				"<video controls src=\"http://127.0.0.1/b.mp3\" width=\"300\" height=\"24\" controlslist=\"nofullscreen\">"
+			}, players);
 		}
 
 		#endregion

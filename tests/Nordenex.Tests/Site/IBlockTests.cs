@@ -128,7 +128,7 @@ namespace Nordenex.Tests.Site
 		public void BlocksSectionsAndElementsOfBothApisAreReadBackBySectionDateAndCustomProperty()
 		{
 			string[] ids = MakeBlock("i1" + Guid.NewGuid().ToString("N").Substring(0, 6));
-			Assert.Equal("Top:1-4/1,Inner:2-3/2|Old cats|Old cats,Running dogs|Fresh fish,Running dogs|Fresh fish:Red|Fresh fish|The type cannot be deleted while information blocks of it exist.", site.Run(text =>
+			Assert.Equal("Top:1-4/1,Inner:2-3/2|Old cats|Old cats,Running dogs|Fresh fish,Running dogs|Fresh fish:Red|Fresh fish|The element name is required.|The type cannot be deleted while information blocks of it exist.", site.Run(text =>
 			{
 				string[] p = text.Split('|');
 				int block = int.Parse(p[0]);
@@ -168,6 +168,18 @@ namespace Nordenex.Tests.Site
 				foreach (BXInfoBlockElementOld e in BXInfoBlockElementManagerOld.GetList(new BXFormFilter(new BXFormFilterItem("iblockid", block, BXSqlFilterOperators.Equal), new BXFormFilterItem("Properties.COLOUR", "Red", BXSqlFilterOperators.Equal)), new BXOrderBy_old("Name", "Asc")))
 					red.Add(e.NameRaw);
 				result.Add(string.Join(",", red.ToArray()));
+
+				BXIBlockElement nameless = new BXIBlockElement();
+				nameless.IBlockId = block;
+				try
+				{
+					nameless.Save();
+					result.Add("saved");
+				}
+				catch (Exception e)
+				{
+					result.Add(e.Message.Split('\n')[0].Trim());
+				}
 
 				try
 				{

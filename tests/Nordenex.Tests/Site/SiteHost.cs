@@ -21,7 +21,7 @@ namespace Nordenex.Tests.Site
 
 		/// <summary>
 		/// The User-Agent header of the requests (none when null), e.g. a browser's, which the
-		/// site's browser capabilities read (Mono's browscap gives a browser without one no cookies).
+		/// site's browser capabilities read.
 		/// </summary>
 		public string UserAgent;
 
