@@ -82,6 +82,19 @@ namespace Nordenex.Tests.Site
 		}
 
 		/// <summary>
+		/// A type with its language rows and an indexed block of it on the site; run in the site.
+		/// </summary>
+		private static BXIBlock NewIndexedBlock(string name)
+		{
+			BXInfoBlockTypeOld type = BXInfoBlockTypeManagerOld.Create(name, true, 10, new[] { new BXInfoBlockTypeOld.BXIBlockTypeLang("en", "News " + name, "Section", "Article") });
+			BXIBlock block = new BXIBlock(type.TypeId, "Block " + name);
+			block.IndexContent = true;
+			block.SetSiteIds(new[] { "en" });
+			block.Save();
+			return block;
+		}
+
+		/// <summary>
 		/// A type with its language rows, a block of it on the site with a custom property, nested
 		/// sections and elements in them, made through the new API and the old managers (the custom
 		/// value stored as the core keeps it, a row of the block's values table): ids of the block,
@@ -91,11 +104,7 @@ namespace Nordenex.Tests.Site
 		{
 			string[] ids = site.Run(n =>
 			{
-				BXInfoBlockTypeOld type = BXInfoBlockTypeManagerOld.Create(n, true, 10, new[] { new BXInfoBlockTypeOld.BXIBlockTypeLang("en", "News " + n, "Section", "Article") });
-				BXIBlock block = new BXIBlock(type.TypeId, "Block " + n);
-				block.IndexContent = true;
-				block.SetSiteIds(new[] { "en" });
-				block.Save();
+				BXIBlock block = NewIndexedBlock(n);
 				new Nordenex.BXCustomField(BXIBlockElement.GetCustomFieldsKey(block.Id), "COLOUR", "i1.text").Create();
 
 				BXIBlockSection top = new BXIBlockSection();
@@ -118,7 +127,7 @@ namespace Nordenex.Tests.Site
 				fish.ActiveFromDate = now.AddDays(-1);
 				fish.ActiveToDate = now.AddDays(1);
 				fish.Save();
-				return block.Id + "|" + dogs.ElementId + "|" + type.TypeId + "|" + fish.Id;
+				return block.Id + "|" + dogs.ElementId + "|" + block.TypeId + "|" + fish.Id;
 			}, name).Split('|');
 			site.Scalar("INSERT INTO b_cts_IBlock_" + ids[0] + " (ValueId, COLOUR) VALUES (" + ids[3] + ", N'Red')");
 			return ids;
@@ -236,11 +245,7 @@ namespace Nordenex.Tests.Site
 			// their saves handed them to, then back through a full reindex.
 			string block = site.Run(n =>
 			{
-				BXInfoBlockTypeOld type = BXInfoBlockTypeManagerOld.Create(n, true, 10, new[] { new BXInfoBlockTypeOld.BXIBlockTypeLang("en", "Items " + n, "Section", "Item") });
-				BXIBlock items = new BXIBlock(type.TypeId, "Block " + n);
-				items.IndexContent = true;
-				items.SetSiteIds(new[] { "en" });
-				items.Save();
+				BXIBlock items = NewIndexedBlock(n);
 				for (int i = 0; i < 101; i++)
 				{
 					BXIBlockElement element = new BXIBlockElement();
