@@ -165,17 +165,33 @@ namespace Nordenex.Tests.Site
 			return new SiteHost("<BXUpdaterConfig><updateUrl>" + server.Url + "</updateUrl><autoStart>" + autoStart + "</autoStart><initialPollInterval>1</initialPollInterval></BXUpdaterConfig>");
 		}
 
+		/// <summary>
+		/// Reads the log only after its size has held for two seconds: under Mono a read that is
+		/// open while the poller appends makes the log drop that line.
+		/// </summary>
 		private static string WaitForLog(string updates, string text)
 		{
 			string file = Path.Combine(updates, "_updater_log.config");
 			Stopwatch watch = Stopwatch.StartNew();
+			long length = -1;
+			Stopwatch quiet = Stopwatch.StartNew();
 			while (true)
 			{
-				string log = File.Exists(file) ? File.ReadAllText(file) : string.Empty;
-				if (log.Contains(text) || watch.Elapsed > TimeSpan.FromMinutes(1))
+				FileInfo info = new FileInfo(file);
+				if ((info.Exists ? info.Length : -1) != length)
 				{
-					Assert.Contains(text, log);
-					return log;
+					length = info.Exists ? info.Length : -1;
+					quiet.Restart();
+				}
+				else if (quiet.Elapsed > TimeSpan.FromSeconds(2))
+				{
+					string log = info.Exists ? File.ReadAllText(file) : string.Empty;
+					if (log.Contains(text) || watch.Elapsed > TimeSpan.FromMinutes(1))
+					{
+						Assert.Contains(text, log);
+						return log;
+					}
+					quiet.Restart();
 				}
 				Thread.Sleep(200);
 			}
