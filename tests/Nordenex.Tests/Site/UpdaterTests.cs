@@ -178,15 +178,17 @@ namespace Nordenex.Tests.Site
 			while (true)
 			{
 				FileInfo info = new FileInfo(file);
-				if ((info.Exists ? info.Length : -1) != length)
+				long now = info.Exists ? info.Length : -1;
+				bool timedOut = watch.Elapsed > TimeSpan.FromMinutes(1);
+				if (now != length && !timedOut)
 				{
-					length = info.Exists ? info.Length : -1;
+					length = now;
 					quiet.Restart();
 				}
-				else if (quiet.Elapsed > TimeSpan.FromSeconds(2))
+				else if (quiet.Elapsed > TimeSpan.FromSeconds(2) || timedOut)
 				{
 					string log = info.Exists ? File.ReadAllText(file) : string.Empty;
-					if (log.Contains(text) || watch.Elapsed > TimeSpan.FromMinutes(1))
+					if (log.Contains(text) || timedOut)
 					{
 						Assert.Contains(text, log);
 						return log;
