@@ -171,7 +171,8 @@ namespace Nordenex.Tests.Site
 			AppDomain.Unload(domain.End());
 			Restart();
 			Assert.True(response.Body.Contains("[done]"), response.Body);
-			Assert.Equal(200, Request("GET", "/Default.aspx").Status);
+			SiteResponse after = Request("GET", "/Default.aspx");
+			Assert.True(200 == after.Status, after.Body);
 		}
 
 		/// <summary>
