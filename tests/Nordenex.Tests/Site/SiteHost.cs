@@ -6,6 +6,10 @@ using System.Text.RegularExpressions;
 using System.Web.Hosting;
 using Xunit;
 
+// The test classes run one at a time: Mono's runtime can crash (in its type loader) when a test
+// loads types in the test domain while the site's domain is being created and started.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
