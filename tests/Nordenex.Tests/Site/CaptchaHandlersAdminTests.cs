@@ -399,7 +399,8 @@ namespace Nordenex.Tests.Site
 			SiteResponse saved = PostBack(path, editor, "ctl00$Content$Editor", "button=save", cookie, "Editor", "<%@ Page Language=\"C#\" %>second text");
 			Assert.Equal(302, saved.Status);
 			Assert.Equal("<%@ Page Language=\"C#\" %>second text", File.ReadAllText(Path.Combine(site.PhysicalPath, name)));
-			Assert.Contains("second text", site.Request("GET", "/" + name).Body);
+			// Mono can serve the page compiled from its first text until it notices the change a moment later.
+			SiteHost.WaitFor(() => site.Request("GET", "/" + name).Body.Contains("second text"));
 		}
 
 		[Fact]
