@@ -165,6 +165,10 @@ namespace Nordenex.Advertising
 					{
 						s = src.Substring(2);
 					}
+					else
+					{
+						s = src;
+					}
 					// The query part is appended even when the path part came out empty, so "s"
 					// may begin with "?".
 					if (i >= 0)
