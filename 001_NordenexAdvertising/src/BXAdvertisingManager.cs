@@ -194,7 +194,12 @@ namespace Nordenex.Advertising
 					// to weightSum in tenths. Example: weights 3 and 7 give weightSum 10; a draw
 					// of 4 gives randomWeight 4, which misses the first range 0..3 and lands in
 					// the second range 3..10.
-					int randomWeight = Convert.ToInt32(Convert.ToDouble(weightSum) * Convert.ToDouble(_random.Next(0, 11)) / 10.0d);
+					int draw;
+
+					lock (_random)
+						draw = _random.Next(0, 11);
+
+					int randomWeight = Convert.ToInt32(Convert.ToDouble(weightSum) * Convert.ToDouble(draw) / 10.0d);
 
 					int startWeight = 0;
 
