@@ -204,12 +204,12 @@ namespace Nordenex.CommunicationUtility
 	public class BXTextUrlProcessor : BXMessageProcessor
 	{
 		/// <summary>
-		/// Matches only after a scheme and "://" and stops before a quote, brace, apostrophe, '['
-		/// or whitespace. The lookbehind drops a trailing '.', ',', '!' or '?', so sentence
+		/// Matches only after a scheme and "://" and stops before a quote, brace, apostrophe, '[',
+		/// ']' or whitespace. The lookbehind drops a trailing '.', ',', '!' or '?', so sentence
 		/// punctuation stays outside the link.
 		/// </summary>
 		static readonly Regex UrlRegex = new Regex(
-			@"(http|https|news|ftp|aim|mailto)://[a-z0-9\-._:@][^""{'\[\s]*(?<![.,!?])",
+			@"(http|https|news|ftp|aim|mailto)://[a-z0-9\-._:@][^""{'\[\]\s]*(?<![.,!?])",
 			RegexOptions.Compiled | RegexOptions.IgnoreCase);
 		protected override void DoProcess(string input, int start, int length, TextWriter writer, BXMessageProcessorAttributes attributes)
 		{
