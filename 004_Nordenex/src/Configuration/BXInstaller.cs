@@ -643,8 +643,8 @@ namespace Nordenex.Installer
 			{
 				connection = new SqlConnection(connectionString);
 				connection.Open();
-				// If this throws, the MULTI_USER step below never runs and the database stays in
-				// single-user mode.
+				// If this throws, the catch below returns the database to multi-user mode on the
+				// same connection before passing the error on.
 				using (SqlCommand command = new SqlCommand(String.Format("ALTER DATABASE [{0}] COLLATE SQL_Latin1_General_CP1251_CI_AS;", EscapeIdentifier(dbName)), connection))
 				{
 					command.ExecuteNonQuery();
@@ -652,6 +652,16 @@ namespace Nordenex.Installer
 			}
 			catch (Exception)
 			{
+				try
+				{
+					if (connection != null && connection.State == System.Data.ConnectionState.Open)
+						using (SqlCommand command = new SqlCommand(String.Format("ALTER DATABASE [{0}] SET MULTI_USER;", EscapeIdentifier(dbName)), connection))
+						{
+							command.ExecuteNonQuery();
+						}
+				}
+				catch
+				{}
 				throw;
 			}
 			finally
