@@ -21,7 +21,7 @@ namespace Nordenex
 	/// <summary>
 	/// Process-wide cache of menus, site maps and breadcrumbs for every active site. The caches are
 	/// keyed by site, then menu type, then site-relative uri. Writers take syncLock and re-check
-	/// their condition inside the lock, but readers look entries up without taking it.
+	/// their condition inside the lock, and readers look entries up under it too.
 	/// </summary>
 	[BXMessageReceiver]
 	public class BXPublicMenu
@@ -175,7 +175,10 @@ namespace Nordenex
 				if (cache == null)
 					return false;
 
-				return cache.TryGetValue(obj, out code);
+				lock (_hashCodeCacheLock)
+				{
+					return cache.TryGetValue(obj, out code);
+				}
 			}
 
 			/// <summary>
@@ -1045,10 +1048,12 @@ namespace Nordenex
 		/// <returns>Collection of requested menu items.</returns>
 		private BXPublicMenuItemCollection GetMenuByUriInternal(string siteId, string menuType, string uri, bool siteMapMode)
 		{
+			bool itemFound = false;
+			lock (syncLock)
+			{
 			// Clear unnecessary records from cache
 			this.ClearOldRecords(siteId, menuType);
 
-			bool itemFound = false;
 			if (this.menuItems.ContainsKey(siteId) && this.menuItems[siteId].ContainsKey(menuType))
 			{
 				if (this.menuItems[siteId][menuType].ContainsKey(uri))
@@ -1118,12 +1123,13 @@ namespace Nordenex
 
 				return null;
 			}
+			}
 
 			// Otherwise create it
 			lock (syncLock)
 			{
 				// Re-checked under the lock, because another thread may have loaded the same uri
-				// after the unlocked lookup above.
+				// after the lookup above released it.
 				if (!this.menuItems.ContainsKey(siteId) || !this.menuItems[siteId].ContainsKey(menuType) || !this.menuItems[siteId][menuType].ContainsKey(uri))
 				{
 					// Check siteId in cache
@@ -1901,8 +1907,11 @@ namespace Nordenex
 				throw new ArgumentOutOfRangeException("siteId", BXLoc.GetModuleMessage("main", "PublicMenu.Exception.InternalError"));
 			#endregion
 
-			if (this.siteMap.ContainsKey(siteId))
-				return this.siteMap[siteId];
+			lock (syncLock)
+			{
+				if (this.siteMap.ContainsKey(siteId))
+					return this.siteMap[siteId];
+			}
 
 			string[] menuTypes = this.GetSiteMapMenuTypes(siteId);
 			int numberOfLevels = this.GetSiteMapNumberOfLevels(siteId);
@@ -2287,6 +2296,7 @@ namespace Nordenex
 				uriPath = BXUri.Combine(new string[] { this.systemSites[siteId], uriPath });
 			}
 
+			lock (syncLock)
 			foreach (KeyValuePair<string, UriInfo> menuType in this.menuItems[siteId])
 			{
 				bool foundExactMatch = false;
@@ -2550,7 +2560,7 @@ namespace Nordenex
 				return -1;
 
 			// A path-only item matches with all of the uri's query parameters counted as extra.
-			return uriQuery.Count;
+			return (uriQuery != null) ? uriQuery.Count : 0;
 		}
 
 		/// <summary>
