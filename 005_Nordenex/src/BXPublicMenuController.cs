@@ -73,7 +73,7 @@ namespace Nordenex
 					foreach ( System.Collections.Generic.KeyValuePair<string, string> item in comp.Attributes )
 						listener.Parameters.Add( item.Key, item.Value );
 					evt.Listeners.Add( listener );
-					BXPublicMenu.Menu.ClearMenu( site.Id, comp.Attributes["GenerateMenuType"], BXPath.GetDirectory( path ), true );
+					BXPublicMenu.Menu.ClearMenu( site.Id, comp.Attributes.ContainsKey( "GenerateMenuType" ) ? comp.Attributes["GenerateMenuType"] : "left", BXPath.GetDirectory( path ), true );
 				}
 			}
 

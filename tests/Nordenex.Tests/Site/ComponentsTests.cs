@@ -189,6 +189,10 @@ namespace Nordenex.Tests.Site
 			Assert.Contains("<bx:IncludeComponent runat=\"server\" ID=\"date\" ComponentName=\"nordenex:system.date\" Template=\".default\" Format=\"&#39;saved&#39; yyyy\" Other=\"<%$ Request:other %>\" CacheMode=\"None\" CacheDuration=\"30\" />", after);
 			Assert.Equal(Regex.Replace(before, "<bx:IncludeComponent runat=\"server\" ID=\"date\"[^\\n]*", ""), Regex.Replace(after, "<bx:IncludeComponent runat=\"server\" ID=\"date\"[^\\n]*", ""));
 			Assert.Equal("saved " + DateTime.Now.Year, Date(page, ""));
+
+			// A component that generates the menu without naming its type has the left menu cleared.
+			string menuPage = WriteDatePage("GenerateMenu=\"True\"");
+			Assert.Equal(200, site.Request("GET", WriteEditor() + EditQuery(menuPage, "yyyy"), null, SignInAdmin()).Status);
 		}
 
 		[Fact]
