@@ -1181,7 +1181,7 @@ namespace Nordenex
 						// first entry, so the next step strips the prefix together with the
 						// separator. Any exception, including an empty folder list, is swallowed
 						// and gives null or a partly processed list.
-						templatesPath += templateList[0].Substring(templateList[0].IndexOf(templatesPath), 1);
+						templatesPath += templateList[0].Substring(templateList[0].IndexOf(templatesPath) + templatesPath.Length, 1);
 					}
 					for (int i = 0; i < templateList.Length; i++)
 					{
