@@ -117,15 +117,18 @@ namespace Nordenex
 			if (current == null)
 				current = (BXSiteMapManager)SiteMap.Provider;
 
-			// Search by parentUrl
-			SiteMapNode parent = current.FindSiteMapNode(parentUrl) == null ?
-				current.FindSiteMapNode(BXUri.Combine(parentUrl, "default.aspx")) : current.FindSiteMapNode(parentUrl);
+			lock (lockObject)
+			{
+				// Search by parentUrl
+				SiteMapNode parent = current.FindSiteMapNode(parentUrl) == null ?
+					current.FindSiteMapNode(BXUri.Combine(parentUrl, "default.aspx")) : current.FindSiteMapNode(parentUrl);
 
-			// The node is added only if its parent is found, either by parentUrl or by parentUrl
-			// combined with default.aspx, and only if its URL is not already mapped. Otherwise it
-			// is dropped without notice.
-			if (parent != null && current.FindSiteMapNode(node.Url) == null)
-				current.AddNode(node, parent);
+				// The node is added only if its parent is found, either by parentUrl or by parentUrl
+				// combined with default.aspx, and only if its URL is not already mapped. Otherwise it
+				// is dropped without notice.
+				if (parent != null && current.FindSiteMapNode(node.Url) == null)
+					current.AddNode(node, parent);
+			}
 		}
 
 		public static void AddNode(string parentUrl, string url, string title)
@@ -199,11 +202,14 @@ namespace Nordenex
 			string path = BXUri.GetPath(rawUrl);
 
 			// URLs are compared with BXUri.Equals on each key, not with a dictionary lookup.
-			foreach (string url in siteNode[site.Id].Keys)
+			lock (lockObject)
 			{
-				if (BXUri.Equals(url, rawUrl))
+				foreach (string url in siteNode[site.Id].Keys)
 				{
-					return siteNode[site.Id][url];
+					if (BXUri.Equals(url, rawUrl))
+					{
+						return siteNode[site.Id][url];
+					}
 				}
 			}
 
@@ -231,6 +237,7 @@ namespace Nordenex
 			}
 
 			// check if childForNode contains the key
+			lock (lockObject)
 			if (childForNode.ContainsKey(site.Id) && childForNode[site.Id].ContainsKey(node))
 			{
 				SiteMapNodeCollection collection = new SiteMapNodeCollection();
@@ -280,6 +287,7 @@ namespace Nordenex
 			}
 			// A node that is not registered for this site has no parent, which is the same answer
 			// as for the root.
+			lock (lockObject)
 			if (parentForNode.ContainsKey(site.Id) && parentForNode[site.Id].ContainsKey(node))
 			{
 				return parentForNode[site.Id][node];
@@ -308,6 +316,7 @@ namespace Nordenex
 				}
 			}
 
+			lock (lockObject)
 			if (parentForNode.ContainsKey(site.Id))
 			{
 				// The root is the one node whose stored parent is null.
