@@ -439,8 +439,8 @@ namespace Nordenex
 
 		/// <summary>
 		/// Equality goes through the static Equals, so it treats URIs that differ only in case or
-		/// in an omitted Default.aspx as equal. GetHashCode uses the exact sourceUri, so such pairs
-		/// can still hash differently.
+		/// in an omitted Default.aspx as equal. GetHashCode uses the host and path with Default.aspx
+		/// appended, ignoring case, so such pairs hash alike.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
@@ -456,7 +456,8 @@ namespace Nordenex
 
 		public override int GetHashCode()
 		{
-			return sourceUri.GetHashCode();
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(
+				AppendString(TrimEnd(GetHostAndPath(sourceUri)), '/' + DefaultPage));
 		}
 
 		public static bool operator ==(BXUri uri1, BXUri uri2)
