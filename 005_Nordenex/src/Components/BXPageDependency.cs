@@ -77,8 +77,10 @@ namespace Nordenex.Components
             if (string.IsNullOrEmpty(tagName) || string.IsNullOrEmpty(tagPrefix))
                 return false;
 
-            // Matches when either the tag name or the prefix equals, not both, ignoring case.
-            return (tagName.Equals(this.TagName, StringComparison.OrdinalIgnoreCase) || tagPrefix.Equals(this.TagPrefix, StringComparison.OrdinalIgnoreCase));
+            // Matches when the tag name and the prefix equal those the registration names, ignoring
+            // case: the built-in IncludeComponent names no prefix, a Namespace registration no tag name.
+            return (string.IsNullOrEmpty(this.TagName) || tagName.Equals(this.TagName, StringComparison.OrdinalIgnoreCase))
+                && (string.IsNullOrEmpty(this.TagPrefix) || tagPrefix.Equals(this.TagPrefix, StringComparison.OrdinalIgnoreCase));
         }
         #endregion
     }
