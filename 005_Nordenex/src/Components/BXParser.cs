@@ -55,9 +55,9 @@ namespace Nordenex.Components
 				try
 				{
 					this.Namespace = String.Empty;
-					// The root path first holds the virtual path, and becomes physical only when a
-					// Page handler is current; with no request context it stays virtual and
-					// physical-path lookups will not match.
+					// The root path first holds the virtual path, and becomes physical when a
+					// Page handler is current; otherwise it is set to the physical path when the
+					// components are loaded.
 					GroupPhysicalPath = VirtualPathUtility.ToAbsolute("~/nordenex/components");
 					Page host = null;
 					if (HttpContext.Current != null)
@@ -467,11 +467,13 @@ namespace Nordenex.Components
 						startgen += m.Length;
 					}
 				}
-				else if ((mc = ScriptRunatRegex.Matches(sourceText, startgen)).Count > 0)
+				else if ((mc = ScriptRunatRegex.Matches(sourceText, startgen)).Count > 0 && mc[0].Index == startgen)
 				{
 					for (int i = mc.Count, j = 0; j < i; j++)
 					{
 						m = mc[j];
+						if (m.Index != startgen)
+							break;
 						if (entryType == PageMakupEntryType.ScriptRunat && customMatch != null && customMatch.Invoke(m))
 						{
 							destinationText = m.Value;
@@ -1044,7 +1046,7 @@ namespace Nordenex.Components
 							summary.Name = entry.ComponentName;
 							summary.Namespace = entry.ParentGroup.Parent.Namespace;
 							if (compGroup != null)
-								summary.GroupPath = compGroup.GroupPath + "," + compGroup.Name;
+								summary.GroupPath = String.IsNullOrEmpty(compGroup.GroupPath) ? compGroup.Name : compGroup.GroupPath + "," + compGroup.Name;
 							summary.FullName = entry.ParentGroup.Namespace;
 
 							summary.ViewsSummary = new List<ComponentViewSummary>();
@@ -1155,6 +1157,7 @@ namespace Nordenex.Components
 					// catch swallows it and nothing is loaded.
 					Page host = (Page)HttpContext.Current.CurrentHandler;
 					string absolutePath = host.MapPath(VirtualPathUtility.ToAbsolute("~/nordenex/components"));
+					rootComponentsGroup.GroupPhysicalPath = absolutePath;
 					BXParser.LoadAllComponents(absolutePath);
 					// Dumping must follow the full directory scan, because template groups are
 					// attached to components only while dumping.
@@ -1216,7 +1219,7 @@ namespace Nordenex.Components
 							try
 							{
 								if (parentGroup != null && parentGroup.FindByPhysicalPath(subdir) == null)
-									parentGroup = AddGroupCacheEntry(parentGroup, subdir);
+									AddGroupCacheEntry(parentGroup, subdir);
 							}
 							catch { }
 						}

@@ -219,6 +219,9 @@ namespace Nordenex.Tests.Site
 			Assert.Contains("window.arASPXCompElements = [", response.Body);
 			Assert.Contains("{title:'Date', fullname:'nordenex.system.date', desc:'Shows the current date in the given format.', icon:'/nordenex/images/component.gif', complex:'N', isGroup:false, ns:'nordenex', ", response.Body);
 			Assert.Contains("name:'nordenex:system.date', params:[], thirdlevel:''}", response.Body);
+			// The date component sits in the top-level Utility group, which is listed too.
+			Assert.Contains("ns:'nordenex', path:'utility', name:'nordenex:system.date', ", response.Body);
+			Assert.Contains("isGroup:true, ns:'utility', path:'', name:'utility', ", response.Body);
 		}
 
 		[Fact]
