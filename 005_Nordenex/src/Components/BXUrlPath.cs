@@ -125,6 +125,7 @@ namespace Nordenex.Components
 			return path.StartsWith(Root) &&
 				(
 				path.Length == Root.Length ||
+				Root.EndsWith("/") ||
 				path[Root.Length] == Path.DirectorySeparatorChar ||
 				path[Root.Length] == Path.AltDirectorySeparatorChar
 				);
