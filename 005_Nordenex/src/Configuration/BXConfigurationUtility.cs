@@ -362,9 +362,9 @@ namespace Nordenex.Configuration
 			if (user == null || !user.Identity.IsAuthenticated)
 				return BXShowMode.View;
 
-			// The mode is worked out once per request; SetShowMode and ResetShowMode overwrite
-			// this cached value.
-			if (context.Items.Contains(showModeKey))
+			// The current page's mode is worked out once per request; SetShowMode and ResetShowMode
+			// overwrite this cached value.
+			if (String.IsNullOrEmpty(appRelativePath) && context.Items.Contains(showModeKey))
 				return (BXShowMode)context.Items[showModeKey];
 
 			BXShowMode? showMode = null;
@@ -430,7 +430,8 @@ namespace Nordenex.Configuration
 			if (!showMode.HasValue)
 				showMode = BXShowMode.View;
 
-			context.Items[showModeKey] = showMode.Value;
+			if (!customized)
+				context.Items[showModeKey] = showMode.Value;
 			// Only a freshly chosen mode for the current, non-system page is saved to session, so
 			// an explicit parameter persists across later requests.
 			if ((found == false) && (customized == false) && (viewSystemFiles == false) &&
