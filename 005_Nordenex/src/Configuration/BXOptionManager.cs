@@ -154,13 +154,15 @@ namespace Nordenex.Configuration
                     string key = "BX_MAIN_B_OPTIONS_R";
                     Dictionary<string, Dictionary<string, Dictionary<string, object>>> defaultEntities = null;
 
+                    lock( lockObject )
+                    {
                     Object r = BXCacheManager.MemoryCache[key];
                     if( r != null )
                         defaultEntities = r as Dictionary<string, Dictionary<string, Dictionary<string, Object>>>;
 
                     // When this cache is absent it is rebuilt one key at a time, and it is
-                    // inserted only when a new value is deserialized. Its updates are not under
-                    // the lock.
+                    // inserted only when a new value is deserialized. Its reads and updates are
+                    // under the lock.
                     if( defaultEntities == null )
                         defaultEntities = new Dictionary<string, Dictionary<string, Dictionary<string, Object>>>();
 
@@ -186,6 +188,7 @@ namespace Nordenex.Configuration
                     // The cached object is returned as-is, so a mutable T is shared by every
                     // caller.
                     return (T)defaultEntities[entityId][name][siteId];
+                    }
                 }
             }
             catch { }
