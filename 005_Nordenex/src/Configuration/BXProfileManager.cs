@@ -17,7 +17,7 @@ namespace Nordenex.Configuration
 {
 	/// <summary>
 	/// Typed user and site-wide options stored as XML in b_UsersOptions. Site-wide values are
-	/// cached in the shared memory cache and per-user values in the session, both under one key.
+	/// cached in the shared memory cache and per-user values in the session, under a key per user id.
 	/// </summary>
 	public class BXProfileManager<T>
 	{
@@ -85,21 +85,24 @@ namespace Nordenex.Configuration
 				Dictionary<string, Dictionary<string, BXPair<T, bool>>> current =
 					BXCacheManager.MemoryCache["BX_MAIN_B_USERS_OPTIONS"] as
 					Dictionary<string, Dictionary<string, BXPair<T, bool>>>;
-				if (current != null && current.ContainsKey(category) && current[category].ContainsKey(name))
+				lock (lockObject)
 				{
-					// B marks a remembered miss. It answers with the caller's default and does not
-					// query the database again.
-					if (!(current[category][name]).B)
+					if (current != null && current.ContainsKey(category) && current[category].ContainsKey(name))
 					{
-						return (current[category][name]).A;
+						// B marks a remembered miss. It answers with the caller's default and does not
+						// query the database again.
+						if (!(current[category][name]).B)
+						{
+							return (current[category][name]).A;
+						}
+						return defaultValue;
 					}
-					return defaultValue;
 				}
 			}
 			else
 			{
 				Dictionary<string, Dictionary<string, BXPair<T, bool>>> userCurrent =
-					HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS"] as Dictionary<string, Dictionary<string, BXPair<T, bool>>>;
+					HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS_" + userId] as Dictionary<string, Dictionary<string, BXPair<T, bool>>>;
 				if (userCurrent != null && userCurrent.ContainsKey(category) && userCurrent[category].ContainsKey(name))
 				{
 
@@ -171,16 +174,16 @@ namespace Nordenex.Configuration
 			}
 			else
 			{
-				categoryValue = HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS"];
+				categoryValue = HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS_" + userId];
 				if (categoryValue == null)
 				{
 					lock (lockObject)
 					{
-						categoryValue = HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS"];
+						categoryValue = HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS_" + userId];
 						if (categoryValue == null)
 						{
-							HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS"] = new Dictionary<string, Dictionary<string, BXPair<T, bool>>>();
-							categoryValue = HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS"];
+							HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS_" + userId] = new Dictionary<string, Dictionary<string, BXPair<T, bool>>>();
+							categoryValue = HttpContext.Current.Session["BX_MAIN_B_USERS_OPTIONS_" + userId];
 						}
 					}
 				}
@@ -270,10 +273,11 @@ namespace Nordenex.Configuration
 			using (BXSqlCommand sqlCommand = new BXSqlCommand())
 			{
 				sqlCommand.CommandType = CommandType.Text;
-				// A common lookup ignores @UserID and matches only rows with a NULL UserID. The
-				// parameter is still added because the text may reference it.
+				// A common lookup, like one for user id 0 whose rows are stored as common, ignores
+				// @UserID and matches only rows with a NULL UserID. The parameter is still added
+				// because the text may reference it.
 				sqlCommand.CommandText = "SELECT uo.ID FROM b_UsersOptions uo WHERE " +
-						(common == true ? "uo.UserID IS NULL AND uo.Common = 'Y' "
+						(common == true || userId <= 0 ? "uo.UserID IS NULL AND uo.Common = 'Y' "
 											: "uo.UserID = @UserID ") +
 										"	AND uo.Category = @Category " +
 										"	AND uo.Name = @Name ";
@@ -386,7 +390,7 @@ namespace Nordenex.Configuration
 			{
 				sqlCommand.CommandType = CommandType.Text;
 				sqlCommand.CommandText = "DELETE FROM b_UsersOptions WHERE " +
-						(common == true ? "UserID IS NULL AND Common = 'Y' "
+						(common == true || userId <= 0 ? "UserID IS NULL AND Common = 'Y' "
 										 : "UserID = @UserID ") +
 										"	AND Category = @Category " +
 										"	AND Name = @Name ";
