@@ -62,10 +62,12 @@ namespace Nordenex.Configuration
 			// The first Read moves past the wrapper element that XmlSerializer opens for this
 			// type.
 			r.Read();
+			r.MoveToContent();
+			bool emptyDictionary = r.IsEmptyElement;
 			r.ReadStartElement("Dictionary");
-			// An empty Dictionary element is not handled: ReadStartElement does not enter a
-			// self-closing element, so the loop and the closing reads go wrong.
-			while (r.NodeType != XmlNodeType.EndElement)
+			// A self-closing Dictionary element has no content and no end tag of its own,
+			// so the loop and the Dictionary end read are skipped for it.
+			while (!emptyDictionary && r.NodeType != XmlNodeType.EndElement)
 			{
 				r.ReadStartElement("KeyValuePair");
 				r.ReadStartElement("Key");
@@ -79,8 +81,9 @@ namespace Nordenex.Configuration
 				r.ReadEndElement();
 				r.MoveToContent();
 			}
-			// The two reads close Dictionary and then the outer wrapper.
-			r.ReadEndElement();
+			// The two reads close Dictionary (unless it was self-closing) and then the outer wrapper.
+			if (!emptyDictionary)
+				r.ReadEndElement();
 			r.ReadEndElement();
 		}
 		System.Xml.Schema.XmlSchema IXmlSerializable.GetSchema()
