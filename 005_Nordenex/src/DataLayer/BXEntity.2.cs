@@ -985,7 +985,16 @@ namespace Nordenex.DataLayer
 			// SET NOCOUNT must be the first statement in a batch.
 			sbSql.Insert(0, "SET NOCOUNT ON;\r\n");
 
+			// Without a filter nothing pages the rows in SQL, so Discrete paging is read as
+			// Continuous for this query and the caller's setting is put back afterwards.
+			bool emulatePaging = queryParams != null && filter == null && queryParams.PagingType == BXPagingType.Discrete;
+			if (emulatePaging)
+				queryParams.PagingType = BXPagingType.Continuous;
+
 			EntityCollectionType collection = ExecuteSql(sbSql.ToString(), parameters, queryParams, textEncoder);
+
+			if (emulatePaging)
+				queryParams.PagingType = BXPagingType.Discrete;
 
 			// Every loaded entity shares the select's joined-entity map, and the join adapters
 			// later resolve joined values from it without new queries.
