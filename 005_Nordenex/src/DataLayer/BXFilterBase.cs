@@ -100,6 +100,9 @@ namespace Nordenex.DataLayer
 		public void Add(IBXFilterItem f)
 		{
 			filter.Add(f);
+			BXFilterBase childFilter = f as BXFilterBase;
+			if (childFilter != null && _rootScheme != null)
+				childFilter.RootScheme = _rootScheme;
 		}
 
 		internal class CustomCondition
@@ -1119,7 +1122,7 @@ namespace Nordenex.DataLayer
 						// if this is a custom field then ignore further processing
 						if (filterField is BXSchemeCustomField)
 						{
-							return false;
+							continue;
 						}
 					}
 
