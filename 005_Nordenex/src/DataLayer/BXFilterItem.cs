@@ -544,8 +544,8 @@ namespace Nordenex.DataLayer
 		{
 			get
 			{
-				// The key is cached on first read. The field's query name appears only for scalar
-				// values; a collection produces just "[v1,v2,...]", e.g. "[1,NULL,3]".
+				// The key is cached on first read. It always holds the field's query name and the
+				// operator; a collection value is written as "[v1,v2,...]", e.g. "[1,NULL,3]".
 				if (string.IsNullOrEmpty(filterKey))
 				{
 					if (filterValue == null)
@@ -578,7 +578,7 @@ namespace Nordenex.DataLayer
 								}
 								sb.Append(o != null ? o.ToString() : "NULL");
 							}
-							sb.Insert(0, "[");
+							sb.Insert(0, string.Format("{0},{1},[", filterName, filterOperator));
 							sb.Append("]");
 
 							filterKey = sb.ToString();
