@@ -256,9 +256,9 @@ namespace Nordenex.DataLayer
 				|| filterValue is Double
 				|| filterValue is Byte)
 			{
-				// Numbers are concatenated using the current culture, so a culture with a decimal
-				// comma changes the text of Single and Double values.
-				return column + op + this.filterValue;
+				// Numbers are written in invariant culture, so the decimal separator is always a
+				// point.
+				return column + op + Convert.ToString(this.filterValue, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			if (filterValue is DateTime)
 			{
