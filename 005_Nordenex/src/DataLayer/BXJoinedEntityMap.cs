@@ -237,10 +237,10 @@ namespace Nordenex.DataLayer
 				// cache
 				if (this._tableInfoDictionary == null)
 					this._tableInfoDictionary = new Dictionary<string, TableInfo>();
-				// Dictionary.Add throws on a repeated alias, but that can only happen when the
-				// cached mapper was missing.
-				this._tableInfoDictionary.Add(field.QueryTableAlias,
-					new TableInfo(field.QueryTableAlias, mapperPath, mapper.Path));
+				// A repeated alias can only occur when the cached mapper was missing; its entry
+				// is replaced.
+				this._tableInfoDictionary[field.QueryTableAlias] =
+					new TableInfo(field.QueryTableAlias, mapperPath, mapper.Path);
 			}
 
 			mapper.RegisterField(field, mapperPath);
