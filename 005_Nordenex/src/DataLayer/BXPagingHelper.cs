@@ -33,11 +33,11 @@ namespace Nordenex.DataLayer
 		}
 
 		/// <summary>
-		/// Item indexes are zero-based and page indexes one-based, so item 0 maps to page 1.
+		/// The whole data set is one page, so every item is on page 1.
 		/// </summary>
 		virtual public int GetPageIndexForItem(int itemIndex)
 		{
-			return itemIndex + 1;
+			return 1;
 		}
 		#region IBXSerializable
 		virtual public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
