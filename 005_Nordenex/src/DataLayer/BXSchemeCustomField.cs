@@ -58,9 +58,8 @@ namespace Nordenex.DataLayer
         {
             // The constructor adds its own assign field, so the clone starts with that entry and
             // any passed entries are appended after it, not in its place.
-            BXSchemeCustomField clone = new BXSchemeCustomField(this.CustomFieldKey, this.Name, this.JoinField);
-            // Key is copied again because the constructor set Key from the already-corrected Name,
-            // which may differ from the source key.
+            BXSchemeCustomField clone = new BXSchemeCustomField(this.CustomFieldKey, this.Key, this.JoinField);
+            // Key is copied again so that it stays identical to the source key.
             clone.Key = this.Key;
             clone.Table = this.Table;
             clone.TableAlias = this.TableAlias;
