@@ -23,6 +23,7 @@ namespace Nordenex.DataLayer
 		private BXSqlTransaction _transaction;
 		private bool _wantStartInTransaction;
 		private bool _openedForSingleOperation;
+		private bool _startedTransaction;
 		private bool _designTimeInvisible;
 		private IsolationLevel _transIsoLevel = IsolationLevel.Unspecified;
 		private string _transName = string.Empty;
@@ -225,6 +226,7 @@ namespace Nordenex.DataLayer
 			if (ready && _openedForSingleOperation && _wantStartInTransaction)
 			{
 				Transaction = Connection.BeginTransaction(_transIsoLevel, _transName);
+				_startedTransaction = true;
 				_sqlCommand.Transaction = Transaction.Transaction;
 				_openedForSingleOperation = false;
 			}
@@ -372,7 +374,16 @@ namespace Nordenex.DataLayer
 		{
 			if (!CheckConnectionReady(true))
 				return null;
-			DbDataReader reader = ExecuteReader(behavior);
+			DbDataReader reader;
+			bool openedForSingleOperation = _openedForSingleOperation;
+			try
+			{
+				reader = ExecuteReader(behavior);
+			}
+			finally
+			{
+				_openedForSingleOperation |= openedForSingleOperation;
+			}
 			return reader;
 		}
 
@@ -531,7 +542,7 @@ namespace Nordenex.DataLayer
 			{
 				if (_sqlCommand != null)
 				{
-					if (_openedForSingleOperation || _wantStartInTransaction)
+					if (_openedForSingleOperation || _startedTransaction)
 					{
 						if (_connection != null && _sqlCommand.Connection != null)
 							_connection.Dispose();
