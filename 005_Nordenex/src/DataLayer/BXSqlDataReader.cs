@@ -205,6 +205,9 @@ namespace Nordenex.DataLayer {
 			// LCID and compare options are carried over so comparisons on the encoded value use
 			// the original collation.
 			SqlString value = _reader.GetSqlString(i);
+			if (value.IsNull) {
+				return value;
+			}
 			return new SqlString(BXStringUtility.HtmlEncodeEx(value.Value), value.LCID, value.SqlCompareOptions);
 		}
 
