@@ -491,8 +491,7 @@ namespace Nordenex.DataLayer
 				{
 					// init string
 					this.filterString = "";
-					// An empty list leaves an empty string rather than a condition; callers must
-					// handle that.
+					// An empty list gives a condition that is always false.
 					if (this.filterValue.Count > 0)
 					{
 						for (int i = 0; i < this.filterValue.Count - 1; i++)
@@ -503,6 +502,11 @@ namespace Nordenex.DataLayer
 						this.filterString = this.filterString + this.filterValue[this.filterValue.Count - 1].ToString();
 						// make filter string
 						this.filterString = filterName + " IN (" + this.filterString + ")";
+					}
+					else
+					{
+						// make fake filter string
+						this.filterString = "1 = 2";
 					}
 				}
 				return filterString;
