@@ -94,9 +94,13 @@ namespace Nordenex.DataTypes
 			{
 				// The upgrade can let another writer run before this one, so the list may have
 				// changed between the lookup and this point.
+				Key key = node.Key;
+				int seq = gate.WriterSeqNum;
 				LockCookie cookie = gate.UpgradeToWriterLock(Timeout.Infinite);
 				try
 				{
+					if (gate.AnyWritersSince(seq) && (!index.TryGetValue(key, out node) || node == head))
+						return node;
 					modifications++;
 					BringUpDangerous(node);
 				}
@@ -116,7 +120,12 @@ namespace Nordenex.DataTypes
 			// The null check comes before the lock, so a null key throws without touching
 			// modifications.
 			if (key == null) throw new ArgumentNullException("key");
-			gate.AcquireWriterLock(-1);
+			bool upgraded = gate.IsReaderLockHeld;
+			LockCookie cookie = default(LockCookie);
+			if (upgraded)
+				cookie = gate.UpgradeToWriterLock(Timeout.Infinite);
+			else
+				gate.AcquireWriterLock(-1);
 			try
 			{
 				// Bumped before any change so a running enumeration on this thread sees the change
@@ -139,20 +148,23 @@ namespace Nordenex.DataTypes
 				{
 					// At capacity the tail node is reused for the new entry instead of allocating.
 					// With maxItems 3 and keys A, B, C, adding D drops A and D becomes head.
-					if (index.Count >= maxItems)
+					if (index.Count >= maxItems && tail != null)
 					{
 						index.Remove(tail.Key);
 						node = tail;
 						node.Key = key;
 						node.Value = value;
-						// This relies on tail.Next being set, which needs at least two items; with
-						// maxItems 1 the tail is also head and has no Next.
-						tail = tail.Next;
-						tail.Prev = null;
-						head.Next = node;
-						node.Prev = head;
-						node.Next = null;
-						head = node;
+						// Relinking is skipped when the tail is also head, as with maxItems 1; that
+						// node is already on top.
+						if (tail != head)
+						{
+							tail = tail.Next;
+							tail.Prev = null;
+							head.Next = node;
+							node.Prev = head;
+							node.Next = null;
+							head = node;
+						}
 						index.Add(key, node);
 					}
 					else
@@ -175,7 +187,10 @@ namespace Nordenex.DataTypes
 			}
 			finally
 			{
-				gate.ReleaseWriterLock();
+				if (upgraded)
+					gate.DowngradeFromWriterLock(ref cookie);
+				else
+					gate.ReleaseWriterLock();
 			}
 		}
 
@@ -259,9 +274,13 @@ namespace Nordenex.DataTypes
 				Node node;
 				if (!index.TryGetValue(key, out node))
 					return false;
+				int seq = gate.WriterSeqNum;
 				LockCookie cookie = gate.UpgradeToWriterLock(Timeout.Infinite);
 				try
 				{
+					// Another writer may have run during the upgrade, so the node is looked up again.
+					if (gate.AnyWritersSince(seq) && !index.TryGetValue(key, out node))
+						return false;
 					modifications++;
 					index.Remove(key);
 					Node prev = node.Prev;
@@ -313,7 +332,10 @@ namespace Nordenex.DataTypes
 				gate.AcquireReaderLock(-1);
 				try
 				{
-					return BringUpSafeWhileReading(index[key]).Value;
+					Node node = index[key];
+					Value value = node.Value;
+					BringUpSafeWhileReading(node);
+					return value;
 				}
 				finally
 				{
