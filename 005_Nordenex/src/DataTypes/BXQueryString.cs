@@ -167,14 +167,14 @@ namespace Nordenex.DataTypes
 			if (String.IsNullOrEmpty(parameterName)) throw new ArgumentException("Is not defined!", "parameterName");
 			if (String.IsNullOrEmpty(queryString)) throw new ArgumentException("Is not defined!", "queryString");
 			string result = queryString;
-			// The search is for "name=" anywhere in the string, ignoring case, so a match can also
-			// fall inside a longer name such as "xname=".
+			// The search is for "name=" ignoring case, only where a parameter starts (at the beginning,
+			// after '?' or after '&'), so a longer name such as "xname=" does not match.
 			string parameterString = parameterName + "=";
 
 			int parameterStartIndex = -1;
 
 			// The loop repeats until no match is left, so every occurrence is removed.
-			while (!string.IsNullOrEmpty(result) && (parameterStartIndex = result.IndexOf(parameterString, 0, StringComparison.InvariantCultureIgnoreCase)) >= 0)
+			while (!string.IsNullOrEmpty(result) && (parameterStartIndex = FindParameter(result, parameterString)) >= 0)
 			{
 
 				// if not parameter is not last
@@ -217,6 +217,14 @@ namespace Nordenex.DataTypes
 			}
 
 			return result;
+		}
+
+		private static int FindParameter(string s, string parameterString)
+		{
+			int index = s.IndexOf(parameterString, 0, StringComparison.InvariantCultureIgnoreCase);
+			while (index > 0 && s[index - 1] != '&' && s[index - 1] != '?')
+				index = s.IndexOf(parameterString, index + 1, StringComparison.InvariantCultureIgnoreCase);
+			return index;
 		}
 	}
 }
