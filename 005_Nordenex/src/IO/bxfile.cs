@@ -344,8 +344,8 @@ namespace Nordenex.IO
 			: this(encoder, file, filename, path, moduleId, description)
 		{
 			ContentType = contentType;
-			// Reads the image dimensions again from the stream's current position.
-			if ((ContentType == null ? string.Empty : ContentType).StartsWith("image", StringComparison.OrdinalIgnoreCase))
+			// Reads the image dimensions from the stream's current position when the setter has not set them.
+			if (Width == 0 && Height == 0 && (ContentType == null ? string.Empty : ContentType).StartsWith("image", StringComparison.OrdinalIgnoreCase))
 				SetImage(file);
 		}
 
