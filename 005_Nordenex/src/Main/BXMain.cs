@@ -590,7 +590,7 @@ namespace Nordenex.Main
 					folderElement.IconCssClass = "panel-folder-props";
 					folderElement.ClientClickScript = 
 						String.Format(@"jsPopup.ShowDialog('{0}?path={1}&query={2}', {{}})", VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/FolderSettings.aspx"),
-						HttpUtility.UrlEncode(filePath),
+						HttpUtility.UrlEncode(parentPath),
 						HttpUtility.UrlEncode(query));
 				}
 			}
