@@ -39,7 +39,10 @@ namespace Nordenex.Main
                     SiteUpdater.BXSiteUpdater updater = SiteUpdater.BXSiteUpdater.GetUpdater();
                     updater.CheckInitialize();
                 };
-                context.Context.Items["UniqueHitId"] = new Random().Next();
+                context.BeginRequest += delegate
+                {
+                    HttpContext.Current.Items["UniqueHitId"] = new Random().Next();
+                };
                 context.BeginRequest += delegate
                 {
                     BXSefUrlManager.UrlStack.Push(HttpContext.Current.Request.Url);
