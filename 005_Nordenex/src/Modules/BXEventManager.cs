@@ -21,7 +21,7 @@ namespace Nordenex.Modules
 		/// <summary>
 		/// Cache of event handlers.
 		/// </summary>
-		static BXEventListenerCache _cache;
+		static volatile BXEventListenerCache _cache;
 		#endregion
 
 		// Properties
@@ -109,7 +109,7 @@ namespace Nordenex.Modules
 					if (_cache == null)
 					{
 						// Populate list
-						_cache = new BXEventListenerCache();
+						BXEventListenerCache cache = new BXEventListenerCache();
 
 						// Get installed modules
 						Collection<BXModule> moduleInstances = BXModuleManager.InstalledModules;
@@ -180,7 +180,7 @@ namespace Nordenex.Modules
 										if (listener == null)
 											listener = att.GetListenerInstance(type);
 										if (listener != null)
-											_cache.Add(new BXEventListenerCacheEntry(att.Event, listener));
+											cache.Add(new BXEventListenerCacheEntry(att.Event, listener));
 									}
 								}
 								// Static methods are scanned only on types marked with
@@ -198,13 +198,14 @@ namespace Nordenex.Modules
 											continue;
 										IBXMessageReceiver receiver = new StaticMethodReceiver(method);
 										foreach (BXEventListenerAttribute attr in attributes)
-											_cache.Add(new BXEventListenerCacheEntry(attr.Event, receiver, type.Name + "." + method.Name));
+											cache.Add(new BXEventListenerCacheEntry(attr.Event, receiver, type.Name + "." + method.Name));
 									}
 							}
 						}
 						// A single sort after the whole scan puts entries into the order lookups
 						// need.
-						_cache.Sort();
+						cache.Sort();
+						_cache = cache;
 					}
 				}
 			}
