@@ -336,12 +336,18 @@ namespace Nordenex.Security
             sb.Append("<br/>");
 
             // This reverts any impersonation on the current thread, so the process identity can be
-            // shown below. The reversion stays in place after this method returns.
-            WindowsIdentity.Impersonate(IntPtr.Zero);
-
-            sb.Append("<b>Process Identity:</b> ");
-            sb.Append(WindowsIdentity.GetCurrent().Name);
-            sb.Append("<br/>");
+            // shown below. The previous impersonation is restored right after.
+            WindowsImpersonationContext impersonationContext = WindowsIdentity.Impersonate(IntPtr.Zero);
+            try
+            {
+                sb.Append("<b>Process Identity:</b> ");
+                sb.Append(WindowsIdentity.GetCurrent().Name);
+                sb.Append("<br/>");
+            }
+            finally
+            {
+                impersonationContext.Undo();
+            }
 
             sb.Append("<br/>");
             sb.Append("<b>IIS Authentication Identity:</b> ");
@@ -350,12 +356,13 @@ namespace Nordenex.Security
 
             sb.Append("<br/>");
             sb.Append("<b>User roles:</b> ");
-            // Throws if the current identity is not a BXIdentity, since the "as" cast then gives
-            // null.
-            BXRoleCollection roles = BXRoleManager.GetRolesForUser(
+            // Roles are listed only when the current identity is a BXIdentity.
+            BXIdentity bxIdentity = HttpContext.Current.User.Identity as BXIdentity;
+            BXRoleCollection roles = bxIdentity == null ? null : BXRoleManager.GetRolesForUser(
                 HttpContext.Current.User.Identity.Name,
-                (HttpContext.Current.User.Identity as BXIdentity).ProviderName,
+                bxIdentity.ProviderName,
                 false);
+            if (roles != null)
             foreach (BXRole role in roles)
             {
                 sb.Append(role.RoleName);
@@ -367,9 +374,10 @@ namespace Nordenex.Security
             sb.Append("<b>All user roles:</b> ");
             // The last argument is true here, against false above, which separates the user's
             // direct roles from all of them.
-            roles = BXRoleManager.GetRolesForUser(
+            roles = bxIdentity == null ? null : BXRoleManager.GetRolesForUser(
                 HttpContext.Current.User.Identity.Name,
-                (HttpContext.Current.User.Identity as BXIdentity).ProviderName, true);
+                bxIdentity.ProviderName, true);
+            if (roles != null)
             foreach (BXRole role in roles)
             {
                 sb.Append(role.RoleName);
