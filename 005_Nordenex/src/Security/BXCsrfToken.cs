@@ -15,6 +15,24 @@ namespace Nordenex.Security
         /// </summary>
         private const String DefaultName = "bxValidationToken";
 
+        /// <summary>
+        /// The session key under which the per-session secret for the token is kept.
+        /// </summary>
+        private const String SecretSessionName = "bxValidationTokenSecret";
+
+        private static byte[] GetSessionSecret()
+        {
+            var session = HttpContext.Current.Session;
+            byte[] secret = session[SecretSessionName] as byte[];
+            if (secret == null)
+            {
+                secret = new byte[32];
+                using (var rng = RandomNumberGenerator.Create()) { rng.GetBytes(secret); }
+                session[SecretSessionName] = secret;
+            }
+            return secret;
+        }
+
         #region Static methods
         /// <summary>
         /// Generates the token.
@@ -28,9 +46,10 @@ namespace Nordenex.Security
             if (HttpContext.Current.Session == null) { throw new InvalidOperationException("HttpSessionState is not available"); }
 
             byte[] buf;
-            using (var sha = SHA256.Create())
+            using (var sha = new HMACSHA256(GetSessionSecret()))
             {
-                // The token is the SHA-256 of the UTF-16 session ID, so it is the same for the
+                // The token is the HMAC-SHA-256 of the UTF-16 session ID, keyed with a random
+                // secret kept in the session, so it is the same for the
                 // whole session and changes when the session ID changes.
                 buf = sha.ComputeHash(Encoding.Unicode.GetBytes(HttpContext.Current.Session.SessionID));
             }
@@ -61,7 +80,7 @@ namespace Nordenex.Security
             if (HttpContext.Current.Session == null) { throw new InvalidOperationException("HttpSessionState is not available"); }
 
             byte[] buf;
-            using (var sha = SHA256.Create())
+            using (var sha = new HMACSHA256(GetSessionSecret()))
             {
                 // Must match GenerateToken's derivation exactly, otherwise no token can ever pass.
                 buf = sha.ComputeHash(Encoding.Unicode.GetBytes(HttpContext.Current.Session.SessionID));
