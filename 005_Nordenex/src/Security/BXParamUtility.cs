@@ -139,9 +139,13 @@ namespace Nordenex.Security
 		internal static uint IPAddressToLong(string IPAddr)
 		{
 			IPAddress ip = IPAddress.Parse(IPAddr);
+			if (IPAddress.IPv6Loopback.Equals(ip))
+				ip = IPAddress.Loopback;
 
 			// Переводим IP адрес в массив байтов
 			byte[] buf = ip.GetAddressBytes();
+			if (buf.Length == 16 && IsIPv4Mapped(buf))
+				buf = new byte[] { buf[12], buf[13], buf[14], buf[15] };
 			// Преобразуем его в число
 			uint result = (uint)buf[0] << 24;
 			result += (uint)buf[1] << 16;
@@ -149,6 +153,14 @@ namespace Nordenex.Security
 			result += (uint)buf[3];
 
 			return result;
+		}
+
+		private static bool IsIPv4Mapped(byte[] buf)
+		{
+			for (int i = 0; i < 10; i++)
+				if (buf[i] != 0)
+					return false;
+			return buf[10] == 0xFF && buf[11] == 0xFF;
 		}
 	}
 }
