@@ -1419,6 +1419,8 @@ namespace Nordenex.Security
 			if (retValue != 0)
 				throw new ProviderException(GetExceptionText(retValue));
 
+			BXUserDependency.Reset();
+
 			BXCommand command = new BXCommand("Nordenex.Security.OnAfterRemoveRoleFromRoles");
 			command.Parameters.Add("roleName", roleName);
 			command.Send();
@@ -1919,12 +1921,11 @@ namespace Nordenex.Security
 			using (BXSqlCommand cmd = new BXSqlCommand())
 			{
 				cmd.CommandType = CommandType.Text;
-				// A LEFT JOIN that matches other users' rows would repeat roles 2 and 3 once per
-				// such row. The ActiveFrom and ActiveTo values on those repeats come from other
-				// users' memberships.
+				// The user filter sits in the JOIN condition, so roles 2 and 3 appear once, with
+				// this user's ActiveFrom and ActiveTo or none.
 				cmd.CommandText = "SELECT r.ID, r.RoleName, r.Title, r.Active, r.Comment, r.Policy, r.EffectivePolicy, ur.ActiveFrom, ur.ActiveTo FROM dbo.b_Roles r " +
-					"\tLEFT JOIN dbo.b_UsersInRoles ur ON (r.ID = ur.RoleID) WHERE r.Active = 1 " +
-					"\tAND (r.ID IN (2, 3) OR ur.UserID = @UserId) ORDER BY r.RoleName";
+					"\tLEFT JOIN dbo.b_UsersInRoles ur ON (r.ID = ur.RoleID AND ur.UserID = @UserId) WHERE r.Active = 1 " +
+					"\tAND (r.ID IN (2, 3) OR ur.UserID IS NOT NULL) ORDER BY r.RoleName";
 				cmd.AddParameter("@UserId", SqlDbType.Int, userId);
 
 				SqlParameter returnParam = new SqlParameter("@ReturnValue", SqlDbType.Int);

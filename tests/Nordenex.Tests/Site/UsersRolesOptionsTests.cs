@@ -256,6 +256,10 @@ namespace Nordenex.Tests.Site
 					+ "|" + Roles.RoleExists(p[2]) + "|" + (Array.IndexOf(BXRoleManager.GetAllRolesForOperation(p[4], null, null).ToStringArray(), p[1]) >= 0);
 			}, arguments));
 
+			// Taking the inner role out of the outer one takes its operations from the signed-in member at once.
+			site.Run(a => { BXRoleManager.RemoveRoleFromRoles(a.Split('|')[1]); return null; }, arguments);
+			Assert.Equal("[" + name + "|False|False|False||False]", Ask("op=" + operation + "&role=" + inner, cookies));
+
 			site.Run(a =>
 			{
 				string[] p = a.Split('|');
