@@ -20,12 +20,12 @@ namespace Nordenex.Security
 			return (String.Equals(type, op.type, StringComparison.InvariantCultureIgnoreCase) && (allow == op.allow));
 		}
 		/// <summary>
-		/// The hash is case-sensitive while Equals is not, so "Read" and "read" are equal but may
-		/// hash differently. It also throws when type is null.
+		/// The hash ignores the case of type, as Equals does, so "Read" and "read" hash alike.
+		/// A null type is allowed.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return type.GetHashCode() ^ allow.GetHashCode();
+			return (type == null ? 0 : StringComparer.InvariantCultureIgnoreCase.GetHashCode(type)) ^ allow.GetHashCode();
 		}
 		public BXRulePair(string operation, bool isAllow)
     {
