@@ -294,7 +294,6 @@ namespace Nordenex.Security
 			DateTime lastLockoutDate,
 			IBXTextEncoder textEncoder) : this(textEncoder)
 		{
-			isNew = false;
 			// The name, email and question are trimmed. Null values stay null.
 			if (name != null)
 			{
@@ -322,6 +321,7 @@ namespace Nordenex.Security
 			LastActivityDate = lastActivityDate;
 			LastPasswordChangedDate = lastPasswordChangedDate;
 			LastLockoutDate = lastLockoutDate;
+			isNew = false;
 		}
 
 		public BXUser(
@@ -987,15 +987,15 @@ namespace Nordenex.Security
 						var user = Membership.Providers[providerName].GetUser(UserName, false);
 						if (user != null)
 						{
-							SetValue("LastActivityDate", user.LastActivityDate);
+							SetValue("LastActivityDate", user.LastActivityDate.ToUniversalTime());
 							SetValue("Email", user.Email);
 							SetValue("PasswordQuestion", user.PasswordQuestion);
 							SetValue("IsApproved", user.IsApproved);
 							SetValue("IsLockedOut", user.IsLockedOut);
-							SetValue("CreationDate", user.CreationDate);
-							SetValue("LastLoginDate", user.LastLoginDate);
-							SetValue("LastPasswordChangedDate", user.LastPasswordChangedDate);
-							SetValue("LastLockoutDate", user.LastLockoutDate);
+							SetValue("CreationDate", user.CreationDate.ToUniversalTime());
+							SetValue("LastLoginDate", user.LastLoginDate.ToUniversalTime());
+							SetValue("LastPasswordChangedDate", user.LastPasswordChangedDate.ToUniversalTime());
+							SetValue("LastLockoutDate", user.LastLockoutDate.ToUniversalTime());
 							SetValue("Comment", user.Comment);
 						}
 					}
