@@ -17,10 +17,11 @@ namespace Nordenex.Security
 					List<BXUserDependency> deps = new List<BXUserDependency>(list);
 					foreach (BXUserDependency dep in deps)
 						dep.ResetDependency();
+					foreach (BXUserDependency dep in deps)
+						list.Remove(dep);
 					deps.Clear();
-					// Emptying each list drops every registration, so a later reset reaches only
-					// dependencies created after this one.
-					list.Clear();
+					// Only the dependencies just reset are dropped, so one registered during this
+					// reset stays in the list and a later reset still reaches it.
 				}
 			}
 		}
@@ -36,8 +37,9 @@ namespace Nordenex.Security
 					List<BXUserDependency> deps = new List<BXUserDependency>(list);
 					foreach (BXUserDependency dep in deps)
 						dep.ResetDependency();
+					foreach (BXUserDependency dep in deps)
+						list.Remove(dep);
 					deps.Clear();
-					list.Clear();
 				}
 			}
 		}
