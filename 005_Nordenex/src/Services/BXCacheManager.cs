@@ -15,7 +15,7 @@ namespace Nordenex.Services
 	{
 		/// <summary>
 		/// Shared by every BXCacheManager instance; each constructor call adds "MemoryCache" and
-		/// "FileCache" again, so creating a second instance throws on the duplicate key.
+		/// "FileCache" only when they are not registered yet.
 		/// </summary>
 		private static Dictionary<string, IBXCache> _cacheSet = new Dictionary<string, IBXCache>();
 		/// <summary>
@@ -39,12 +39,13 @@ namespace Nordenex.Services
 		/// </summary>
 		internal virtual void StartupCacheManagers()
 		{
-			// Dictionary.Add throws when the key already exists, so this method can run only once
-			// per process for the shared set.
+			// Standard caches already present in the shared set are kept as they are.
 			lock (_cacheSet)
 			{
-				_cacheSet.Add("MemoryCache", new BXMemoryCache());
-				_cacheSet.Add("FileCache", new BXFileCache());
+				if (!_cacheSet.ContainsKey("MemoryCache"))
+					_cacheSet.Add("MemoryCache", new BXMemoryCache());
+				if (!_cacheSet.ContainsKey("FileCache"))
+					_cacheSet.Add("FileCache", new BXFileCache());
 			}
 		}
 
