@@ -173,7 +173,20 @@ namespace Nordenex.Services
                     if (sucessfulyExecute)
                         agent.StartTime = agent.Periodic ? agent.StartTime.Add(agent.Period) : currentTime.Add(agent.Period);
                     if (sucessfulyExecute)
-                        agent.Save();
+                    {
+                        try
+                        {
+                            agent.Save();
+                        }
+                        catch (ThreadAbortException)
+                        {
+                            throw;
+                        }
+                        catch (Exception x)
+                        {
+                            BXLogService.LogAll(x, 0, BXLogMessageType.Error, "Nordenex.Services.BXScheduler (Agent: " + agent.Name + ")");
+                        }
+                    }
                 }
             }
             catch (ThreadAbortException)
@@ -228,7 +241,16 @@ namespace Nordenex.Services
 						BXSchedulerAgent agent = agents[i];
 						if (agent.StartTime <= now)
 						{
-							executionState = ThreadSafeExecuteAgent(agent);
+							try
+							{
+								executionState = ThreadSafeExecuteAgent(agent);
+							}
+							catch (Exception)
+							{
+								// Saving or logging failed, e.g. while the database is down; the
+								// agent runs again from its stored start time on a later pass.
+								executionState = AgentExecutionState.Normal;
+							}
 							if (executionState == AgentExecutionState.StopThread)
 								break;
 							else if (executionState == AgentExecutionState.Remove)
