@@ -183,9 +183,10 @@ namespace Nordenex.Services
 			{
 				IBXAgentExecutor executor = null;
 
-				// Activator is tried first when an assembly is given; a type that does not
-				// implement IBXAgentExecutor gives null and falls through to BXReflector.
-				if (!String.IsNullOrEmpty(this.Assembly))
+				// Activator is tried first when an assembly other than the "__Code" placeholder is
+				// given; a type that does not implement IBXAgentExecutor gives null and falls through
+				// to BXReflector.
+				if (!String.IsNullOrEmpty(this.Assembly) && this.Assembly != "__Code")
 				{
 					executor = (Activator.CreateInstance(this.Assembly, this.ClassName).Unwrap()) as IBXAgentExecutor;
 				}
