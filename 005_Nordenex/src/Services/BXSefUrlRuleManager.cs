@@ -297,9 +297,9 @@ namespace Nordenex.Services
 					using (var reader = XmlReader.Create(path))
 					{
 						// Moves past the first two nodes before the loop; a file too short to
-						// allow that ends the whole Load, so later sites stay unloaded.
+						// allow that is skipped, and later sites still load.
 						if (!reader.Read() || !reader.Read())
-							return;
+							continue;
 
 						while (reader.Read())
 						{
