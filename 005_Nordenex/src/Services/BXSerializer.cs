@@ -123,8 +123,8 @@ namespace Nordenex.Services
 		}
 
 		/// <summary>
-		/// The hashes list records containers already written; a repeated hash code is written as
-		/// "n;", which stops cycles but also nulls out a different container that shares the hash
+		/// The hashes list records containers currently being written; a repeated hash code is written
+		/// as "n;", which stops cycles but also nulls out a nested container that shares the hash
 		/// code.
 		/// </summary>
 		private static StringBuilder SerializeInternal(object obj, ArrayList hashes, bool xmlSafe)
@@ -157,7 +157,7 @@ namespace Nordenex.Services
 						return result.Append("i64:" + obj.ToString() + ";");
 					return result.Append("i:" + obj + ";");
 				case 'f':
-					return result.Append("f:" + obj + ";");
+					return result.Append("f:" + Convert.ToString(obj, CultureInfo.InvariantCulture) + ";");
 				case 't':
 					// Invariant format, so the value parses back the same way regardless of the
 					// server culture.
@@ -176,6 +176,7 @@ namespace Nordenex.Services
 					{
 						result.Append(SerializeInternal(a.GetValue(i), hashes, xmlSafe));
 					}
+					hashes.Remove(obj.GetHashCode());
 					result.Append("};");
 					return result;
 				case 'l':
@@ -190,6 +191,7 @@ namespace Nordenex.Services
 					{
 						result.Append(SerializeInternal(l[i], hashes, xmlSafe));
 					}
+					hashes.Remove(obj.GetHashCode());
 					result.Append("};");
 					return result;
 				case 'd':
@@ -205,6 +207,7 @@ namespace Nordenex.Services
 						result.Append(SerializeInternal(en.Key, hashes, xmlSafe));
 						result.Append(SerializeInternal(en.Value, hashes, xmlSafe));
 					}
+					hashes.Remove(obj.GetHashCode());
 					result.Append("};");
 					return result;
 				case 'p':
@@ -220,6 +223,7 @@ namespace Nordenex.Services
 						result.Append(SerializeInternal(en.Key, hashes, xmlSafe));
 						result.Append(SerializeInternal(en.Value, hashes, xmlSafe));
 					}
+					hashes.Remove(obj.GetHashCode());
 					result.Append("};");
 					return result;
 			}
@@ -292,7 +296,7 @@ namespace Nordenex.Services
 
 					string value2 = str.Substring(a, b - a);
 					pos += 3 + value2.Length;
-					return Double.Parse(value2);
+					return Double.Parse(value2, CultureInfo.InvariantCulture);
 				case 's':
 					a = str.IndexOf(":", pos) + 1;
 
@@ -338,11 +342,11 @@ namespace Nordenex.Services
 					string typeStr;
 					// Typed Generics
 					a = b = pos;
-					// Each tag letter followed by ':' advances by two; the final b++ includes the
-					// element tag, e.g. "a:i" for an int array.
+					// Each tag letter followed by ':' advances by two; the final step up to the next
+					// ':' includes the element tag, e.g. "a:i" for an int array.
 					while (Generics.IndexOf(str[b]) != -1)
 						b = b + 2;
-					b++;
+					b = str.IndexOf(":", b);
 					typeStr = str.Substring(a, b - a);
 
 					a = str.IndexOf(":", b) + 1;
@@ -398,7 +402,7 @@ namespace Nordenex.Services
 					a = b = pos;
 					while (Generics.IndexOf(str[b]) != -1)
 						b = b + 2;
-					b++;
+					b = str.IndexOf(":", b);
 					string typeStr2 = str.Substring(a, b - a);
 
 					a = str.IndexOf(":", b) + 1;
