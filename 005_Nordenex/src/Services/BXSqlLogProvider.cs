@@ -52,7 +52,13 @@ namespace Nordenex.Services
 
 		~BXSqlLogProvider()
 		{
-			Flush();
+			try
+			{
+				Flush();
+			}
+			catch (Exception)
+			{
+			}
 		}
 
 		#endregion
