@@ -251,6 +251,7 @@ namespace Nordenex.Services
 					// Makes the method return false, which ends the worker loop after the event
 					// has been marked.
 					tValue = true;
+					Thread.ResetAbort();
 				}
 			}
 			try
@@ -329,6 +330,7 @@ namespace Nordenex.Services
 			try
 			{
 				List<BXMailerEventData> res = new List<BXMailerEventData>();
+				List<int> broken = new List<int>();
 				using (BXSqlCommand query = new BXSqlCommand("SELECT TOP(@top) id, template, site, parameters, duplicate, template_id FROM b_MailerEvents WHERE status = @status"))
 				{
 					query.PushParam("@top", SqlDbType.Int, count);
@@ -342,11 +344,20 @@ namespace Nordenex.Services
 							// Trimmed and lowercased before the template lookup by name.
 							data.template = ((string)reader["template"]).Trim().ToLower();
 							data.site = (string)reader["site"];
-							IDictionary dict = (IDictionary)BXSerializer.Deserialize((string)reader["parameters"]);
 							data.parameters = new NameValueCollection();
-							foreach (DictionaryEntry de in dict)
+							try
 							{
-								data.parameters.Add(de.Key.ToString(), de.Value.ToString());
+								IDictionary dict = (IDictionary)BXSerializer.Deserialize((string)reader["parameters"]);
+								foreach (DictionaryEntry de in dict)
+								{
+									data.parameters.Add(de.Key.ToString(), de.Value == null ? null : de.Value.ToString());
+								}
+							}
+							catch (ThreadAbortException) { throw; }
+							catch
+							{
+								broken.Add(data.id);
+								continue;
 							}
 							data.duplicate = BXStringUtility.CharToBool((string)reader["duplicate"]);
 							data.templateId = (int)reader["template_id"];
@@ -354,13 +365,15 @@ namespace Nordenex.Services
 							res.Add(data);
 						}
 					}
+					foreach (int id in broken)
+						MarkEvent(id, BXMailerEventStatus.SendError);
 					return res;
 				}
 			}
 			catch
 			{
-				// Any read or parse failure yields an empty batch, so the worker sleeps instead of
-				// ending.
+				// A read failure yields an empty batch, so the worker sleeps instead of ending; a row
+				// whose parameters do not parse is marked failed above.
 				return new List<BXMailerEventData>();
 			}
 		}

@@ -367,6 +367,8 @@ namespace Nordenex.Tests.Site
 					byId.Parameters["FROM"] = "from@example.org";
 					byId.Parameters["TO"] = n + "@example.org";
 					byId.Parameters["TEXT"] = n;
+					// A parameter without a value is read back from the queue as such.
+					byId.Parameters["NOTE"] = null;
 					byId.Send();
 
 					BXMailerEvent unknown = new BXMailerEvent();
