@@ -22,7 +22,7 @@ namespace Nordenex.Services.Text
 		private static readonly Regex stripOffTags = new Regex("<[^>]*>", RegexOptions.Compiled);
 		private static readonly Regex stripOffServerTags = new Regex("<%.*?%>", RegexOptions.Compiled);
 		private static readonly Regex compactWhitespace = new Regex(@"[\s]+", RegexOptions.Compiled);
-		private static readonly Regex escapeRegex = new Regex(@"[\\\.\(\)\[\]\?\:\*\$\^\{\}\+]", RegexOptions.Compiled);
+		private static readonly Regex escapeRegex = new Regex(@"[\\\.\(\)\[\]\?\:\*\$\^\{\}\+\|]", RegexOptions.Compiled);
 		private static readonly Regex escapeWildcard = new Regex(@"[\\_\%\[\]]", RegexOptions.Compiled);
 		/// <summary>
 		/// Matches either an apostrophe-quoted item, where a doubled apostrophe stands for one
@@ -191,11 +191,10 @@ namespace Nordenex.Services.Text
 			// are dropped as well as their tags.
 			text = BXStringUtility.stripOffScript.Replace(text, string.Empty);
 			text = BXStringUtility.stripOffStyle.Replace(text, string.Empty);
-			// Line breaks are converted before the bold rule, since "<b[^>]*>" would also match
-			// "<br>".
+			// Line breaks are converted before the bold rule.
 			text = Regex.Replace(text, "<br[^>]*>", Environment.NewLine);
 			text = Regex.Replace(text, "<p[^>]*>", Environment.NewLine + Environment.NewLine);
-			text = Regex.Replace(text, @"<b[^>]*>(.*?)</\s*b>", "[$1]");
+			text = Regex.Replace(text, @"<b\b[^>]*>(.*?)</\s*b>", "[$1]");
 			text = BXStringUtility.stripOffTags.Replace(text, string.Empty);
 			// Decoding comes last, so encoded text such as "&lt;b&gt;" survives as literal text
 			// instead of being stripped as a tag.
