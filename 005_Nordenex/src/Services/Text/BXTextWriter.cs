@@ -213,9 +213,9 @@ namespace Nordenex.Services.Text
 					this.mFormAttributeWriting(this, e);
 					if (e.IsSet)
 					{
-						// Handler values are HTML-encoded here, so handlers must supply plain
-						// unencoded text.
-						value = HttpUtility.HtmlEncode(e.Value);
+						// Handler values are HTML-encoded once, here or by the base writer, so
+						// handlers must supply plain unencoded text.
+						value = fEncode ? e.Value : HttpUtility.HtmlEncode(e.Value);
 					}
 				}
 			}
