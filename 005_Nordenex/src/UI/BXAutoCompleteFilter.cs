@@ -121,9 +121,10 @@ namespace Nordenex.UI
 			{
 				if (HttpContext.Current.Request.QueryString["filter_" + key.ToLowerInvariant()] != null)
 				{
-					// Only the visible text is restored from the query string; the hidden id is
-					// left as it was, and BuildFilter filters on that id.
+					// The query string value is restored into both the visible text and the hidden id,
+					// and BuildFilter filters on that id.
 					text.Text = HttpContext.Current.Request.QueryString["filter_" + key.ToLowerInvariant()];
+					idContainer.Value = text.Text;
 					return true;
 				}
 			}
@@ -132,9 +133,9 @@ namespace Nordenex.UI
 
 		public override Nordenex.DataLayer.BXFormFilterItem[] BuildFilter()
 		{
-			// The condition depends on the text box being non-empty but uses the hidden id, so
-			// text typed without a pick filters on whatever id is stored.
-			if (!String.IsNullOrEmpty(Key) && !String.IsNullOrEmpty(text.Text))
+			// The condition depends on both the text box and the hidden id being non-empty; typing
+			// in the text box clears the id until an item is picked.
+			if (!String.IsNullOrEmpty(Key) && !String.IsNullOrEmpty(text.Text) && !String.IsNullOrEmpty(idContainer.Value))
 			{
 				return BXAdminFilterBaseItem.BuildSingleValueFilter(Key, idContainer.Value, op, ValueType);
 			}
@@ -197,7 +198,7 @@ namespace Nordenex.UI
 			// page's startup scripts; the data handler copies data.text and data.id into the two
 			// fields.
 			string script = String.Format(
-				"window.setTimeout(function(){{new Nordenex.Main.SimpleCompletionController(document.getElementById('{0}'),document.getElementById('{1}'),",
+				"window.setTimeout(function(){{document.getElementById('{0}').oninput=function(){{document.getElementById('{1}').value='';}};new Nordenex.Main.SimpleCompletionController(document.getElementById('{0}'),document.getElementById('{1}'),",
 				text.ClientID, idContainer.ClientID) +
 				String.Format("{{url:'{0}'", this.url) + popupOptions + getTokenStringForJS + "}," + GetCustomShowDataScript() + ");}, 0);";
 			// The key includes the text box's client id, so each instance on a page registers its
