@@ -91,7 +91,7 @@ namespace Nordenex.UI
                     items.Add(copyTemplItem);
                     // back_url is the current raw request URL, so the dialog can return to this
                     // page.
-                    copyTemplItem.ClientClickScript = string.Format("jsPopup.ShowDialog('{0}?id={1}&path={2}&{3}={4}', {{}})", VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/CopyComponentTemplate.aspx"), HttpUtility.UrlEncode(component.ID), HttpUtility.UrlEncode(mIncludeComponent.TemplateControl.AppRelativeVirtualPath), "back_url", HttpUtility.UrlEncode(Context.Request.RawUrl));
+                    copyTemplItem.ClientClickScript = string.Format("jsPopup.ShowDialog('{0}', {{}})", BXJSUtility.Encode(string.Format("{0}?id={1}&path={2}&{3}={4}", VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/CopyComponentTemplate.aspx"), HttpUtility.UrlEncode(component.ID), HttpUtility.UrlEncode(mIncludeComponent.TemplateControl.AppRelativeVirtualPath), "back_url", HttpUtility.UrlEncode(Context.Request.RawUrl))));
                 }
                 if (mPopupMenuInfo.IsOperationSupported(BXComponentPopupMenuStandardOperation.EditTemplate))
                 {
