@@ -93,7 +93,7 @@ namespace Nordenex.UI
 
         /// <summary>
         /// The first key, in item order, whose "filter_" query parameter is present gets selected
-        /// and fills the text. Selecting an item directly does not clear any earlier selection.
+        /// and fills the text. Any earlier selection is cleared before the item is selected.
         /// </summary>
         public override bool InitValue()
         {
@@ -103,6 +103,7 @@ namespace Nordenex.UI
                 {
                     if (HttpContext.Current.Request.QueryString["filter_" + item.Value.ToLowerInvariant()] != null)
                     {
+                        keys.ClearSelection();
                         item.Selected = true;
                         text.Text = HttpContext.Current.Request.QueryString["filter_" + item.Value.ToLowerInvariant()];
                         return true;
