@@ -70,11 +70,13 @@ namespace Nordenex.UI
 		{
 			get
 			{
+				EnsureChildControls();
 				string s = _prefix.Attributes["class"];
 				return s ?? String.Empty;
 			}
 			set
 			{
+				EnsureChildControls();
 				_prefix.Attributes["class"] = value;
 			}
 		}
@@ -97,11 +99,13 @@ namespace Nordenex.UI
 		{
 			get
 			{
+				EnsureChildControls();
 				string s = _expression.Attributes["class"];
 				return s ?? String.Empty;
 			}
 			set
 			{
+				EnsureChildControls();
 				_expression.Attributes["class"] = value;
 			}
 		}
