@@ -879,6 +879,8 @@ namespace Nordenex.UI
 				this.rowsToEdit = new List<int>((int[])s[2]);
 			if (s[3] != null)
 				this.oldKeyHash = (int)s[3];
+			this.ViewState["_sortExpressions"] = s[4];
+			this.ViewState["_sortDirection"] = s[5];
 			// The restored page size and edit rows change what must be bound, so a rebind is
 			// forced once the control is initialized.
 			if (this.Initialized)
@@ -891,7 +893,7 @@ namespace Nordenex.UI
 			// Order matters: LoadControlState reads slot 1 as page size, slot 2 as edited row
 			// indices and slot 3 as the key hash. The hash is taken from the rows being rendered
 			// now, so the next postback can check it.
-			object[] s = new object[] { bas, this.PageSize, this.rowsToEdit.ToArray(), BuildDataKeysHash() };
+			object[] s = new object[] { bas, this.PageSize, this.rowsToEdit.ToArray(), BuildDataKeysHash(), this.ViewState["_sortExpressions"], this.ViewState["_sortDirection"] };
 			return s;
 		}
 		#endregion
@@ -1268,9 +1270,9 @@ namespace Nordenex.UI
 					this.rowsToEdit.Clear();
 					GridViewEditEventArgs editArgs = new GridViewEditEventArgs(e.EventRowIndex);
 					this.OnRowEditing(editArgs);
-					// The popup args' Cancel is tested, not the editing args', so an editing
-					// handler that cancels still adds the row.
-					if (!e.Cancel)
+					// The editing args' Cancel is tested, so an editing handler that cancels
+					// keeps the row out of edit mode.
+					if (!editArgs.Cancel)
 						this.rowsToEdit.Add(editArgs.NewEditIndex);
 					if (this.Initialized)
 						this.RequiresDataBinding = true;
@@ -1390,8 +1392,8 @@ namespace Nordenex.UI
 				if (pc > 1) {
 					lb_first.ToolTip = this.GetMessage("FirstPage");
 					// The callback argument carries a zero-based page index, while pc is
-					// one-based. So "previous" passes pc - 1, which is the index of the previous
-					// page, and "next" passes pc + 1, which is one past the next page's index.
+					// one-based. So "previous" passes pc - 2 and "next" passes pc, the indices
+					// of those pages.
 					// CommandArgument uses one-based numbers.
 					lb_first.EnableCallback(BuildCallbackArgument(0));
 					lb_first.CommandName = "Page";
@@ -1408,7 +1410,7 @@ namespace Nordenex.UI
 				lb_prev.Enabled = pc > 1;
 				if (pc > 1) {
 					lb_prev.ToolTip = this.GetMessage("PrevPage");
-					lb_prev.EnableCallback(BuildCallbackArgument(pc - 1));
+					lb_prev.EnableCallback(BuildCallbackArgument(pc - 2));
 					lb_prev.CommandName = "Page";
 					lb_prev.CommandArgument = string.Format("{0}", pc - 1);
 				}
@@ -1486,7 +1488,7 @@ namespace Nordenex.UI
 				lb_next.Enabled = pc < pn;
 				if (pc < pn) {
 					lb_next.ToolTip = this.GetMessage("NextPage");
-					lb_next.EnableCallback(BuildCallbackArgument(pc + 1));
+					lb_next.EnableCallback(BuildCallbackArgument(pc));
 					lb_next.CommandName = "Page";
 					lb_next.CommandArgument = string.Format("{0}", pc + 1);
 				}
@@ -1705,13 +1707,11 @@ namespace Nordenex.UI
 				this.rowsCheckedList = this._selField.RowsChecked;
 			int c = base.CreateChildControls(dataSource, dataBinding);
 
-			IEnumerator dse = dataSource.GetEnumerator();
 			this.emptyHeader = null;
 			// The base grid renders nothing useful for an empty source, so pager, header, empty
 			// row and footer are built by hand and the returned row count is 0.
-			if (!dse.MoveNext()) {
+			if (c == 0) {
 				this.CreateEmptyDataControls();
-				c = 0;
 			}
 			if (this.PagerAlwaysVisible)
 				foreach (GridViewRow row in this.pagers)
@@ -1787,7 +1787,7 @@ namespace Nordenex.UI
 			for (int i = 1; i < this.Controls.Count; i++)
 				this.Controls[i].RenderControl(writer);
 			if (this._selField != null)
-				ScriptManager.RegisterStartupScript(this, this.GetType(), "resetCBXs",
+				ScriptManager.RegisterStartupScript(this, this.GetType(), "resetCBXs" + this.ClientID,
 					BXSelectorField.GetJSCBCheckOutScript(this.ClientID), true);
 		}
 
@@ -1838,7 +1838,7 @@ namespace Nordenex.UI
 				foreach (int ri in this.GetSelectedRowsIndices()) {
 					GridViewEditEventArgs editArgs = new GridViewEditEventArgs(ri);
 					this.OnRowEditing(editArgs);
-					if (!e.Cancel)
+					if (!editArgs.Cancel)
 						this.rowsToEdit.Add(editArgs.NewEditIndex);
 				}
 				if (this.Initialized)
@@ -1937,7 +1937,7 @@ namespace Nordenex.UI
 				&& !e.Cancel)
 				this.OnMultiOperationRunEdit(e);
 			if (e.CommandOfChoice.CommandName == "delete"
-				&& e.State == UserMadeChoiceEventArgs.ChoiceState.ShowConfirm
+				&& e.State == UserMadeChoiceEventArgs.ChoiceState.Confirmed
 				&& e.UserChoice == UserMadeChoiceEventArgs.ApplyChoice.ApplyCommand
 				&& !e.Cancel)
 				this.OnMultiOperationRunDelete(e);
@@ -2718,7 +2718,7 @@ namespace Nordenex.UI
 				ScriptManager.RegisterClientScriptBlock(this, this.GetType(), asName, b.ToString(), true);
 			}
 			if (this.SettingsCommandToolBar != null) {
-				ScriptManager.RegisterStartupScript(this, this.GetType(), "linkupSettingsDialog",
+				ScriptManager.RegisterStartupScript(this, this.GetType(), "linkupSettingsDialog" + this.ClientID,
 					string.Format("window.{0}.ISettingsDialog = window.{1};",
 						this.JSObjectName, this.SettingsDialog.GetJSObjectName()), true);
 			}
@@ -2791,7 +2791,7 @@ namespace Nordenex.UI
 					System.Web.UI.AttributeCollection attributes1 = c;
 					c["onclick"] = attributes1["onclick"] + sring;
 				}
-				ScriptManager.RegisterStartupScript(this, this.GetType(), "linkupMultibar",
+				ScriptManager.RegisterStartupScript(this, this.GetType(), "linkupMultibar" + this.ClientID,
 						this.JSSetupMultibarLink(), true);
 			}
 		}
@@ -2828,7 +2828,7 @@ namespace Nordenex.UI
 				}
 
 				if (this.PopupCommandMenu != null) {
-					ScriptManager.RegisterClientScriptBlock(this, typeof(BXGridView), "UserRowData",
+					ScriptManager.RegisterClientScriptBlock(this, typeof(BXGridView), "UserRowData" + this.ClientID,
 						string.Format("window.{0}.userData = {1};",
 						this.JSObjectName, BXJSUtility.BuildJSArray(userDataList)), true);
 				}

@@ -297,8 +297,12 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(4, GridLogins(deleted, prefix).Count);
 			Assert.Equal(0, site.Scalar("SELECT COUNT(*) FROM b_Users WHERE UserName = N'" + prefix + "00'"));
 
-			SiteResponse checkedDeleted = PostBack(UsersList, deleted, "ctl00$Content$RowActions", "delete$", cookie,
+			// The toolbar's delete shows its confirm bar first; its Save deletes the checked rows.
+			SiteResponse confirm = PostBack(UsersList, deleted, "ctl00$Content$RowActions", "delete$", cookie,
 				Grid + "$row_0$ctl00", "on", Grid + "$row_1$ctl00", "on");
+			Assert.Equal(4, GridLogins(confirm, prefix).Count);
+			SiteResponse checkedDeleted = PostBack(UsersList, confirm, null, null, cookie,
+				"ctl00$Content$RowActions$SaveCommand", "Save");
 			Assert.Equal(new List<string> { prefix + "03", prefix + "04" }, GridLogins(checkedDeleted, prefix));
 			Assert.Equal(2, site.Scalar("SELECT COUNT(*) FROM b_Users WHERE UserName LIKE N'" + prefix + "%'"));
 
