@@ -395,7 +395,10 @@ namespace Nordenex.UI
             this.tempFilePath = BXPath.ToPhysicalPath(BXPath.Combine("upload/.filecache", tempFileName) + ".temp.cs");
             if (BXSecureIO.FileExists(this.tempFilePath))
             {
-                this.originalFileName = HttpContext.Current.Request.Form[formFieldName + "_name"];
+                // The extension comes from the cached file, which was checked when it was uploaded.
+                string postedName = HttpContext.Current.Request.Form[formFieldName + "_name"] ?? string.Empty;
+                int extensionStart = postedName.LastIndexOf('.');
+                this.originalFileName = (extensionStart >= 0 ? postedName.Substring(0, extensionStart) : postedName) + Path.GetExtension(tempFileName);
                 this.contentType = HttpContext.Current.Request.Form[formFieldName + "_type"];
                 // The posted content type is forced to start with "image".
                 if (this.contentType == null || !this.contentType.StartsWith("image"))
