@@ -560,11 +560,11 @@ namespace Nordenex.UI
 			if ( ToolBarType != BarType.View )
 				return;
 
-			// The script key "BXMAMenuToolbarStart" is registered as a startup script by
-			// SetupJSScript. Once one toolbar of this type has registered it, later toolbars on
-			// the page skip this whole block, so no client setup runs for them.
+			// The guard looks for a client script block under "BXMAMenuToolbarStart" plus the client
+			// ID, a key that SetupJSScript registers as a startup script instead, so the block runs
+			// for every toolbar.
 			if ( !DesignMode 
-				&& !Page.ClientScript.IsClientScriptBlockRegistered(GetType(), "BXMAMenuToolbarStart") )
+				&& !Page.ClientScript.IsClientScriptBlockRegistered(GetType(), "BXMAMenuToolbarStart" + ClientID) )
 			{
 				//register onclick event for "for all" checkbox
 				_forAllCB.Attributes["onclick"] = "if (this.checked) { con = window.confirm('" + BXJSUtility.Encode(GetMessageRaw("ForAllConfirmation")) + "'); this.checked = con; }";
@@ -632,9 +632,9 @@ namespace Nordenex.UI
 				sb.AppendFormat("window.{0}.ApplyButtonId = '{1}';\n", GetJSObjectName(), _cmdApply.ClientID);
 			sb.AppendFormat("window.{0}.operationsListId = '{1}';\n", GetJSObjectName(), _cmdList.ClientID);
 			
-			// The init block uses one fixed key per control type. ScriptManager registers each
-			// type/key pair only once, so only the first toolbar on a page gets its init script.
-			ScriptManager.RegisterClientScriptBlock(this, GetType(), "BXMAMenuToolbarInit", sb.ToString(), true);
+			// The init block uses one key per toolbar instance, so every toolbar on a page gets
+			// its own init script.
+			ScriptManager.RegisterClientScriptBlock(this, GetType(), "BXMAMenuToolbarInit" + ClientID, sb.ToString(), true);
 			sb.Length = 0;
 			//Выставляем доступность кнопкам
 			string script = string.Format(
@@ -645,7 +645,7 @@ namespace Nordenex.UI
 			ScriptManager.RegisterStartupScript(
 				this,
 				GetType(),
-				"BXMAMenuToolbarStart",
+				"BXMAMenuToolbarStart" + ClientID,
 				script,
 				true);
 		}
