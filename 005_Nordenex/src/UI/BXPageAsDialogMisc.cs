@@ -253,6 +253,23 @@ namespace Nordenex.UI
 
         #endregion
 
+        private static string EncodeJsString(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return value;
+
+            StringBuilder sb = new StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (c == '\\' || c == '\'' || c == '"' || c == '<' || c == '>' || c == '&'
+                    || c < ' ' || c == '\u2028' || c == '\u2029')
+                    sb.AppendFormat("\\u{0:x4}", (int)c);
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
         public static string GetClientCloseDialogDocumentStub(BXDialogGoodbyeWindow goodbye)
         {
             StringBuilder sb = new StringBuilder();
@@ -283,7 +300,7 @@ namespace Nordenex.UI
                 // page is loaded again.
                 if (string.IsNullOrEmpty(goodbye.OnHideClientScript))
                     goodbye.OnHideClientScript = !string.IsNullOrEmpty(url)
-                        ? string.Format("window.location.href = '{0}';", url)
+                        ? string.Format("window.location.href = '{0}';", EncodeJsString(url))
                         : "window.location.href = window.location.href";
 
                 sb.AppendLine(goodbye.GenerateClientScriptForShow(false));
@@ -291,7 +308,7 @@ namespace Nordenex.UI
             else
             {
                 sb.AppendLine(!string.IsNullOrEmpty(url)
-                        ? string.Format("window.location.href = '{0}';", url)
+                        ? string.Format("window.location.href = '{0}';", EncodeJsString(url))
                         : "window.location.href = window.location.href");
             }
 
@@ -404,10 +421,10 @@ namespace Nordenex.UI
 
             StringBuilder sb = new StringBuilder();
             // Showing is blocked first, then the new dialog at the URL is opened 500 ms later; the
-            // URL is inserted in single quotes as it is.
+            // URL is inserted in single quotes as an escaped JavaScript string.
             string script = string.Format("if(typeof(window['jsPopup'])!='undefined'" +
                 "){{ {0}; setTimeout(function(){{ jsPopup.ShowDialog('{1}', {2}); }}, 500); }}",
-                "jsPopup.DenyShowDialog()", url, settingsString);
+                "jsPopup.DenyShowDialog()", EncodeJsString(url), settingsString);
 
             if (goodbye != null)
             {
