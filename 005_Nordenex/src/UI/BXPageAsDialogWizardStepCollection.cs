@@ -64,10 +64,10 @@ namespace Nordenex.UI
             if (value == null)
                 throw new ArgumentNullException("value");
 
-            // A step with no ID gets one built from the current UTC time, so two steps added
-            // within the same clock tick can get the same ID and the second add throws.
+            // A step with no ID gets one built from the current UTC time, with a suffix added
+            // when that ID is already taken in this collection.
             if (string.IsNullOrEmpty(value.ID))
-                value.ID = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+                value.ID = this.GenerateStepId();
 
             // IDs are compared case-sensitively here, so "Step1" and "step1" may both be added.
             if (this.FindIndexById(value.ID, false) >= 0)
@@ -98,16 +98,19 @@ namespace Nordenex.UI
                 throw new ArgumentNullException("value");
 
             if (string.IsNullOrEmpty(value.ID))
-                value.ID = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+                value.ID = this.GenerateStepId();
 
             if (this.FindIndexById(value.ID, false) >= 0)
                 throw new InvalidOperationException(string.Format("Item with ID = '{0}' already exists!", value.ID));
 
             value.Collection = this;
 
-            // Inserting before the current step does not shift the current index, so it then
-            // points at a different step.
+            // Inserting at or before the current step shifts the current index, so it keeps
+            // pointing at the same step.
             List.Insert(index, value);
+
+            if (index <= this._currentIndex)
+                this._currentIndex++;
 
             if (this.Count == 1)
                 this._currentIndex = 0;
@@ -126,9 +129,8 @@ namespace Nordenex.UI
             value.Collection = null;
 
             // Removing the last step while it is current moves the index back to the new last
-            // step. When the collection becomes empty the index stays at zero rather than minus
-            // one.
-            if (this._currentIndex > 0 && this._currentIndex >= this.Count)
+            // step. When the collection becomes empty the index becomes minus one.
+            if (this._currentIndex >= this.Count)
                 this._currentIndex = this.Count - 1;
         }
 
@@ -151,6 +153,15 @@ namespace Nordenex.UI
             }
 
             return -1;
+        }
+
+        private string GenerateStepId()
+        {
+            string baseId = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+            string id = baseId;
+            for (int i = 1; this.FindIndexById(id, false) >= 0; i++)
+                id = string.Format("{0}_{1}", baseId, i);
+            return id;
         }
 
         #endregion
