@@ -824,7 +824,8 @@ namespace Nordenex.UI
 					tab.Selected = true;
 					selectedTab.Value = i.ToString();
 					found = true;
-				}
+				} else
+					tab.Selected = false;
 
 				// With ShowSelectedOnly on, each tab's visibility follows its Selected flag,
 				// checked after the match in the same pass.
@@ -839,8 +840,6 @@ namespace Nordenex.UI
 		public BXTabControlTab GetSelected()
 		{
 			int count = Tabs.Count;
-			// Throws when the item is not in Tabs. Only the matching tab's Selected flag is set
-			// here, and the hidden field gets its index, so the next postback restores it.
 			for (int i = 0; i < count; i++) {
 				BXTabControlTab tab = Tabs[i];
 				if (tab.Selected)
