@@ -154,7 +154,7 @@ namespace Nordenex.UI
 
 		public bool IsReusable
 		{
-			get { return true; }
+			get { return false; }
 		}
 	}
 }
