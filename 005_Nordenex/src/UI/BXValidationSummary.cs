@@ -50,9 +50,9 @@ namespace Nordenex.UI
 
 		public void AddErrorText(string errorText, string controlToValidate)
 		{
-			// This passes errorText without HTML encoding, unlike the other AddErrorText
-			// overloads.
-			this.AddErrorMessage(errorText, this.ValidationGroup, controlToValidate);
+			// This passes errorText to the three-argument AddErrorText overload, which HTML
+			// encodes it.
+			this.AddErrorText(errorText, this.ValidationGroup, controlToValidate);
 		}
 
 		public void AddErrorText(string errorText, string validationGroup, string controlToValidate)
