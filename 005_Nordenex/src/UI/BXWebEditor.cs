@@ -1220,7 +1220,7 @@ namespace Nordenex.UI {
 			writer.WriteLine("<script>");
 			writer.WriteLine("window.bDotNet = true;");
 			writer.WriteLine("window.ar_{0}_toolbars = false;", this.ID);
-			writer.WriteLine("var ar_{0}_config = ({1});", this.ID, HttpUtility.HtmlEncode(this.GetConfigContent()));
+			writer.WriteLine("var ar_{0}_config = ({1});", this.ID, this.GetConfigContent());
 			WriteDialogsInitializationScript(writer);
 			writer.WriteLine("window._fileDialog = {JSName:'" + dialogs["file"].JSName + "', ExtraJSName:'" + dialogs["file"].ExtraJSName + "'};" );
 			writer.WriteLine("</script>");
@@ -1296,6 +1296,7 @@ namespace Nordenex.UI {
 		/// @param e event argument
 		protected override void OnInit(EventArgs e)
 		{
+			base.OnInit(e);
 			if (!this.DesignMode)
 			{
 				dialogs = new BXWebEditorDialogCollection();
@@ -1477,9 +1478,10 @@ namespace Nordenex.UI {
 		/// </summary>
 		protected virtual void LoadTemplatesDef()
 		{
-			Templates.Clear();
-
 			string[] templates = BXSite.GetTemplateList();
+			if (templates != null && templates.Length > 0)
+				Templates.Clear();
+
 			if (templates != null)
 			{
 				for (int i = 0; i < templates.Length; i++)
@@ -1682,6 +1684,7 @@ namespace Nordenex.UI {
 			//eventArgument - button=testcommand&button=test&anurl=/xxx/mmm/index.php
 			if (eventArgument.IndexOf("&") != -1)
 			{
+				eventArgument += "&";
 				int ind;
 				while ((ind = eventArgument.IndexOf("&")) > -1)
 				{

@@ -399,12 +399,19 @@ namespace Nordenex.Tests.Site
 			SiteResponse editor = site.Request("GET", path, null, cookie);
 			Assert.Equal(200, editor.Status);
 			Assert.Contains("<input type=\"hidden\" name=\"Editor\" id=\"Editor\" value=\"&lt;%@ Page Language=&quot;C#&quot; %&gt;first text\">", editor.Body);
+			// The editor's settings reach its script as a literal, quotes unencoded.
+			Assert.Contains("var ar_Editor_config = ({ 'site': '", editor.Body);
 
 			SiteResponse saved = PostBack(path, editor, "ctl00$Content$Editor", "button=save", cookie, "Editor", "<%@ Page Language=\"C#\" %>second text");
 			Assert.Equal(302, saved.Status);
 			Assert.Equal("<%@ Page Language=\"C#\" %>second text", File.ReadAllText(Path.Combine(site.PhysicalPath, name)));
 			// Mono can serve the page compiled from its first text until it notices the change a moment later.
 			SiteHost.WaitFor(() => site.Request("GET", "/" + name).Body.Contains("second text"));
+
+			// An event argument of several pairs raises the click of the button pair that ends it.
+			saved = PostBack(path, editor, "ctl00$Content$Editor", "anurl=/&button=save", cookie, "Editor", "<%@ Page Language=\"C#\" %>third text");
+			Assert.Equal(302, saved.Status);
+			Assert.Equal("<%@ Page Language=\"C#\" %>third text", File.ReadAllText(Path.Combine(site.PhysicalPath, name)));
 		}
 
 		[Fact]
