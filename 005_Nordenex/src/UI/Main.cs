@@ -602,7 +602,9 @@ namespace Nordenex.UI
             {
                 // Restores the visibility that client script wrote to the hidden field, so a
                 // dialog opened in the browser stays open after a postback.
-                startHidden = Page.Request.Form[UniqueID + "$hide"];
+                string postedHidden = Page.Request.Form[UniqueID + "$hide"];
+                if (postedHidden != null)
+                    startHidden = postedHidden;
             }
             // StartHidden may be changed later in the request; the captured value tells
             // PrepareControlClientScript whether that happened.
