@@ -1086,10 +1086,10 @@ namespace Nordenex.Forum
 
 				if (Action == IndexSynchronizerAction.Auto)
 				{
-					// Auto mode never builds an index: it ends the job when the forum is gone or
-					// still active and indexable, and otherwise removes the forum's index entries
-					// and ends the job.
-					return (Forum == null || (Forum.Active && Forum.IndexContent)) ? Terminate() : RemoveIndex(true);
+					// Auto mode ends the job when the forum is gone, builds the index when the
+					// forum is active and indexable, and otherwise removes the forum's index
+					// entries and ends the job.
+					return Forum == null ? Terminate() : ((Forum.Active && Forum.IndexContent) ? BuildIndex() : RemoveIndex(true));
 				}
 				else
 					if (Action == IndexSynchronizerAction.Build)

@@ -532,17 +532,25 @@ namespace Nordenex.Tests.Site
 			}, n);
 			SiteHost.WaitFor(() => count(ids[0]) == 0);
 
-			// Back in use, its posts come back with a full reindex; those of an inactive forum do not.
+			// Back in use, its agent brings its posts back.
 			site.Run(a =>
 			{
 				BXForum indexed = ForumNamed(a);
 				indexed.Active = true;
 				indexed.Update();
+				return null;
+			}, n);
+			SiteHost.WaitFor(() => count(ids[0]) == 2);
+
+			// A full reindex brings back posts taken out of the index; those of an inactive forum stay out.
+			site.Run(id =>
+			{
+				BXForum.DeleteSearchIndex(int.Parse(id));
 				BXCommand reindex = new BXCommand("Nordenex.Search.FullReindex");
 				reindex.Parameters.Add("reindexFromStart", true);
 				reindex.Send();
 				return null;
-			}, n);
+			}, ids[0]);
 			SiteHost.WaitFor(() => count(ids[0]) == 2);
 			Assert.Equal(0, count(ids[1]));
 		}
