@@ -314,7 +314,7 @@ namespace Nordenex.Forum
 		}
 		/// <summary>
 		/// Resumable reindex of approved posts. The recovery state maps the handler name to a pair:
-		/// A is the next post id to start from as text, and B is true once this handler has
+		/// A is the last processed post id as text, and B is true once this handler has
 		/// finished. A finished entry makes the method return at once, so a restarted run skips it.
 		/// </summary>
 		private void ReIndexModule(BXCommand command)
@@ -368,11 +368,10 @@ namespace Nordenex.Forum
 					command.CommandResultDictionary.Add(command.CommandResultDictionary.Count.ToString(), commandResult);
 				}
 
-				// The checkpoint is the last id plus one. For example, after ids 1..100 it stores
-				// "101". On resume the filter is "greater than 101", so a post with id 101 would
-				// be skipped on restart. When the page is empty it stores the previous cursor plus
-				// one.
-				command.Callback(handlerName, (lasIndexedId + 1).ToString(), false);
+				// The checkpoint is the last id processed. For example, after ids 1..100 it stores
+				// "100". On resume the filter is "greater than 100", so indexing continues with
+				// id 101. When the page is empty it stores the previous cursor.
+				command.Callback(handlerName, lasIndexedId.ToString(), false);
 			}
 			while(countIndexed >= 100);
 
