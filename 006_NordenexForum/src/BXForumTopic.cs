@@ -351,9 +351,12 @@ namespace Nordenex.Forum
 				";
 				cmd.Parameters.Add(BXDatabaseHelper.CreateInputParam("@TopicId", SqlDbType.Int, Id));
 				
+				List<int> linkForumIds = new List<int>();
 				using (BXSqlDataReader reader = cmd.ExecuteReader())
 					while (reader.Read())
-						BXForum.SynchronizeForum((int)reader["ForumId"], tmpConn);
+						linkForumIds.Add((int)reader["ForumId"]);
+				foreach (int linkForumId in linkForumIds)
+					BXForum.SynchronizeForum(linkForumId, tmpConn);
 
 				BXForum.SynchronizeForum(ForumId, tmpConn);
 				if (synchUserIds != null)
@@ -411,11 +414,11 @@ namespace Nordenex.Forum
 				if (!String.Equals(Name, oldTopic.Name, StringComparison.CurrentCulture))
 				{
 					var param = new SqlParameter("@Name", SqlDbType.NVarChar, 255);
-					param.Value = Name;
+					param.Value = GetValue<string>("Name");
 					cmd.Parameters.Add(param);
 
-					// Link copies keep the topic's name in step; Name is read through the encoder
-					// here, so the stored value is the encoded form.
+					// Link copies keep the topic's name in step; the raw stored value is written,
+					// since the Name getter returns the encoded form.
 					cmd.CommandText = "UPDATE b_ForumTopic SET Name = @Name WHERE MovedTo = @TopicId";
 					cmd.ExecuteNonQuery();
 				}
