@@ -384,11 +384,12 @@ namespace Nordenex.IBlock
 				}
 				else
 				{
-					res.AppendLine(String.Format("{0} IN (SELECT elm_{1} {2}	WHERE {3}) ",
+					res.AppendLine(String.Format("{0} IN (SELECT elm_{1} {2}	WHERE {3}{4}) ",
 						BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.ID.QueryName,
 						BXEntity<BXIBlockElement.BXInfoBlockElementSection, BXIBlockElement.BXInfoBlockElementSectionCollection, BXIBlockElement.BXInfoBlockElementSection.Scheme>.Fields.ElementId.QueryName,
 						BuildFrom(joinedTable, BXEntity<BXIBlockElement.BXInfoBlockElementSection, BXIBlockElement.BXInfoBlockElementSectionCollection, BXIBlockElement.BXInfoBlockElementSection.Scheme>.Fields, filter),
-						customCoditions[joinedTable])
+						customCoditions[joinedTable],
+						customCoditions.ContainsKey(BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable) && !string.IsNullOrEmpty(customCoditions[BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable]) ? " AND " + customCoditions[BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable] : string.Empty)
 					);
 				}
 
