@@ -346,7 +346,7 @@ namespace Nordenex.IBlock
 										String.Format("{0}_{1}_{2}_{3}_{4}", BlockMenuItemId, blockId, typeId, pathStr, sSec.SectionId),
 										sSec.Name,
 										String.Format("/nordenex/admin/{0}?type_id={1}&iblock_id={2}&filter_sectionid={3}", page, typeId, blockId, sSec.SectionId),
-										String.Format("{0}_{1}_{2}_{3}", BlockMenuItemId, blockId, typeId, parentSection),
+										String.Format("{0}_{1}_{2}_{3}", BlockMenuItemId, blockId, typeId, pathStr),
 										String.Format("IBlockSectionEdit.aspx?type_id={0}&iblock_id={1}&section_id={2}", typeId, blockId, sSec.SectionId),
 										String.Format("{0}?type_id={1}&iblock_id={2}&section_id={3}", page, typeId, blockId, sSec.SectionId),
 										String.Format("IBlockElementEdit.aspx?type_id={0}&iblock_id={1}&section_id={2}", typeId, blockId, sSec.SectionId));
@@ -419,7 +419,7 @@ namespace Nordenex.IBlock
 				foreach (BXInfoBlockOld blockOld in arInfo)
 				{
 					if (string.IsNullOrEmpty(blockOld.ElementsName))
-						blockOld.ElementsName = !string.IsNullOrEmpty(arInfoBlockType.TypeLang[locale].ElementName)
+						blockOld.ElementsName = arInfoBlockType.TypeLang.ContainsKey(locale) && !string.IsNullOrEmpty(arInfoBlockType.TypeLang[locale].ElementName)
 													? arInfoBlockType.TypeLang[locale].ElementName
 													: GetMessage("Module.Element");
 					BXAdminMenuItem item;
