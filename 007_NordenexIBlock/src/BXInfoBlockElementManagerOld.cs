@@ -472,10 +472,10 @@ namespace Nordenex.IBlock
 
 			if (inRootSection)
 			{
-				// The AND or WHERE choice here looks only at commandTextWhere. When the property
-				// condition alone was appended before this step, WHERE is still written a second
-				// time.
-				if (!String.IsNullOrEmpty(commandTextWhere))
+				// The AND or WHERE choice here looks at the base and property conditions written
+				// before this step.
+				if (!String.IsNullOrEmpty(commandTextWhere)
+					|| !String.IsNullOrEmpty(commandTextWhereProperties))
 					commandText += "AND ";
 				else commandText += "WHERE ";
 				commandText += "(NOT EXISTS(SELECT 'x' FROM b_IBlockElementInSection se " +
@@ -484,7 +484,9 @@ namespace Nordenex.IBlock
 
 			if (!String.IsNullOrEmpty(commandTextWhereSection))
 			{
-				if (!String.IsNullOrEmpty(commandTextWhere))
+				if (!String.IsNullOrEmpty(commandTextWhere)
+					|| !String.IsNullOrEmpty(commandTextWhereProperties)
+					|| inRootSection)
 					commandText += "AND ";
 				else commandText += "WHERE ";
 
@@ -515,11 +517,12 @@ namespace Nordenex.IBlock
 
 			if (!String.IsNullOrEmpty(commandTextWhereIBlock))
 			{
-				// This check does not look at the property condition or the root-section
-				// condition, so the choice of AND or WHERE follows only the base and section
-				// filters.
+				// This check looks at the base, section, property and root-section conditions,
+				// so the choice of AND or WHERE follows whatever was already written.
 				if (!String.IsNullOrEmpty(commandTextWhere)
-					|| !String.IsNullOrEmpty(commandTextWhereSection))
+					|| !String.IsNullOrEmpty(commandTextWhereSection)
+					|| !String.IsNullOrEmpty(commandTextWhereProperties)
+					|| inRootSection)
 					commandText += "AND ";
 				else commandText += "WHERE ";
 
