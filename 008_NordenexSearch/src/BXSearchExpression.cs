@@ -123,7 +123,7 @@ namespace Nordenex.Search
 					// is nested or negated.
 					if (Nodes.Count > 1) o = '(' + o + ')';
 				}
-				return (IsNot ? "NOT " : string.Empty) + o;
+				return (IsNot && o.Length > 0 ? "NOT " : string.Empty) + o;
 			}
 		}
 

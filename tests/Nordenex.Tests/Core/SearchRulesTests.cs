@@ -110,6 +110,8 @@ namespace Nordenex.Tests.Core
 			Assert.Equal(S(0), Where("the cats", "CAT"));
 			Assert.Equal("NOT " + S(0), Where("not the fish", "FISH"));
 			Assert.Equal(S(0), Where("orange", "ORANG"));
+			// A negated group of stop words only is dropped with its NOT.
+			Assert.Equal("(" + S(0) + ")", Where("cats NOT (the)", "CAT"));
 			Assert.Equal("", Where(""));
 		}
 
