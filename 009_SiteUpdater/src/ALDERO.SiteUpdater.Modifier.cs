@@ -56,6 +56,9 @@ namespace SiteUpdater
 			if (this.updater.manifest.State.Type != BXUpdaterPhasesType.Idle && this.updater.manifest.State.Type != BXUpdaterPhasesType.Updating)
 				return;
 
+			if (this.updaterThread != null && this.updaterThread.IsAlive)
+				return;
+
 			this.updater.manifest.State.Type = BXUpdaterPhasesType.Updating;
 
 			if (modules != null)
@@ -413,27 +416,27 @@ namespace SiteUpdater
 			string langPath = Path.Combine(Path.Combine(this.updater.manifest.State.DownloadDestination, "__lang"), language);
 			Dictionary<string, BXUpdaterVersion> availableModules = BXUpdaterModuleManager.GetCurrentVersions();
 
-			string[] dirs = Directory.GetFiles(langPath);
+			string[] dirs = Directory.GetDirectories(langPath);
 			if (dirs.Length > 0)
 			{
 				foreach (string dir in dirs)
 				{
 					if (Path.GetFileName(dir).ToLowerInvariant() == "modules")
 					{
-						string[] modules = Directory.GetFiles(dir);
+						string[] modules = Directory.GetDirectories(dir);
 						if (modules.Length > 0)
 						{
 							foreach (string module in modules)
 							{
-								if (availableModules.ContainsKey(Path.GetFileName(dir).ToLowerInvariant()))
+								if (availableModules.ContainsKey(Path.GetFileName(module).ToLowerInvariant()))
 								{
 									this.updater.Log.AddMessage(string.Format(
 										"BXUpdaterModifier.UpdateLanguageFiles, BXUpdaterHelper.CopyDirectory({0}, {1}, {2}, {3}, null);",
-										dir, Path.Combine(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(dir)), BXUpdaterHelper.BXCopyType.Recursive.ToString(), BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString())
+										module, Path.Combine(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(module)), BXUpdaterHelper.BXCopyType.Recursive.ToString(), BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString())
 									);
 									BXUpdaterHelper.CopyDirectory(
-										dir,
-										Path.Combine(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(dir)),
+										module,
+										Path.Combine(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(module)),
 										BXUpdaterHelper.BXCopyType.Recursive,
 										BXUpdaterHelper.BXCopyMode.MoveWithOverwrite, null);
 								}
@@ -724,7 +727,7 @@ namespace SiteUpdater
 					#region Read File Size
 
 					byte[] fileSize = new byte[5];
-					int readed = gzipStream.Read(fileSize, 0, 5);
+					int readed = BXUpdaterUpdateSystem.ReadBlock(gzipStream, fileSize, 5);
 					if (readed == 0)
 					{
 						break;
@@ -747,7 +750,7 @@ namespace SiteUpdater
 						#region Read Header
 
 						byte[] header = new byte[fileSizeInt];
-						readed = gzipStream.Read(header, 0, fileSizeInt);
+						readed = BXUpdaterUpdateSystem.ReadBlock(gzipStream, header, fileSizeInt);
 						if (readed == 0 || readed != fileSizeInt)
 							throw new Exception("Bad file format [02]");
 						else
@@ -773,7 +776,7 @@ namespace SiteUpdater
 							if (fileDataSize > 0)
 							{
 								byte[] fileData = new byte[fileDataSize];
-								readed = gzipStream.Read(fileData, 0, fileDataSize);
+								readed = BXUpdaterUpdateSystem.ReadBlock(gzipStream, fileData, fileDataSize);
 								if (readed == 0 || readed != fileDataSize)
 									throw new Exception("Bad file format [05]");
 								else

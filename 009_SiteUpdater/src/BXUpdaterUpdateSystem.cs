@@ -307,7 +307,7 @@ namespace SiteUpdater
         /// <summary>
         /// Читает из потока указанное количество байт, пока поток не закончится.
         /// </summary>
-        private static int ReadBlock(Stream stream, byte[] buffer, int count)
+        internal static int ReadBlock(Stream stream, byte[] buffer, int count)
         {
             int total = 0;
             int read;
