@@ -280,7 +280,7 @@ namespace SiteUpdater
 
         public object Clone()
         {
-            return new BXUpdaterVersion(Major, Minor, Build, Revision);
+            return this.MemberwiseClone();
         }
 
         /// <summary>
