@@ -795,11 +795,13 @@ namespace SiteUpdater
                 // post-update routines run oldest to newest.
                 foreach (KeyValuePair<string, SortedDictionary<BXUpdaterVersion, string>> updaterInfo in updaterInfos)
                 {
+                    int processed = 0;
                     foreach (KeyValuePair<BXUpdaterVersion, string> updaterFiles in updaterInfo.Value)
                     {
                         try
                         {
                             this.ExecuteAssembly(updaterFiles.Value);
+                            processed++;
                             // The version is saved right after a successful run, so a crash before
                             // the file is deleted does not run the same routine twice.
                             this.Config.CurrentModules[updaterInfo.Key] = updaterFiles.Key;
@@ -817,11 +819,14 @@ namespace SiteUpdater
                         try
                         {
                             File.Delete(updaterFiles.Value);
-                            // Once the file is gone, the recorded version moves to the installed
-                            // module version. Later calls then compare against what is actually
-                            // installed.
-                            this.Config.CurrentModules[updaterInfo.Key] = currentVersions[updaterInfo.Key];
-                            this.Config.Update();
+                            // Once the module's last file is gone, the recorded version moves to the
+                            // installed module version. Later calls then compare against what is
+                            // actually installed.
+                            if (processed == updaterInfo.Value.Count)
+                            {
+                                this.Config.CurrentModules[updaterInfo.Key] = currentVersions[updaterInfo.Key];
+                                this.Config.Update();
+                            }
                         }
                         catch (Exception ex)
                         {
