@@ -456,10 +456,13 @@ namespace SiteUpdater
                             string filePath = Path.Combine(updater.UpdateDirectory, fileName);
 
                             // create config
-                            BXUpdaterConfig.config = new BXUpdaterConfig(updater, filePath);
+                            BXUpdaterConfig newConfig = new BXUpdaterConfig(updater, filePath);
 
                             // read config settings
-                            BXUpdaterConfig.config.ReadXml();
+                            newConfig.ReadXml();
+
+                            // publish only after a complete load
+                            BXUpdaterConfig.config = newConfig;
                         }
                         catch (Exception exc)
                         {
