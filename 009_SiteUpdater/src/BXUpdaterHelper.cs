@@ -774,10 +774,10 @@ namespace SiteUpdater
 								// remove file or directory:
 								string toDelete = NormalizePath(itemParam.Replace("#UPDATE_ROOT#", path).Trim(), true);
 
-								// Rejects parent-directory segments so the combined path stays
-								// under the site root. The check runs after "#UPDATE_ROOT#" is
+								// Rejects parent-directory segments and rooted paths outside the
+								// site root, so the combined path stays under the site root. The check runs after "#UPDATE_ROOT#" is
 								// substituted and the path is normalised.
-								if (toDelete.Contains(string.Format("..{0}", Path.DirectorySeparatorChar)))
+								if (IsOutsideRoot(toDelete))
 									throw new System.ArgumentException(string.Format("Path '{0}' is not valid", toDelete));
 
 								toDelete = Path.Combine(BXUpdaterModuleManager.RootPath, toDelete);
@@ -803,14 +803,14 @@ namespace SiteUpdater
 
 						string copyFrom = NormalizePath(param[0].Replace("#UPDATE_ROOT#", path).Trim(), true);
 
-						if (copyFrom.Contains(string.Format("..{0}", Path.DirectorySeparatorChar)))
+						if (IsOutsideRoot(copyFrom))
 							throw new System.ArgumentException(string.Format("Path '{0}' is not valid", copyFrom));
 
 						copyFrom = Path.Combine(BXUpdaterModuleManager.RootPath, copyFrom);
 
 						string copyTo = NormalizePath(param[1].Replace("#UPDATE_ROOT#", path).Trim(), true);
 
-						if (copyTo.Contains(string.Format("..{0}", Path.DirectorySeparatorChar)))
+						if (IsOutsideRoot(copyTo))
 							throw new System.ArgumentException(string.Format("Path '{0}' is not valid", copyTo));
 
 						copyTo = Path.Combine(BXUpdaterModuleManager.RootPath, copyTo);
@@ -836,6 +836,14 @@ namespace SiteUpdater
 						throw new System.ArgumentException(string.Format("Unknown command '{0}'.", command));
 				}
 			}
+		}
+
+		private static bool IsOutsideRoot(string relPath)
+		{
+			return relPath.Contains(string.Format("..{0}", Path.DirectorySeparatorChar))
+				|| relPath == ".."
+				|| relPath.EndsWith(string.Format("{0}..", Path.DirectorySeparatorChar))
+				|| (Path.IsPathRooted(relPath) && !relPath.StartsWith(BXUpdaterModuleManager.RootPath, StringComparison.InvariantCultureIgnoreCase));
 		}
 
 		public static string XmlEncode(string text)
