@@ -34,11 +34,13 @@ namespace SiteUpdater
             XmlSerializer serValue = BXUpdaterSerializerCache.GetSerializer(typeof(TValue));
             
             // The first Read moves past the wrapper's start tag. The two ReadEndElement calls at
-            // the end close List and then the wrapper.
+            // the end close List (unless it was empty) and then the wrapper.
             r.Read();
+            r.MoveToContent();
+            bool listEmpty = r.IsEmptyElement;
             r.ReadStartElement(@"List");
 
-            while (r.NodeType != XmlNodeType.EndElement)
+            while (!listEmpty && r.NodeType != XmlNodeType.EndElement)
             {
                 r.ReadStartElement(@"Item");
                 TValue val = (TValue)serValue.Deserialize(r);
@@ -50,7 +52,8 @@ namespace SiteUpdater
                 // List tag.
                 r.MoveToContent();
             }
-            r.ReadEndElement();
+            if (!listEmpty)
+                r.ReadEndElement();
             r.ReadEndElement();
         }
 
@@ -100,9 +103,11 @@ namespace SiteUpdater
             XmlSerializer serValue = BXUpdaterSerializerCache.GetSerializer(typeof(TValue));
 
             r.Read();
+            r.MoveToContent();
+            bool listEmpty = r.IsEmptyElement;
             r.ReadStartElement(@"List");
 
-            while (r.NodeType != XmlNodeType.EndElement)
+            while (!listEmpty && r.NodeType != XmlNodeType.EndElement)
             {
                 r.ReadStartElement(@"Key");
                 TKey key = (TKey)serKey.Deserialize(r);
@@ -116,7 +121,8 @@ namespace SiteUpdater
 
                 r.MoveToContent();
             }
-            r.ReadEndElement();
+            if (!listEmpty)
+                r.ReadEndElement();
             r.ReadEndElement();
         }
 
