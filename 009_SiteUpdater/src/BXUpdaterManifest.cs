@@ -263,17 +263,17 @@ namespace SiteUpdater
 			builder.AppendLine();
 			builder.AppendFormat("\t\t<updateFailureCount>{0}</updateFailureCount>", this.State.UpdateFailureCount);
 			builder.AppendLine();
-            builder.AppendFormat("\t\t<downloadSource>{0}</downloadSource>", this.State.DownloadSource);
+            builder.AppendFormat("\t\t<downloadSource>{0}</downloadSource>", System.Security.SecurityElement.Escape(this.State.DownloadSource));
             builder.AppendLine();
-            builder.AppendFormat("\t\t<downloadDestination>{0}</downloadDestination>", this.State.DownloadDestination);
+            builder.AppendFormat("\t\t<downloadDestination>{0}</downloadDestination>", System.Security.SecurityElement.Escape(this.State.DownloadDestination));
             builder.AppendLine();
-            builder.AppendFormat("\t\t<downloadDestination>{0}</downloadDestination>", this.State.DownloadDestination);
+            builder.AppendFormat("\t\t<downloadDestination>{0}</downloadDestination>", System.Security.SecurityElement.Escape(this.State.DownloadDestination));
             builder.AppendLine();
 			builder.AppendLine("\t</state>");
 
             // A null tempFolder writes an empty element, which reads back as an empty string
             // rather than null.
-            builder.AppendFormat("\t<tempFolder>{0}</tempFolder>", this.tempFolder);
+            builder.AppendFormat("\t<tempFolder>{0}</tempFolder>", System.Security.SecurityElement.Escape(this.tempFolder));
             builder.AppendLine();
 
             string moduleId;
@@ -285,7 +285,7 @@ namespace SiteUpdater
                 builder.AppendLine("\t<requiredModules>");
                 foreach (string module in this.requiredModules)
                 {
-                    moduleId = module;
+                    moduleId = System.Security.SecurityElement.Escape(module);
                     builder.AppendFormat("\t\t<requiredModule moduleId=\"{0}\"/>", moduleId);
                     builder.AppendLine();
                 }
@@ -297,7 +297,7 @@ namespace SiteUpdater
                 builder.AppendLine("\t<requiredLanguages>");
                 foreach (string language in requiredLanguages)
                 {
-                    languageId = language;
+                    languageId = System.Security.SecurityElement.Escape(language);
                     builder.AppendFormat("\t\t<requiredLanguage languageId=\"{0}\"/>", languageId);
                     builder.AppendLine();
                 }
