@@ -64,8 +64,9 @@ namespace SiteUpdater
 						try
 						{
 							string filePath = Path.Combine(updater.UpdateDirectory, fileName);
-							storage = new BXUpdaterStorage(updater, filePath);
-							storage.ReadXml();
+							BXUpdaterStorage newStorage = new BXUpdaterStorage(updater, filePath);
+							newStorage.ReadXml();
+							storage = newStorage;
 						}
 						catch (Exception e)
 						{
@@ -416,12 +417,9 @@ namespace SiteUpdater
 				{
 					module = new BXUpdaterModule();
 
-					if (nodeTmp.MoveToChild("moduleId", "")) module.moduleId = nodeTmp.Value;
-					nodeTmp.MoveToParent();
-					if (nodeTmp.MoveToChild("name", "")) module.name = nodeTmp.Value;
-					nodeTmp.MoveToParent();
-					if (nodeTmp.MoveToChild("description", "")) module.description = nodeTmp.Value;
-					nodeTmp.MoveToParent();
+					if (nodeTmp.MoveToChild("moduleId", "")) { module.moduleId = nodeTmp.Value; nodeTmp.MoveToParent(); }
+					if (nodeTmp.MoveToChild("name", "")) { module.name = nodeTmp.Value; nodeTmp.MoveToParent(); }
+					if (nodeTmp.MoveToChild("description", "")) { module.description = nodeTmp.Value; nodeTmp.MoveToParent(); }
 					if (nodeTmp.MoveToChild("versions", ""))
 						if (nodeTmp.MoveToChild("List", ""))
 							module.versions = ReadXml_ProcessModuleVersions(nodeTmp, false);
