@@ -279,7 +279,7 @@ namespace SiteUpdater
 				int bytesSize;
 				System.IO.Stream fileStream = response.GetResponseStream();
 
-				localFile = File.Open(downloadDestination, FileMode.Append, FileAccess.Write);
+				localFile = File.Open(downloadDestination, FileMode.Create, FileAccess.Write);
 
 				// разбираем поток на блоки данных и пишем их сразу в файл
 				while ((bytesSize = fileStream.Read(tempBuffer, 0, downloadBlockSize)) > 0)
