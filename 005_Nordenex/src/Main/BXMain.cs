@@ -500,7 +500,7 @@ namespace Nordenex.Main
 								String.Format(@"jsUtils.Redirect(arguments, '{0}?{1}={2}')",
 									VirtualPathUtility.ToAbsolute("~/nordenex/admin/FileManNewFolder.aspx"),
 									"back_url",
-									HttpUtility.UrlEncode(request.RawUrl));
+									BXJSUtility.Encode(HttpUtility.UrlEncode(request.RawUrl)));
 						}
 					}
 				}
@@ -533,7 +533,7 @@ namespace Nordenex.Main
 					String.Format(@"jsPopup.ShowDialog('{0}?path={1}&query={2}&returnUrl={3}',  {{'min_width':'775', 'min_height':'570', 'width':'775', 'height':'570', 'resize':'false' }})",
 						VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/VisualPageEditor.aspx"),
 						HttpUtility.UrlEncode(filePath),
-						HttpUtility.UrlEncode(query),
+						BXJSUtility.Encode(HttpUtility.UrlEncode(query)),
 						HttpUtility.UrlEncode(sbRetUrl.ToString()));
 				// The source-code editor entry is shown only in Configurator mode; Editor mode
 				// offers the visual editor only.
@@ -550,7 +550,7 @@ namespace Nordenex.Main
 						String.Format(@"jsPopup.ShowDialog('{0}?vpe_mode=PlainText&path={1}&query={2}&returnUrl={3}',  {{'min_width':'780', 'min_height':'570', 'width':'780', 'height':'570', 'resize':'false' }})",
 							VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/VisualPageEditor.aspx"),
 							HttpUtility.UrlEncode(filePath),
-							HttpUtility.UrlEncode(query),
+							BXJSUtility.Encode(HttpUtility.UrlEncode(query)),
 							HttpUtility.UrlEncode(sbRetUrl.ToString()));
 				}
 				popupMenu.AddItem(new BXPopupMenuSeparator());
@@ -566,7 +566,7 @@ namespace Nordenex.Main
 					String.Format(@"jsPopup.ShowDialog('{0}?path={1}&query={2}',  {{ }})",
 						VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/PageSettings.aspx"),
 						HttpUtility.UrlEncode(filePath),
-						HttpUtility.UrlEncode(query));					
+						BXJSUtility.Encode(HttpUtility.UrlEncode(query)));					
 			}
 			// Folder properties depend only on the Modify entry existing and the folder being
 			// writable, not on canOperateOnFile. So the popup can exist even when the page itself
@@ -591,7 +591,7 @@ namespace Nordenex.Main
 					folderElement.ClientClickScript = 
 						String.Format(@"jsPopup.ShowDialog('{0}?path={1}&query={2}', {{}})", VirtualPathUtility.ToAbsolute("~/nordenex/dialogs/FolderSettings.aspx"),
 						HttpUtility.UrlEncode(parentPath),
-						HttpUtility.UrlEncode(query));
+						BXJSUtility.Encode(HttpUtility.UrlEncode(query)));
 				}
 			}
 			// In View mode the Modify popup gets no control-panel submenu. The separator is added
@@ -661,7 +661,7 @@ namespace Nordenex.Main
 							VirtualPathUtility.ToAbsolute("~/nordenex/admin/FileManEdit.aspx"),
 							HttpUtility.UrlEncode(filePath),
 							"back_url",
-							HttpUtility.UrlEncode(HttpContext.Current.Request.RawUrl));
+							BXJSUtility.Encode(HttpUtility.UrlEncode(HttpContext.Current.Request.RawUrl)));
 				}
 
 				if (isWritableDir)
@@ -817,7 +817,7 @@ namespace Nordenex.Main
 								VirtualPathUtility.ToAbsolute("~/nordenex/admin/TemplateEdit.aspx"),
 								template,
 								"back_url",
-								HttpUtility.UrlEncode(HttpContext.Current.Request.RawUrl));
+								BXJSUtility.Encode(HttpUtility.UrlEncode(HttpContext.Current.Request.RawUrl)));
 					}
 
 					// The site item needs a current site. The submenu itself is added even when
@@ -835,7 +835,7 @@ namespace Nordenex.Main
 								VirtualPathUtility.ToAbsolute("~/nordenex/admin/SiteEdit.aspx"),
 								site.Id,
 								"back_url",
-								HttpUtility.UrlEncode(HttpContext.Current.Request.RawUrl));
+								BXJSUtility.Encode(HttpUtility.UrlEncode(HttpContext.Current.Request.RawUrl)));
 					}
 				}
 			}
