@@ -474,7 +474,7 @@ namespace Nordenex
 			return !(uri1 == uri2);
 		}
 
-		private static string GetHostAndPath(string uri)
+		internal static string GetHostAndPath(string uri)
 		{
 			string result = null;
 

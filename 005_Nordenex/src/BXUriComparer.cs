@@ -50,9 +50,10 @@ namespace Nordenex
 			if (obj == null)
 				throw new ArgumentNullException("obj");
 
-			// Hashing the ordered form of the uri keeps equal uris in the same bucket, so they
-			// must also be equal under BXUri.Equals.
-			return (BXUri.OrderUri(obj)).GetHashCode();
+			// The host and path with Default.aspx appended, ignoring case, as BXUri.GetHashCode
+			// hashes them, so uris that BXUri.Equals treats as the same share a bucket.
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(
+				BXUri.AppendString(BXUri.TrimEnd(BXUri.GetHostAndPath(obj)), '/' + BXUri.DefaultPage));
 		}
 	}
 }
