@@ -200,7 +200,7 @@ namespace Nordenex.Modules
 
                         foreach (Type t in types)
                         {
-                            if (t != null && t.IsClass && assignableTo.IsAssignableFrom(t) && t.Name == typeName)
+                            if (t != null && t.IsClass && assignableTo.IsAssignableFrom(t) && (t.Name == typeName || t.FullName == typeName))
                             {
                                 try
                                 {
@@ -236,7 +236,7 @@ namespace Nordenex.Modules
                     if (types != null)
                         foreach (Type t in types)
                         {
-                            if (t != null && t.IsClass && assignableTo.IsAssignableFrom(t) && t.Name == typeName)
+                            if (t != null && t.IsClass && assignableTo.IsAssignableFrom(t) && (t.Name == typeName || t.FullName == typeName))
                             {
                                 try
                                 {
