@@ -169,6 +169,7 @@ namespace Nordenex.UI
 
 		protected override void OnInit(EventArgs e)
 		{
+			base.OnInit(e);
 			// The fixed child ID makes the menu's ClientID predictable from this control's ID.
 			popupMenu.ID = "m";
 			PrepareResourcesForRendering();

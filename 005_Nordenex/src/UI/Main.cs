@@ -596,6 +596,7 @@ namespace Nordenex.UI
         /// </summary>
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             EnsureChildControls();
 
             if (!DesignMode)
