@@ -975,8 +975,8 @@ namespace Nordenex.IBlock
 		/// </summary>
 		protected override void UpdateAfterSuccess()
 		{
-			// Runs after every successful update. Auto mode removes the index if the block has
-			// become inactive or non-indexed.
+			// Runs after every successful update. Auto mode builds the index when the block is
+			// active and indexed, and removes it otherwise.
 			BXSchedulerAgent agent = new BXSchedulerAgent();
 			agent.SetClassNameAndAssembly(typeof(IndexSynchronizer));
 			agent.Parameters.Add("Action", IndexSynchronizerAction.Auto.ToString("G"));
@@ -1186,7 +1186,7 @@ namespace Nordenex.IBlock
 					return Terminate();
 
 				if (Action == IndexSynchronizerAction.Auto)
-					return Block == null || Block.Active && Block.IndexContent ? Terminate() : RemoveIndex(true);
+					return Block == null ? Terminate() : (Block.Active && Block.IndexContent ? BuildIndex() : RemoveIndex(true));
 
 				if (Action == IndexSynchronizerAction.Build)
 					return BuildIndex();
