@@ -125,6 +125,7 @@ namespace SiteUpdater
 		{
 			updater.Log.AddMessage("BXDownloader.Start, Thread.Name=" + Thread.CurrentThread.Name + ", Thread.ThreadState=" + Thread.CurrentThread.ThreadState);
 			if (updater.manifest.State.Type != BXUpdaterPhasesType.Idle && updater.manifest.State.Type != BXUpdaterPhasesType.Downloading) return;
+			if (updaterThread != null && updaterThread.IsAlive) return;
 
 			updater.manifest.State.Type = BXUpdaterPhasesType.Downloading;
 			updater.manifest.Update();
@@ -320,7 +321,7 @@ namespace SiteUpdater
 
 					// Header length:
 					byte[] buffer = new byte[5];
-					read = localGZip.Read(buffer, 0, 5);
+					read = BXUpdaterUpdateSystem.ReadBlock(localGZip, buffer, 5);
 					if (read == 0) break;
 					totalRead += read;
 					string fileSizeStr;
@@ -332,7 +333,7 @@ namespace SiteUpdater
 
 					// Header of exactly one file:
 					byte[] file = new byte[fileSize];
-					read = localGZip.Read(file, 0, fileSize);
+					read = BXUpdaterUpdateSystem.ReadBlock(localGZip, file, fileSize);
 					if (read == 0 || read != fileSize) throw new Exception("Bad file format [02]");
 					totalRead += read;
 					string fileStr;
@@ -572,7 +573,7 @@ namespace SiteUpdater
 				byte[] read = new byte[downloadBlockSize];
 				int downloadStreamRead;
 				Stream serverDownloadStream = httpResponse.GetResponseStream();
-				localDownloadStream = File.Open(downloadDestination, FileMode.Append, FileAccess.Write);
+				localDownloadStream = File.Open(downloadDestination, FileMode.Create, FileAccess.Write);
 				while ((downloadStreamRead = serverDownloadStream.Read(read, 0, downloadBlockSize)) > 0)
 				{
 					localDownloadStream.Write(read, 0, downloadStreamRead);

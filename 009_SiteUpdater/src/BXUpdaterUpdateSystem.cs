@@ -285,7 +285,7 @@ namespace SiteUpdater
                 byte[] data = new byte[downloadBlockSize];
                 int  bytesSize;
                 Stream updateToStream = updateResponse.GetResponseStream();
-                downloadToStream = File.Open(downloadDestination, FileMode.Append, FileAccess.Write);
+                downloadToStream = File.Open(downloadDestination, FileMode.Create, FileAccess.Write);
                 while ((bytesSize = updateToStream.Read(data, 0, countOfBytes)) > 0)
                 {
                     downloadToStream.Write(data, 0, bytesSize);
