@@ -873,7 +873,7 @@ namespace SiteUpdater
 			sb.AppendLine("\t<currentModules>");
 			foreach (KeyValuePair<string, BXUpdaterVersion> pair in this.currentModules)
 			{
-				sb.AppendFormat("\t\t<module id=\"{0}\" version=\"{1}\"/>", pair.Key, pair.Value);
+				sb.AppendFormat("\t\t<module id=\"{0}\" version=\"{1}\"/>", System.Security.SecurityElement.Escape(pair.Key), pair.Value);
 				sb.AppendLine();
 			}
 			sb.AppendLine("\t</currentModules>");

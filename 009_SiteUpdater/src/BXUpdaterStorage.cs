@@ -629,7 +629,7 @@ namespace SiteUpdater
 					sb.AppendLine("\t\t<modules>");
 					foreach (BXUpdaterModule module in storageFile.modules)
 					{
-						sb.AppendFormat("\t\t\t<module moduleId=\"{0}\">", module.moduleId);
+						sb.AppendFormat("\t\t\t<module moduleId=\"{0}\">", System.Security.SecurityElement.Escape(module.moduleId));
 						sb.AppendLine();
 
 						sb.AppendFormat("\t\t\t\t<name>{0}</name>", BXUpdaterHelper.XmlEncode(module.name));
@@ -653,7 +653,7 @@ namespace SiteUpdater
 									sb.AppendLine("\t\t\t\t\t\t<versionControl>");
 									foreach (BXUpdaterModule.BXVersionControl versionControl in version.Value.versionControl)
 									{
-										sb.AppendFormat("\t\t\t\t\t\t\t<item moduleId=\"{0}\" version=\"{1}\"/>", versionControl.moduleId, versionControl.version);
+										sb.AppendFormat("\t\t\t\t\t\t\t<item moduleId=\"{0}\" version=\"{1}\"/>", System.Security.SecurityElement.Escape(versionControl.moduleId), versionControl.version);
 										sb.AppendLine();
 									}
 									sb.AppendLine("\t\t\t\t\t\t</versionControl>");
@@ -674,7 +674,7 @@ namespace SiteUpdater
 					sb.AppendLine("\t\t<languages>");
 					foreach (BXUpdaterLanguage language in storageFile.languages)
 					{
-						sb.AppendFormat("\t\t\t<language languageId=\"{0}\" name=\"{1}\" version=\"{2}\"/>", language.languageId, BXUpdaterHelper.XmlEncode(language.name), language.version);
+						sb.AppendFormat("\t\t\t<language languageId=\"{0}\" name=\"{1}\" version=\"{2}\"/>", System.Security.SecurityElement.Escape(language.languageId), BXUpdaterHelper.XmlEncode(language.name), language.version);
 						sb.AppendLine();
 					}
 					sb.AppendLine("\t\t</languages>");
