@@ -12,9 +12,9 @@ namespace Nordenex.Tests.Site
 {
 	/// <summary>
 	/// The Advertising module on a site of its own where an administrator installed it through a
-	/// page: spaces and banners with their week schedules, site, role and URL limits (A1); the
+	/// page: spaces and banners with their week schedules, site, role and URL limits; the
 	/// banner that a page shows in a space, chosen by weight and rules, its show counted through
-	/// the module's Display.ashx and a click on it led on and counted through Redirect.ashx (A2).
+	/// the module's Display.ashx and a click on it led on and counted through Redirect.ashx.
 	/// </summary>
 	[Collection("Site")]
 	public class AdvertisingTests : IClassFixture<AdvertisingTests.AdvertisingSite>
@@ -167,7 +167,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region A1 Set up
+		#region Set up
 
 		[Fact]
 		public void AdministratorInstallsTheModuleAndKeepsSpacesAndBannersWithTheirLimits()
@@ -310,7 +310,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region A2 Show and click
+		#region Show and click
 
 		[Fact]
 		public void APageShowsTheBannersOfASpaceCountsTheirShowsAndLeadsAClickOn()

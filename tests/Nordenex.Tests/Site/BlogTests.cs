@@ -12,7 +12,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// The Blog module (job B1) on a site of its own where an administrator installed it through a
+	/// The Blog module on a site of its own where an administrator installed it through a
 	/// page: its schema, operations, tasks, role and mail templates; blogs, categories and blog
 	/// users; posts rendered with the cut tag; the nested set of comments; the counters the module's
 	/// procedures keep; the rights of BXBlogAuthorization asked by a page of the site.

@@ -14,9 +14,9 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// The core services of the running site: the memory and file caches (C11), the log and its
-	/// dispose agent (C12), the scheduler and its agents (C13), and mail queued by a command and
-	/// sent to a local SMTP server (C14).
+	/// The core services of the running site: the memory and file caches, the log and its
+	/// dispose agent, the scheduler and its agents, and mail queued by a command and
+	/// sent to a local SMTP server.
 	/// </summary>
 	[Collection("Site")]
 	public class CacheLogSchedulerMailTests

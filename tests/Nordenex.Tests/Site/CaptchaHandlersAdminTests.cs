@@ -9,8 +9,8 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// The captcha (C20), the small handlers (C21) and the controls and menus of the admin pages
-	/// (C22) on the hosted site.
+	/// The captcha, the small handlers and the controls and menus of the admin pages
+	/// on the hosted site.
 	/// </summary>
 	[Collection("Site")]
 	public class CaptchaHandlersAdminTests
@@ -146,7 +146,7 @@ namespace Nordenex.Tests.Site
 			return PostBack(UsersList, list, null, null, cookie, text, prefix, operation, "StartsLike", "ctl00$Content$Filter$find", "Find");
 		}
 
-		#region C20 Captcha
+		#region Captcha
 
 		[Fact]
 		public void CaptchaIsIssuedDrawnAndItsCodeAcceptedOnce()
@@ -201,7 +201,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C21 Small handlers
+		#region Small handlers
 
 		[Fact]
 		public void LocalizationPageServesTheMessagesOfItsLanguageAsJavaScript()
@@ -255,7 +255,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C22 Admin controls and menus
+		#region Admin controls and menus
 
 		[Fact]
 		public void AdminListFiltersTheUsersAndPagesAndSortsThemOnPostBack()

@@ -8,7 +8,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// Components on pages (C18) and the page parser and editor back ends (C19), through the
+	/// Components on pages and the page parser and editor back ends, through the
 	/// component the site ships, nordenex:system.date.
 	/// </summary>
 	[Collection("Site")]

@@ -16,7 +16,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// The Forum module (job F1) on a site of its own where the administrator installed it from a
+	/// The Forum module on a site of its own where the administrator installed it from a
 	/// page: its schema, operations, tasks and role; categories, forums, topics and posts with the
 	/// counters that the module's procedures keep in step; forum users and their signatures; the
 	/// rights that BXForumAuthorization and the forum lists of a page answer; the posts handed to the
@@ -557,7 +557,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region Media of the message chains (M1)
+		#region Media of the message chains
 
 		[Fact]
 		public void VideoAndAudioTagsPlayTheirUrlsInTheMediaPageOfTheModule()

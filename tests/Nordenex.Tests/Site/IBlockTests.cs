@@ -12,7 +12,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// The information blocks module (I1), installed into a site of its own together with the
+	/// The information blocks module, installed into a site of its own together with the
 	/// Search module that its content is handed to.
 	/// </summary>
 	[Collection("Site")]

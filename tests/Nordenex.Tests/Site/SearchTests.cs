@@ -12,7 +12,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// The Search module (S1) on a site of its own where it is installed through the module manager:
+	/// The Search module on a site of its own where it is installed through the module manager:
 	/// content that a module sends with Nordenex.Search.IndexContent is indexed with English stems and
 	/// stop words, found by a page of the site through a query expression, and removed with
 	/// Nordenex.Search.DeleteContent; results are limited by site, dates and rights; tags.

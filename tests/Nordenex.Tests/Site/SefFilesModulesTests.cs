@@ -11,7 +11,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// Friendly URLs and the 404 page (C15), files (C16), modules and events (C17).
+	/// Friendly URLs and the 404 page, files, modules and events.
 	/// </summary>
 	[Collection("Site")]
 	public class SefFilesModulesTests
@@ -46,7 +46,7 @@ namespace Nordenex.Tests.Site
 			return "/" + name;
 		}
 
-		#region C15 friendly URLs and 404
+		#region Friendly URLs and 404
 
 		[Fact]
 		public void AnUnknownPageGetsThe404PageWithStatus404()
@@ -122,7 +122,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C16 files
+		#region Files
 
 		[Fact]
 		public void SecureIOWorksForAnAdministratorAndRefusesAnonymous()
@@ -191,7 +191,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C17 modules and events
+		#region Modules and events
 
 		/// <summary>
 		/// A listener found by its attribute.

@@ -9,8 +9,8 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// Sites, domains, languages and template conditions (C8), public menus, sections and the site
-	/// map (C9), and custom fields (C10) on the hosted site.
+	/// Sites, domains, languages and template conditions, public menus, sections and the site
+	/// map, and custom fields on the hosted site.
 	/// </summary>
 	[Collection("Site")]
 	public class SitesMenusFieldsTests
@@ -65,7 +65,7 @@ namespace Nordenex.Tests.Site
 			}, id);
 		}
 
-		#region C8 Sites, domains, languages, template conditions
+		#region Sites, domains, languages, template conditions
 
 		[Fact]
 		public void RequestOnASiteFolderOrDomainResolvesThatSiteItsLanguageAndTemplate()
@@ -217,7 +217,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C9 Menus, sections, site map
+		#region Menus, sections, site map
 
 		/// <summary>
 		/// A page that saves a site's top menu and the left menu of its news folder.
@@ -340,7 +340,7 @@ string Refusal(string path, string type) { try { BXPublicMenu.Menu.Save(path, ty
 
 		#endregion
 
-		#region C10 Custom fields
+		#region Custom fields
 
 		[Fact]
 		public void CustomFieldOnUsersWithLocalisationAndEnumValuesStoresAndReadsItsValues()

@@ -12,7 +12,7 @@ using Xunit;
 namespace Nordenex.Tests.Site
 {
 	/// <summary>
-	/// Users, roles with their operations and tasks, and options (jobs C5, C6, C7) on the hosted
+	/// Users, roles with their operations and tasks, and options on the hosted
 	/// site: the managers as a site's own pages call them, the grants answered by the principal of
 	/// a signed-in request, and the per-user options kept in that request's session.
 	/// </summary>
@@ -102,7 +102,7 @@ namespace Nordenex.Tests.Site
 			return response.Body.Substring(response.Body.IndexOf('['));
 		}
 
-		#region C5 users
+		#region Users
 
 		[Fact]
 		public void UserIsCreatedReadChangedAndDeletedAndTheListenersHearEachStep()
@@ -221,7 +221,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C6 roles, operations, tasks
+		#region Roles, operations, tasks
 
 		[Fact]
 		public void ARoleNestedInAnotherGivesItsTaskOperationsToTheOuterRolesUsers()
@@ -378,7 +378,7 @@ namespace Nordenex.Tests.Site
 
 		#endregion
 
-		#region C7 options
+		#region Options
 
 		[Fact]
 		public void SiteAndGlobalOptionsAreStoredApartAndReadBack()
