@@ -4,9 +4,6 @@ using System.Data.SqlClient;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 
-using MbSchemeBase = Nordenex.DataLayer.BXSchemeFieldBase;
-
-
 namespace Nordenex.Blog
 {
 	public partial class BXBlogComment : BXEntity<BXBlogComment, BXBlogCommentCollection, BXBlogComment.Scheme>
@@ -330,7 +327,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase Id
+			public BXSchemeFieldBase Id
 			{
 				get
 				{
@@ -339,7 +336,7 @@ namespace Nordenex.Blog
 			}
 			
 			
-			internal MbSchemeBase ParentId
+			internal BXSchemeFieldBase ParentId
 			{
 				get
 				{
@@ -357,7 +354,7 @@ namespace Nordenex.Blog
 			}
 
 
-			internal MbSchemeBase BlogId
+			internal BXSchemeFieldBase BlogId
 			{
 				get
 				{
@@ -375,7 +372,7 @@ namespace Nordenex.Blog
 			}
 
 
-			internal MbSchemeBase PostId
+			internal BXSchemeFieldBase PostId
 			{
 				get
 				{
@@ -393,7 +390,7 @@ namespace Nordenex.Blog
 			}
 
 
-			internal MbSchemeBase AuthorId
+			internal BXSchemeFieldBase AuthorId
 			{
 				get
 				{
@@ -411,7 +408,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase AuthorName
+			public BXSchemeFieldBase AuthorName
 			{
 				get
 				{
@@ -420,7 +417,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase AuthorEmail
+			public BXSchemeFieldBase AuthorEmail
 			{
 				get
 				{
@@ -429,7 +426,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase AuthorWebsite
+			public BXSchemeFieldBase AuthorWebsite
 			{
 				get
 				{
@@ -438,7 +435,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase AuthorIP
+			public BXSchemeFieldBase AuthorIP
 			{
 				get
 				{
@@ -456,7 +453,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase Content
+			public BXSchemeFieldBase Content
 			{
 				get
 				{
@@ -465,7 +462,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase DateCreated
+			public BXSchemeFieldBase DateCreated
 			{
 				get
 				{
@@ -474,7 +471,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase DateModified
+			public BXSchemeFieldBase DateModified
 			{
 				get
 				{
@@ -483,7 +480,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase IsApproved
+			public BXSchemeFieldBase IsApproved
 			{
 				get
 				{
@@ -492,7 +489,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase MarkedForDelete
+			public BXSchemeFieldBase MarkedForDelete
 			{
 				get
 				{
@@ -501,7 +498,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase LeftMargin
+			public BXSchemeFieldBase LeftMargin
 			{
 				get
 				{
@@ -510,7 +507,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase RightMargin
+			public BXSchemeFieldBase RightMargin
 			{
 				get
 				{
@@ -519,7 +516,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase DepthLevel
+			public BXSchemeFieldBase DepthLevel
 			{
 				get
 				{
@@ -528,7 +525,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase RootNodeIndex
+			public BXSchemeFieldBase RootNodeIndex
 			{
 				get
 				{
@@ -537,7 +534,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase LiveRootNodeIndex
+			public BXSchemeFieldBase LiveRootNodeIndex
 			{
 				get
 				{
@@ -546,7 +543,7 @@ namespace Nordenex.Blog
 			}
 
 
-			public MbSchemeBase XmlId
+			public BXSchemeFieldBase XmlId
 			{
 				get
 				{

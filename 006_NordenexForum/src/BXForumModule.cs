@@ -9,9 +9,6 @@ using Nordenex.Modules;
 using Nordenex.Security;
 using Nordenex.Services;
 
-using BXUserId = System.Int32;
-using BXUserIP = System.Net.IPAddress;
-
 namespace Nordenex.Forum
 {
 	/// <summary>
