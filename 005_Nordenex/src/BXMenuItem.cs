@@ -177,7 +177,7 @@ namespace Nordenex
                     coincidence = (uriPath != null) && (currentPagePath.StartsWith(uriPath + '/', System.StringComparison.InvariantCultureIgnoreCase) || string.Equals(currentPagePath, uriPath, System.StringComparison.InvariantCultureIgnoreCase));
                     if (coincidence)
                     {
-                        bool allParamsAreCorrect = true;
+                        bool queryMatches = true;
                         // The link is lower-cased, so query keys are looked up lower-case in the
                         // request.
                         BXQueryString qs = new BXQueryString(menulink.ToLower());
@@ -187,15 +187,15 @@ namespace Nordenex
                             // query parameters always matches once its path matches.
                             if ((query[param] != null) && query[param].Equals(qs[param], System.StringComparison.InvariantCultureIgnoreCase))
                             {
-                                allParamsAreCorrect = true;
+                                queryMatches = true;
                                 break;
                             }
                             else
                             {
-                                allParamsAreCorrect = false;
+                                queryMatches = false;
                             }
                         }
-                        if (allParamsAreCorrect)
+                        if (queryMatches)
                         {
                             return true;
                         }

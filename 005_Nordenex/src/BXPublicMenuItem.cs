@@ -209,13 +209,13 @@ namespace Nordenex
 						break;
 
 					case ConditionType.Time:
-						DateTime conT11 = System.DateTime.MinValue;
-						DateTime conT22 = System.DateTime.MaxValue;
-						conT11 = Services.Text.BXStringUtility.StringToTimeInterval(this.Condition)[0];
-						conT22 = Services.Text.BXStringUtility.StringToTimeInterval(this.Condition)[1];
+						DateTime startTime = System.DateTime.MinValue;
+						DateTime endTime = System.DateTime.MaxValue;
+						startTime = Services.Text.BXStringUtility.StringToTimeInterval(this.Condition)[0];
+						endTime = Services.Text.BXStringUtility.StringToTimeInterval(this.Condition)[1];
 						// Both bounds are inclusive, and DateTime.Now is read separately for each
 						// comparison.
-						if (System.DateTime.Now >= conT11 && System.DateTime.Now <= conT22)
+						if (System.DateTime.Now >= startTime && System.DateTime.Now <= endTime)
 							return true;
 						break;
 

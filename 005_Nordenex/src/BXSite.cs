@@ -503,7 +503,7 @@ namespace Nordenex
 				// them again. Directory is set to the relative form of the path with its leading
 				// slash trimmed; the getter trims the slash again and encodes the value.
 				site.Directory = BXPath.ToRelativePath(BXPath.TrimStart(site.Directory));
-				bool trimRequired = true;
+				bool noDomainMatched = true;
 				if (domains.ContainsKey(site.Id))
 				{
 					foreach (var domain in domains[site.Id])
@@ -513,11 +513,11 @@ namespace Nordenex
 							// A site gets one pair for each of its domains that matches, so it can
 							// appear several times in siteMatches.
 							siteMatches.Add(new KeyValuePair<BXSite, string>(site, domain));
-							trimRequired = false;
+							noDomainMatched = false;
 						}
 					}
 				}
-				if (trimRequired)
+				if (noDomainMatched)
 				{
 					// An empty string marks a site that has no matching domain. The later steps
 					// treat such a site as "domain not matched" whenever DomainLimited is set.

@@ -101,10 +101,10 @@ namespace Nordenex
             {
                 throw new ArgumentNullException("id");
             }
-            BXSiteDomain bXSiteDomain = BXEntity<BXSiteDomain, BXSiteDomainCollection, BXSiteDomain.Scheme>.GetById(id);
-            if (bXSiteDomain != null)
+            BXSiteDomain domain = BXEntity<BXSiteDomain, BXSiteDomainCollection, BXSiteDomain.Scheme>.GetById(id);
+            if (domain != null)
             {
-                bXSiteDomain.Delete();
+                domain.Delete();
             }
         }
 

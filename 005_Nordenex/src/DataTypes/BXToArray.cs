@@ -15,13 +15,13 @@ namespace Nordenex.DataTypes
 
         public BXToArray(IEnumerable<SourceType> s, Converter c)
         {
-            List<TargetType> staff = new List<TargetType>();
+            List<TargetType> result = new List<TargetType>();
 
-            foreach (SourceType wage in s)
+            foreach (SourceType item in s)
             {
-                staff.Add(c(wage));
+                result.Add(c(item));
             }
-            data = staff.ToArray();
+            data = result.ToArray();
         }
 
         /// <summary>

@@ -1151,11 +1151,11 @@ namespace Nordenex.Main
 			#region authorization_manager
 			// The parent authorization item is shown if either right is held; each child below is
 			// then gated by its own right.
-			bool bUReadtAny = principal.IsCanOperate("UserView");
+			bool canViewUsers = principal.IsCanOperate("UserView");
 
-			bool bPSView = principal.IsCanOperate("AuthorizationSettingsView");
+			bool canViewAuthSettings = principal.IsCanOperate("AuthorizationSettingsView");
 
-			if (bUReadtAny || bPSView)
+			if (canViewUsers || canViewAuthSettings)
 			{
 				item = new BXAdminMenuItem("authorization_manager", GetMessage("Menu.Auth.Title"), "/nordenex/admin/AuthUsersList.aspx", "global_menu_settings", null, 40);
 				item.Icon = "user_menu_icon";
@@ -1165,12 +1165,12 @@ namespace Nordenex.Main
 				items.Add(item);
 			}
 
-			if (bUReadtAny)
+			if (canViewUsers)
 			{
 				items.Add(new BXAdminMenuItem("authorization_users", GetMessage("Menu.Auth.Users"), "/nordenex/admin/AuthUsersList.aspx", "authorization_manager", new string[] { "/nordenex/admin/AuthUsersEdit.aspx" }, 30, false, ModuleId));
 			}
 
-			if (bPSView)
+			if (canViewAuthSettings)
 			{
 				items.Add(new BXAdminMenuItem("authorization_roles", GetMessage("Menu.Auth.Roles"), "/nordenex/admin/AuthRolesList.aspx", "authorization_manager", new string[] { "/nordenex/admin/AuthRolesEdit.aspx", "/nordenex/admin/AuthRolesSync.aspx" }, 40, false, ModuleId));
 

@@ -51,15 +51,15 @@ namespace Nordenex.Main
                 {
                     if (!string.IsNullOrEmpty(HttpContext.Current.Request["ACTUAL_PAGE_URL"]))
                     {
-                        string str = HttpContext.Current.Request["ACTUAL_PAGE_URL"];
-                        if (str.StartsWith("?"))
+                        string path = HttpContext.Current.Request["ACTUAL_PAGE_URL"];
+                        if (path.StartsWith("?"))
                         {
-                            str = HttpContext.Current.Request.Path + str;
+                            path = HttpContext.Current.Request.Path + path;
                         }
-                        str = BXUri.ToVirtual(str);
-                        string str2 = (str.IndexOf("?") >= 0) ? str.Substring(str.IndexOf("?") + 1) : string.Empty;
-                        str = (str.IndexOf("?") >= 0) ? str.Substring(0, str.IndexOf("?")) : str;
-                        HttpContext.Current.RewritePath(str, "", str2, true);
+                        path = BXUri.ToVirtual(path);
+                        string query = (path.IndexOf("?") >= 0) ? path.Substring(path.IndexOf("?") + 1) : string.Empty;
+                        path = (path.IndexOf("?") >= 0) ? path.Substring(0, path.IndexOf("?")) : path;
+                        HttpContext.Current.RewritePath(path, "", query, true);
                         BXSefUrlManager.UrlStack.Push(HttpContext.Current.Request.Url);
                     }
                 };

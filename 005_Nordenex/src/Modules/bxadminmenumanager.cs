@@ -90,11 +90,11 @@ namespace Nordenex.Modules
 			Dictionary<string, BXAdminMenuItem> cache = new Dictionary<string, BXAdminMenuItem>();
 			LinkedListNode<BXAdminMenuItem> nextNode;
 			bool isBinded = false;
-			bool isLastCircleFailed = true;
+			bool boundInLastPass = true;
 			//find items sequentially for beginning:
-			while (linkedList.Count > 0 && isLastCircleFailed != false)
+			while (linkedList.Count > 0 && boundInLastPass != false)
 			{ //repeatedly for the loop, until the bind item are found
-				isLastCircleFailed = false;
+				boundInLastPass = false;
 				nextNode = linkedList.First;
 
 				do
@@ -118,7 +118,7 @@ namespace Nordenex.Modules
 					if (isBinded)
 					{
 						linkedList.Remove(nextNode);
-						isLastCircleFailed = true;
+						boundInLastPass = true;
 					}
 
 					// Next is read from a node that may already be removed. A removed

@@ -99,30 +99,30 @@ namespace Nordenex.Security
 
             // If Encrypt returns no text, the request is failed rather than sending an empty auth
             // cookie.
-            string str1 = FormsAuthentication.Encrypt(ticket);
-            if (string.IsNullOrEmpty(str1))
+            string encryptedTicket = FormsAuthentication.Encrypt(ticket);
+            if (string.IsNullOrEmpty(encryptedTicket))
             {
                 throw new HttpException(BXLoc.GetModuleMessage("main", "Authentication.Exception.ProcessingError"));
             }
-            HttpCookie cookie1 = new HttpCookie(FormsAuthentication.FormsCookieName, str1);
-            cookie1.HttpOnly = true;
+            HttpCookie cookie = new HttpCookie(FormsAuthentication.FormsCookieName, encryptedTicket);
+            cookie.HttpOnly = true;
             // The cookie path always comes from configuration, even when the ticket was built with
             // a different strCookiePath.
-            cookie1.Path = FormsAuthentication.FormsCookiePath;
-            cookie1.Secure = FormsAuthentication.RequireSSL;
+            cookie.Path = FormsAuthentication.FormsCookiePath;
+            cookie.Secure = FormsAuthentication.RequireSSL;
             if (!string.IsNullOrEmpty(FormsAuthentication.CookieDomain))
             {
-                cookie1.Domain = FormsAuthentication.CookieDomain;
+                cookie.Domain = FormsAuthentication.CookieDomain;
             }
             // Only persistent tickets get an expiry date; otherwise the browser treats it as a
             // session cookie. For example, a StoreTimeout of 30 gives a cookie that expires 30
             // minutes from now.
             if (ticket.IsPersistent)
             {
-                cookie1.Expires = DateTime.Now.AddMinutes(securityPolicy.StoreTimeout);
+                cookie.Expires = DateTime.Now.AddMinutes(securityPolicy.StoreTimeout);
             }
 
-            return cookie1;
+            return cookie;
         }
 
         public static void SetAuthCookie(string userName, string providerName, bool createPersistentCookie)
@@ -140,9 +140,9 @@ namespace Nordenex.Security
                 throw new HttpException(BXLoc.GetModuleMessage("main", "Authentication.Exception.CouldNotSetSecureCookieForNotSecureConnection"));
             }
 
-            HttpCookie cookie1 = GetAuthCookie(userName, providerName, createPersistentCookie, strCookiePath);
+            HttpCookie cookie = GetAuthCookie(userName, providerName, createPersistentCookie, strCookiePath);
 
-            HttpContext.Current.Response.Cookies.Add(cookie1);
+            HttpContext.Current.Response.Cookies.Add(cookie);
         }
 
         public static void SignOut()

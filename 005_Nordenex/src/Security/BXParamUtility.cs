@@ -16,14 +16,14 @@ namespace Nordenex.Security
 		internal static int GetIntValue(NameValueCollection config, string valueName, int defaultValue, bool zeroAllowed,
 			int maxValueAllowed)
 		{
-			string max;
+			string text;
 			int res;
 
-			max = config[valueName];
-			if (max == null)
+			text = config[valueName];
+			if (text == null)
 				return defaultValue;
 
-			if (!Int32.TryParse(max, out res))
+			if (!Int32.TryParse(text, out res))
 			{
 				if (zeroAllowed)
 					throw new ProviderException("Value must be non negative integer: " + valueName);
@@ -43,14 +43,14 @@ namespace Nordenex.Security
 
 		internal static bool GetBooleanValue(NameValueCollection config, string valueName, bool defaultValue)
 		{
-			string max;
+			string text;
 			bool res;
 
-			max = config[valueName];
-			if (max == null)
+			text = config[valueName];
+			if (text == null)
 				return defaultValue;
 
-			if (!Boolean.TryParse(max, out res))
+			if (!Boolean.TryParse(text, out res))
 			{
 				throw new ProviderException("Value must be boolean: " + valueName);
 			}

@@ -119,9 +119,9 @@ namespace Nordenex.Security
 						{
 							if ( ((System.Collections.Generic.Dictionary<string, object>)liveSessionInfo)["SESSION_IP"] != null && !string.IsNullOrEmpty(policy.SessionIPMask) )
 							{
-								uint intIP = BXParamUtility.IPAddressToLong(policy.SessionIPMask);
-								if ((intIP & BXParamUtility.IPAddressToLong(((System.Collections.Generic.Dictionary<string, object>)liveSessionInfo)["SESSION_IP"].ToString())) != 
-									(intIP & BXParamUtility.IPAddressToLong(context.Request.UserHostAddress)))
+								uint ipMask = BXParamUtility.IPAddressToLong(policy.SessionIPMask);
+								if ((ipMask & BXParamUtility.IPAddressToLong(((System.Collections.Generic.Dictionary<string, object>)liveSessionInfo)["SESSION_IP"].ToString())) != 
+									(ipMask & BXParamUtility.IPAddressToLong(context.Request.UserHostAddress)))
 								{
 									drop = true;
 								}

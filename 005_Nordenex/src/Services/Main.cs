@@ -180,7 +180,7 @@ namespace Nordenex.Services
 			IEnumerator<BXMailerTemplate> iter = templates.GetEnumerator();
 			int failCount = 0;
 			int sendCount = 0;
-			bool tValue = false;
+			bool aborted = false;
 			bool exit = true;
 			MailMessage msg = null;
 			NameValueCollection sysParams = new NameValueCollection();
@@ -250,7 +250,7 @@ namespace Nordenex.Services
 				{
 					// Makes the method return false, which ends the worker loop after the event
 					// has been marked.
-					tValue = true;
+					aborted = true;
 					Thread.ResetAbort();
 				}
 			}
@@ -279,7 +279,7 @@ namespace Nordenex.Services
 								? BXMailerEventStatus.SendOk
 								: BXMailerEventStatus.SendPartial);
 			}
-			return !tValue;
+			return !aborted;
 		}
 		private void ThreadFunc()
 		{

@@ -2786,10 +2786,9 @@ namespace Nordenex.UI
 				&& this._selField != null
 				&& !this.Page.ClientScript.IsStartupScriptRegistered(this.GetType(), "BXContextMenuToolbarStartFromGridView")) {
 				if (e.ForAllCB != null) {
-					string sring = string.Format("window.{0}.MultiActionCBValueChanged(this);", this.JSObjectName);
+					string script = string.Format("window.{0}.MultiActionCBValueChanged(this);", this.JSObjectName);
 					System.Web.UI.AttributeCollection c = e.ForAllCB.Attributes;
-					System.Web.UI.AttributeCollection attributes1 = c;
-					c["onclick"] = attributes1["onclick"] + sring;
+					c["onclick"] = c["onclick"] + script;
 				}
 				ScriptManager.RegisterStartupScript(this, this.GetType(), "linkupMultibar" + this.ClientID,
 						this.JSSetupMultibarLink(), true);

@@ -419,14 +419,14 @@ namespace Nordenex.UI
 			TableCell forAllCell = new TableCell ();
 			commandsCells.Add(forAllCell);
 
-			Label btn1 = new Label();
-			btn1.Text = GetMessage("CheckBoxText.ForAll");
-			btn1.ToolTip = GetMessage("CheckBoxTitle.ForAll");
+			Label forAllLabel = new Label();
+			forAllLabel.Text = GetMessage("CheckBoxText.ForAll");
+			forAllLabel.ToolTip = GetMessage("CheckBoxTitle.ForAll");
 			// The label's for attribute holds the server ID "action_target", not the checkbox's
 			// ClientID.
-			btn1.Attributes["for"] = "action_target";
+			forAllLabel.Attributes["for"] = "action_target";
 
-			forAllCell.Controls.Add(btn1);
+			forAllCell.Controls.Add(forAllLabel);
 			TableCell sepCell1 = new TableCell();
 			commandsCells.Add(sepCell1);
 			

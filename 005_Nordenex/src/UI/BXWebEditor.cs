@@ -899,8 +899,8 @@ namespace Nordenex.UI {
 		{
 			if (this.StartModeSelector)
 			{
-				string t01 = (StartMode == StartModeType.PlainText) ? "checked=\"true\"" : "";
-				string t0_ = ((int)StartMode == 0) ? "checked=\"true\"" : "";
+				string textChecked = (StartMode == StartModeType.PlainText) ? "checked=\"true\"" : "";
+				string htmlChecked = ((int)StartMode == 0) ? "checked=\"true\"" : "";
 				string checkUHE = (UseHTMLEditor) ? "checked=\"true\"" : "";
 				string funcNm = string.Format("cl{0}", this.ID);
 
@@ -908,10 +908,10 @@ namespace Nordenex.UI {
 				if (this._OnlyOnOfSelector)
 					writer.WriteLine("<div style=\"display: none\">");
 				writer.WriteLine("<input id=\"{0}\" type=\"radio\" {1} value=\"text\" name=\"{2}\" onclick=\"{3}(this)\"/>",
-					ID_DT0, t01, NAME_DT0, funcNm);
+					ID_DT0, textChecked, NAME_DT0, funcNm);
 				writer.WriteLine("<label for=\"{0}\">Text</label>", ID_DT0);
 				writer.WriteLine("<input id=\"{0}\" type=\"radio\" {1}  value=\"html\" name=\"{2}\" onclick=\"{3}(this)\"/>",
-					ID_DT1, t0_, NAME_DT1, funcNm);
+					ID_DT1, htmlChecked, NAME_DT1, funcNm);
 				writer.WriteLine("<label for=\"{0}\">HTML</label>", ID_DT1);
 				if (this._OnlyOnOfSelector)
 					writer.WriteLine("</div>");
