@@ -46,9 +46,9 @@ namespace Nordenex.Advertising
 			if (string.IsNullOrEmpty(url))
 				throw new ArgumentException("Is not defined!", "url");
 
-			int length = url.IndexOf('?');
+			int queryStart = url.IndexOf('?');
 
-			string path = (length < 0) ? url : url.Substring(0, length);
+			string path = (queryStart < 0) ? url : url.Substring(0, queryStart);
 
 			if (VirtualPathUtility.IsAppRelative(path))
 				path = VirtualPathUtility.ToAbsolute(path);
@@ -72,7 +72,7 @@ namespace Nordenex.Advertising
 			if (!string.IsNullOrEmpty(path) && path.StartsWith("/", StringComparison.Ordinal))
 				path = path.Substring(1);
 
-			string adjustedUrl = (length < 0) ? path : path + url.Substring(length);
+			string adjustedUrl = (queryStart < 0) ? path : path + url.Substring(queryStart);
 
 			int bannerId = 0;
 

@@ -114,13 +114,13 @@ namespace Nordenex.Forum
                 StringBuilder regexSource = new StringBuilder();
                 regexSource.Append(@"\[(/)?(?:");
                 // The flag is set after the first name, so '|' goes only between names.
-                bool first = false;
+                bool anyWritten = false;
 
                 foreach (string tagName in bbCode.BBCodeSet.GetTagNames())
                 {
-                    if (first)
+                    if (anyWritten)
                         regexSource.Append('|');
-                    else first = true;
+                    else anyWritten = true;
 
                     regexSource.Append(Regex.Escape(tagName));
                 }

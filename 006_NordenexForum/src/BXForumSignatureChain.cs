@@ -64,16 +64,16 @@ namespace Nordenex.Forum
 				StringBuilder sb = new StringBuilder();
 				// Builds a pattern that matches opening and closing tags for each known tag name.
 				sb.Append(@"\[(/)?(?:");
-				bool first = false;
+				bool anyWritten = false;
 				foreach (string tagName in this.bbCode.BBCodeSet.GetTagNames())
 				{
-					if (first)
+					if (anyWritten)
 					{
 						sb.Append('|');
 					}
 					else
 					{
-						first = true;
+						anyWritten = true;
 					}
 					sb.Append(Regex.Escape(tagName));
 				}

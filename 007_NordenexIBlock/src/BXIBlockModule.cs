@@ -162,7 +162,7 @@ namespace Nordenex.IBlock
 				string locale = BXLoc.CurrentLocale;
 				List<int> iBlockTypeIds = new List<int>();
 
-				foreach (BXIBlock bXIBlock in BXIBlock.GetList(
+				foreach (BXIBlock iblock in BXIBlock.GetList(
 					new BXFilter(new BXFilterItem(BXIBlock.Fields.IndexContent, BXSqlFilterOperators.EqualThan, "Y")),
 					null,
 					new BXSelect(BXIBlock.Fields.ID, BXIBlock.Fields.Code, BXIBlock.Fields.Name, BXIBlock.Fields.Type.ID), 
@@ -172,19 +172,19 @@ namespace Nordenex.IBlock
 					// The list is kept sorted so BinarySearch works. A negative result is the
 					// bitwise complement of the insertion point, which both avoids duplicate type
 					// IDs and keeps the order.
-					int iBlockTypeId = iBlockTypeIds.BinarySearch(bXIBlock.TypeId);
-					if (iBlockTypeId < 0)
-						iBlockTypeIds.Insert(~iBlockTypeId, bXIBlock.TypeId);
+					int index = iBlockTypeIds.BinarySearch(iblock.TypeId);
+					if (index < 0)
+						iBlockTypeIds.Insert(~index, iblock.TypeId);
 
 					BXParamsBag<string> filter = new BXParamsBag<string>();
 					BXCommandResult result = new BXCommandResult(BXCommandResultType.Success, filter);
 					// The block Code is preferred as the filter id and the numeric Id is used only
 					// when Code is empty, e.g. "iblock_news" or "iblock_12".
-					filter.Add("id", "iblock_" + (String.IsNullOrEmpty(bXIBlock.Code) ? bXIBlock.Id.ToString() : bXIBlock.Code));
-					filter.Add("name", bXIBlock.Name);
-					filter.Add("systemName", String.Format(GetMessage("Filter.IBlock", false), bXIBlock.Name));
+					filter.Add("id", "iblock_" + (String.IsNullOrEmpty(iblock.Code) ? iblock.Id.ToString() : iblock.Code));
+					filter.Add("name", iblock.Name);
+					filter.Add("systemName", String.Format(GetMessage("Filter.IBlock", false), iblock.Name));
 					filter.Add("moduleId", "iblock");
-					filter.Add("itemGroup", bXIBlock.Id.ToString());
+					filter.Add("itemGroup", iblock.Id.ToString());
 					command.CommandResultDictionary.Add(command.CommandResultDictionary.Count.ToString(), result);
 				}
 

@@ -280,15 +280,15 @@ namespace Nordenex.Search
                 sb.Append("^(?:");
                 // This flag means at least one mask has already been written. It both controls the
                 // '|' separator and detects the all-blank case.
-                bool bFirst = false;
+                bool anyWritten = false;
                 foreach (string m in masks)
                 {
                     string mm = m.Trim();
                     if (string.IsNullOrEmpty(mm))
                         continue;
-                    if (bFirst)
+                    if (anyWritten)
                         sb.Append("|");
-                    bFirst = true;
+                    anyWritten = true;
                     int i;
                     int pos = 0;
                     while ((i = mm.IndexOfAny(chars, pos)) != -1)
@@ -309,7 +309,7 @@ namespace Nordenex.Search
                     if (pos < mm.Length)
                         sb.Append(BXStringUtility.RegexEncode(mm.Substring(pos, mm.Length - pos)));
                 }
-                if (!bFirst)
+                if (!anyWritten)
                 {
                     sb.Length = 0;
                     return null;
