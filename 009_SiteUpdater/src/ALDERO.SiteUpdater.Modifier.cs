@@ -652,18 +652,18 @@ namespace SiteUpdater
 				}
 			}
 
-			StringBuilder variack = new StringBuilder();
+			StringBuilder missingRequirements = new StringBuilder();
 			foreach (KeyValuePair<string, Dictionary<string, List<BXUpdaterVersion>>> module in checkVersions)
 			{
 				foreach (KeyValuePair<string, List<BXUpdaterVersion>> requireModule in module.Value)
 				{
 					if (requireModule.Value != null && requireModule.Value.Count > 0)
 					{
-						variack.AppendFormat("Модулю {0} для установки обновления необходим обновленный модуль {1}. ", module.Key, requireModule.Key);
+						missingRequirements.AppendFormat("Модулю {0} для установки обновления необходим обновленный модуль {1}. ", module.Key, requireModule.Key);
 					}
 				}
 			}
-			string result = variack.ToString();
+			string result = missingRequirements.ToString();
 			if (!String.IsNullOrEmpty(result))
 				throw new Exception(result);
 		}

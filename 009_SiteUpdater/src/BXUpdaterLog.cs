@@ -50,11 +50,11 @@ namespace SiteUpdater
 
 				// The first entry gets a leading space and later ones ", ", giving ". Modules: a
 				// (v1), b (v2)".
-				bool bComma = true;
+				bool first = true;
 				foreach (KeyValuePair<string, BXUpdaterVersion> kvp in modules)
 				{
-					msg.AppendFormat("{0}{1} ({2})", bComma ? " " : ", ", kvp.Key, kvp.Value);
-					bComma = false;
+					msg.AppendFormat("{0}{1} ({2})", first ? " " : ", ", kvp.Key, kvp.Value);
+					first = false;
 				}
 			}
 
@@ -62,11 +62,11 @@ namespace SiteUpdater
 			{
 				msg.Append(". Languages:");
 
-				bool bComma = true;
+				bool first = true;
 				foreach (KeyValuePair<string, BXUpdaterVersion> kvp in languages)
 				{
-					msg.AppendFormat("{0}{1} ({2})", bComma ? " " : ", ", kvp.Key, kvp.Value);
-					bComma = false;
+					msg.AppendFormat("{0}{1} ({2})", first ? " " : ", ", kvp.Key, kvp.Value);
+					first = false;
 				}
 			}
 

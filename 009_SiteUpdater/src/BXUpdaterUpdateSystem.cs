@@ -250,12 +250,12 @@ namespace SiteUpdater
                     }
                     continue;
                 }
-                catch (Exception ignoredWebEx)
+                catch (Exception ex)
                 {
                     if (countAttempts >= DownloadRetryAttempts)
                     {
-                        updateEventArgs.ErrorMessage = "Update failed with the following error:  '" + ignoredWebEx.Message + "'" ;
-                        throw ignoredWebEx;
+                        updateEventArgs.ErrorMessage = "Update failed with the following error:  '" + ex.Message + "'" ;
+                        throw ex;
                     }
                     continue;
                 }
