@@ -874,8 +874,7 @@ namespace Nordenex
 				new BXOrderByPair(Fields.Default, BXOrderByDirection.Desc),
 				new BXOrderByPair(Fields.Sort, BXOrderByDirection.Asc)));
 			// Returns null when there are no active sites.
-			var result = sites.Count > 0 ? sites[0] : null;
-			return result;
+			return sites.Count > 0 ? sites[0] : null;
 		}
 
 		/// <summary>

@@ -106,8 +106,7 @@ namespace Nordenex.DataLayer
                 throw (new InvalidOperationException("Scheme field is not assigned!"));
             // The text is always empty, so a combination skips this criterion and nothing is added
             // to the parameters.
-            StringBuilder sb = new StringBuilder();
-            return (sb.ToString());
+            return string.Empty;
         }
     }
 }

@@ -281,8 +281,7 @@ namespace Nordenex.DataLayer
 
         public override IBXJoinedEntityAdapter CreateJoinStateAdapter()
         {
-            IBXJoinedEntityAdapter adapter = new BXJoinedEntityStateAdapter<TLEClass, TLECollection, TLEScheme>(base.Key);
-            return adapter;
+            return new BXJoinedEntityStateAdapter<TLEClass, TLECollection, TLEScheme>(base.Key);
         }
 
         #endregion

@@ -73,8 +73,7 @@ namespace Nordenex.DataLayer
 
 		public static explicit operator BXSqlTransaction(SqlTransaction transaction)
 		{
-			BXSqlTransaction result = new BXSqlTransaction(transaction);
-			return result;
+			return new BXSqlTransaction(transaction);
 		}
 
 		protected override void Dispose(bool disposing)

@@ -76,7 +76,7 @@ namespace Nordenex.DataLayer
         {
             // A stored default wins; the generator runs only when that is null and runs again on
             // every read.
-            get { return defaultValue == null ? ((_defaultValueGenerator == null) ? (object)null : _defaultValueGenerator.Invoke(this)) : (object)defaultValue; }
+            get { return defaultValue == null ? ((_defaultValueGenerator == null) ? null : _defaultValueGenerator.Invoke(this)) : defaultValue; }
             set { defaultValue = value; }
         }
 

@@ -83,12 +83,12 @@ namespace Nordenex.Security
 		static BXRole FillRoleFromReader(BXSqlDataReader reader)
 		{
 			int roleID = reader.GetInt32(0);
-			string roleName = (string)reader.ValueRaw<string>(1);
-			string roleTitle = (string)reader.ValueRaw<string>(2);
+			string roleName = reader.ValueRaw<string>(1);
+			string roleTitle = reader.ValueRaw<string>(2);
 			bool active = reader.GetBoolean(3);
-			string comment = (string)reader.ValueRaw<string>(4);
-			string policy = (string)reader.ValueRaw<string>(5);
-			string effectivePolicy = (string)reader.ValueRaw<string>(6);
+			string comment = reader.ValueRaw<string>(4);
+			string policy = reader.ValueRaw<string>(5);
+			string effectivePolicy = reader.ValueRaw<string>(6);
 			int usersCount = reader.GetInt32(7);
 			int rolesCount = reader.GetInt32(8);
 
@@ -1939,14 +1939,14 @@ namespace Nordenex.Security
 					while (reader.Read())
 					{
 						int RoleId = reader.GetInt32(0);
-						string RoleName = (string)reader.ValueRaw<string>(1);
-						string RoleTitle = (string)reader.ValueRaw<string>(2);
+						string RoleName = reader.ValueRaw<string>(1);
+						string RoleTitle = reader.ValueRaw<string>(2);
 						bool Active = reader.GetBoolean(3);
-						string Comment = (string)reader.ValueRaw<string>(4);
-						string Policy = (string)reader.ValueRaw<string>(5);
-						string EffectivePolicy = (string)reader.ValueRaw<string>(6);
-						DateTime ActiveFrom = (DateTime)reader.ValueRaw<DateTime>(7);
-						DateTime ActiveTo = (DateTime)reader.ValueRaw<DateTime>(8);
+						string Comment = reader.ValueRaw<string>(4);
+						string Policy = reader.ValueRaw<string>(5);
+						string EffectivePolicy = reader.ValueRaw<string>(6);
+						DateTime ActiveFrom = reader.ValueRaw<DateTime>(7);
+						DateTime ActiveTo = reader.ValueRaw<DateTime>(8);
 
 						// A NULL date from the LEFT JOIN is read as DateTime.MinValue and passed
 						// on as null. Real dates become text in the current culture's format.

@@ -44,7 +44,7 @@ namespace Nordenex.Services
 						// providers after loading.
 						providers.SetReadOnly();
 
-						_provider = (providers[section.DefaultProvider] as BXLogProvider);
+						_provider = providers[section.DefaultProvider];
 						if ( _provider == null )
 							throw new ProviderException( "Unable to load default BXLogProvider" );
 

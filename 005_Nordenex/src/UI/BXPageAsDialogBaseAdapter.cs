@@ -695,7 +695,7 @@ namespace Nordenex.UI
 					Control c = container.Controls[i];
 					if (c is HtmlContainerControl || c is MasterPage || c is Page)
 					{
-						result = FindFirstControlByType(type, c as Control);
+						result = FindFirstControlByType(type, c);
 						if (result != null)
 							return result;
 					}

@@ -25,7 +25,7 @@ namespace Nordenex.UI
 			}
 			if (!(child is BXTabControlTab))
 			{
-				throw new System.InvalidCastException("Cannot Have Children Of Type " + child.GetType().Name.ToString());
+				throw new System.InvalidCastException("Cannot Have Children Of Type " + child.GetType().Name);
 			}
 			base.Add(child);
 		}
@@ -42,7 +42,7 @@ namespace Nordenex.UI
 			}
 			if (!(child is BXTabControlTab))
 			{
-				throw new System.InvalidCastException("Cannot Have Children Of Type " + child.GetType().Name.ToString());
+				throw new System.InvalidCastException("Cannot Have Children Of Type " + child.GetType().Name);
 			}
 			base.AddAt(index, child);
 		}

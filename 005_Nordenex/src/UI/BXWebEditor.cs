@@ -1502,7 +1502,7 @@ namespace Nordenex.UI {
 		/// @return BXCommand
 		protected virtual BXCommand RunStartCommand()
 		{
-			return new BXCommand("OnIncludeHTMLEditorScript").AddP("Page", this.Page).Send( this ) as BXCommand;
+			return new BXCommand("OnIncludeHTMLEditorScript").AddP("Page", this.Page).Send( this );
 		}
 
 		/// <summary>

@@ -195,7 +195,7 @@ namespace Nordenex.UI
 			for (int i = buttons.Count, j = 0; j < i; j++)
 			{
 				HtmlButton button = buttons[j];
-				string entryId = (string)button.Attributes["entryId"];
+				string entryId = button.Attributes["entryId"];
 				if (entryId != null && string.CompareOrdinal(Enum.GetName(typeof(BXPageAsDialogButtonEntry), entry), entryId) == 0)
 				{
 					button.Attributes["title"] = text;
