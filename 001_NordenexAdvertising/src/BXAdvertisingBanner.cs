@@ -1426,7 +1426,7 @@ namespace Nordenex.Advertising
 			{
 				object dtObj;
 				if (values.TryGetValue(Fields.DateOfRotationStart.PropertyName, out dtObj) && dtObj != null)
-					return (DateTime?)(DateTime)dtObj;
+					return (DateTime)dtObj;
 				return null;
 			}
 			// On a new entity a null value removes the stored value instead of writing null; on an
@@ -1449,7 +1449,7 @@ namespace Nordenex.Advertising
 			{
 				object dtObj;
 				if (values.TryGetValue(Fields.DateOfRotationFinish.PropertyName, out dtObj) && dtObj != null)
-					return (DateTime?)(DateTime)dtObj;
+					return (DateTime)dtObj;
 				return null;
 			}
 			// Same null handling as DateOfRotationStart.
@@ -1471,7 +1471,7 @@ namespace Nordenex.Advertising
 			{
 				object dtObj;
 				if (values.TryGetValue(Fields.DateOfFirstDisplay.PropertyName, out dtObj) && dtObj != null)
-					return (DateTime?)(DateTime)dtObj;
+					return (DateTime)dtObj;
 				return null;
 			}
 			// Same null handling as DateOfRotationStart.
@@ -1493,7 +1493,7 @@ namespace Nordenex.Advertising
 			{
 				object dtObj;
 				if (values.TryGetValue(Fields.DateOfLastDisplay.PropertyName, out dtObj) && dtObj != null)
-					return (DateTime?)(DateTime)dtObj;
+					return (DateTime)dtObj;
 				return null;
 			}
 			// Same null handling as DateOfRotationStart.

@@ -187,7 +187,7 @@ namespace Nordenex.Advertising
 		/// <exception cref="ArgumentException">key is <see langword="null"/> or empty.</exception>
 		public static string GetMessage(string key)
 		{
-			return GetMessage((string)null, key, true);
+			return GetMessage(null, key, true);
 		}
 
 		/// <summary>
@@ -198,7 +198,7 @@ namespace Nordenex.Advertising
 		/// <exception cref="ArgumentException">key is <see langword="null"/> or empty.</exception>
 		public static string GetMessageRaw(string key)
 		{
-			return GetMessage((string)null, key, false);
+			return GetMessage(null, key, false);
 		}
 
 		/// <summary>
@@ -210,7 +210,7 @@ namespace Nordenex.Advertising
 		/// <exception cref="ArgumentException">key is <see langword="null"/> or empty.</exception>
 		public static string GetMessage(string key, bool htmlEncode)
 		{
-			return GetMessage((string)null, key, htmlEncode);
+			return GetMessage(null, key, htmlEncode);
 		}
 
 		/// <summary>

@@ -976,7 +976,7 @@ namespace Nordenex.Blog
 			{
 				// The stored value is returned encoded for output. The setter stores whatever it
 				// is given.
-				return (string)TextEncoder.Encode(GetValue<string>("XmlId"));
+				return TextEncoder.Encode(GetValue<string>("XmlId"));
 			}
 			set
 			{

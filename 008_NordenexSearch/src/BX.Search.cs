@@ -580,13 +580,11 @@ namespace Nordenex.Search
             {
                 foreach (string pt in this.participleGr1)
                 {
-                    string p = pt;
-                    adjectivalGr1.Add(p + a);
+                    adjectivalGr1.Add(pt + a);
                 }
                 foreach (string pt in this.participleGr2)
                 {
-                    string p = pt;
-                    adjectivalGr2.Add(p + a);
+                    adjectivalGr2.Add(pt + a);
                 }
             }
             // Sorting by length ascending, and then reversing, makes the regex try the longest

@@ -159,8 +159,7 @@ namespace Nordenex.Search
 		/// <returns>Абстрактное описание состояния с информацией об исключении или ошибке.</returns>
 		protected override BXModifyStatus VerifyEntry()
 		{
-			BXModifyStatus stat = base.VerifyEntry();
-			return stat;
+			return base.VerifyEntry();
 		}
 
 		#endregion

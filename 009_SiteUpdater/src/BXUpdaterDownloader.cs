@@ -523,7 +523,7 @@ namespace SiteUpdater
 
 				try
 				{
-					int success = LoadUpdates(updater.manifest.State.DownloadSource, updater.manifest.State.DownloadDestination);
+					LoadUpdates(updater.manifest.State.DownloadSource, updater.manifest.State.DownloadDestination);
 					needRetry = false;
 				}
 				catch (System.Net.WebException webException)

@@ -228,7 +228,7 @@ namespace SiteUpdater
                 countAttempts++;
                 try
                 {
-                    int result = LoadUpdates(updater.manifest.State.DownloadSource, updater.manifest.State.DownloadDestination);
+                    LoadUpdates(updater.manifest.State.DownloadSource, updater.manifest.State.DownloadDestination);
                     blDownloading = false;
                     break;
                 }
