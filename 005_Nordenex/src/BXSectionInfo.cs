@@ -167,13 +167,13 @@ namespace Nordenex
 
 			// A timeout of -1 waits indefinitely. The lookup is repeated after the upgrade because
 			// another writer may have added the path while the lock was being upgraded.
-			rwLock.AcquireReaderLock(-1);
+			rwLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				BXSectionInfo section;
 				if (!sections.TryGetValue(virtualPath, out section))
 				{
-					LockCookie lc = rwLock.UpgradeToWriterLock(-1);
+					LockCookie lc = rwLock.UpgradeToWriterLock(Timeout.Infinite);
 					try
 					{
 						if (!sections.TryGetValue(virtualPath, out section))
@@ -350,7 +350,7 @@ namespace Nordenex
 
 			SaveSection(this, BXPath.ToPhysicalPath(BXPath.Combine(path, SectionXmlFilename)));
 
-			rwLock.AcquireWriterLock(-1);
+			rwLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				// The cache stores a copy so that later edits to this instance do not leak into

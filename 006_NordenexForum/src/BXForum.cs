@@ -1227,9 +1227,7 @@ namespace Nordenex.Forum
 				// 250 posts it runs three times: 100, 100, then 50, after which it ends.
 				if (posts.Count == KSelection)
 				{
-					// Index 99 is the last item only while KSelection is 100; the two must be
-					// changed together.
-					Agent.Parameters["PostId"] = posts[99].Id;
+					Agent.Parameters["PostId"] = posts[KSelection - 1].Id;
 					Agent.StartTime = DateTime.Now.AddSeconds(3);
 					return true;
 				}

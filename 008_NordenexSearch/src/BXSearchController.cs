@@ -58,9 +58,9 @@ namespace Nordenex.Search
 				string title = p.GetString("title") ?? "";
 				string body = p.GetString("body") ?? "";
 				object obj;
-				string[] parameters2 = new string[2];
+				string[] parameters2 = new string[BXSearchContent.CustomParamCount];
 				int paramCount = 0;
-				for (int i = 0; i < 2; ++i)
+				for (int i = 0; i < BXSearchContent.CustomParamCount; ++i)
 					if (p.TryGetValue("param" + (i + 1), out obj))
 					{
 						parameters2[i] = obj == null ? null : obj.ToString();
@@ -178,7 +178,7 @@ namespace Nordenex.Search
 					CheckSet("newItemId", "itemId", SqlDbType.NVarChar, p, command, fields);
 					CheckSet("newDateFrom", "dateFrom", SqlDbType.DateTime, p, command, fields);
 					CheckSet("newDateTo", "dateTo", SqlDbType.DateTime, p, command, fields);
-					for (int i = 0; i < 2; ++i)
+					for (int i = 0; i < BXSearchContent.CustomParamCount; ++i)
 						CheckSet("newParam" + (i + 1), "param" + (i + 1), SqlDbType.NVarChar, p, command, fields);
 					// If no new value was given there is nothing to update, and the result stays
 					// Failure because Success is set only after the update runs.
@@ -187,7 +187,7 @@ namespace Nordenex.Search
 					CheckWhere("moduleId", SqlDbType.VarChar, p, command, where);
 					CheckWhere("itemGroup", SqlDbType.NVarChar, p, command, where);
 					CheckWhere("itemId", SqlDbType.NVarChar, p, command, where);
-					for (int i = 0; i < 2; ++i)
+					for (int i = 0; i < BXSearchContent.CustomParamCount; ++i)
 						CheckWhere("param" + (i + 1), SqlDbType.NVarChar, p, command, where);
 					// With no WHERE keys the UPDATE runs on every row of b_Search_Content.
 					command.CommandText = "UPDATE b_Search_Content SET " + fields + (where.Length > 0 ? " WHERE " + where : "");
@@ -408,9 +408,9 @@ namespace Nordenex.Search
 			if (p.ContainsKey("itemGroup")) filter.Add(new BXFormFilterItem("itemGroup", p.Get<string>("itemGroup"), BXSqlFilterOperators.Equal));
 			if (p.ContainsKey("itemId")) filter.Add(new BXFormFilterItem("itemId", p.Get<string>("itemId"), BXSqlFilterOperators.Equal));
 			object obj;
-			string[] parameters2 = new string[2];
+			string[] parameters2 = new string[BXSearchContent.CustomParamCount];
 			int paramCount = 0;
-			for (int i = 0; i < 2; ++i)
+			for (int i = 0; i < BXSearchContent.CustomParamCount; ++i)
 				if (p.TryGetValue("param" + (i + 1), out obj))
 				{
 					parameters2[i] = obj == null ? null : obj.ToString();

@@ -125,7 +125,7 @@ namespace Nordenex.DataTypes
 			if (upgraded)
 				cookie = gate.UpgradeToWriterLock(Timeout.Infinite);
 			else
-				gate.AcquireWriterLock(-1);
+				gate.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				// Bumped before any change so a running enumeration on this thread sees the change
@@ -224,7 +224,7 @@ namespace Nordenex.DataTypes
 		/// </summary>
 		IEnumerator<Node> ListNodes()
 		{
-			gate.AcquireReaderLock(-1);
+			gate.AcquireReaderLock(Timeout.Infinite);
 			// The first enumeration resets the modification counter under a lock, so the counter
 			// only counts changes made while some enumeration is open.
 			if (enumerations == 0)
@@ -268,7 +268,7 @@ namespace Nordenex.DataTypes
 		{
 			// The lookup runs under a reader lock and is upgraded only when the key exists, so a
 			// miss never blocks other readers.
-			gate.AcquireReaderLock(-1);
+			gate.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Node node;
@@ -312,7 +312,7 @@ namespace Nordenex.DataTypes
 
 		public bool ContainsKey(Key key)
 		{
-			gate.AcquireReaderLock(-1);
+			gate.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				return index.ContainsKey(key);
@@ -329,7 +329,7 @@ namespace Nordenex.DataTypes
 			{
 				// Reading with the indexer counts as a use and moves the entry to head; a missing
 				// key throws KeyNotFoundException from the inner dictionary.
-				gate.AcquireReaderLock(-1);
+				gate.AcquireReaderLock(Timeout.Infinite);
 				try
 				{
 					Node node = index[key];
@@ -347,7 +347,7 @@ namespace Nordenex.DataTypes
 
 		public bool TryGetValue(Key key, out Value value)
 		{
-			gate.AcquireReaderLock(-1);
+			gate.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Node node;
@@ -370,7 +370,7 @@ namespace Nordenex.DataTypes
 
 		public void Clear()
 		{
-			gate.AcquireWriterLock(-1);
+			gate.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				modifications++;
@@ -595,7 +595,7 @@ namespace Nordenex.DataTypes
 
 		bool ICollection<KeyValuePair<Key, Value>>.Contains(KeyValuePair<Key, Value> item)
 		{
-			gate.AcquireReaderLock(-1);
+			gate.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Node node;
@@ -660,7 +660,7 @@ namespace Nordenex.DataTypes
 		{
 			if (info == null)
 				throw new ArgumentNullException("info");
-			gate.AcquireReaderLock(-1);
+			gate.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				info.AddValue("MaxItems", maxItems);

@@ -92,10 +92,10 @@ namespace Nordenex.Security
 
 				else if(includeSubRoles)
 				{
-					// With sub-roles on, roles 2 and 3 always count as held; any other role is
-					// held only if it is among the sub-roles of _Role.
+					// With sub-roles on, the guest and user roles always count as held; any other
+					// role is held only if it is among the sub-roles of _Role.
 					BXRole r = BXRoleManager.GetRole(role);
-					if(r.RoleId == 2 || r.RoleId == 3)
+					if(r.RoleId == BXAuthorizationManager.GuestRoleId || r.RoleId == BXAuthorizationManager.UserRoleId)
 					{
 						return true;
 					}

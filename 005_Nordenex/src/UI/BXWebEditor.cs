@@ -900,7 +900,7 @@ namespace Nordenex.UI {
 			if (this.StartModeSelector)
 			{
 				string textChecked = (StartMode == StartModeType.PlainText) ? "checked=\"true\"" : "";
-				string htmlChecked = ((int)StartMode == 0) ? "checked=\"true\"" : "";
+				string htmlChecked = (StartMode == StartModeType.HTMLVisual) ? "checked=\"true\"" : "";
 				string checkUHE = (UseHTMLEditor) ? "checked=\"true\"" : "";
 				string funcNm = string.Format("cl{0}", this.ID);
 
@@ -1199,7 +1199,7 @@ namespace Nordenex.UI {
 			// Content container
 			if (this.FromTextArea)
 			{
-				string displaySetting = UseHTMLEditor && ((int)StartMode == 0) ? "display:none;" : "";
+				string displaySetting = UseHTMLEditor && (StartMode == StartModeType.HTMLVisual) ? "display:none;" : "";
 				string style = string.Empty;
 
 				// Set style properties
@@ -1230,7 +1230,7 @@ namespace Nordenex.UI {
 			if (this.Visible)
 			{
 				// Wait window
-				if (!StartModeSelector || (UseHTMLEditor && ((int)StartMode == 0)))
+				if (!StartModeSelector || (UseHTMLEditor && (StartMode == StartModeType.HTMLVisual)))
 				{
 					writer.WriteLine("<DIV id=\"editor_wait_window_{0}\" class = \"waitwindow\"; style=\"position: absolute; left: 45%; top: 40%; z-index: 3000;\">", this.ID);
 					writer.WriteLine(HttpUtility.HtmlEncode(BXLoc.GetModuleMessage("main","Loading") ?? string.Empty) + "</DIV>");
