@@ -7,6 +7,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Nordenex.Services.Js;
 
 namespace Nordenex.UI
 {
@@ -253,23 +254,6 @@ namespace Nordenex.UI
 
         #endregion
 
-        private static string EncodeJsString(string value)
-        {
-            if (string.IsNullOrEmpty(value))
-                return value;
-
-            StringBuilder sb = new StringBuilder(value.Length);
-            foreach (char c in value)
-            {
-                if (c == '\\' || c == '\'' || c == '"' || c == '<' || c == '>' || c == '&'
-                    || c < ' ' || c == '\u2028' || c == '\u2029')
-                    sb.AppendFormat("\\u{0:x4}", (int)c);
-                else
-                    sb.Append(c);
-            }
-            return sb.ToString();
-        }
-
         public static string GetClientCloseDialogDocumentStub(BXDialogGoodbyeWindow goodbye)
         {
             StringBuilder sb = new StringBuilder();
@@ -300,7 +284,7 @@ namespace Nordenex.UI
                 // page is loaded again.
                 if (string.IsNullOrEmpty(goodbye.OnHideClientScript))
                     goodbye.OnHideClientScript = !string.IsNullOrEmpty(url)
-                        ? string.Format("window.location.href = '{0}';", EncodeJsString(url))
+                        ? string.Format("window.location.href = '{0}';", BXJSUtility.Encode(url))
                         : "window.location.href = window.location.href";
 
                 sb.AppendLine(goodbye.GenerateClientScriptForShow(false));
@@ -308,7 +292,7 @@ namespace Nordenex.UI
             else
             {
                 sb.AppendLine(!string.IsNullOrEmpty(url)
-                        ? string.Format("window.location.href = '{0}';", EncodeJsString(url))
+                        ? string.Format("window.location.href = '{0}';", BXJSUtility.Encode(url))
                         : "window.location.href = window.location.href");
             }
 
@@ -424,7 +408,7 @@ namespace Nordenex.UI
             // URL is inserted in single quotes as an escaped JavaScript string.
             string script = string.Format("if(typeof(window['jsPopup'])!='undefined'" +
                 "){{ {0}; setTimeout(function(){{ jsPopup.ShowDialog('{1}', {2}); }}, 500); }}",
-                "jsPopup.DenyShowDialog()", EncodeJsString(url), settingsString);
+                "jsPopup.DenyShowDialog()", BXJSUtility.Encode(url), settingsString);
 
             if (goodbye != null)
             {
