@@ -384,12 +384,16 @@ namespace Nordenex.IBlock
 				}
 				else
 				{
+					var customConditionForSections = customCoditions.ContainsKey(BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable)
+						? customCoditions[BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable]
+						: string.Empty;
+
 					res.AppendLine(String.Format("{0} IN (SELECT elm_{1} {2}	WHERE {3}{4}) ",
 						BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.ID.QueryName,
 						BXEntity<BXIBlockElement.BXInfoBlockElementSection, BXIBlockElement.BXInfoBlockElementSectionCollection, BXIBlockElement.BXInfoBlockElementSection.Scheme>.Fields.ElementId.QueryName,
 						BuildFrom(joinedTable, BXEntity<BXIBlockElement.BXInfoBlockElementSection, BXIBlockElement.BXInfoBlockElementSectionCollection, BXIBlockElement.BXInfoBlockElementSection.Scheme>.Fields, filter),
 						customCoditions[joinedTable],
-						customCoditions.ContainsKey(BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable) && !string.IsNullOrEmpty(customCoditions[BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable]) ? " AND " + customCoditions[BXEntity<BXIBlockElement, BXIBlockElementCollection, BXIBlockElement.Scheme>.Fields.FieldsTable] : string.Empty)
+						!string.IsNullOrEmpty(customConditionForSections) ? " AND " + customConditionForSections : string.Empty)
 					);
 				}
 
