@@ -440,7 +440,7 @@ namespace Nordenex.Forum
 
 		public string Description
 		{
-			get { return this.GetValue<string>("Description"); }
+			get { return TextEncoder.Encode(this.GetValue<string>("Description")); }
 			set { this.SetValue("Description", value); }
 		}
 

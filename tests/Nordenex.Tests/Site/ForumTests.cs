@@ -252,8 +252,11 @@ namespace Nordenex.Tests.Site
 				moving.ForumId = other.Id;
 				moving.Update();
 				states.Add(ForumCounters(board.Id) + ";" + ForumCounters(other.Id) + ";" + BXForumTopic.GetById(topic.Id).Name);
+				// A forum's description, like its name, is read encoded for the page.
+				other.Description = "<i>moved here</i>";
 				other.Active = false;
 				other.Update();
+				states.Add(BXForum.GetById(other.Id).Description);
 				// The posts of an inactive forum no longer count for their author.
 				board.Active = false;
 				board.Update();
@@ -270,7 +273,8 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(p1 + ",2,0," + p3 + "," + u + ";1,0,2,0," + p3 + ";3", r[5]);
 			Assert.Equal(p1 + ",1,1," + p2 + "," + u + ";1,0,1,1," + p2 + ";2", r[6]);
 			Assert.Equal("0,0,0,0,0;1,0,1,1," + p2 + ";" + r[7].Split(';')[2].Replace(" moved", "") + " moved", r[7]);
-			Assert.Equal("0", r[8]);
+			Assert.Equal("&lt;i&gt;moved here&lt;/i&gt;", r[8]);
+			Assert.Equal("0", r[9]);
 		}
 
 		[Fact]
