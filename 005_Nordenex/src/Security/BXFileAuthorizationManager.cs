@@ -271,9 +271,14 @@ namespace Nordenex.Security
 
 				// загружаем правила для этого файла;
 				// правила могут быть уже загруженными, если мы вычисляли для папки до этого.
-				LoadFile(tmpFilePath);
-
-				SortedDictionary<string, List<BXAuthorizationConfigElement>> locations = rules[tmpFilePath];
+				// The load and the lookup run under the lock, so a reload or Clear on another thread
+				// cannot come between them.
+				SortedDictionary<string, List<BXAuthorizationConfigElement>> locations;
+				lock (lockObject)
+				{
+					LoadFile(tmpFilePath);
+					locations = rules[tmpFilePath];
+				}
 
 				// возьмем все директивы, подходящие для location (если location - та же директория, то все директивы).
 				foreach(KeyValuePair<string, List<BXAuthorizationConfigElement>> kvp in locations)
@@ -332,9 +337,14 @@ namespace Nordenex.Security
 
 				// загружаем правила для этого файла;
 				// правила могут быть уже загруженными, если мы вычисляли для папки до этого.
-				LoadFile(tmpFilePath);
-
-				SortedDictionary<string, List<BXAuthorizationConfigElement>> locations = rules[tmpFilePath];
+				// The load and the lookup run under the lock, so a reload or Clear on another thread
+				// cannot come between them.
+				SortedDictionary<string, List<BXAuthorizationConfigElement>> locations;
+				lock (lockObject)
+				{
+					LoadFile(tmpFilePath);
+					locations = rules[tmpFilePath];
+				}
 
 				// возьмем все директивы, подходящие для location (если location - та же директория, то все директивы).
 				foreach(KeyValuePair<string, List<BXAuthorizationConfigElement>> kvp in locations)
