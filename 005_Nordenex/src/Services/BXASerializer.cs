@@ -251,10 +251,10 @@ namespace Nordenex.Services
 				if(value is IList)
 				{
 					IList lValues = value as IList;
-					if(lValues.Count > 0)
+					// A plain list whose first item is not a boxed int (a string or null) carries
+					// no marker and is returned unchanged.
+					if(lValues.Count > 0 && lValues[0] is int)
 					{
-						// This cast throws for a list whose first item is not a boxed int, and the
-						// outer catch turns that into an ArgumentException.
 						int type = (int)lValues[0];
 						if (type == BXASerializer.DTM_IArray || type == BXASerializer.DTM_IDic
 							|| type == BXASerializer.DTM_IList || type == BXASerializer.DTM_ISer)

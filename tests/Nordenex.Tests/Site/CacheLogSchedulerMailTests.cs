@@ -78,12 +78,16 @@ namespace Nordenex.Tests.Site
 			}
 
 			string folder = Path.Combine(site.PhysicalPath, "nordenex/cache", id);
-			Assert.Equal("text,5|null|null", site.Run(key =>
+			Assert.Equal("text,5|null|null|plain,1", site.Run(key =>
 			{
 				BXCacheManager.FileCache.Insert(key + ".Entry", new List<object> { "text", 5 });
 				BXCacheManager.FileCache.Insert(key + ".Old", "old", null, DateTime.Now.AddSeconds(-1), Cache.NoSlidingExpiration);
+				// A plain ArrayList that starts with a string is stored as it is and comes back so.
+				BXCacheManager.FileCache.Insert(key + ".List", new System.Collections.ArrayList { "plain", 1 });
+				string list = string.Join(",", ((System.Collections.ArrayList)BXCacheManager.FileCache.Get(key + ".List")).ToArray());
+				BXCacheManager.FileCache.Remove(key + ".List");
 				string stored = string.Join(",", ((List<object>)BXCacheManager.FileCache.Get(key + ".Entry")).ToArray());
-				return stored + "|" + (BXCacheManager.FileCache.Get(key + ".Old") ?? "null") + "|" + (BXCacheManager.FileCache.Get(key + ".Missing") ?? "null");
+				return stored + "|" + (BXCacheManager.FileCache.Get(key + ".Old") ?? "null") + "|" + (BXCacheManager.FileCache.Get(key + ".Missing") ?? "null") + "|" + list;
 			}, id));
 			Assert.Single(Directory.GetFiles(folder, "*.cache"));
 			site.Run(key => Convert.ToString(BXCacheManager.FileCache.Remove(key + ".Entry")), id);
