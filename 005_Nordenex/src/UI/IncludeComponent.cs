@@ -161,7 +161,7 @@ namespace Nordenex.UI
 
 		/// <summary>
 		/// Always adds a Literal. Its text is set only when the ComponentsShowError option reads
-		/// false, so with the default of true the literal stays empty.
+		/// true, its default; set to false, the literal stays empty.
 		/// </summary>
 		private void ShowError(Exception ex)
 		{
@@ -169,7 +169,7 @@ namespace Nordenex.UI
 			literal.Mode = LiteralMode.Encode;
 
 			//В конфиге стоит флаг, управляющий показом ошибки пользователю
-			if (!BXOptionManager.GetOption<bool>("main", "ComponentsShowError", true))
+			if (BXOptionManager.GetOption<bool>("main", "ComponentsShowError", true))
 			{
 				literal.Text = (ex == null) ? BXMain.GetModuleMessage("UI", "ComponentLoadError") : ex.Message;
 			}

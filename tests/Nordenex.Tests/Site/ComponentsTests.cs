@@ -86,7 +86,7 @@ namespace Nordenex.Tests.Site
 		}
 
 		[Fact]
-		public void DefaultsFillMissingParametersAMissingTemplateFallsBackAndAnUnknownComponentShowsNothing()
+		public void DefaultsFillMissingParametersAMissingTemplateFallsBackAndAnUnknownComponentShowsTheLoadError()
 		{
 			string page = WritePage("components-" + Unique() + ".aspx",
 				"<bx:IncludeComponent runat=\"server\" ID=\"plain\" ComponentName=\"nordenex:system.date\" Template=\"missing\" />",
@@ -97,6 +97,8 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(200, response.Status);
 			Assert.Single(Regex.Matches(response.Body, "<span "));
 			Assert.Matches("<span title=\"D\" class=\"date\">[^<]*" + DateTime.Now.Year + "</span>", response.Body);
+			// The option ComponentsShowError, true unless set, shows why a component did not load.
+			Assert.Contains("The component could not be loaded.", response.Body);
 		}
 
 		[Fact]
