@@ -114,8 +114,10 @@ namespace Nordenex.Advertising
 			_total += count;
 			_incrementedTotalCount += count;
 			// Each increment pushes the expiration forward again, so an active banner's total
-			// never expires while it keeps being shown.
-			_expirationDate = _timeToLifeInDays > 0 ? DateTime.Now.Date.AddDays(_timeToLifeInDays) : DateTime.Now.Date;
+			// never expires while it keeps being shown. With no time to live, as for an entry read
+			// from the cookie, the expiration date it has is kept.
+			if (_timeToLifeInDays > 0)
+				_expirationDate = DateTime.Now.Date.AddDays(_timeToLifeInDays);
 		}
 
 		/// <summary>

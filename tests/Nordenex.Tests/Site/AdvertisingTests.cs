@@ -378,7 +378,9 @@ namespace Nordenex.Tests.Site
 			Assert.Equal(id + ":", Slots(second)[0]);
 			SiteResponse shownAgain = site.Request("GET", DisplayHandler + "?code=" + second.Body.Split('|')[1], null, visitor);
 			Assert.Equal("2|1", site.Scalar("SELECT CONVERT(varchar(10), DisplayCount) + '|' + CONVERT(varchar(10), VisitorCount) FROM b_AdvBanner WHERE ID = " + id));
-			Assert.Contains("BXBANNERS=" + id + "_2_", shownAgain.CookieHeader);
+			// The entry read back from his cookie keeps the day it expires on.
+			string expires = shown.CookieHeader.Split(new[] { "BXBANNERS=" + id + "_1_" }, StringSplitOptions.None)[1].Substring(0, 6);
+			Assert.Contains("BXBANNERS=" + id + "_2_" + expires, shownAgain.CookieHeader);
 
 			// Shown to him twice, the banner reached its limit per visitor; others still see it.
 			Assert.Equal("0", Slots(Show(code, session + "; " + shownAgain.CookieHeader))[0]);
