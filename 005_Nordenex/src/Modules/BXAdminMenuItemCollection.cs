@@ -42,8 +42,8 @@ namespace Nordenex.Modules
 		{
 			BXAdminMenuItem[] items = new BXAdminMenuItem[this.Count];
 			this.CopyTo(items, 0);
-			// Sorts a copy and then rebuilds both list and index. This fails on a read-only
-			// collection only after Clear has already run, leaving it empty.
+			// Sorts a copy and then rebuilds both list and index. On a read-only collection Clear
+			// throws first, so the items stay as they were.
 			Array.Sort(items, 0, items.Length, comparer);
 			this.Clear();
 			this.AddRange(items);
@@ -103,6 +103,8 @@ namespace Nordenex.Modules
 		/// </summary>
 		public void Clear()
 		{
+			if (this._readOnly)
+				throw new NotSupportedException();
 			this._items.Clear();
 			this._index.Clear();
 		}

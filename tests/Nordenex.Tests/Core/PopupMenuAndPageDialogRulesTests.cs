@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Nordenex.Modules;
 using Nordenex.Services.Js;
 using Nordenex.UI;
 using Xunit;
@@ -37,6 +38,18 @@ namespace Nordenex.Tests.Core
 			item.ClientClickEventHandler = delegate { };
 
 			Assert.Throws<InvalidOperationException>(() => item.SerializeParameters());
+		}
+
+		[Fact]
+		public void ReadOnlyAdminMenuRefusesToSortAndKeepsItsItems()
+		{
+			BXAdminMenuItemCollection menu = new BXAdminMenuItemCollection();
+			menu.Add(new BXAdminMenuItem("b", "B", "/b", null, null, 20));
+			menu.Add(new BXAdminMenuItem("a", "A", "/a", null, null, 10));
+			menu.SetReadOnly();
+
+			Assert.Throws<NotSupportedException>(() => menu.Sort(new BXAdminMenuItemsComparer()));
+			Assert.Equal("b,a", string.Join(",", menu.Select(item => item.ItemId)));
 		}
 
 		[Fact]
