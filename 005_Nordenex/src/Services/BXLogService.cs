@@ -44,7 +44,9 @@ namespace Nordenex.Services
 						// providers after loading.
 						providers.SetReadOnly();
 
-						_provider = providers[section.DefaultProvider];
+						// Read through the base indexer, which gives null for an unknown name where
+						// the typed one gives the no-op provider.
+						_provider = ((ProviderCollection)providers)[section.DefaultProvider] as BXLogProvider;
 						if ( _provider == null )
 							throw new ProviderException( "Unable to load default BXLogProvider" );
 
