@@ -54,6 +54,7 @@ namespace SiteUpdater
 			FileInfo[] files;
 			DirectoryInfo[] dirs;
 			string path;
+			bool copyFailed = false;
 
 			// Backups go under the update directory, mirroring the destination's path relative to
 			// the site root, so a restore can copy the tree back in place.
@@ -147,10 +148,13 @@ namespace SiteUpdater
 				{
 					if (!ignoreErrors)
 						throw;
+					// A file that was not copied is not deleted either, nor is its folder, even in
+					// move mode.
+					copyFailed = true;
+					continue;
 				}
 
-				// In move mode the source file is deleted after the copy attempt, including when
-				// an ignored error occurred.
+				// In move mode the source file is deleted once it has been copied.
 				if (move)
 				{
 					file.Delete();
@@ -188,11 +192,14 @@ namespace SiteUpdater
 				}
 
 				CopyDirectory(dir.FullName, path, copyType, copyMode, excludePattern, regExprs, makeBackUp, ignoreErrors);
+				// A subfolder that a move left in place holds a file that was not copied.
+				if (move && Directory.Exists(dir.FullName))
+					copyFailed = true;
 			}
 
 			// The source directory is deleted with everything left in it, including excluded files
-			// and subdirectories.
-			if (move)
+			// and subdirectories, unless a file in it could not be copied.
+			if (move && !copyFailed)
 				srcDirInfo.Delete(true);
 
 			dirs = null;

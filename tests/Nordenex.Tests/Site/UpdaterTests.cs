@@ -101,6 +101,21 @@ namespace Nordenex.Tests.Site
 				Assert.Contains("Successful complete phase Finalizing of type Updating. Modules: main (1.0.1)", File.ReadAllText(Path.Combine(updates, "_updater_log.config")));
 				Assert.Empty(Directory.GetFiles(updates, "*.gzip"));
 				Assert.False(Directory.Exists(Path.Combine(updates, "__update_backup")));
+
+				// A move that goes on past errors keeps each file it could not copy, and its folder.
+				string from = Path.Combine(site.PhysicalPath, "move-from"), to = Path.Combine(site.PhysicalPath, "move-to");
+				Directory.CreateDirectory(Path.Combine(from, "sub"));
+				Directory.CreateDirectory(Path.Combine(to, "sub"));
+				File.WriteAllText(Path.Combine(from, "moved.txt"), "moved");
+				File.WriteAllText(Path.Combine(from, "sub/kept.txt"), "new");
+				File.WriteAllText(Path.Combine(to, "sub/kept.txt"), "old");
+				site.Run(paths =>
+				{
+					BXUpdaterHelper.CopyDirectory(paths.Split('|')[0], paths.Split('|')[1], BXUpdaterHelper.BXCopyType.Recursive, BXUpdaterHelper.BXCopyMode.Move, null, false, true);
+					return null;
+				}, from + "|" + to);
+				Assert.Equal("moved|new|old", File.ReadAllText(Path.Combine(to, "moved.txt")) + "|" + File.ReadAllText(Path.Combine(from, "sub/kept.txt")) + "|" + File.ReadAllText(Path.Combine(to, "sub/kept.txt")));
+				Assert.False(File.Exists(Path.Combine(from, "moved.txt")));
 			}
 		}
 
