@@ -455,9 +455,9 @@ namespace Nordenex.IO
 
         public override int GetHashCode()
         {
-            // Case-sensitive on the stored text, so paths that Equals treats as equal may still
-            // hash differently.
-            return this.sourcePath.GetHashCode();
+            // Hashes the disk location without case, as Equals compares, so equal paths hash
+            // alike.
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(BXPath.ToPhysicalPath(this.sourcePath) ?? string.Empty);
         }
 
         public static bool operator == (BXPath a, BXPath b)

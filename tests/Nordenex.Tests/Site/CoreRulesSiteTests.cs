@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Nordenex.IO;
 using Nordenex.Security;
 using Nordenex.Services;
 using Xunit;
@@ -35,6 +37,13 @@ namespace Nordenex.Tests.Site
 				+ "|" + BXLoc.GetModuleMessage("main", "LegendLogin")
 				+ "|" + BXLoc.GetModuleMessage("main", "No.Such.Key")
 				+ "|" + (BXLoc.GetModuleMessage("main", "No.Such.Key", true) ?? "null")));
+		}
+
+		[Fact]
+		public void PathsThatNameOneFileAreOneKey()
+		{
+			// Virtual and physical, in either case: one file on the disk, so one key of a set.
+			Assert.Equal("1", site.Run(_ => new HashSet<BXPath> { new BXPath("~/Upload/a.txt"), new BXPath("~/upload/A.txt"), new BXPath(BXPath.ToPhysicalPath("~/upload/a.txt")) }.Count.ToString()));
 		}
 
 		[Fact]
