@@ -183,7 +183,8 @@ namespace Nordenex.UI
 				{
 				}
 			}
-			if (this.componentDeclaration.Count > 0 && this.cinst != null)
+			// Only a BXComponent takes the declaration and has definitions to load.
+			if (this.componentDeclaration.Count > 0 && this.cinst is BXComponent)
 			{
 				BXComponent tcbx = this.cinst as BXComponent;
 				if (tcbx != null)
