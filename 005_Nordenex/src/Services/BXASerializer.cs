@@ -117,8 +117,8 @@ namespace Nordenex.Services
 		}
 
 		/// <summary>
-		/// Reads until a call returns fewer than InitialBufferSize chars, then decodes the whole
-		/// text.
+		/// Reads until the reader has no more text, since a call may return fewer chars than
+		/// asked for before the end, then decodes the whole text.
 		/// </summary>
 		public object Deserialize(TextReader input)
 		{
@@ -138,7 +138,7 @@ namespace Nordenex.Services
 					System.Array.Copy(buffer, cl, buffer.Length);
 					buffer = cl;
 				}
-			} while (readed == blen);
+			} while (readed > 0);
 
 			return this.Deserialize(new String(buffer, 0, offset));	
 		}
